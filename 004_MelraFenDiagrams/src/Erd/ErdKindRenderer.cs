@@ -1,0 +1,3 @@
+using MelraFen.Core.Lineage;
+
+namespace MelraFen.Diagrams.Erd;

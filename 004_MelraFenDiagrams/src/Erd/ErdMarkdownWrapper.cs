@@ -1,0 +1,3 @@
+using MelraFen.Diagrams.Pipeline;
+
+namespace MelraFen.Diagrams.Erd;

@@ -1,0 +1,1 @@
+namespace MelraFen.Diagrams.Erd;

@@ -1,0 +1,10 @@
+namespace MelraFen.UI.ViewModels;
+
+/// <summary>
+/// Active is first, so an unset state reads as Active.
+/// </summary>
+public enum ConnectionLifeState
+{
+    Active,
+    Retiring
+}

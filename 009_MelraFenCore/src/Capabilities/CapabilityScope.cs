@@ -1,0 +1,12 @@
+namespace MelraFen.Core.Capabilities
+{
+    /// <summary>접근 가능 범위 종류(설계 문서 §6.4.5).</summary>
+    public enum CapabilityScope
+    {
+        /// <summary>
+        /// Instance covers the whole database, while OwnerScoped is limited to a single schema.
+        /// </summary>
+        Instance,
+        OwnerScoped,
+    }
+}

@@ -1,0 +1,14 @@
+namespace MelraFen.Core.Models
+{
+    /// <summary>
+    /// 워크스페이스 트리 노드 종류(설계 문서 §6.5.6).
+    /// </summary>
+    public enum WorkspaceNodeKind
+    {
+        /// <summary>
+        /// Only Folder nodes hold children. A Work node is a leaf.
+        /// </summary>
+        Folder,
+        Work
+    }
+}

@@ -1,0 +1,16 @@
+namespace MelraFen.Core.Optimization.PlSql
+{
+    /// <summary>
+    /// 분석 단계(사양 §3.5).
+    /// </summary>
+    public enum PlSqlAnalysisStage
+    {
+        /// <summary>
+        /// The stages are listed in the order the analysis runs.
+        /// </summary>
+        Lexical,
+        ControlFlow,
+        DataFlow,
+        CallGraph
+    }
+}

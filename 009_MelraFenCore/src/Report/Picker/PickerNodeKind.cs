@@ -1,0 +1,20 @@
+namespace MelraFen.Core.Report.Picker
+{
+    /// <summary>
+    /// 노드 종류(문서 §28.2.2).
+    /// </summary>
+    public enum PickerNodeKind
+    {
+        /// <summary>
+        /// AllRow is 0, so it is the default kind.
+        /// </summary>
+        AllRow = 0,
+        Schema,
+        PublicSchema,
+        SystemGroup,
+        InvisibleGroup,
+        InvisibleSchema,
+        Category,
+        Object,
+    }
+}

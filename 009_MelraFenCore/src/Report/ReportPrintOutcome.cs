@@ -1,0 +1,13 @@
+namespace MelraFen.Core.Report
+{
+    /// <summary>인쇄 호출 판정(설계 22.14.13·계획 §7.2.4). UI 없이 판정 함수를 시험할 수 있도록 코어에 둔다.</summary>
+    public enum ReportPrintOutcome
+    {
+        /// <summary>
+        /// Cancelled is kept apart from Failed, so backing out is not reported as an error.
+        /// </summary>
+        Cancelled,
+        Succeeded,
+        Failed
+    }
+}
