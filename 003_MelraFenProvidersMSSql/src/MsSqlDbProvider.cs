@@ -13,7 +13,7 @@ public sealed class MsSqlDbProvider : DbProviderBase
 {
     public static MsSqlDbProvider Instance { get; } = new();
 
-    public override DbProviderId Id => DbProviderId.MsSql;
+    public override DbProviderId Id => DbProviderId.SqlServer;
     public override string DisplayName => "SQL Server";
     /// <summary>
     /// 1433 is SQL Server's standard TCP port.

@@ -10,7 +10,7 @@ public sealed class MsSqlProviderCapabilities : ProviderCapabilitiesBase
 {
     /// <summary>
     /// Package is deliberately absent: GetObjectSourceAsync answers NotSupported with
-    /// DbFeature.Package, and these flags are what the base class reports.
+    /// DbFeature.Packages, and these flags are what the base class reports.
     /// </summary>
     private const DbFeature MsSqlFeatures =
         DbFeature.IndexDdl

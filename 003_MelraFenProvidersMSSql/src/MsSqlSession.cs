@@ -244,7 +244,7 @@ public sealed class MsSqlSession : IDbSession
                     identifier: name.ToString());
             case DbObjectType.Synonym:
                 return await SynonymDefinitionAsync(name, ct).ConfigureAwait(false);
-            case DbObjectType.DbLink:
+            case DbObjectType.DatabaseLink:
                 // SQL Server 에서는 linked server('링크드 서버')가 이 자리를 맡아요.
                 return QueryOutcome<string>.Unknown(
                     $"SQL Server 의 링크드 서버('{name}')는 sys.servers 에 목록으로는 있지만, "
@@ -268,7 +268,7 @@ public sealed class MsSqlSession : IDbSession
             case DbObjectType.Package:
             case DbObjectType.PackageBody:
                 return QueryOutcome<string>.NotSupported(
-                    DbFeature.Package,
+                    DbFeature.Packages,
                     "SQL Server 에는 패키지가 없어요. 스키마가 비슷한 자리를 맡지만 명세/본문 분리도, 패키지 상태 변수도 없어서 같은 것이 아니에요.");
             // New DbObjectType values fail loudly here until each gets an explicit answer.
             default:

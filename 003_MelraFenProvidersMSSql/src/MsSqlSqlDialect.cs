@@ -18,7 +18,7 @@ namespace MelraFen.Providers.MSSql
         internal const string LimitAlias = "soldalor_page";
 
         /// <inheritdoc />
-        public override DbProviderId Id => DbProviderId.MSSql;
+        public override DbProviderId Id => DbProviderId.SqlServer;
 
         /// <inheritdoc />
         public override char QuotePrefix => '[';

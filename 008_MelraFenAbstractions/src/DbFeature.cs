@@ -10,7 +10,7 @@ namespace MelraFen.Abstractions;
 /// single <see cref="IProviderCapabilities.Supports(DbFeature)"/> check.
 /// </remarks>
 [Flags]
-public enum DbFeature
+public enum DbFeature : long
 {
     /// <summary>
     /// No bits set; also the value of an uninitialised field.
@@ -34,4 +34,27 @@ public enum DbFeature
     Partitioning = 1 << 11,
     Scheduler = 1 << 12,
     CompileErrors = 1 << 13,
+    IndexDdl = 1L << 14,
+    IndexStorageLocation = 1L << 15,
+    PartitionScript = 1L << 16,
+    Sequences = 1L << 17,
+    ForeignDataWrapper = 1L << 18,
+    TypeAlter = 1L << 19,
+    DdlAudit = 1L << 20,
+    Role = 1L << 21,
+    Rule = 1L << 22,
+    ConnectionStringBuilder = 1L << 23,
+    ScriptBuilder = 1L << 24,
+    BulkMutationGenerator = 1L << 25,
+    SortOrderScriptBuilder = 1L << 26,
+    ClobHandling = 1L << 27,
+    KeyedRecordAccessExecutor = 1L << 28,
+    KeyedRecordAccessChangeSetExecutor = 1L << 29,
+    BulkMutationExecutor = 1L << 30,
+    KeyedMutationGenerator = 1L << 31,
+    DataTypeReader = 1L << 32,
+    ScalarQueryExecutor = 1L << 33,
+    SequenceValueExecutor = 1L << 34,
+    SqlStatementCompiler = 1L << 35,
+    ScriptDiagnostics = 1L << 36,
 }

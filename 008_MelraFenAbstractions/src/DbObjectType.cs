@@ -33,5 +33,5 @@ public enum DbObjectType
     Type,
 
     /// <summary>Database link.</summary>
-    DbLink,
+    DatabaseLink,
 }

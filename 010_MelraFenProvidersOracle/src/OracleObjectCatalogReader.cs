@@ -89,7 +89,7 @@ ORDER BY u.USERNAME";
                 .Select(r => (Name: Text(r, "USERNAME"), Maintained: Text(r, "ORACLE_MAINTAINED")))
                 .Where(x => !string.IsNullOrEmpty(x.Name) && !IsPublic(x.Name));
             schemas = QueryOutcome<IReadOnlyList<SchemaEntry>>.Ok(named
-                .Select(x => new SchemaEntry(x.Name, IsOracleMaintained: x.Maintained == "Y"))
+                .Select(x => new SchemaEntry(x.Name, IsSystemManaged: x.Maintained == "Y"))
                 .ToList());
 
             // PUBLIC is left out of the list, and whether it owns visible objects is reported

@@ -537,13 +537,13 @@ public partial class MainViewModel : BaseViewModel
             // 사용자 스키마 (uiux.md 1.4.1 ③) — 현재 사용자 스키마가 맨 위.
             if (all.Any(s => string.Equals(s.Name, CurrentSchema, StringComparison.OrdinalIgnoreCase)))
                 ObjectTree.Add(CreateSchemaNode(CurrentSchema, isCurrentUser: true));
-            foreach (var s in all.Where(s => !s.IsOracleMaintained
+            foreach (var s in all.Where(s => !s.IsSystemManaged
                                           && !string.Equals(s.Name, CurrentSchema, StringComparison.OrdinalIgnoreCase)))
                 ObjectTree.Add(CreateSchemaNode(s.Name, isCurrentUser: false));
 
             // uiux.md 1.4.1 ④: Oracle 관리 스키마(SYS/SYSTEM/XDB/CTXSYS…)는 내장 전용 그룹으로 묶는다.
             // 객체 탐색은 기존 레이지 경로로 열린다(스키마 노드 펼침).
-            var builtin = all.Where(s => s.IsOracleMaintained
+            var builtin = all.Where(s => s.IsSystemManaged
                                       && !string.Equals(s.Name, CurrentSchema, StringComparison.OrdinalIgnoreCase))
                              .ToList();
             if (builtin.Count > 0)

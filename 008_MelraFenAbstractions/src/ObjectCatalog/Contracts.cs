@@ -21,7 +21,7 @@ public sealed record CatalogObjectList(
     /// Recomputed on every read by scanning Items. Only database links read at name-only level
     /// count; name-only objects of other types do not.
     /// </summary>
-    public int NameOnlyDbLinkCount => Items.Count(i => i.Object.Type is DbObjectType.DbLink && i.Info is CatalogInfoLevel.NameOnly);
+    public int NameOnlyDbLinkCount => Items.Count(i => i.Object.Type is DbObjectType.DatabaseLink && i.Info is CatalogInfoLevel.NameOnly);
 
     /// <summary>
     /// Counts partial items of every type, also by a full scan.

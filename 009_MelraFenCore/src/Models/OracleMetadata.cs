@@ -1,12 +1,5 @@
 namespace MelraFen.Core.Models;
 
-/// <summary>스키마와, 그 스키마에 Oracle 이 인증한 이름인지 여부.</summary>
-/// <param name="IsOracleMaintained">
-///   ALL_USERS.ORACLE_MAINTAINED. 'Y'는 SYS·SYSTEM·그 밖의 Oracle 유지 계정,
-///   'N'은 사용자가 만든 스키마다.
-/// </param>
-public sealed record SchemaEntry(string Name, bool IsOracleMaintained);
-
 /// <summary>선택하지 않아도 단순 목록 행에서 함께 오는 개체 정보.</summary>
 public sealed record ObjectSummary(string Status, string Created, string LastDdl);
 
