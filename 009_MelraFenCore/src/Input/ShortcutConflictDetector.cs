@@ -1,8 +1,5 @@
 namespace MelraFen.Core.Input;
 
-/// <summary>chord 충돌 종류 — 같은 시퀀스(DuplicateChord) 또는 한쪽이 다른 쪽의 앞부분(PrefixChord, 예: Ctrl+K vs Ctrl+K, S).</summary>
-public enum ShortcutConflictKind { DuplicateChord, PrefixChord }
-
 public sealed class ShortcutConflict
 {
     public string CommandIdA { get; }

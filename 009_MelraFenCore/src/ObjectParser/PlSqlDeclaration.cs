@@ -1,7 +1,5 @@
 namespace MelraFen.Core.ObjectParser;
 
-public enum PlSqlDeclKind { Variable, Constant, Cursor, Type }
-
 /// <summary>A variable, constant, cursor, or type declared in a package body or member block.</summary>
 public class PlSqlDeclaration
 {

@@ -1,7 +1,5 @@
 namespace MelraFen.Core.ObjectParser;
 
-public enum ParameterDirection { In, Out, InOut }
-
 /// <summary>A single formal parameter in a FUNCTION or PROCEDURE signature.</summary>
 public class PlSqlParameter
 {

@@ -740,7 +740,3 @@ public static class RaMinimizer
     }
 }
 
-/// <summary>
-/// On failure, Expression is the input itself and Rules is empty.
-/// </summary>
-public sealed record RaMinimizeOutcome(RaExpr Expression, IReadOnlyList<RaRuleInfo> Rules);

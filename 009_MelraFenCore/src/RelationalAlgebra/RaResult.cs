@@ -48,10 +48,10 @@ public sealed class RaResult
     public RaStrength Strength { get; }
 
     /// <summary>
-    /// Any status other than Ok or Unchanged means there is no minimal form, and StatusMessage then
+    /// Any status other than Minimized or AlreadyMinimal means there is no minimal form, and StatusMessage then
     /// serves as the hint to show.
     /// </summary>
-    public bool HasMinimal => Status is RaStatus.Ok or RaStatus.Unchanged; // minimal tożsamy z oryginałem (AC5)
+    public bool HasMinimal => Status is RaStatus.Minimized or RaStatus.AlreadyMinimal; // minimal tożsamy z oryginałem (AC5)
 
     /// <summary>AC9: gdy status ≠ Ok, UI ma wyróżnić niepowodzenie — EmptyHint to <see cref="StatusMessage"/>.</summary>
     public string? EmptyHint => StatusMessage;

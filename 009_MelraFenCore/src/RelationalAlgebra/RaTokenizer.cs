@@ -110,7 +110,7 @@ public static class RaTokenizer
                 var start = i; i++;
                 while (i < sql.Length && sql[i] != '"') i++;
                 if (i < sql.Length) i++;
-                list.Add(new RaToken(RaTokenKind.QuotedWord, sql.Substring(start, i - start), start, i - start));
+                list.Add(new RaToken(RaTokenKind.QuotedName, sql.Substring(start, i - start), start, i - start));
                 continue;
             }
             if (char.IsDigit(c))
@@ -175,5 +175,5 @@ public static class RaTokenizer
     /// </summary>
     public static string CanonicalKey(IEnumerable<RaToken> tokens) =>
         string.Join(" ", tokens.Select(t =>
-            t.Kind is RaTokenKind.String or RaTokenKind.QuotedWord ? t.Text : t.Text.ToUpperInvariant()));
+            t.Kind is RaTokenKind.String or RaTokenKind.QuotedName ? t.Text : t.Text.ToUpperInvariant()));
 }

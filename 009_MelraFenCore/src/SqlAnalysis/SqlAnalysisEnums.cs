@@ -50,9 +50,6 @@ public enum BindWarningCode
 /// <summary>키 정보의 출처.</summary>
 public enum KeySource { None, Constraint, Inferred, Unknown }
 
-/// <summary>여러 문장 실행 중 오류 처리 방식.</summary>
-public enum MultiErrorPolicy { ContinueAll, StopOnFirstError, StopIfWriteInvolved }
-
 /// <summary>행 제한 값 상태.</summary>
 public enum RowLimitNote { Ok, Missing, NonPositive, NotInList }
 
@@ -81,6 +78,3 @@ public enum SqlCompletionKind { Keyword, Table, Column, Function, Snippet }
 
 /// <summary>문장 종류.</summary>
 public enum StatementKind { Read, Write, Ddl }
-
-/// <summary>테이블 열람 시 행 제한 방식.</summary>
-public enum TableBrowseLimitMode { Guarded, FollowCombo, WarnThenProceed }

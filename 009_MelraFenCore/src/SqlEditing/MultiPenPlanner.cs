@@ -9,15 +9,6 @@ public readonly record struct TextLineSpan(int LineNumber, int Offset, int EndOf
 /// <summary>호출자가 그대로 적용해야 하는 단일 문자열 삽입.</summary>
 public readonly record struct TextInsertion(int Offset, string Text);
 
-/// <summary>문서 탐색에 필요한 최소 인터페이스.</summary>
-public interface ITextLineIndex
-{
-    int LineCount { get; }
-    TextLineSpan LineByNumber(int lineNumber);
-    TextLineSpan LineByOffset(int offset);
-    string TextOf(TextLineSpan span);
-}
-
 /// <summary>
 /// 복수 커서 입력: 선택 시작 줄의 열을 선택 범위의 각 줄에 적용한다.
 /// 그 열보다 짧은 줄(빈 줄 포함)에서는 줄 끝에 삽입한다. 삽입 목록은 아래 줄부터 위 줄 순서다.

@@ -9,19 +9,6 @@ public enum FontListGroup { Recommended, ScriptOk, All, Monospace, Other }
 /// <summary>폰트 태그.</summary>
 public enum FontListTag { Symbol, NoScript, Monospace }
 
-/// <summary>폰트 적용 결과.</summary>
-public enum FontResolutionStatus
-{
-    /// <summary>정상 적용.</summary>
-    Applied = 0,
-
-    /// <summary>경고와 함께 적용.</summary>
-    AppliedWithWarning = 1,
-
-    /// <summary>폴백(missing font).</summary>
-    FallbackMissingFont = 2
-}
-
 /// <summary>폰트 조정 이유.</summary>
 public enum FontAdjustReason
 {
@@ -56,5 +43,3 @@ public interface IInstalledFontCatalog
     IReadOnlyList<InstalledFont> List();
 }
 
-/// <summary>3치 판정.</summary>
-public enum Tri { Unknown = 0, No = 1, Yes = 2 }

@@ -3,12 +3,12 @@ namespace MelraFen.Core.Ui;
 /// <summary>확정 요소(§3) Yes/No/Unknown 3값.</summary>
 public enum Tri
 {
-    Yes = 0,
-    No = 1,
     /// <summary>
     /// The resolver treats Unknown as a pass. Only No triggers a script or monospace warning.
     /// </summary>
-    Unknown = 2,
+    Unknown = 0,
+    No = 1,
+    Yes = 2,
 }
 
 /// <summary>★ 설치 글꼴 항목 — 글꼴 관리 요소의 단일 입력(§3).</summary>

@@ -1,4 +1,3 @@
-using MelraFen.Core.DataDictionary;
 using MelraFen.Core.RelationalAlgebra;
 
 namespace MelraFen.Core.SqlAnalysis.ColumnIo;
