@@ -12,12 +12,12 @@ public sealed class Db2ErrorClassifier : IDbErrorClassifier
         new Dictionary<int, DbFailureKind>
         {
             // ── PermissionDenied ─────────────────────────────────────────────────────
-            [-204]  = DbFailureKind.PermissionDenied,
-            [-551]  = DbFailureKind.PermissionDenied,
-            [-552]  = DbFailureKind.PermissionDenied,
-            [-553]  = DbFailureKind.PermissionDenied,
-            [-1336] = DbFailureKind.PermissionDenied,
-            [-30082] = DbFailureKind.PermissionDenied,
+            [-204]  = DbFailureKind.NotPermitted,
+            [-551]  = DbFailureKind.NotPermitted,
+            [-552]  = DbFailureKind.NotPermitted,
+            [-553]  = DbFailureKind.NotPermitted,
+            [-1336] = DbFailureKind.NotPermitted,
+            [-30082] = DbFailureKind.NotPermitted,
 
             // ── ResourceConflict ─────────────────────────────────────────────────────
             [-104]  = DbFailureKind.ResourceConflict,

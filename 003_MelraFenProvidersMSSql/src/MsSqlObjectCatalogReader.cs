@@ -413,7 +413,7 @@ public sealed class MsSqlObjectCatalogReader : IObjectCatalogReader
     private static Dictionary<string, object> NoParameters() => new();
 
     private static QueryOutcome<T> Refuse<T>(string why) =>
-        QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.UnmetPrecondition, null, why, null));
+        QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.InvalidRequest, null, why, null));
 
     private static string Text(DataRow row, string column)
     {

@@ -330,13 +330,13 @@ public sealed class MsSqlTableDetailReader : ITableDetailReader
         // required rather than letting the lookup fall back to the account's own.
         if (!table.HasSchema)
         {
-            rejected = new DbFailure(DbFailureKind.InvalidIdentifier, null,
+            rejected = new DbFailure(DbFailureKind.InvalidRequest, null,
                 $"'{table}' 의 스키마를 모르는 채로 조회하려고 했어요. 접속 계정 것으로 떨어뜨리지 않으려고 조회하지 않았어요.");
             return false;
         }
         if (string.IsNullOrWhiteSpace(table.Name))
         {
-            rejected = new DbFailure(DbFailureKind.InvalidIdentifier, null,
+            rejected = new DbFailure(DbFailureKind.InvalidRequest, null,
                 "테이블 이름 없이 조회하려고 했어요.");
             return false;
         }
@@ -346,7 +346,7 @@ public sealed class MsSqlTableDetailReader : ITableDetailReader
             // probe text. Every catalog query afterwards takes the names as parameters.
             if (!string.IsNullOrEmpty(part) && !_session.Dialect.IsValidIdentifier(part))
             {
-                rejected = new DbFailure(DbFailureKind.InvalidIdentifier, null,
+                rejected = new DbFailure(DbFailureKind.InvalidRequest, null,
                     $"'{part}' 은(는) 식별자로 쓸 수 없는 이름이에요. SQL 에 이어 붙이지 않았어요.");
                 return false;
             }

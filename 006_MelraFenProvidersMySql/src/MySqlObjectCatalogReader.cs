@@ -513,7 +513,7 @@ public sealed class MySqlObjectCatalogReader : IObjectCatalogReader
     private static Dictionary<string, object?> NoParameters() => new();
 
     private static QueryOutcome<T> Refuse<T>(string why) =>
-        QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.InvalidArgument, null, why, null, null));
+        QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.InvalidRequest, null, why, null, null));
 
     private static string? Text(DataRow row, string column)
     {

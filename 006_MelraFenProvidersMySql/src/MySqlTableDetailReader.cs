@@ -289,19 +289,19 @@ public sealed class MySqlTableDetailReader : ITableDetailReader
         // schema, so the call is refused instead.
         if (!table.HasSchema)
         {
-            rejected = new DbFailure(DbFailureKind.Unsupported, Message:
+            rejected = new DbFailure(DbFailureKind.NotSupported, Message:
                 $"'{table}' 의 스키마를 모르는 채로 조회하려고 했어요. 접속 계정 것으로 떨어뜨리지 않으려고 조회하지 않았어요.");
             return false;
         }
         if (string.IsNullOrWhiteSpace(table.Name))
         {
-            rejected = new DbFailure(DbFailureKind.Unsupported, Message: "테이블 이름 없이 조회하려고 했어요.");
+            rejected = new DbFailure(DbFailureKind.NotSupported, Message: "테이블 이름 없이 조회하려고 했어요.");
             return false;
         }
         foreach (var part in new[] { table.Schema, table.Name })
         {
             if (string.IsNullOrEmpty(part) || _session.Dialect.IsValidIdentifier(part)) continue;
-            rejected = new DbFailure(DbFailureKind.Unsupported, Message:
+            rejected = new DbFailure(DbFailureKind.NotSupported, Message:
                 $"'{part}' 은(는) 식별자로 쓸 수 없는 이름이에요. SQL 에 이어 붙이지 않았어요.");
             return false;
         }

@@ -152,7 +152,7 @@ public sealed class OracleForeignKeyReader : IForeignKeyReader
     private static QueryOutcome<IReadOnlyList<ForeignKeyInfo>> MissingSchema(string why)
     {
         return QueryOutcome<IReadOnlyList<ForeignKeyInfo>>.Failed(new DbFailure(
-            DbFailureKind.ObjectMissing,
+            DbFailureKind.MissingObject,
             errorCode: null,
             message: why));
     }

@@ -646,7 +646,7 @@ FROM (" + bounded + @"
     private static Dictionary<string, object?> NoParameters() => new();
 
     private static QueryOutcome<T> Refuse<T>(string why)
-        => QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.DialectMismatch, null, why));
+        => QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.InvalidRequest, null, why));
 
     /// <summary>
     /// Returns null for a missing column, DBNull or an empty string.

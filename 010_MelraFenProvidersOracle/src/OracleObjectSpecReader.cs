@@ -225,12 +225,12 @@ WHERE  OWNER = :owner
         // check. Returning null means the name passed and the query may run.
         if (!name.HasSchema)
         {
-            return QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Unexpected, null,
+            return QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Defect, null,
                 $"'{name}' 의 스키마를 모릅니다. 접속 계정 것으로 떨어뜨리지 않으려고 {what} 을(를) 조회하지 않았습니다."));
         }
         if (string.IsNullOrWhiteSpace(name.Name))
         {
-            return QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Unexpected, null, $"오브젝트 이름을 모르는 채로 {what} 을(를) 조회하려고 했습니다."));
+            return QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Defect, null, $"오브젝트 이름을 모르는 채로 {what} 을(를) 조회하려고 했습니다."));
         }
         return null;
     }
@@ -251,7 +251,7 @@ WHERE  OWNER = :owner
     /// </summary>
     private static DbFailure FailureOf(QueryOutcome<DataTable> outcome)
         => (outcome.TryGetFailure(out DbFailure? failure) ? failure : null)
-           ?? new DbFailure(DbFailureKind.UnknownState, null, "사유를 받지 못했습니다.");
+           ?? new DbFailure(DbFailureKind.Indeterminate, null, "사유를 받지 못했습니다.");
 
     /// <summary>
     /// Matching ignores case. Any value other than Y, YES, N or NO, including null, gives null

@@ -316,7 +316,7 @@ public sealed class OracleRoutineSpecReader : IRoutineSpecReader
     {
         outcome.TryGetFailure(out var failure);
         return failure
-            ?? new DbFailure(DbFailureKind.CommandFailed, message: "사유를 받지 못했습니다.");
+            ?? new DbFailure(DbFailureKind.SqlError, message: "사유를 받지 못했습니다.");
     }
 
     /// <summary>

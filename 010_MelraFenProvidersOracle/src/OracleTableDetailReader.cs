@@ -629,9 +629,9 @@ WHERE  OWNER = :owner
     /// defaulting to the session schema, and a blank table name is refused as well.
     /// </summary>
     private static QueryOutcome<T>? Invalid<T>(ObjectName table, string what) => table.HasSchema
-        ? string.IsNullOrWhiteSpace(table.Name) ? QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.UnsupportedCapability, null, $"테이블 이름을 모르는 채로 {what} 을(를) 조회하려고 했습니다.")) : null
+        ? string.IsNullOrWhiteSpace(table.Name) ? QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.NotSupported, null, $"테이블 이름을 모르는 채로 {what} 을(를) 조회하려고 했습니다.")) : null
         : QueryOutcome<T>.Failed(new DbFailure(
-            DbFailureKind.UnsupportedCapability,
+            DbFailureKind.NotSupported,
             null,
             $"'{table}' 의 스키마를 모릅니다. 접속 계정 것으로 떨어뜨리지 않으려고 {what} 을(를) 조회하지 않았습니다."));
 
@@ -650,7 +650,7 @@ WHERE  OWNER = :owner
     /// callers always receive a reason.
     /// </summary>
     private static DbFailure FailureOf(QueryOutcome<DataTable> outcome)
-        => outcome.TryGetFailure(out DbFailure? failure) ? failure! : new DbFailure(DbFailureKind.UnexpectedValue, null, "사유를 받지 못했습니다.");
+        => outcome.TryGetFailure(out DbFailure? failure) ? failure! : new DbFailure(DbFailureKind.Defect, null, "사유를 받지 못했습니다.");
 
     /// <summary>
     /// Rows are grouped per constraint name in first-seen order, which puts unique constraints

@@ -392,7 +392,7 @@ public sealed class ErdSourceLoader
       return _classifier.Classify(ex.ErrorCode) switch
       {
         DbFailureKind.NotPermitted => QueryOutcome<T>.NotPermitted("딕셔너리", ex.ErrorCode, ex.Message),
-        DbFailureKind.Missing => QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Missing, ex.ErrorCode, ex.Message)),
+        DbFailureKind.MissingObject => QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.MissingObject, ex.ErrorCode, ex.Message)),
         _ => QueryOutcome<T>.Unknown(ex.Message, ex.ErrorCode),
       };
     }

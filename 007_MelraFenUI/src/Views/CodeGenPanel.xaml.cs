@@ -497,8 +497,8 @@ namespace MelraFen.UI.Views
                 ColumnCommentState.NoSingleBaseTable     => " " + L.T("Win_CodeGen_CommentsSqlMode", "· SQL 모드는 컬럼 코멘트를 붙이지 않아요 (결과 컬럼의 원본 테이블을 알 수 없어요)"),
                 ColumnCommentState.QueryFailed           => " " + (comments.FailureKind switch
                 {
-                    DbFailureKind.Permission => L.F("Win_CodeGen_CommentsNotPermitted", "· ⚠ 권한이 없어 컬럼 코멘트를 못 읽었어요 — 컬럼명으로 대체했어요 ({0})", comments.Detail ?? ""),
-                    DbFailureKind.Program    => L.F("Win_CodeGen_CommentsSqlError", "· ⚠ 코멘트 조회 SQL 이 실패했어요 (프로그램 문제) — 컬럼명으로 대체했어요 ({0})", comments.Detail ?? ""),
+                    DbFailureKind.NotPermitted => L.F("Win_CodeGen_CommentsNotPermitted", "· ⚠ 권한이 없어 컬럼 코멘트를 못 읽었어요 — 컬럼명으로 대체했어요 ({0})", comments.Detail ?? ""),
+                    DbFailureKind.Defect    => L.F("Win_CodeGen_CommentsSqlError", "· ⚠ 코멘트 조회 SQL 이 실패했어요 (프로그램 문제) — 컬럼명으로 대체했어요 ({0})", comments.Detail ?? ""),
                     _                        => L.F("Win_CodeGen_CommentsUnknownError", "· ⚠ 코멘트를 못 읽었어요 (원인 불명) — 컬럼명으로 대체했어요 ({0})", comments.Detail ?? ""),
                 }),
                 ColumnCommentState.ColumnQueryFailed     => " " + L.F("Win_CodeGen_CommentsColumnQueryFailed", "· ⚠ 컬럼 조회 자체가 실패했어요 — 샘플 컬럼입니다 ({0})", comments.Detail ?? ""),

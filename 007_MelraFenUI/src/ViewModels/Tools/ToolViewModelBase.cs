@@ -152,7 +152,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
         {
             DbFailureKind.NotPermitted => ViewState.NotPermitted,
             // LockTimeout도 권한성 분류로 둔다.
-            DbFailureKind.LockTimeout => ViewState.NotPermitted,
+            DbFailureKind.ResourceConflict => ViewState.NotPermitted,
             DbFailureKind.Unknown => ViewState.Unknown,
             _ => ViewState.Failed,
         };
