@@ -143,7 +143,7 @@ public static class RowLimitPolicy
         if (dialect is null)
             return new RowLimitDecision(statement, false, RowLimitSkipReason.NoDialect);
 
-        if (dialect.VetoInlineView(statement) != InlineViewVeto.Allowed)
+        if (dialect.VetoInlineView(statement) != InlineViewVeto.None)
             return new RowLimitDecision(statement, false, RowLimitSkipReason.DialectVetoedWrap);
 
         // The only path with Applied true. The dialect receives the guarded text, not the

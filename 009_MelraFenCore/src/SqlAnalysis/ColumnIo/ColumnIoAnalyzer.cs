@@ -91,7 +91,7 @@ public sealed class ColumnIoAnalyzer
                     continue;
                 }
 
-                var ctx = new ColumnIoContext(unit.Name, s.Line, IsDynamic: false, IsBulk: false);
+                var ctx = new ColumnIoContext(unit.Name, s.Line, isDynamic: false, isBulk: false);
                 var hasSql = false;
                 var parseOk = false;
 
