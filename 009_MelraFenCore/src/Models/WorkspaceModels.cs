@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace MelraFen.Core.Models;
 
-public enum WorkspaceNodeKind { Folder, Sql }
-
 /// <summary>
 /// 작업 공간 트리의 노드. Id 는 새 GUID 문자열로 발급된다.
 /// </summary>
