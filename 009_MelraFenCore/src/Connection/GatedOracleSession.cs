@@ -35,7 +35,7 @@ public sealed class GatedOracleSession : IOracleSession
     public Task<QueryResult> ExecuteAsync(string sql, IReadOnlyDictionary<string, object> parameters, CancellationToken ct = default) =>
         RunAsync(() => _inner.ExecuteAsync(sql, parameters, ct), ct);
 
-    public Task<(QueryResult Result, string? ReturnedOutput)> ExecutePlSqlAsync(string sql, CancellationToken ct = default) =>
+    public Task<(QueryResult Result, string Output)> ExecutePlSqlAsync(string sql, CancellationToken ct = default) =>
         RunAsync(() => _inner.ExecutePlSqlAsync(sql, ct), ct);
 
     public Task<DataTable?> GetExecutionPlanAsync(string sql, CancellationToken ct = default) =>

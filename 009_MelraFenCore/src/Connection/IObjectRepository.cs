@@ -1,3 +1,4 @@
+using MelraFen.Abstractions;
 using System.Data;
 using MelraFen.Core.Models;
 

@@ -75,7 +75,7 @@ public sealed class LegacySessionFacade : IOracleSession
         return Failure(outcome.Failure, sql);
     }
 
-    public async Task<(QueryResult Result, string ServerOutput)> ExecutePlSqlAsync(string sql, CancellationToken ct = default)
+    public async Task<(QueryResult Result, string Output)> ExecutePlSqlAsync(string sql, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(sql);
 
@@ -92,7 +92,7 @@ public sealed class LegacySessionFacade : IOracleSession
             Data = run.Data,
             AffectedRows = run.AffectedRows,
             Sql = sql,
-            ResultType = run.Data is not null ? QueryResultType.Select : QueryResultType.Other
+            ResultType = run.Data is not null ? QueryResultType.Select : QueryResultType.NonQuery
         };
 
         return (result, run.ServerOutput);

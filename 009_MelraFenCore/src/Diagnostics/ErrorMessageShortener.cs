@@ -1,3 +1,4 @@
+using MelraFen.Abstractions;
 using MelraFen.Abstractions.Diagnostics;
 
 namespace MelraFen.Core.Diagnostics;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace MelraFen.Core.Models;
 
-public enum WorkspaceNodeKind { Folder, Sql }
-
 /// <summary>
 /// 작업 공간 트리의 노드. Id 는 새 GUID 문자열로 발급된다.
 /// </summary>
@@ -17,7 +15,7 @@ public sealed class WorkspaceNode
     public WorkspaceNodeKind Kind { get; set; }
     public string Name { get; set; } = "";
 
-    /// <summary>Kind == Sql 일 때 실제 SQL 파일 (작업 공간 폴더 기준 상대 경로).</summary>
+    /// <summary>Kind == Work 일 때 실제 SQL 파일 (작업 공간 폴더 기준 상대 경로).</summary>
     public string? SqlFile { get; set; }
 
     /// <summary>메모 — 자유 입력 칸.</summary>

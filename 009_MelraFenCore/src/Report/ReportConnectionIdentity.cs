@@ -1,3 +1,4 @@
+using ConnMode = MelraFen.Core.Models.ConnectionMode;
 using MelraFen.Abstractions;
 using MelraFen.Core.Models;
 
