@@ -18,6 +18,12 @@ public class QueryResult
     public long ElapsedMs { get; set; }
     public string Sql { get; set; } = string.Empty;
     public QueryResultType ResultType { get; set; }
+
+    /// <summary>
+    /// 결과 표의 행. 실패했거나 표가 없으면 빈 목록이 아니라 예외예요
+    /// (<see cref="Connection.QueryFailureGuard.RequireTable"/>) — 실패를 0건으로 읽지 않도록.
+    /// </summary>
+    public DataRowCollection Rows => Connection.QueryFailureGuard.RequireTable(this, "결과 행").Rows;
 }
 
 public static class QueryResultBridge

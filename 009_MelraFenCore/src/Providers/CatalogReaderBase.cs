@@ -31,7 +31,7 @@ public abstract class CatalogReaderBase
         QueryOutcome<T>.Unknown(
             $"'{name}' 에 스키마가 없어서 조회하지 않았어요. 스키마 없이 조회하면 접속 계정 것으로 " +
             "조용히 떨어져, 남의 스키마를 골랐는데 내 것이 열리는 사고가 나요.",
-            responsibilitySource: name.ToString());
+            objectName: name.ToString());
 
     /// <summary>
     /// Whitespace-only schema counts as missing.
