@@ -388,10 +388,10 @@ public static class BenchmarkMath
             deltas.Add(new WaitDelta(
                 Event: a.Event,
                 WaitClass: a.WaitClass,
-                BeforeWaits: hasBefore ? b.TotalWaits : 0,
-                AfterWaits: a.TotalWaits,
-                BeforeTimeMicro: hasBefore ? b.TimeWaited : 0,
-                AfterTimeMicro: a.TimeWaited));
+                WaitsBefore: hasBefore ? b.TotalWaits : 0,
+                WaitsAfter: a.TotalWaits,
+                TimeWaitedBefore: hasBefore ? b.TimeWaited : 0,
+                TimeWaitedAfter: a.TimeWaited));
         }
         return deltas;
     }

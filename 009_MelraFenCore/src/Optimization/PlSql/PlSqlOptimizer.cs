@@ -242,6 +242,8 @@ public sealed class PlSqlOptimizer
         {
             ObjectName = objectName, Owner = owner, ObjectType = objectType, Source = source,
             Members = analyses, CallGraph = graph,
+            PackageDeclarations = members.Where(u => u.Kind == "BODY").SelectMany(u => u.Statements)
+                .Where(s => s.Kind == PlSqlStatementKind.Declaration).ToList(),
             CfgOk = cfgOk, DataFlowOk = dfOk, CallGraphOk = cgOk,
             SqlRules = _sqlRules,
         };

@@ -1,5 +1,3 @@
-using MelraFen.Core.Optimization.PlSql.TuningHints;
-
 namespace MelraFen.Core.Optimization.PlSql;
 
 /// <summary>

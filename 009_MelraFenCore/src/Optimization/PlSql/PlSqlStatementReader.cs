@@ -54,7 +54,7 @@ namespace MelraFen.Core.Optimization.PlSql
 
             // Splitting is done on masked text so ';' and keywords inside comments or literals do
             // not cut statements.
-            var masked = SqlScrub.Strip(source, out var scrub);
+            var masked = Text.SqlScrub.Strip(source, out var scrub);
             diagnostics.Scrub = scrub;
 
             // 마스킹은 글자 수를 보존한다 — 어긋나면 폴백
