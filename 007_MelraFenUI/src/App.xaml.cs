@@ -51,12 +51,12 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
 
         // 저장된 테마·언어를 적용 (FR-016~019 — 앱 시작 시 마지막 선택 복원)
-        ThemeManager.Apply(ThemeManager.LoadSaved(), save: false);
-        LocalizationManager.Apply(LocalizationManager.LoadSaved(), save: false);
+        ThemeManager.Apply(ThemeManager.LoadSaved(), persist: false);
+        LocalizationManager.Apply(LocalizationManager.LoadSaved(), persist: false);
 
         // UI 폰트 — 클래스 핸들러 등록 후 저장된 폰트 적용
         FontManager.RegisterClassHandler();
-        FontManager.Apply(FontManager.LoadSaved().Value, save: false);
+        FontManager.Apply(FontManager.LoadSaved().Value, persist: false);
     }
 
     private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)

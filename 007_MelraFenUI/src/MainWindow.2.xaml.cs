@@ -12,16 +12,68 @@ using MelraFen.Core.Models;
 using MelraFen.Core.Tuning;
 using MelraFen.Core.Workspace;
 using MelraFen.UI.Controllers;
-using MelraFen.UI.Models;
 using MelraFen.UI.ViewModels;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
-using LegacyToOpenGaussWizard=MelraFen.UI.Views.LegacyToOpenGaussWizard;
 using MelraFen.UI.Themes;
 namespace MelraFen.UI;
 
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// 트리에서 오브젝트를 고르면 정보 패널을 채운다. 앞선 조회는 취소해, 늦게 끝난 결과가 새 선택을 덮지 않게 한다.
+    /// </summary>
+    private async void ObjectTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+    {
+        if (e.NewValue is not ObjectTreeNode { Type: NodeType.Object, OracleObj: { } obj }) return;
+        _infoCts?.Cancel();
+        var cts = new CancellationTokenSource();
+        _infoCts = cts;
+        await LoadObjectInfoAsync(obj, cts.Token);
+    }
+
+    /// <summary>표시·SQL 용 이름 — 소유자가 있으면 "소유자.이름", 없으면 이름만.</summary>
+    private static string OwnerPrefix(OracleObject obj) => new Core.SqlBuilder.QualifiedName(obj.Owner, obj.Name).ToString();
+
+    /// <summary>
+    /// 곁들이는 조회 — OracleQueryException(접근권한/ORA 오류)과 취소는 그대로 던지고,
+    /// 그 밖의 실패만 null 로 돌려 없는 정보로 다룬다.
+    /// </summary>
+    private static async Task<T?> OptionalAsync<T>(Func<Task<T>> load) where T : class
+    {
+        try
+        {
+            return await load();
+        }
+        catch (Exception ex) when (ex is not OracleQueryException and not OperationCanceledException)
+        {
+            Serilog.Log.Debug(ex, "선택 조회 실패 — 없는 정보로 둔다");
+            return null;
+        }
+    }
+
+    /// <summary>정보 패널의 소스 탭 — DDL 을 읽어 보여 준다. 취소되면 화면을 건드리지 않는다.</summary>
+    private async Task LoadObjectScriptAsync(OracleObject obj, CancellationToken ct)
+    {
+        var repo = VM.ObjectRepo;
+        if (repo is null) return;
+        try
+        {
+            var ddl = await repo.GetDdlAsync(obj.Type, obj.Name, obj.Owner, ct);
+            if (ct.IsCancellationRequested) return;
+            _infoScriptObject = OwnerPrefix(obj);
+            InfoScriptText.Text = ddl ?? "";
+            InfoScriptStatus.Text = string.IsNullOrWhiteSpace(ddl)
+                ? L.F("Info_Script_Empty", "{0} — 소스가 비어 있어요.", _infoScriptObject)
+                : _infoScriptObject;
+        }
+        catch (Exception ex)
+        {
+            if (ct.IsCancellationRequested) return;
+            InfoScriptStatus.Text = L.F("Info_Script_Error", "소스를 읽지 못했어요 — {0}", ex.Message);
+        }
+    }
+
     private async Task LoadObjectInfoAsync(OracleObject obj, CancellationToken ct)
     {
         var repo = VM.ObjectRepo;
@@ -157,7 +209,7 @@ public partial class MainWindow : Window
         if (sender is not TreeViewItem tvi || tvi.DataContext is not ObjectTreeNode childNode) return;
 
         // 소유자(스키마 최상위) 노드 확장 → 객체분류(폴더) 노드를 lazy 생성
-        if (childNode.Type == NodeType.Owner)
+        if (childNode.Type == NodeType.Schema)
         {
             // Marking the event handled stops the Expanded event from bubbling to parent
             // TreeViewItems and running this handler again for them.

@@ -23,7 +23,6 @@ using MelraFen.Diagrams;
 using MelraFen.Core.ObjectParser;
 using MelraFen.Core.SqlAnalysis;
 using MelraFen.Core.Optimization.PlSql;
-using MelraFen.Core.Optimization.Doctor;
 using MelraFen.Core.Report;
 using MelraFen.UI.Report;
 using MelraFen.Diagrams.Erd;
@@ -196,7 +195,7 @@ public partial class MainWindow : Window
         DiagramAnalysisContext? context = null)
     {
         var win = EnsureDiagramWindow();
-        await win.ShowDiagramAsync(graph, miniSpecHtml, analysisContext: context);
+        await win.ShowDiagramAsync(graph, miniSpecHtml, null, null, null, 0, null, context);
     }
 
     // ── Diagram Navigation (from within diagram window) ──
@@ -300,7 +299,7 @@ public partial class MainWindow : Window
             // Navigation requests come from the diagram window, so it is expected to exist at this
             // point.
             await _diagramWindow!.ShowDiagramAsync(graph, miniSpecHtml, callGraph, tuning, label,
-                navCompileErrors, analysisContext: context);
+                navCompileErrors, null, context);
 
             VM.StatusBar = L.F("Status_DiagramNavigated", "{0} 다이어그램 이동 완료", objectName);
         }

@@ -370,7 +370,7 @@ public partial class MainWindow : Window
     }
 
     private void InsertIntoEditor(string text)
-        => InsertIntoEditor(text, Core.SqlEditing.InsertKind.Template);
+        => InsertIntoEditor(text, Core.SqlEditing.InsertKind.Chunk);
 
     private void InsertIntoEditor(string text, Core.SqlEditing.InsertKind kind)
         => _editor.InsertAtCaret(text, kind);

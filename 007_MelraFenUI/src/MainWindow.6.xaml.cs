@@ -200,7 +200,7 @@ public partial class MainWindow : Window
     private void AlertStream_Click(object sender, RoutedEventArgs e)
     {
         _tools.Open(s => new Views.AlertStreamWindow(new Core.Services.AlertStreamService(), s),
-            featureKey: Core.Capabilities.AppFeature.AdminDbMonitor);
+            feature: Core.Capabilities.AppFeature.AlertStream);
     }
 
     private void SmartSeed_Click(object sender, RoutedEventArgs e)
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
     private void BindSpy_Click(object sender, RoutedEventArgs e)
     {
         _tools.Open(s => new Views.BindSpyWindow(new Core.Services.BindSpyService(), s),
-            featureKey: Core.Capabilities.AppFeature.LockMonitor);
+            feature: Core.Capabilities.AppFeature.BindSpy);
     }
 
     private void Tutorial_Toggle_Click(object sender, RoutedEventArgs e)
@@ -382,6 +382,63 @@ public partial class MainWindow : Window
         var selectedWork = _workspace.Selected is { IsWork: true } w ? w : null;
         await SaveSqlIntoWorkspaceAsync(tab, sql,
             new Core.Workspace.SaveRoute(Core.Workspace.SaveTargetKind.NewWork, selectedWork?.Id, selectedWork?.Name));
+    }
+
+    /// <summary>
+    /// 편집기 SQL 을 사용자 작업에 저장한다 — 경로가 가리키는 작업이 있으면 그 작업에, 없으면 제목을 물어 새 작업을 만든다.
+    /// 같은 폴더에 같은 제목의 작업이 있으면 새로 만들지 않고 그 작업에 덮어쓸지 묻는다.
+    /// 저장한 뒤에는 탭을 그 작업에 이어 두고 변경 표시를 지운다.
+    /// </summary>
+    private async System.Threading.Tasks.Task SaveSqlIntoWorkspaceAsync(QueryTabViewModel tab, string sql, Core.Workspace.SaveRoute route)
+    {
+        if (_workspace == null)
+        {
+            VM.StatusBar = Themes.L.T("Ws_Error_NotReady", "사용자 작업 저장소가 아직 준비되지 않았어요.");
+            return;
+        }
+        try
+        {
+            var target = _workspace.FindWorkById(route.WorkId);
+            bool created = false;
+            if (target == null)
+            {
+                string? title = Helpers.InputDialog.Show(this,
+                    Themes.L.T("Ws_Prompt_WorkTitle", "작업 제목을 입력하세요:"),
+                    Themes.L.T("Ws_Title_NewWork", "새 작업"),
+                    tab.Title);
+                if (string.IsNullOrWhiteSpace(title))
+                {
+                    if (title != null) VM.StatusBar = Themes.L.T("Ws_NeedTitle", "작업 제목이 필요해요.");
+                    return;
+                }
+                title = title.Trim();
+                var duplicate = _workspace.FindDuplicateWorkInTargetFolder(title);
+                if (duplicate != null)
+                {
+                    bool overwrite = Helpers.ChoiceDialog.Confirm(this,
+                        Themes.L.T("Ws_Title_NewWork", "새 작업"),
+                        Themes.L.F("Ws_Duplicate_Confirm", "같은 폴더에 '{0}' 작업이 이미 있어요. 그 작업에 덮어쓸까요? 지금 내용은 「저장 되돌리기」로 돌아갈 수 있어요.", duplicate.Name),
+                        Themes.L.T("Ws_Duplicate_Overwrite", "덮어쓰기"), Themes.L.T("Common_Cancel", "취소"));
+                    if (!overwrite) return;
+                    target = duplicate;
+                }
+                else
+                {
+                    target = await _workspace.AddWorkAsync(title, sql);
+                    created = true;
+                    UpdateWsEmptyHint();
+                }
+            }
+            if (!created)
+                await _workspace.SaveSqlToWorkAsync(target, sql);
+            tab.WorkspaceWorkId = target.Id;
+            tab.MarkSaved();
+            VM.StatusBar = Themes.L.F("Ws_Saved", "사용자 작업에 저장했어요: {0}", target.Name);
+        }
+        catch (Exception ex)
+        {
+            VM.StatusBar = Themes.L.F("Ws_Error", "사용자 작업 오류: {0}", ex.Message);
+        }
     }
 
     private async void WsUndoSave_Click(object sender, RoutedEventArgs e)

@@ -3,13 +3,9 @@ using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using MelraFen.Core.Capabilities;
-using MelraFen.Core.Checker;
 using MelraFen.Core.Connection;
 using MelraFen.Core.Models;
-using MelraFen.Core.Modeler;
 using MelraFen.Core.SqlBuilder;
-using MelraFen.Diagrams.Models;
-using MelraFen.UI.Commands;
 using MelraFen.UI.Controls;
 using MelraFen.UI.Controllers;
 using MelraFen.UI.Helpers;
@@ -365,11 +361,17 @@ public partial class MainWindow
         // 모니터 종류별 의존 기능 — 없으면 열지 않는다.
         var requires = tag switch
         {
-            "Lock" => AppFeature.LockAnalysis,
-            "Tablespace" => AppFeature.TablespaceCapacity,
-            _ => AppFeature.SessionMonitor,
+            "Lock" => AppFeature.MonitorLock,
+            "Tablespace" => AppFeature.MonitorTablespace,
+            _ => AppFeature.MonitorSession,
         };
-        _tools.Open(s => new MonitorWindow(s, tag), false, null, "모니터링", requires);
+        // The tag picks the monitor's opening tab (0 sessions, 1 locks, 2 tablespaces).
+        _tools.Open(s =>
+        {
+            var window = new MonitorWindow(s);
+            window.MonitorTabs.SelectedIndex = tag switch { "Lock" => 1, "Tablespace" => 2, _ => 0 };
+            return window;
+        }, false, null, "모니터링", requires);
     }
 
     private async void CompilePlSql_Click(object sender, RoutedEventArgs e)

@@ -39,7 +39,13 @@ public partial class MainWindow : Window
 
     // ---- Tier 2 ----
     private void VarWatcher_Click(object sender, Windows.RoutedEventArgs e)
-        => _tools.Open("VarWatcher", () => new VarWatcherWindow());
+        => _tools.Open("VarWatcher", s =>
+        {
+            // The window builds its panel; the panel gets its service here, over the debugger of this session.
+            var window = new VarWatcherWindow();
+            (window.Content as VarWatcherPanel)?.Initialize(new VarWatcherService(new PlsqlDebuggerService(s)));
+            return window;
+        });
 
     /// <summary>
     /// Passing a feature flag ties this window to an application feature, unlike the windows opened
@@ -50,7 +56,13 @@ public partial class MainWindow : Window
             feature: MelraFen.Core.Capabilities.AppFeature.LineProfiler);
 
     private void OutputStream_Click(object sender, Windows.RoutedEventArgs e)
-        => _tools.Open("OutputStream", () => new OutputStreamWindow());
+        => _tools.Open("OutputStream", s =>
+        {
+            // The window builds its panel; the panel gets its service and session here.
+            var window = new OutputStreamWindow();
+            (window.Content as OutputStreamPanel)?.Initialize(new OutputStreamService(), s);
+            return window;
+        });
 
     private void IndexWhisperer_Click(object sender, Windows.RoutedEventArgs e)
         => _tools.Open("IndexWhisperer", s => new IndexWhispererWindow(new IndexWhispererService(s), s));
@@ -61,7 +73,7 @@ public partial class MainWindow : Window
 
     private void AWRViewer_Click(object sender, Windows.RoutedEventArgs e)
         => _tools.Open("AWRViewer", s => new AWRViewerWindow(new AWRViewerService(s), s),
-            feature: MelraFen.Core.Capabilities.AppFeature.AWR);
+            feature: MelraFen.Core.Capabilities.AppFeature.AwrViewer);
 
     private void WaitRadar_Click(object sender, Windows.RoutedEventArgs e)
         => _tools.Open("WaitRadar", s => new WaitRadarWindow(new WaitRadarService(s), s),
@@ -286,8 +298,8 @@ public partial class MainWindow : Window
     {
         // The editor logging callback is a no-op, so anything the hub sends to it is discarded.
         _tools.Open("CommandHub", () => new CommandHubWindow(
-            commandHubService: new CommandHubService(),
-            logToEditor: _ => { }));
+            new CommandHubService(),
+            _ => { }));
     }
 
     private void KeyForge_Click(object sender, RoutedEventArgs e)
@@ -330,7 +342,7 @@ public partial class MainWindow : Window
         // is applied back to this window through ApplyWorkSession.
         _tools.Open("WorkSession", () => new WorkSessionWindow(
             new WorkSessionService(),
-            currentTabsProvider: () => CollectCurrentTabs(),
-            onRestore: session => ApplyWorkSession(session)));
+            getCurrentTabs: () => CollectCurrentTabs(),
+            onLoad: session => ApplyWorkSession(session)));
     }
 }

@@ -14,6 +14,7 @@ using MelraFen.Core.Capabilities;
 using MelraFen.Core.Capabilities.Oracle;
 using MelraFen.Core.Connection;
 using MelraFen.Core.Workspace;
+using MelraFen.UI.Controllers;
 using MelraFen.UI.Helpers;
 using MelraFen.UI.Input;
 using MelraFen.UI.Services;
@@ -321,6 +322,176 @@ public partial class MainWindow : Window
 			VM.StatusBar = status ?? string.Empty;
 		});
 		ApplyMenuGestures();
+	}
+
+	private void ExecuteSelected_Click(object sender, RoutedEventArgs e)
+	{
+		Invoke(VM.SelectedSqlTab?.ExecuteSelectionCommand);
+	}
+
+	private void FormatSql_Click(object sender, RoutedEventArgs e)
+	{
+		// 메뉴·단축키로 정리해도 편집기의 「SQL 정리」처럼 되돌리기(Ctrl+Z)로 돌아갈 수 있게 한다.
+		_editor.RunUndoable(FormatSqlFromEditor);
+	}
+
+	/// <summary>
+	/// SQL 정리 — 선택된 쿼리 탭의 글을 Core 의 SQL 정리기로 다듬는다. PL/SQL 블록은 정리기가 건너뛰므로 글을 그대로 둔다.
+	/// </summary>
+	public void FormatSqlFromEditor()
+	{
+		QueryTabViewModel tab = VM.SelectedSqlTab;
+		if (tab == null || string.IsNullOrWhiteSpace(tab.SqlText))
+		{
+			VM.StatusBar = L.T("Status_FormatNothing", "정리할 SQL 이 없어요.");
+			return;
+		}
+		MelraFen.Core.Services.SqlFormatOutcome outcome = MelraFen.Core.Services.SqlFormatterService.FormatForEditorEx(tab.SqlText);
+		if (outcome.Skipped)
+		{
+			VM.StatusBar = L.T("Status_FormatSkipped", "PL/SQL 블록은 정리하지 않았어요 — 글은 그대로예요.");
+			return;
+		}
+		tab.SqlText = outcome.Text;
+		VM.StatusBar = L.T("Status_Formatted", "SQL 을 정리했어요.");
+	}
+
+	private void ToUpperSql_Click(object sender, RoutedEventArgs e)
+	{
+		if (_editor.TransformText(text => text.ToUpperInvariant()))
+		{
+			VM.StatusBar = L.T("Status_ToUpper", "대문자로 바꿨어요 (선택이 있으면 선택 부분만).");
+		}
+	}
+
+	private void ToLowerSql_Click(object sender, RoutedEventArgs e)
+	{
+		if (_editor.TransformText(text => text.ToLowerInvariant()))
+		{
+			VM.StatusBar = L.T("Status_ToLower", "소문자로 바꿨어요 (선택이 있으면 선택 부분만).");
+		}
+	}
+
+	/// <summary>
+	/// 오브젝트 트리를 카탈로그에서 다시 읽는다 — 지금 고른 스키마를 다시 펼치고, 자동완성 목록도 새로 건다.
+	/// </summary>
+	private async void RefreshObjectTree_Click(object sender, RoutedEventArgs e)
+	{
+		if (!VM.IsConnected || VM.CurrentSession == null)
+		{
+			VM.StatusBar = L.T("Status_TreeRefresh_NeedConnect", "먼저 데이터베이스에 연결해 주세요.");
+			return;
+		}
+		string schema = string.IsNullOrWhiteSpace(VM.SelectedSchema) ? null : VM.SelectedSchema;
+		try
+		{
+			await VM.LoadObjectTreeAsync(schema);
+			_editor.WireCompletion();
+			VM.StatusBar = L.T("Status_TreeRefreshed", "오브젝트 트리를 새로 읽었어요.");
+		}
+		catch (Exception ex)
+		{
+			VM.StatusBar = L.F("Status_TreeRefreshFailed", "오브젝트 트리를 새로 읽지 못했어요 — {0}", ex.Message);
+		}
+	}
+
+	/// <summary>
+	/// 새 쿼리 탭마다 실행 직전 확인을 건다 — 운영 연결에서 데이터를 바꾸는 문장(INSERT·UPDATE·DELETE·MERGE·COMMIT·ROLLBACK·DDL …)을
+	/// 보내기 전에 한 번 더 묻는다. 설정(ConfirmProductionExecution)을 끄거나 운영이 아닌 연결이면 묻지 않는다.
+	/// </summary>
+	private void WirePreExecute(QueryTabViewModel tab)
+	{
+		tab.PreExecuteAsync = script =>
+		{
+			if (!ProductionExecutionGuard.RequiresConfirmation(tab.IsProductionConnection, AppSettings.Instance.ConfirmProductionExecution))
+			{
+				return System.Threading.Tasks.Task.FromResult<string>(script);
+			}
+			IReadOnlyList<string> statements;
+			try
+			{
+				statements = CurrentDialect()?.SplitStatements(script) ?? new[] { script };
+			}
+			catch (Exception)
+			{
+				statements = new[] { script };
+			}
+			int writes = 0;
+			foreach (string statement in statements)
+			{
+				if (MelraFen.Core.SqlAnalysis.StatementKindClassifier.ChangesData(statement))
+				{
+					writes++;
+				}
+			}
+			if (writes == 0)
+			{
+				return System.Threading.Tasks.Task.FromResult<string>(script);
+			}
+			MessageBoxResult answer = MessageBox.Show(this,
+				L.F("Exec_ProdConfirm_Message", "운영 연결 {0} 에 데이터를 바꾸는 문장 {1}개를 보냅니다. 계속할까요?", tab.ConnectionLabel, writes),
+				L.T("Exec_ProdConfirm_Title", "운영 연결 실행 확인"),
+				MessageBoxButton.OKCancel,
+				MessageBoxImage.Warning);
+			return System.Threading.Tasks.Task.FromResult<string>(answer == MessageBoxResult.OK ? script : null);
+		};
+	}
+
+	/// <summary>
+	/// 결과 표들이 함께 쓰는 메뉴 — 열릴 때 누른 표를 기준으로 항목을 맞춘다. 행이 없는 표에서는 복사·내보내기 항목을 끄고,
+	/// SQL 로 만드는 코드 생성과 명령(셀 상세보기)은 그대로 둔다.
+	/// </summary>
+	private void ResultGridContextMenu_Opening(object sender, ContextMenuEventArgs e)
+	{
+		if (sender is not DataGrid grid)
+		{
+			return;
+		}
+		bool hasRows = grid.Items.Count > 0;
+		foreach (MenuItem item in ResultGridSharedMenu.Items.OfType<MenuItem>())
+		{
+			if (item.Command == null && !ReferenceEquals(item, RgmGenCode))
+			{
+				item.IsEnabled = hasRows;
+			}
+		}
+	}
+
+	/// <summary>셀 상세보기 — 메뉴를 연 표의 현재 셀을 CellLensWindow 로 크게 본다(JSON·XML·16진수 보기).</summary>
+	private void OpenCellLens_Executed(object sender, ExecutedRoutedEventArgs e)
+	{
+		DependencyObject node = e.OriginalSource as DependencyObject;
+		while (node != null && node is not DataGrid)
+		{
+			node = LogicalTreeHelper.GetParent(node) ?? (node is Visual visual ? VisualTreeHelper.GetParent(visual) : null);
+		}
+		DataGrid grid = node as DataGrid ?? ResultDataGrid;
+		ResultGridController controller = ControllerFor(grid);
+		if (controller == null || !controller.TryGetCurrentCell(out string column, out object value))
+		{
+			VM.StatusBar = L.T("CellLens_NoCell", "먼저 표에서 볼 셀을 고르세요.");
+			return;
+		}
+		int? rowNumber = controller.TryGetCurrentCellRowIndex(out int row) ? row : null;
+		CellLensWindow window = new CellLensWindow { Owner = this };
+		window.LoadCell(column, value, rowNumber);
+		window.Show();
+	}
+
+	private void DbHeartbeat_Click(object sender, RoutedEventArgs e)
+	{
+		_tools.Open("DbHeartbeat", (IOracleSession s) => new DbHeartbeatWindow(s), feature: AppFeature.DbHeartbeat);
+	}
+
+	private void SessionControl_Click(object sender, RoutedEventArgs e)
+	{
+		_tools.Open("SessionControl", (IOracleSession s) => new SessionControlWindow(s), feature: AppFeature.SessionControl);
+	}
+
+	/// <summary>옵션 — 저장하면 대화상자가 MainWindow.ReloadShortcuts 를 불러 메뉴 단축키 글도 새로 맞춘다.</summary>
+	private void Options_Click(object sender, RoutedEventArgs e)
+	{
+		new OptionsDialog { Owner = this }.ShowDialog();
 	}
 
 	/// <summary>

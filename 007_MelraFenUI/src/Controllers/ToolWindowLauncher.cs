@@ -140,6 +140,19 @@ public sealed class ToolWindowLauncher
     }
 
     /// <summary>
+    /// 도구 키(<see cref="ToolDescriptor.Id"/>와 같은 이름)를 붙여 부르는 세션 경로예요 — 키는 부르는 자리의
+    /// 이름표이고, 여는 일은 <see cref="Open{TWindow}(Func{IOracleSession,TWindow},bool,string?,string?,AppFeature?)"/>가 해요.
+    /// </summary>
+    public TWindow? Open<TWindow>(string key, Func<IOracleSession, TWindow> factory, bool modal = false, AppFeature? feature = null)
+        where TWindow : Window
+        => Open(factory, modal, null, null, feature);
+
+    /// <summary>도구 키를 붙여 부르는, 세션이 필요 없는 창 경로예요.</summary>
+    public void Open<TWindow>(string key, Func<TWindow> factory, bool modal = false)
+        where TWindow : Window
+        => Open(factory, modal);
+
+    /// <summary>
     /// 창을 종류(타입)별 싱글턴으로 열어요 — 이미 열려 있으면 최소화된 창은 복원한 뒤 활성화해
     /// 돌려주고, 처음이면 새로 만들어 <paramref name="onCreated"/>를 부른 뒤 보여줘요.
     /// </summary>
