@@ -381,7 +381,7 @@ public partial class MainWindow : Window
         // nothing is selected, both are null.
         var selectedWork = _workspace.Selected is { IsWork: true } w ? w : null;
         await SaveSqlIntoWorkspaceAsync(tab, sql,
-            new Core.Workspace.SaveRoute(Core.Workspace.SaveTargetKind.NewWork, selectedWork?.Id, selectedWork?.Name));
+            new Core.Workspace.SaveRoute(Core.Workspace.SaveTargetKind.Work, selectedWork?.Id, selectedWork?.Name));
     }
 
     /// <summary>

@@ -818,7 +818,7 @@ public partial class MainWindow : Window
 
 	private static void RememberSaveDefault(SaveTargetKind choice)
 	{
-		SaveDefaultPreference preference = choice == SaveTargetKind.File ? SaveDefaultPreference.File : SaveDefaultPreference.Workspace;
+		SaveDefaultPreference preference = choice == SaveTargetKind.File ? SaveDefaultPreference.AlwaysFile : SaveDefaultPreference.AlwaysWorkspace;
 		AppSettings settings = AppSettings.Instance;
 		settings.SaveDefaultLocation = SaveDefaultPreferences.ToStorageValue(preference);
 		// A failed settings save is logged, and the in-memory choice still applies for this run.
