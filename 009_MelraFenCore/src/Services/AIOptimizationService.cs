@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text;
 using System.Text.RegularExpressions;
-using MelraFen.Core.Catalog;
 using MelraFen.Core.Connection;
 using MelraFen.Core.Models;
 

@@ -1,5 +1,3 @@
-using MelraFen.Abstractions.Llm;
-
 namespace MelraFen.Core.Services;
 
 public record TuneFinding(string FindingType, string Message, string RecommendedSql);

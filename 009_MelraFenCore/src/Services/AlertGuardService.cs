@@ -1,3 +1,5 @@
+using MelraFen.Core.Models;
+
 namespace MelraFen.Core.Services;
 
 public class AlertGuardService : IAlertGuardService

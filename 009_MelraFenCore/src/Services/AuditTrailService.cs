@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using MelraFen.Core.Abstractions;
+using MelraFen.Abstractions;
 
 namespace MelraFen.Core.Services;
 

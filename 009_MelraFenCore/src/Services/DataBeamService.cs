@@ -1,6 +1,7 @@
 using System.Data;
 using System.Text;
 using MelraFen.Core.Connection;
+using MelraFen.Core.Models;
 using MelraFen.Core.Security;
 using ExcelDataReader;
 

@@ -1,7 +1,5 @@
 namespace MelraFen.Core.Services;
 
-public enum DiffRowKind { Added, Deleted, Modified }
-
 /// <summary>
 /// Record equality compares these dictionaries by reference, so rows with identical values still
 /// differ.

@@ -1,7 +1,5 @@
 namespace MelraFen.Core.Services;
 
-public enum MaskKind { Mask, Hash, Random, FixedValue }
-
 /// <summary>
 /// FixedValue may be omitted; it then defaults to null, whatever Kind is.
 /// </summary>

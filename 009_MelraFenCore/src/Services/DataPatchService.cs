@@ -45,7 +45,7 @@ public class DataPatchService : IDataPatchService
         return new PatchScript(apply.AsReadOnly(), rollback.AsReadOnly(), ins, upd, del);
     }
 
-    public async Task<(bool ok, int applied, IReadOnlyList<string> errors)> ApplyPatchAsync(
+    public async Task<(bool success, int applied, IReadOnlyList<string> errors)> ApplyPatchAsync(
         PatchScript patch,
         IOracleSession session,
         CancellationToken ct = default)

@@ -19,7 +19,7 @@ public class DataShotService : IDataShotService
         string filePath,
         IOracleSession session,
         string? tableName = null,
-        IProgress<(int rows, string message)>? progress = null,
+        IProgress<(int done, string msg)>? progress = null,
         CancellationToken ct = default)
     {
         progress?.Report((0, "쿼리 실행 중..."));

@@ -1,7 +1,3 @@
-using MelraFen.Abstractions.Interfaces;
-using MelraFen.Core.Exceptions;
-using MelraFen.Core.Registry;
-
 namespace MelraFen.Core.Services;
 
 public record OrphanResult(

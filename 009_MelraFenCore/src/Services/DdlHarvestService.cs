@@ -18,7 +18,7 @@ public class DdlHarvestService : IDdlHarvestService
     public async Task<Dictionary<string, string>> HarvestAsync(
         IOracleSession session,
         IEnumerable<string> objectTypes,
-        IProgress<(int current, int total, string name)>? progress = null,
+        IProgress<(int current, int total, string objectName)>? progress = null,
         CancellationToken ct = default)
     {
         // Keys are "TYPE.NAME" compared without regard to case, so the same object under another

@@ -7,4 +7,7 @@ public record DmlPreview(
     string Sql,
     DmlKind Kind,
     Dictionary<string, string> OldValues,
-    Dictionary<string, string> NewValues);
+    Dictionary<string, string> NewValues)
+{
+    public override string ToString() => $"[{Kind}] {Sql}";
+}

@@ -1,5 +1,3 @@
-using MelraFen.Abstractions.Database;
-
 namespace MelraFen.Core.Services;
 
 /// <summary>

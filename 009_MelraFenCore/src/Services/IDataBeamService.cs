@@ -1,4 +1,5 @@
 using MelraFen.Core.Connection;
+using MelraFen.Core.Models;
 
 namespace MelraFen.Core.Services;
 

@@ -13,6 +13,6 @@ public interface IEnvRadarService
     /// Each pair gives a display label and the session to read it from; one snapshot per pair.
     /// </summary>
     Task<IReadOnlyList<EnvSnapshot>> GetAllSnapshotsAsync(
-        IReadOnlyList<(string label, IOracleSession session)> envs,
+        IReadOnlyList<(string Label, IOracleSession Session)> envs,
         CancellationToken ct = default);
 }

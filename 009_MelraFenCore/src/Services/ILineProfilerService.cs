@@ -19,5 +19,5 @@ public interface ILineProfilerService
     /// <summary>
     /// Lists earlier runs with their start times.
     /// </summary>
-    Task<IReadOnlyList<(long RunId, DateTime StartTime)>> ListRunsAsync(IOracleSession session, CancellationToken ct = default);
+    Task<IReadOnlyList<(long runId, DateTime startedAt)>> ListRunsAsync(IOracleSession session, CancellationToken ct = default);
 }

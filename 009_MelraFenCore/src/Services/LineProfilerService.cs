@@ -1,4 +1,3 @@
-using MelraFen.Abstractions.Analysis;
 using MelraFen.Core.Connection;
 using MelraFen.Core.Models;
 

@@ -25,18 +25,20 @@ public enum SqlIndentUnit
 /// </summary>
 public enum SqlFormatStyle
 {
+    /// <summary>Vertical layout: one column per line, the comma at the end of the line.</summary>
+    A,
+    /// <summary>Classic vertical layout: leading-<c>", "</c>-per-line columns.</summary>
+    B,
     /// <summary>
     /// Horizontal layout: top-level columns run on one line per block,
-    /// separated by <c>", "</c>, wrapped only when a line grows too long.
+    /// separated by <c>", "</c>; clause words are right-aligned as a river.
     /// </summary>
-    Compact,
-    /// <summary>Classic vertical layout: leading-<c>", "</c>-per-line columns.</summary>
-    Leading,
+    C,
 }
 
 /// <summary>
 /// Options for <see cref="SqlPrettyFormatter"/>: the column-layout <see cref="Style"/>
-/// (default <see cref="SqlFormatStyle.Compact"/>), keyword casing, and indentation.
+/// (default <see cref="SqlFormatStyle.C"/>), keyword casing, and indentation.
 /// </summary>
 public sealed class SqlFormatOptions
 {
@@ -47,9 +49,9 @@ public sealed class SqlFormatOptions
     public static SqlFormatOptions Default { get; } = new();
 
     /// <summary>
-    /// Compact unless set, so Default uses the horizontal layout.
+    /// C unless set, so Default uses the horizontal layout.
     /// </summary>
-    public SqlFormatStyle Style { get; init; } = SqlFormatStyle.Compact;
+    public SqlFormatStyle Style { get; init; } = SqlFormatStyle.C;
 
     public SqlKeywordCase KeywordCase { get; init; } = SqlKeywordCase.Upper;
 
@@ -74,17 +76,19 @@ public sealed class SqlFormatOptions
 public readonly record struct SqlFormatOutcome(string Text, bool Skipped);
 
 /// <summary>
-/// Lexical token classification produced by <see cref="SqlTokenizer.Tokenize"/>.
+/// Lexical token classification produced by <c>SqlPrettyFormatter.Tokenize</c>.
 /// </summary>
 public enum SqlTokenKind
 {
-    Whitespace,
-    Comment,
-    StringLiteral,
-    Identifier,
+    Word,
     Number,
-    Keyword,
-    Symbol,
+    StringLiteral,
+    LineComment,
+    BlockComment,
+    Bind,
+    QuotedId,
+    Punct,
+    Operator,
 }
 
 /// <summary>One lexical unit of a SQL batch.</summary>
