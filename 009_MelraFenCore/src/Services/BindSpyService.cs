@@ -47,9 +47,9 @@ public class BindSpyService : IBindSpyService
             SqlId: row["SQL_ID"]?.ToString() ?? "",
             ChildNumber: Convert.ToInt32(row["CHILD_NUMBER"] ?? 0),
             Position: Convert.ToInt32(row["POSITION"] ?? 0),
-            Name: row["NAME"]?.ToString(),
-            DataType: row["DATATYPE_STRING"]?.ToString(),
-            Value: row["VALUE_STRING"]?.ToString(),
+            BindName: row["NAME"]?.ToString(),
+            Datatype: row["DATATYPE_STRING"]?.ToString(),
+            LastCapturedValue: row["VALUE_STRING"]?.ToString(),
             LastCaptured: row["LAST_CAPTURED"] is DateTime dt ? (DateTime?)dt : null
         )).ToList().AsReadOnly();
     }

@@ -13,7 +13,7 @@ public record IndexInfo(
     string Status,
     string Uniqueness,
     IReadOnlyList<string> Columns,
-    long? Monitoring,
+    long? SizeMb,
     bool IsUnused)
 {
     /// <summary>

@@ -5,6 +5,6 @@ namespace MelraFen.Core.Services;
 /// </summary>
 public record IndexRecommendation(
     string TableName,
-    string Recommendation,
+    string Description,
     RecommendationKind Kind,
-    string SuggestedSql);
+    string? Sql);

@@ -111,7 +111,7 @@ public class IndexWhispererService : IIndexWhispererService
             recs.Add(new IndexRecommendation(
                 TableName: tableName,
                 Description: $"{idx.IndexName}: 모니터링 중 사용 없음 — 삭제 검토",
-                Kind: RecommendationKind.Drop,
+                Kind: RecommendationKind.DropIfConfirmed,
                 Sql: $"DROP INDEX {idx.Owner}.{idx.IndexName};"));
         }
 
@@ -136,7 +136,7 @@ public class IndexWhispererService : IIndexWhispererService
             recs.Add(new IndexRecommendation(
                 TableName: tableName,
                 Description: $"중복 인덱스: {names} — 동일 컬럼 구성",
-                Kind: RecommendationKind.Drop,
+                Kind: RecommendationKind.DropIfConfirmed,
                 Sql: null));
         }
 

@@ -135,21 +135,21 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
             ct.ThrowIfCancellationRequested();
 
             progress?.Report(new ObjectUsageSearchProgress(
-                ObjectsScanned: scannedCount, ObjectsTotal: totalObjects,
+                Done: scannedCount, Total: totalObjects,
                 CurrentSchema: schemaName, CurrentObject: dbObj.Name.ToString()));
 
             var hit = await SearchOneAsync(session, dbObj, request, ct).ConfigureAwait(false);
             hits.Add(hit);
 
             objectsScanned++;
-            if (hit.Status == DbObjectSearchStatus.NoAccess)
+            if (hit.Status == DbObjectSearchStatus.NoSourceAccess)
             {
                 objectsSkippedNoAccess++;
             }
 
             scannedCount++;
             progress?.Report(new ObjectUsageSearchProgress(
-                ObjectsScanned: scannedCount, ObjectsTotal: totalObjects,
+                Done: scannedCount, Total: totalObjects,
                 CurrentSchema: schemaName, CurrentObject: dbObj.Name.ToString()));
         }
 
@@ -177,8 +177,8 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
             case DbObjectType.Table:
                 return await SearchTableAsync(session, name, request, ct).ConfigureAwait(false);
             default:
-                return new ObjectUsageHit(name, dbObj.Type, DbObjectSearchStatus.NoAccess, [],
-                    Reason: $"'{dbObj.Type}' 종류는 이 오브젝트 찾기 v1 이 소스를 조회하지 않는 종류입니다.");
+                return new ObjectUsageHit(name, dbObj.Type, DbObjectSearchStatus.NoSourceAccess, [],
+                    SkipReason: $"'{dbObj.Type}' 종류는 이 오브젝트 찾기 v1 이 소스를 조회하지 않는 종류입니다.");
         }
     }
 
@@ -253,7 +253,7 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
             // 컬럼을 읽지 못해도 오브젝트 이름 자체가 매치되는지는 확인되므로 건너뛰지 않는다.
             if (nameMatches)
             {
-                return new ObjectUsageHit(name, DbObjectType.Table, DbObjectSearchStatus.Matched, [], Reason: null);
+                return new ObjectUsageHit(name, DbObjectType.Table, DbObjectSearchStatus.Matched, [], SkipReason: null);
             }
 
             return NoAccess(name, DbObjectType.Table, BuildSkipReason(columnOutcome.Failure));
@@ -265,7 +265,7 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
 
         if (!TermMatcher.IsMatch(combined, request.Terms, request.Mode, request.CaseSensitive))
         {
-            return new ObjectUsageHit(name, DbObjectType.Table, DbObjectSearchStatus.NoMatch, [], Reason: null);
+            return new ObjectUsageHit(name, DbObjectType.Table, DbObjectSearchStatus.NotFound, [], SkipReason: null);
         }
 
         // 컬럼명마다 따로 검색 단어 매칭을 건다 — 합친 텍스트의 줄 위치는 소스 라인이 아니므로 라인은 0 으로 둔다.
@@ -282,7 +282,7 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
             }
         }
 
-        return new ObjectUsageHit(name, DbObjectType.Table, DbObjectSearchStatus.Matched, lineMatches, Reason: null);
+        return new ObjectUsageHit(name, DbObjectType.Table, DbObjectSearchStatus.Matched, lineMatches, SkipReason: null);
     }
 
     /// <summary>테이블의 컬럼명 목록을 조회한다.</summary>
@@ -363,18 +363,18 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
     }
 
     private static ObjectUsageHit NoAccess(ObjectName name, DbObjectType type, string reason)
-        => new(name, type, DbObjectSearchStatus.NoAccess, [], Reason: reason);
+        => new(name, type, DbObjectSearchStatus.NoSourceAccess, [], SkipReason: reason);
 
     /// <summary>소스 텍스트가 확정된 오브젝트 히트를 만든다 — 매치된 라인 번호 포함.</summary>
     private static ObjectUsageHit BuildTextHit(ObjectName name, DbObjectType type, string text, ObjectUsageSearchRequest request)
     {
         if (!TermMatcher.IsMatch(text, request.Terms, request.Mode, request.CaseSensitive))
         {
-            return new ObjectUsageHit(name, type, DbObjectSearchStatus.NoMatch, [], Reason: null);
+            return new ObjectUsageHit(name, type, DbObjectSearchStatus.NotFound, [], SkipReason: null);
         }
 
         IReadOnlyList<UsageLineMatch> lines = BuildLineMatches(text, request.Terms, request.CaseSensitive);
-        return new ObjectUsageHit(name, type, DbObjectSearchStatus.Matched, lines, Reason: null);
+        return new ObjectUsageHit(name, type, DbObjectSearchStatus.Matched, lines, SkipReason: null);
     }
 
     /// <summary>검색 텍스트 안의 각 (라인, 단어) 쌍을 중복 제거해 <see cref="UsageLineMatch"/> 목록으로 만든다.</summary>
@@ -408,9 +408,9 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
         var kind = _errorClassifier.Classify(failure.ErrorCode);
         string prefix = kind switch
         {
-            DbFailureKind.PermissionDenied => "권한 부족으로 소스를 읽지 못했습니다",
-            DbFailureKind.DatabaseError => "SQL 오류로 소스를 읽지 못했습니다",
-            DbFailureKind.FeatureNotAvailable => "이 DB 제품/버전에서는 지원하지 않습니다",
+            DbFailureKind.NotPermitted => "권한 부족으로 소스를 읽지 못했습니다",
+            DbFailureKind.SqlError => "SQL 오류로 소스를 읽지 못했습니다",
+            DbFailureKind.NotSupported => "이 DB 제품/버전에서는 지원하지 않습니다",
             _ => "원인을 알 수 없어 소스를 읽지 못했습니다",
         };
         return $"{prefix}: {failure.Message}";

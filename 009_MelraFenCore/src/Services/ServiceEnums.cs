@@ -13,7 +13,7 @@ public enum ParamDirection { In, Out, InOut }
 public enum PartitionType { Range, List, Hash, Interval }
 
 /// <summary>권고 종류.</summary>
-public enum RecommendationKind { Drop, Rebuild, Create, Monitor }
+public enum RecommendationKind { DropIfConfirmed, Rebuild, Create, Monitor }
 
 /// <summary>결과 비교에서 행이 놓인 쪽.</summary>
 public enum ResultDiffSide { Identical, OnlyLeft, OnlyRight, Modified }

@@ -186,11 +186,11 @@ public sealed class TableAlterService : ITableAlterService
             var r = await session.ExecuteAsync(stmt.Sql, ct);
             if (r.IsSuccess)
             {
-                results.Add(new StatementExecutionResult(stmt, Executed: true, Succeeded: true, ErrorMessage: null, OracleErrorCode: null));
+                results.Add(new StatementExecutionResult(stmt, Executed: true, Success: true, ErrorMessage: null, ErrorCode: null));
             }
             else
             {
-                results.Add(new StatementExecutionResult(stmt, Executed: true, Succeeded: false, r.ErrorMessage, r.ErrorCode));
+                results.Add(new StatementExecutionResult(stmt, Executed: true, Success: false, r.ErrorMessage, r.ErrorCode));
                 // Once stopped, every later statement is recorded as Skipped and never sent. With
                 // stopOnFirstFailure false, execution carries on after a failure.
                 if (stopOnFirstFailure) stopped = true;
