@@ -141,7 +141,7 @@ public sealed class ObjectSpecBuilder
     {
         // 스키마 없이 조회하면 클라이언트가 접속 계정 아래의 같은 이름을 집어 "종류가 다릅니다"가 나갔다(WBS-09-04, docs/01 §8.3).
         if (!view.HasSchema)
-            return QueryOutcome<IReadOnlyList<ColumnSpec>>.Failed(new DbFailure(DbFailureKind.Unsupported, null,
+            return QueryOutcome<IReadOnlyList<ColumnSpec>>.Failed(new DbFailure(DbFailureKind.NotSupported, null,
                 $"'{view}' 의 스키마를 모릅니다. 접속 계정 것으로 떨어뜨리지 않으려고 뷰 컬럼을 조회하지 않았습니다."));
 
         // Schema is non-null here because the HasSchema check above has already returned
@@ -343,14 +343,14 @@ public sealed class ObjectSpecBuilder
     }
 
     /// <summary>
-    /// The classifier decides the kind from the error code alone. PermissionDenied and Unsupported
+    /// The classifier decides the kind from the error code alone. NotPermitted and NotSupported
     /// keep their own states, and everything else, including a null code, becomes Unknown while
     /// keeping the code.
     /// </summary>
     private QueryOutcome<T> FromErrorCode<T>(int? errorCode, string message) => _classifier.Classify(errorCode) switch
     {
-        DbFailureKind.PermissionDenied => QueryOutcome<T>.NotPermitted("딕셔너리", errorCode, message),
-        DbFailureKind.Unsupported => QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Unsupported, errorCode, message)),
+        DbFailureKind.NotPermitted => QueryOutcome<T>.NotPermitted("딕셔너리", errorCode, message),
+        DbFailureKind.NotSupported => QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.NotSupported, errorCode, message)),
         _ => QueryOutcome<T>.Unknown(message, errorCode),
     };
 }

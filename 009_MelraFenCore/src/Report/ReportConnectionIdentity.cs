@@ -1,5 +1,6 @@
 using MelraFen.Abstractions;
 using MelraFen.Core.Models;
+using ConnMode = MelraFen.Core.Models.ConnectionMode;
 
 namespace MelraFen.Core.Report;
 

@@ -1,3 +1,5 @@
+using MelraFen.Abstractions;
+
 namespace MelraFen.Core.Report;
 
 /// <summary>設計図資料の図 1 点分。<see cref="Source"/> と <see cref="Svg"/> は無い場合 null。</summary>

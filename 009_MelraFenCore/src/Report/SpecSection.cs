@@ -94,10 +94,10 @@ public readonly struct SpecSection<T>
     /// "실패했다"가 다른 말이라는 사례 3의 교훈대로 옮긴다. 그 밖의 종류는 <see cref="SpecSectionState.Unknown"/>이다.</summary>
     public static SpecSectionState ToState(DbFailureKind kind) => kind switch
     {
-        DbFailureKind.TimedOut => SpecSectionState.Unknown,
+        DbFailureKind.Timeout => SpecSectionState.Unknown,
         DbFailureKind.NotPermitted => SpecSectionState.NotPermitted,
         DbFailureKind.NotSupported => SpecSectionState.NotSupported,
-        DbFailureKind.Failed => SpecSectionState.Failed,
+        DbFailureKind.SqlError => SpecSectionState.Failed,
         DbFailureKind.Canceled => SpecSectionState.Unknown,
         _ => SpecSectionState.Unknown
     };

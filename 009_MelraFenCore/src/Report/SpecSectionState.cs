@@ -15,6 +15,7 @@ namespace MelraFen.Core.Report;
 /// <item><c>NotCollected</c>: 아직 모른다 — 채집을 건너뛰었다.</item>
 /// <item><c>NotImplemented</c>: 쓰는 도구가 아직 <b>그 일</b>을 하지 않는다(O18).</item>
 /// <item><c>Unknown</c>: 초기값이거나, 실패 종류를 다른 상태로 옮길 수 없다.</item>
+/// <item><c>NotApplicable</c>: 이 오브젝트 종류에는 그런 절이 없다 — 빠진 몫이 아니다.</item>
 /// </list>
 /// </summary>
 public enum SpecSectionState
@@ -33,4 +34,5 @@ public enum SpecSectionState
     NotSupported,
     NotCollected,
     NotImplemented,
+    NotApplicable,
 }

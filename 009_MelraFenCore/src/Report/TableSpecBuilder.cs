@@ -284,9 +284,9 @@ public sealed class TableSpecBuilder : ISpecBuilder
         var kind = _classifier.Classify(errorCode);
         return kind switch
         {
-            DbFailureKind.AccessDenied => QueryOutcome<T>.NotPermitted("딕셔너리", errorCode, message),
+            DbFailureKind.NotPermitted => QueryOutcome<T>.NotPermitted("딕셔너리", errorCode, message),
             DbFailureKind.Timeout => QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Timeout, errorCode, message)),
-            _ => QueryOutcome<T>.Unknown(message, errorCode, sessionError: null)
+            _ => QueryOutcome<T>.Unknown(message, errorCode)
         };
     }
 
@@ -529,17 +529,17 @@ public sealed class TableSpecBuilder : ISpecBuilder
         {
             return Carry<TableStorageInfo, IReadOnlyList<StorageSpec>>(outcome);
         }
-        // Any allocation other than the two known kinds leaves locally managed as null, meaning
+        // Any allocation other than the two known states leaves space allocated as null, meaning
         // unknown, instead of guessing.
-        var isLocallyManaged = storage.Allocation switch
+        var spaceAllocated = storage.Allocation switch
         {
-            TableSpaceAllocation.LocallyManaged => (bool?)true,
-            TableSpaceAllocation.DictionaryManaged => false,
+            TableSpaceAllocation.Allocated => (bool?)true,
+            TableSpaceAllocation.NotAllocated => false,
             _ => null
         };
         return QueryOutcome<IReadOnlyList<StorageSpec>>.Ok(new[]
         {
-            new StorageSpec(storage.Tablespace, storage.TableBytes, storage.LobBytes, isLocallyManaged)
+            new StorageSpec(storage.Tablespace, storage.TableBytes, storage.LobBytes, spaceAllocated)
         });
     }
 

@@ -19,4 +19,15 @@ namespace MelraFen.Core.Report.Picker
         /// </summary>
         Stopped,
     }
+
+    /// <summary>적재 상태 판정 도우미.</summary>
+    public static class PickerLoadStateExtensions
+    {
+        /// <summary>
+        /// 목록을 끝까지 받아 알고 있는 상태인지 — <c>Loaded</c> 와 0건으로 끝난 <c>Empty</c> 만 그렇다.
+        /// 받는 중·실패·중지·미조회는 모른다.
+        /// </summary>
+        public static bool IsKnown(this PickerLoadState state) =>
+            state is PickerLoadState.Loaded or PickerLoadState.Empty;
+    }
 }

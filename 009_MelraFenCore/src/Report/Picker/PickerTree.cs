@@ -328,12 +328,12 @@ public sealed partial class PickerTree
 
     private PickerPressResult Result(long op, bool on, int started, int notLoaded)
     {
-        // A missing entry counts as no change. The status is Applied if any key was added or
+        // A missing entry counts as no change. The status is Changed if any key was added or
         // removed, or if a load was started whose result may check objects later.
         var (a, r) = _opCounts.TryGetValue(op, out var c) ? c : (0, 0);
         return new PickerPressResult(a + r > 0 || started > 0
-            ? PickerPressStatus.Applied
-            : PickerPressStatus.NothingChanged, on, a, r, started, notLoaded);
+            ? PickerPressStatus.Changed
+            : PickerPressStatus.NoChange, on, a, r, started, notLoaded);
     }
 
     /// <summary>분류 칸 하나나 스키마 하나의 보이는 칸을 다시 조회한다.</summary>
@@ -513,7 +513,7 @@ public sealed partial class PickerTree
             // If this search is still current, its cancel came from the caller. Otherwise a newer
             // search replaced it.
             return new PickerSearchOutcome(ReferenceEquals(_searchCts, cts)
-                ? PickerSearchStatus.Canceled
+                ? PickerSearchStatus.Stopped
                 : PickerSearchStatus.Superseded, null, null, 0);
         }
         catch (Exception ex)
