@@ -146,7 +146,7 @@ public sealed class ObjectSpecBuilder
 
         // Schema is non-null here because the HasSchema check above has already returned
         // otherwise.
-        var columns = await ReadAsync(async () => await _objects.GetColumnsAsync(view.Name, view.Schema!, ct).ConfigureAwait(false)).ConfigureAwait(false);
+        var columns = await ReadAsync<IReadOnlyList<ColumnInfo>>(async () => await _objects.GetColumnsAsync(view.Name, view.Schema!, ct).ConfigureAwait(false)).ConfigureAwait(false);
         if (!columns.TryGetValue(out var rows)) return Carry<IReadOnlyList<ColumnInfo>, IReadOnlyList<ColumnSpec>>(columns);
         // This returns before the comment lookup, so an empty column list costs no second query.
         if (rows.Count == 0)

@@ -224,10 +224,10 @@ public sealed class ReportSessionHolder : IAsyncDisposable
 
         try
         {
-            // The adapter does not own the session handle (ownsHandle: false), so the scope alone
+            // The adapter does not own the session handle (ownsSession: false), so the scope alone
             // closes it.
             var dbProvider = DbProviderRegistry.CreateDefault().Get(scope.Session.Info.Provider);
-            adapter = new DbSessionAdapter(scope.Session, dbProvider.Dialect, dbProvider.Capabilities, _classifier, ownsHandle: false);
+            adapter = new DbSessionAdapter(scope.Session, dbProvider.Dialect, dbProvider.Capabilities, _classifier, ownsSession: false);
         }
         catch (Exception ex)
         {

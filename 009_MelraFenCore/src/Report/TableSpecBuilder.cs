@@ -342,9 +342,9 @@ public sealed class TableSpecBuilder : ISpecBuilder
                     null, // `ColumnInfo` 에는 없는 칸이에요.
                     null),
                 comment,
-                isPrimaryKey: isPk,
-                primaryKeyPosition: isPk ? position : null,
-                isForeignKey: foreignKeyColumns.Contains(column.ColumnName)));
+                IsPrimaryKey: isPk,
+                PrimaryKeyPosition: isPk ? position : null,
+                IsForeignKey: foreignKeyColumns.Contains(column.ColumnName)));
         }
 
         return QueryOutcome<IReadOnlyList<ColumnSpec>>.Ok(list);
