@@ -12,5 +12,7 @@ namespace MelraFen.Core.Capabilities
         Indeterminate,
         Defect,
         NeedsProbe,
+        /// <summary>조회가 권한 때문에 거부됐다. 없음이 아니라 판정 불능으로 다룬다.</summary>
+        Denied,
     }
 }

@@ -1,5 +1,3 @@
-using MelraFen.Core.Editing;
-using MelraFen.Core.Metadata;
 using MelraFen.Core.Security;
 
 namespace MelraFen.Core.SqlBuilder;
@@ -46,7 +44,7 @@ public static class OracleAlterTableBuilder
         // rated risk.
         if (diff.PkChanged && diff.PkConstraintNameToDrop is { } dropName)
         {
-            var consequences = diff.Before.ChildFks.Count > 0 ? RiskCase.StructuralOperationWithFk : RiskCase.StructuralOperationNoFk;
+            var consequences = diff.Before.ChildFks.Count > 0 ? RiskCase.PkDropWithChildFk : RiskCase.DropConstraint;
             var judgement = TableAlterRiskAdvisor.Judge(consequences);
             list.Add(new AlterStatement(
                 $"ALTER TABLE {target} DROP CONSTRAINT {OracleIdentifierQuoter.Quote(dropName)} KEEP INDEX",
@@ -99,7 +97,7 @@ public static class OracleAlterTableBuilder
         // Renamed columns are included because a rename can also carry type, nullability or
         // default changes.
         foreach (var c in diff.ColumnChanges.Where(
-                     x => x.Kind is ColumnChangeKind.Rename or ColumnChangeKind.Update))
+                     x => x.Kind is ColumnChangeKind.Rename or ColumnChangeKind.Modify))
         {
             if (c.Before is null || c.After is null) continue;
             var quotedName = OracleIdentifierQuoter.Quote(c.NewName);
@@ -112,11 +110,11 @@ public static class OracleAlterTableBuilder
                 var kind = OracleTypeSpec.ClassifyChange(c.Before, c.After);
                 var reason = string.Equals(c.Before.DataType, c.After.DataType, StringComparison.OrdinalIgnoreCase)
                     ? kind == OracleTypeSpec.TypeChangeKind.Widening
-                        ? RiskCase.SameTypeColumnExtension
-                        : RiskCase.SameTypeColumnNarrowing
+                        ? RiskCase.LengthWiden
+                        : RiskCase.LengthShrink
                     : kind == OracleTypeSpec.TypeChangeKind.Widening
-                        ? RiskCase.WideningTypeChange
-                        : RiskCase.IncompatibleTypeChange;
+                        ? RiskCase.TypeChangeWidening
+                        : RiskCase.TypeChangeNarrowOrIncompatible;
                 var judgement = TableAlterRiskAdvisor.Judge(reason);
                 list.Add(new AlterStatement(
                     $"ALTER TABLE {target} MODIFY ({quotedName} {typeSpec})",

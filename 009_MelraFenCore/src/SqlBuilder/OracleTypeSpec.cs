@@ -1,6 +1,3 @@
-using MelraFen.Core.Editing;
-using MelraFen.Core.Metadata;
-
 namespace MelraFen.Core.SqlBuilder;
 
 /// <summary>

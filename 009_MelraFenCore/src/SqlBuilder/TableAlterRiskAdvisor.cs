@@ -1,5 +1,4 @@
 using MelraFen.Core.Models;
-using MelraFen.Core.SchemaInspector;
 
 namespace MelraFen.Core.SqlBuilder;
 
@@ -7,7 +6,7 @@ namespace MelraFen.Core.SqlBuilder;
 public sealed record RiskJudgement(AlterRisk Risk, string Reason);
 
 /// <summary>
-/// Only Safe and Blocked precheck outcomes change a result; any other outcome is read like a
+/// Only Clear and Blocked precheck outcomes change a result; any other outcome is read like a
 /// missing precheck.
 /// </summary>
 public static class TableAlterRiskAdvisor
@@ -15,9 +14,9 @@ public static class TableAlterRiskAdvisor
     // The risk of one case, with the working connection's measurement where the case needs
     // data to be decided. A null precheck returns that case's undecided value, which is
     // Caution everywhere except the cases that are decided from the statement alone.
-    public static RiskJudgement Judge(RiskCase riskCase, PrecheckResult? precheck)
+    public static RiskJudgement Judge(RiskCase riskCase, PrecheckResult? precheck = null)
     {
-        // With no precheck this is null, which equals neither Safe nor Blocked, so every
+        // With no precheck this is null, which equals neither Clear nor Blocked, so every
         // data-dependent case falls to its Caution branch.
         var outcome = precheck?.Outcome;
 
@@ -31,19 +30,19 @@ public static class TableAlterRiskAdvisor
                 "컬럼을 지우면 그 안의 데이터도 함께 사라지고 되돌릴 수 없습니다."),
 
             RiskCase.TypeChangeWidening =>
-                outcome == PrecheckOutcome.Safe
+                outcome == PrecheckOutcome.Clear
                     ? new(AlterRisk.Safe, string.Empty)
                     : new(AlterRisk.Caution, "대부분 그대로 됩니다. 다만 이 테이블에 자료가 있는지는 확인하지 않았습니다."),
 
             RiskCase.TypeChangeNarrowOrIncompatible =>
-                outcome == PrecheckOutcome.Safe
+                outcome == PrecheckOutcome.Clear
                     ? new(AlterRisk.Safe, string.Empty)
                     : outcome == PrecheckOutcome.Blocked
                         ? new(AlterRisk.WillFail, "데이터가 있으면 바꿀 수 없습니다 (ORA-01439).")
                         : new(AlterRisk.Caution, "데이터가 있으면 바꿀 수 없습니다 (ORA-01439)."),
 
             RiskCase.LengthShrink =>
-                outcome == PrecheckOutcome.Safe
+                outcome == PrecheckOutcome.Clear
                     ? new(AlterRisk.Safe, string.Empty)
                     : outcome == PrecheckOutcome.Blocked
                         ? new(AlterRisk.WillFail, "줄이려는 길이보다 긴 값이 있으면 실패합니다 (ORA-01441/01440).")
@@ -52,14 +51,14 @@ public static class TableAlterRiskAdvisor
             RiskCase.LengthWiden => new(AlterRisk.Safe, string.Empty),
 
             RiskCase.NotNullAdd =>
-                outcome == PrecheckOutcome.Safe
+                outcome == PrecheckOutcome.Clear
                     ? new(AlterRisk.Safe, string.Empty)
                     : outcome == PrecheckOutcome.Blocked
                         ? new(AlterRisk.WillFail, "빈 값(NULL)인 행이 하나라도 있으면 실패합니다 (ORA-02296).")
                         : new(AlterRisk.Caution, "빈 값(NULL)인 행이 하나라도 있으면 실패합니다 (ORA-02296)."),
 
             RiskCase.MandatoryAddNoDefault =>
-                outcome == PrecheckOutcome.Safe
+                outcome == PrecheckOutcome.Clear
                     ? new(AlterRisk.Safe, string.Empty)
                     : outcome == PrecheckOutcome.Blocked
                         ? new(AlterRisk.WillFail, "테이블에 행이 있으면 실패합니다 (ORA-01758). 기본값을 넣으면 확실합니다.")

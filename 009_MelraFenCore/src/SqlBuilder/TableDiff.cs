@@ -172,7 +172,7 @@ public static class TableDiff
             var changed = renamed || typeChanged || notNullChanged || defaultChanged || commentChanged;
             // A rename takes precedence over Modify. The other differences still travel in the
             // flags, so one entry can both rename and modify.
-            var kind    = renamed ? ColumnChangeKind.RenameChanged
+            var kind    = renamed ? ColumnChangeKind.Rename
                         : changed ? ColumnChangeKind.Modify
                         : ColumnChangeKind.NoChange;
 

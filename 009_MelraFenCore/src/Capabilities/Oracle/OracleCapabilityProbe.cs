@@ -107,7 +107,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
         // Verdicts gathered before the loss are thrown away, because they cannot be tied to a live
         // connection.
         if (sessionLost || !session.IsConnected) {
-            return CapabilitySnapshot.Unknown(session.Id, degraded: false);
+            return CapabilitySnapshot.Unknown(session.Id, isComplete: false);
         }
 
         // When the budget runs out, control reaches this line with whatever verdicts were
@@ -323,7 +323,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
         // The order of these checks matters. Unsupported wins over AlwaysAvailable, and both win
         // over whatever the catalog says the feature requires.
         if (catalog.Unsupported.Contains(feature)) {
-            return (CapabilityState.Blocked, DbFailureKind.Unsupported);
+            return (CapabilityState.Blocked, DbFailureKind.NotSupported);
         }
 
         if (catalog.AlwaysAvailable.Contains(feature)) {
@@ -335,7 +335,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
             return (CapabilityState.Unknown, DbFailureKind.Indeterminate);
         }
 
-        if (rule.Scope != OcsScope.Database) {
+        if (rule.Scope != CapabilityScope.Instance) {
             // 데이터베이스 범위가 아닌 요구사항은 판정 불능이다.
             return (CapabilityState.Unknown, DbFailureKind.Indeterminate);
         }
@@ -360,7 +360,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
 
         if (rule.AnyOf) {
             if (!blocking.Any(x => x == ObjectVerdict.Present)) {
-                return (CapabilityState.Blocked, DbFailureKind.Absent);
+                return (CapabilityState.Blocked, DbFailureKind.MissingObject);
             }
 
             return (CapabilityState.Available, null);
@@ -368,7 +368,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
 
         // An empty Blocking list passes All, so a feature with no blocking objects is Available.
         if (!blocking.All(x => x == ObjectVerdict.Present)) {
-            return (CapabilityState.Blocked, DbFailureKind.Absent);
+            return (CapabilityState.Blocked, DbFailureKind.MissingObject);
         }
 
         return (CapabilityState.Available, null);
@@ -426,7 +426,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
 
             blocks.Add(new FeatureBlock(
                 feature,
-                resolved ?? DbFailureKind.Absent,
+                resolved ?? DbFailureKind.MissingObject,
                 causes,
                 reasons));
         }

@@ -8,7 +8,7 @@ namespace MelraFen.Core.Capabilities.Oracle;
 /// Absence-of-object. La familia de defecto/CAPACIDAD (ORA-00904/00907/00913/00918
 /// /920/923/932/933/934/936/937/979/1008/1722/1745/1795/6550 → Defect) degrada
 /// intencion sin marcar el objeto Absent. Cualquier OTRO error, o la falta de
-/// codigo, clasifica como ErrorFallback → Indeterminate.
+/// codigo, clasifica como Unknown → Indeterminate.
 /// Inmutable, sin estado, thread-safe.</summary>
 public sealed class OracleErrorClassifier : IDbErrorClassifier
 {
@@ -44,10 +44,10 @@ public sealed class OracleErrorClassifier : IDbErrorClassifier
 
     public DbFailureKind Classify(int? errorCode)
     {
-        if (errorCode is null) return DbFailureKind.ErrorFallback;
+        if (errorCode is null) return DbFailureKind.Unknown;
         return Table.TryGetValue(errorCode.Value, out var kind)
             ? kind
-            : DbFailureKind.ErrorFallback;
+            : DbFailureKind.Unknown;
     }
 
     /// <summary>Veredicto OBJETO dicotomico del error de sondeo. SOLO el conjunto de

@@ -14,16 +14,16 @@ public sealed class OracleFeatureRequirements : IFeatureRequirementSource
         new(CatalogObjectKind.DictionaryObject, "V$" + bareName, "V_$" + bareName);
 
     private static CatalogObject Dict(string name) =>
-        new(CatalogObjectKind.DictionaryObject, name, ProbeName: null);
+        new(CatalogObjectKind.DictionaryObject, name, PhysicalName: null);
 
     private static CatalogObject Pkg(string name) =>
-        new(CatalogObjectKind.PackageVisibility, name, ProbeName: null);
+        new(CatalogObjectKind.PackageVisibility, name, PhysicalName: null);
 
     private static CatalogObject Priv(string name) =>
-        new(CatalogObjectKind.SystemPrivilege, name, ProbeName: null);
+        new(CatalogObjectKind.SystemPrivilege, name, PhysicalName: null);
 
     private static CatalogObject Rol(string name) =>
-        new(CatalogObjectKind.Role, name, ProbeName: null);
+        new(CatalogObjectKind.Role, name, PhysicalName: null);
 
     private static readonly CatalogObject VSession = V("SESSION");
     private static readonly CatalogObject VLock = V("LOCK");
@@ -62,60 +62,60 @@ public sealed class OracleFeatureRequirements : IFeatureRequirementSource
         // Sesiones vivas.
         new(AppFeature.MonitorSession, CapabilityScope.Instance,
             new[] { VSession }, None,
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.MonitorLock, CapabilityScope.Instance,
             new[] { VLock, VSession }, None,
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         // DBA_DATA_FILES + DBA_FREE_SPACE; ALTER SYSTEM = secundario.
         new(AppFeature.MonitorTablespace, CapabilityScope.Instance,
             new[] { DbaDataFiles, DbaFreeSpace }, new[] { AlterSystem },
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         // Latido: con sonda activa.
         new(AppFeature.DbHeartbeat, CapabilityScope.Instance,
             new[] { VSession, VSqlStats, DbaDataFiles, DbaFreeSpace }, None,
-            Probe: true, Degradable: true),
+            AutoProbe: true, AnyOf: true),
 
         new(AppFeature.SessionControl, CapabilityScope.Instance,
             new[] { VSession }, new[] { VSql, AlterSystem, DbmsMonitor },
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         // AWR: DBA_HIST_SNAPSHOT obligatorio; el resto secundario, con aviso de
         // datos parciales.
         new(AppFeature.AwrViewer, CapabilityScope.Instance,
             new[] { HistSnapshot }, new[] { HistSqlStat, HistSqlText, HistSysStat, VInstance },
-            Probe: false, Degradable: false, Caveat: CaveatPartialData),
+            AutoProbe: false, AnyOf: false, CaveatKey: CaveatPartialData),
 
         // DBA_HIST_SNAPSHOT + DBA_HIST_SQL_PLAN obligatorios; DBA_HIST_SQLSTAT secundario.
         new(AppFeature.PlanDiff, CapabilityScope.Instance,
             new[] { HistSnapshot, HistSqlPlan }, new[] { HistSqlStat },
-            Probe: false, Degradable: false, Caveat: CaveatPartialData),
+            AutoProbe: false, AnyOf: false, CaveatKey: CaveatPartialData),
 
         new(AppFeature.WaitRadar, CapabilityScope.Instance,
             new[] { VSystemEvent }, None,
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.TuneAdvisor, CapabilityScope.Instance,
             new[] { DbmsSqlTune }, new[] { Advisor },
-            Probe: false, Degradable: false),
+            AutoProbe: false, AnyOf: false),
 
         new(AppFeature.AlertStream, CapabilityScope.Instance,
             new[] { VDiagAlertExt }, None,
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.BindSpy, CapabilityScope.Instance,
             new[] { VSqlBindCapture }, new[] { VSql },
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.LineProfiler, CapabilityScope.Instance,
             new[] { DbmsProfiler }, None,
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.EnvRadar, CapabilityScope.Instance,
             new[] { VVersion, VSession, DbaDataFiles, DbaFreeSpace }, None,
-            Probe: true, Degradable: true),
+            AutoProbe: true, AnyOf: true),
     };
 
     /// <summary>Requisitos por owner (rieles por usuario).</summary>
@@ -152,23 +152,23 @@ public sealed class OracleFeatureRequirements : IFeatureRequirementSource
         // Mutaciones por owner.
         new(AppFeature.CompilePlSql, CapabilityScope.OwnerScoped,
             None, new[] { AlterAnyProc },
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.RecompileChain, CapabilityScope.OwnerScoped,
             None, new[] { AlterAnyProc },
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.StatManager, CapabilityScope.OwnerScoped,
             None, new[] { AnalyzeAny },
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.CreateTable, CapabilityScope.OwnerScoped,
             None, new[] { CreateTablePriv },
-            Probe: false, Degradable: true),
+            AutoProbe: false, AnyOf: true),
 
         new(AppFeature.ObjectForge, CapabilityScope.OwnerScoped,
             None, new[] { CreateViewPriv, CreateSeqPriv, CreateMViewPriv },
-            Probe: true, Degradable: true),
+            AutoProbe: true, AnyOf: true),
     };
 
     /// <summary>Snapshot estático inmutable del catálogo Oracle.</summary>
