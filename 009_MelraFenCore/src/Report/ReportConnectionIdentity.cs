@@ -1,6 +1,6 @@
+using ConnMode = MelraFen.Core.Models.ConnectionMode;
 using MelraFen.Abstractions;
 using MelraFen.Core.Models;
-using ConnMode = MelraFen.Core.Models.ConnectionMode;
 
 namespace MelraFen.Core.Report;
 
