@@ -1,6 +1,7 @@
 using System.Data;
 using System.Text;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using MelraFen.Core.Capabilities;
 using MelraFen.Core.Connection;

@@ -13,7 +13,6 @@ using MelraFen.UI.Views;
 using Models = MelraFen.Core.Models;
 using System;
 using System.Windows;
-using Windows = System.Windows;
 using Controls = System.Windows.Controls;
 
 namespace MelraFen.UI;
@@ -25,20 +24,20 @@ public partial class MainWindow : Window
     // ==================================================================================
 
     // ---- Tier 1 ----
-    private void LintScope_Click(object sender, Windows.RoutedEventArgs e)
+    private void LintScope_Click(object sender, RoutedEventArgs e)
         => _tools.Open("LintScope", s => new LintScopeWindow(new LintScopeService(), s));
 
-    private void RecompileChain_Click(object sender, Windows.RoutedEventArgs e)
+    private void RecompileChain_Click(object sender, RoutedEventArgs e)
         => _tools.Open("RecompileChain", s => new RecompileChainWindow(new RecompileChainService(s), s));
 
-    private void SpecBody_Click(object sender, Windows.RoutedEventArgs e)
+    private void SpecBody_Click(object sender, RoutedEventArgs e)
         => _tools.Open("SpecBody", s => new SpecBodyWindow(new SpecBodyService(s), s));
 
-    private void PlsqlDebugger_Click(object sender, Windows.RoutedEventArgs e)
+    private void PlsqlDebugger_Click(object sender, RoutedEventArgs e)
         => _tools.Open("PlsqlDebugger", s => new PlsqlDebuggerWindow(new PlsqlDebuggerService(s), s));
 
     // ---- Tier 2 ----
-    private void VarWatcher_Click(object sender, Windows.RoutedEventArgs e)
+    private void VarWatcher_Click(object sender, RoutedEventArgs e)
         => _tools.Open("VarWatcher", s =>
         {
             // The window builds its panel; the panel gets its service here, over the debugger of this session.
@@ -51,11 +50,11 @@ public partial class MainWindow : Window
     /// Passing a feature flag ties this window to an application feature, unlike the windows opened
     /// without one.
     /// </summary>
-    private void LineProfiler_Click(object sender, Windows.RoutedEventArgs e)
+    private void LineProfiler_Click(object sender, RoutedEventArgs e)
         => _tools.Open("LineProfiler", s => new LineProfilerWindow(new LineProfilerService(), s),
             feature: MelraFen.Core.Capabilities.AppFeature.LineProfiler);
 
-    private void OutputStream_Click(object sender, Windows.RoutedEventArgs e)
+    private void OutputStream_Click(object sender, RoutedEventArgs e)
         => _tools.Open("OutputStream", s =>
         {
             // The window builds its panel; the panel gets its service and session here.
@@ -64,33 +63,33 @@ public partial class MainWindow : Window
             return window;
         });
 
-    private void IndexWhisperer_Click(object sender, Windows.RoutedEventArgs e)
+    private void IndexWhisperer_Click(object sender, RoutedEventArgs e)
         => _tools.Open("IndexWhisperer", s => new IndexWhispererWindow(new IndexWhispererService(s), s));
 
-    private void PlanDiff_Click(object sender, Windows.RoutedEventArgs e)
+    private void PlanDiff_Click(object sender, RoutedEventArgs e)
         => _tools.Open("PlanDiff", s => new PlanDiffWindow(new PlanDiffService(s), s),
             feature: MelraFen.Core.Capabilities.AppFeature.PlanDiff);
 
-    private void AWRViewer_Click(object sender, Windows.RoutedEventArgs e)
+    private void AWRViewer_Click(object sender, RoutedEventArgs e)
         => _tools.Open("AWRViewer", s => new AWRViewerWindow(new AWRViewerService(s), s),
             feature: MelraFen.Core.Capabilities.AppFeature.AwrViewer);
 
-    private void WaitRadar_Click(object sender, Windows.RoutedEventArgs e)
+    private void WaitRadar_Click(object sender, RoutedEventArgs e)
         => _tools.Open("WaitRadar", s => new WaitRadarWindow(new WaitRadarService(s), s),
             feature: MelraFen.Core.Capabilities.AppFeature.WaitRadar);
 
-    private void TuneAdvisor_Click(object sender, Windows.RoutedEventArgs e)
+    private void TuneAdvisor_Click(object sender, RoutedEventArgs e)
         => _tools.Open("TuneAdvisor", s => new TuneAdvisorWindow(new TuneAdvisorService(), s),
             feature: MelraFen.Core.Capabilities.AppFeature.TuneAdvisor);
 
-    private void StatManager_Click(object sender, Windows.RoutedEventArgs e)
+    private void StatManager_Click(object sender, RoutedEventArgs e)
         => _tools.Open("StatManager", s => new StatManagerWindow(new StatManagerService(), s));
 
     /// <summary>
     /// The tournament view model receives four services, and the fingerprint service is shared with
     /// the tournament service, so both see the same snapshot instance.
     /// </summary>
-    private void SqlTournament_Click(object sender, Windows.RoutedEventArgs e)
+    private void SqlTournament_Click(object sender, RoutedEventArgs e)
         => _tools.Open("SqlTournament", s =>
         {
             var observedSnapshotService = new SqlResultFingerprintService();
@@ -101,7 +100,7 @@ public partial class MainWindow : Window
                 new ViewModels.SqlTournamentViewModel(s, tournamentService, capabilityService, candidateService));
         });
 
-    private void DependTree_Click(object sender, Windows.RoutedEventArgs e)
+    private void DependTree_Click(object sender, RoutedEventArgs e)
         => _tools.Open("DependTree", s => new DependTreeWindow(new DependTreeService(), s));
 
     // ==================================================================================
@@ -109,7 +108,7 @@ public partial class MainWindow : Window
     // ==================================================================================
 
     /// <summary>Open the ObjectUsageSearchWindow from the DBA menu — search all objects freely.</summary>
-    private void ObjectUsageSearch_Click(object sender, Windows.RoutedEventArgs e)
+    private void ObjectUsageSearch_Click(object sender, RoutedEventArgs e)
     {
         // Open may return null, so the result handler is attached only when a window actually
         // comes back.
@@ -144,7 +143,7 @@ public partial class MainWindow : Window
     /// Open the ObjectUsageSearchWindow from the ObjectTree context menu — pre-fills one
     /// search term with the selected node's name.
     /// </summary>
-    private void ObjectUsageSearchFromTree_Click(object sender, Windows.RoutedEventArgs e)
+    private void ObjectUsageSearchFromTree_Click(object sender, RoutedEventArgs e)
     {
         // The selection is read before Open and captured by the factory; when nothing or a
         // non-ObjectTreeNode is selected, node is null and the search opens with no pre-filled

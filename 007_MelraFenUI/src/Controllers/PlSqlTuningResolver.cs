@@ -94,6 +94,3 @@ public sealed record PlSqlTuningResolution(
     /// <summary>No DB connection at the time of Inspect.</summary>
     public static readonly PlSqlTuningResolution NotConnected = new(PlSqlTuningTargetStatus.NotConnected, null, null);
 }
-
-/// <summary>튜닝 대상 한 개 — 소유자·이름·오브젝트 종류. 트리 선택, 고르기 창, 다이어그램 이동이 같은 모양으로 넘긴다.</summary>
-public sealed record PlSqlTuningTarget(string Owner, string Name, OracleObjectType Type);
