@@ -16,7 +16,7 @@ namespace MelraFen.Providers.MySql;
 /// <para><b>켜짐/꺼짐 상태</b> — MySQL 은 FK 를 켜고 끄는 상태를 제약 단위로 두지 않아요 —
 /// <c>FOREIGN_KEY_CHECKS</c> 는 세션(= 접속) 단위예요. 그래서 여기서 만드는
 /// <see cref="ForeignKeyInfo.State"/> 는 MySQL 에서
-/// <see cref="FkConstraintState.NotApplicable"/> 로 고정이에요.</para>
+/// <see cref="FkConstraintState.Unknown"/> 로 고정이에요.</para>
 /// <para><b>쿼리는 <c>SHOW CREATE TABLE</c> 대신 <c>information_schema</c> 로</b> — 행으로 돌려받아서
 /// 파서가 없어도 돼요.</para>
 /// <para><b>열 순서</b> — <c>KEY_COLUMN_USAGE</c> 는 컬럼마다 행이고 <c>REFERENCED_TABLE_NAME</c> 은 FK 가 아닌 행에선
@@ -159,7 +159,7 @@ ORDER BY k.TABLE_NAME, k.CONSTRAINT_NAME, k.ORDINAL_POSITION";
                     Columns: System.Array.Empty<ForeignKeyColumnPair>(),
                     DeleteRule: ParseDeleteRule(Text(row, "DELETE_RULE")),
                     UpdateRule: ParseUpdateRule(Text(row, "UPDATE_RULE")),
-                    State: FkConstraintState.NotApplicable,
+                    State: FkConstraintState.Unknown,
                     ReferencedConstraintName: Text(row, "UNIQUE_CONSTRAINT_NAME")),
                     new List<ForeignKeyColumnPair>());
                 byConstraint[key] = pending;

@@ -115,7 +115,7 @@ public sealed class MySqlObjectCatalogReader : IObjectCatalogReader
 
         if (visibleOutcome.TryGetValue(out var visible))
         {
-            path = SchemaReadPath.SystemView;
+            path = SchemaReadPath.Modern;
             // Rows whose SCHEMA_NAME is null or empty are skipped, so every entry has a non-empty
             // name.
             var names = visible.Rows.Cast<DataRow>().Select(r => Text(r, "SCHEMA_NAME")).Where(n => !string.IsNullOrEmpty(n));
@@ -124,7 +124,7 @@ public sealed class MySqlObjectCatalogReader : IObjectCatalogReader
         }
         else
         {
-            path = SchemaReadPath.None;
+            path = SchemaReadPath.Unknown;
             schemas = QueryOutcome<IReadOnlyList<SchemaEntry>>.Failed(visibleOutcome.Failure!, visibleOutcome.MissingFeature);
         }
 
@@ -329,7 +329,7 @@ public sealed class MySqlObjectCatalogReader : IObjectCatalogReader
             : null;
 
         return QueryOutcome<ObjectSearchResult>.Ok(
-            new ObjectSearchResult(items, truncated, schemaCount, wanted, SchemaReadPath.SystemView));
+            new ObjectSearchResult(items, truncated, schemaCount, wanted, SchemaReadPath.Modern));
     }
 
     /// <summary><see cref="SearchSql"/> 에 붙는 스키마 갈래 — 보지 않는 스키마는 거른다</summary>
@@ -478,7 +478,7 @@ public sealed class MySqlObjectCatalogReader : IObjectCatalogReader
         DateTime? modified = row.Table.Columns.Contains("LAST_MODIFIED") && row["LAST_MODIFIED"] is DateTime dt
             ? dt : null;
         var obj = new DbObject(new ObjectName(schema, name!), kind.Value, modified, null);
-        return new CatalogObject(obj, CatalogInfoLevel.Basic);
+        return new CatalogObject(obj, CatalogInfoLevel.Complete);
     }
 
     private static int CompareInSchema(CatalogObject a, CatalogObject b)

@@ -38,7 +38,7 @@ public sealed class MySqlSqlDialect : SqlDialectBase
     public override char QuoteSuffix => '`';
 
     /// <inheritdoc/>
-    public override IdentifierCase DefaultCase => IdentifierCase.InsensitiveLower;
+    public override IdentifierCase DefaultCase => IdentifierCase.Lower;
 
     /// <inheritdoc/>
     protected override int MaxNameParts => 2;

@@ -10,7 +10,8 @@ using MelraFen.Core.Diagnostics;
 namespace MelraFen.Providers.MySql;
 
 /// <summary>
-/// Reads one table's comment, unique and check constraints, partitions, data size and row estimate.
+/// Reads one table's comment, unique and check constraints, partitions, data size, row estimate,
+/// column facts and indexes.
 /// Every public method validates the name before any SQL runs, and all but GetStorageAsync probe
 /// the table first.
 /// </summary>
@@ -46,7 +47,7 @@ public sealed class MySqlTableDetailReader : ITableDetailReader
         if (table0.Rows.Count == 0)
             return QueryOutcome<IReadOnlyList<string>>.Unknown(
                 $"'{table}' 이(가) 방금 전 접근 확인에서는 보였는데 코멘트를 다시 읽지 못했어요(그 사이 지워졌을 수 있어요).",
-                subject: $"{table}");
+                objectName: $"{table}");
         var comment = Text(table0.Rows[0], "TABLE_COMMENT");
         // Text maps an empty comment to null, so a table without a comment yields an empty list
         // rather than a single empty string.
@@ -183,7 +184,7 @@ public sealed class MySqlTableDetailReader : ITableDetailReader
         if (table0.Rows.Count == 0)
             return QueryOutcome<IReadOnlyList<TablePartitionInfo>>.Unknown(
                 $"'{table}' 이(가) 방금 전 접근 확인에서는 보였는데 파티션 정보를 다시 읽지 못했어요.",
-                subject: $"{table}");
+                objectName: $"{table}");
 
         var partitions = new List<TablePartitionInfo>();
         foreach (DataRow row in table0.Rows)
@@ -223,7 +224,7 @@ public sealed class MySqlTableDetailReader : ITableDetailReader
         if (schemaTable is null || !string.Equals(schemaTable, table.Schema, StringComparison.OrdinalIgnoreCase))
             return QueryOutcome<TableStorageInfo>.Unknown(
                 "이 계정으로는 남의 스키마 크기를 읽는 방법을 확인하지 않았습니다.",
-                subject: $"{table}");
+                objectName: $"{table}");
 
         var probe = await ProbeAsync(table, ct).ConfigureAwait(false);
         if (!probe.IsSuccess) return QueryOutcome<TableStorageInfo>.Failed(probe.Failure, probe.MissingFeature);
@@ -234,7 +235,7 @@ public sealed class MySqlTableDetailReader : ITableDetailReader
         if (table0.Rows.Count == 0)
             return QueryOutcome<TableStorageInfo>.Unknown(
                 $"'{table}' 이(가) 방금 전 접근 확인에서는 보였는데 크기를 다시 읽지 못했어요.",
-                subject: $"{table}");
+                objectName: $"{table}");
 
         // This holds DATA_LENGTH, a byte count. When it is null, the allocation is reported as
         // Unknown.
@@ -266,12 +267,130 @@ public sealed class MySqlTableDetailReader : ITableDetailReader
         if (table0.Rows.Count == 0)
             return QueryOutcome<TableStatisticsInfo>.Unknown(
                 $"'{table}' 이(가) 방금 전 접근 확인에서는 보였는데 통계를 다시 읽지 못했어요.",
-                subject: $"{table}");
+                objectName: $"{table}");
 
         // TABLE_ROWS is the server's estimate, not an exact count.
         return QueryOutcome<TableStatisticsInfo>.Ok(new TableStatisticsInfo(
             NullableNumber(table0.Rows[0], "TABLE_ROWS"), null));
     }
+
+    private const string ColumnFactsSql = """
+        SELECT COLUMN_NAME, CHARACTER_MAXIMUM_LENGTH, CHARACTER_SET_NAME, COLUMN_DEFAULT, EXTRA
+        FROM   information_schema.COLUMNS
+        WHERE  TABLE_SCHEMA = @schema AND TABLE_NAME = @name
+        ORDER BY ORDINAL_POSITION
+        """;
+
+    public async Task<QueryOutcome<IReadOnlyList<TableColumnFact>>> GetColumnFactsAsync(
+        ObjectName table, CancellationToken ct = default)
+    {
+        if (!TryValidate(table, out var rejected)) return QueryOutcome<IReadOnlyList<TableColumnFact>>.Failed(rejected!);
+
+        var probe = await ProbeAsync(table, ct).ConfigureAwait(false);
+        if (!probe.IsSuccess)
+            return QueryOutcome<IReadOnlyList<TableColumnFact>>.Failed(probe.Failure, probe.MissingFeature);
+
+        var query = await _session.ExecuteAsync(ColumnFactsSql, TableParams(table), ct).ConfigureAwait(false);
+        if (!query.TryGetValue(out var table0))
+            return QueryOutcome<IReadOnlyList<TableColumnFact>>.Failed(query.Failure, query.MissingFeature);
+        // An existing table always has at least one column, so no rows means it changed in between.
+        if (table0.Rows.Count == 0)
+            return QueryOutcome<IReadOnlyList<TableColumnFact>>.Unknown(
+                $"'{table}' 이(가) 방금 전 접근 확인에서는 보였는데 컬럼을 다시 읽지 못했어요.",
+                objectName: $"{table}");
+
+        var facts = new List<TableColumnFact>(table0.Rows.Count);
+        foreach (DataRow row in table0.Rows)
+        {
+            var column = Text(row, "COLUMN_NAME");
+            if (string.IsNullOrEmpty(column)) continue;
+            // Only character columns (those with a character set) count their length in
+            // characters; binary and numeric columns get no character length. LONGTEXT's length
+            // does not fit an int and is reported as unknown.
+            var character = Text(row, "CHARACTER_SET_NAME") is not null;
+            var length = character ? NullableUnsigned(row, "CHARACTER_MAXIMUM_LENGTH") : null;
+            facts.Add(new TableColumnFact(
+                column,
+                length is > 0 and <= int.MaxValue ? (int)length.Value : null,
+                character ? "C" : null,
+                Text(row, "COLUMN_DEFAULT"),
+                (Text(row, "EXTRA") ?? string.Empty).Contains("auto_increment", StringComparison.OrdinalIgnoreCase),
+                // MySQL has no DEFAULT ON NULL.
+                false));
+        }
+        return QueryOutcome<IReadOnlyList<TableColumnFact>>.Ok(facts);
+    }
+
+    /// <summary>
+    /// STATISTICS has one row per index column. A PRIMARY KEY or UNIQUE constraint is always backed
+    /// by an index of the same name, which is how the constraint name is found.
+    /// </summary>
+    private const string IndexesSql = """
+        SELECT s.INDEX_SCHEMA, s.INDEX_NAME, s.NON_UNIQUE, s.INDEX_TYPE, s.SEQ_IN_INDEX, s.COLUMN_NAME,
+               s.COLLATION, tc.CONSTRAINT_NAME
+        FROM   information_schema.STATISTICS s
+        LEFT JOIN information_schema.TABLE_CONSTRAINTS tc
+               ON tc.TABLE_SCHEMA = s.TABLE_SCHEMA
+              AND tc.TABLE_NAME = s.TABLE_NAME
+              AND tc.CONSTRAINT_NAME = s.INDEX_NAME
+              AND tc.CONSTRAINT_TYPE IN ('PRIMARY KEY', 'UNIQUE')
+        WHERE  s.TABLE_SCHEMA = @schema AND s.TABLE_NAME = @name
+        ORDER BY s.INDEX_NAME, s.SEQ_IN_INDEX
+        """;
+
+    public async Task<QueryOutcome<IReadOnlyList<TableIndexInfo>>> GetIndexesAsync(
+        ObjectName table, CancellationToken ct = default)
+    {
+        if (!TryValidate(table, out var rejected)) return QueryOutcome<IReadOnlyList<TableIndexInfo>>.Failed(rejected!);
+
+        // The probe tells a table without indexes (zero rows below) from one that is missing or
+        // unreadable.
+        var probe = await ProbeAsync(table, ct).ConfigureAwait(false);
+        if (!probe.IsSuccess)
+            return QueryOutcome<IReadOnlyList<TableIndexInfo>>.Failed(probe.Failure, probe.MissingFeature);
+
+        var query = await _session.ExecuteAsync(IndexesSql, TableParams(table), ct).ConfigureAwait(false);
+        if (!query.TryGetValue(out var table0))
+            return QueryOutcome<IReadOnlyList<TableIndexInfo>>.Failed(query.Failure, query.MissingFeature);
+
+        var order = new List<string>();
+        var groups = new Dictionary<string, (string Owner, string? Type, bool Unique, string? Constraint, List<TableIndexColumn> Columns)>(StringComparer.Ordinal);
+        foreach (DataRow row in table0.Rows)
+        {
+            var name = Text(row, "INDEX_NAME");
+            if (string.IsNullOrEmpty(name)) continue;
+            if (!groups.TryGetValue(name, out var group))
+            {
+                group = (Text(row, "INDEX_SCHEMA") ?? table.Schema!, Text(row, "INDEX_TYPE"),
+                    NullableNumber(row, "NON_UNIQUE") == 0, Text(row, "CONSTRAINT_NAME"), new List<TableIndexColumn>());
+                groups[name] = group;
+                order.Add(name);
+            }
+
+            var column = Text(row, "COLUMN_NAME");
+            var position = NullableNumber(row, "SEQ_IN_INDEX");
+            // A functional key part (MySQL 8) has no column name; it is left out of the list.
+            if (column is not null && position is not null)
+                group.Columns.Add(new TableIndexColumn((int)position.Value, column, null,
+                    string.Equals(Text(row, "COLLATION"), "D", StringComparison.OrdinalIgnoreCase)));
+        }
+
+        // Indexes keep the INDEX_NAME order of the query.
+        return QueryOutcome<IReadOnlyList<TableIndexInfo>>.Ok(order.Select(name =>
+        {
+            var g = groups[name];
+            return new TableIndexInfo(g.Owner, name, g.Type ?? string.Empty, g.Unique, g.Columns, g.Constraint);
+        }).ToList());
+    }
+
+    /// <summary>
+    /// Unsigned lengths such as LONGTEXT's CHARACTER_MAXIMUM_LENGTH (4294967295) exceed int, so they
+    /// are read as ulong and the caller decides what fits.
+    /// </summary>
+    private static ulong? NullableUnsigned(DataRow row, string column)
+        => row.Table.Columns.Contains(column) && row[column] is { } value and not DBNull
+            ? Convert.ToUInt64(value, System.Globalization.CultureInfo.InvariantCulture)
+            : null;
 
     /// <summary>
     /// The names are interpolated rather than bound, so this must only run after TryValidate has
