@@ -187,4 +187,20 @@ public class MySqlServerJobTests
         Assert.Equal(PrivilegeVerdict.Granted, privileges.Judge(PrivilegeTarget.OnSchema("CREATE", _db.Schema)));
         Assert.Equal(PrivilegeVerdict.Granted, privileges.Judge(PrivilegeTarget.Global("PROCESS")));
     }
+
+    [Fact]
+    public async Task Reads_object_source_and_plan_through_the_program_session()
+    {
+        var ddl = await _db.Session.GetObjectSourceAsync(_db.Schema, "child", MelraFen.Core.Models.OracleObjectType.Table);
+        Assert.Contains("CREATE TABLE `child`", ddl);
+        Assert.Contains("fk_child_parent", ddl);
+
+        var plan = await _db.Session.GetExecutionPlanAsync($"SELECT * FROM `{_db.Schema}`.child WHERE parent_id = 1;");
+        Assert.Contains("table", plan.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
+
+        var synonym = await _db.Neutral.GetObjectSourceAsync(new ObjectName(_db.Schema, "x"), DbObjectType.Synonym);
+        Assert.Equal(DbFailureKind.NotSupported, synonym.Kind);
+        await Assert.ThrowsAsync<OracleQueryException>(
+            () => _db.Session.GetObjectSourceAsync(_db.Schema, "no_such_table", MelraFen.Core.Models.OracleObjectType.Table));
+    }
 }
