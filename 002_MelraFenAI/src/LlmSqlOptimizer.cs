@@ -31,6 +31,7 @@ public class LlmSqlOptimizer
             providers.Add(new ClaudeProvider(new LlmProviderSettings
             {
                 ApiKey = settings.ClaudeApiKey,
+                BaseUrl = settings.ClaudeBaseUrl,
                 Model = settings.ClaudeModel
             }));
 
@@ -99,6 +100,7 @@ public class LlmOptimizationResult
 public class AiSettings
 {
     public string ClaudeApiKey { get; set; } = string.Empty;
+    public string ClaudeBaseUrl { get; set; } = string.Empty;
     public string ClaudeModel { get; set; } = "claude-sonnet-4-6";
     public string OpenAiApiKey { get; set; } = string.Empty;
     public string OpenAiBaseUrl { get; set; } = string.Empty;

@@ -18,7 +18,9 @@ public class ClaudeProvider : ILlmProvider
         _settings = settings;
         _http = new HttpClient
         {
-            BaseAddress = new Uri("https://api.anthropic.com"),
+            BaseAddress = new Uri(string.IsNullOrWhiteSpace(settings.BaseUrl)
+                ? "https://api.anthropic.com"
+                : settings.BaseUrl),
             Timeout = TimeSpan.FromSeconds(settings.TimeoutSeconds)
         };
         // The key and version headers are set once on this client's default headers, so every
