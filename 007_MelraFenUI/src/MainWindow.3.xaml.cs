@@ -430,9 +430,9 @@ public partial class MainWindow : Window
                 Target = t,
                 Analyzed = true,
                 Total = result.IsClean ? 0 : result.TotalFound,
-                High = real.Count(r => r.Hint.Severity == HintSeverity.High),
-                Mid = real.Count(r => r.Hint.Severity == HintSeverity.Medium),
-                Low = real.Count(r => r.Hint.Severity == HintSeverity.Low),
+                High = real.Count(r => r.Hint.Severity == HintSeverity.Critical),
+                Mid = real.Count(r => r.Hint.Severity == HintSeverity.Warning),
+                Low = real.Count(r => r.Hint.Severity == HintSeverity.Info),
                 Truncated = result.Truncated,
                 HasCompileError = compileErrors > 0
             };

@@ -33,6 +33,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Data; // for DataTable
 using Serilog;
+using ColumnInfo = MelraFen.Core.SqlAnalysis.ColumnInfo;
 
 #pragma warning disable WPF0041, CS7022, CA1416
 
@@ -522,7 +523,7 @@ public partial class MainWindow : Window
         if (e.ClickCount != 2) return;
         if (sender is FrameworkElement fe && fe.DataContext is QueryTabViewModel vm)
         {
-            var newName = InputDialog.Show(this,
+            var newName = Helpers.InputDialog.Show(this,
                 L.T("Dlg_RenameTab_Prompt", "새 이름:"),
                 L.T("Dlg_RenameTab_Title", "탭 이름 변경"),
                 vm.Title);

@@ -26,8 +26,8 @@ public partial class MainWindow : Window
 
         // Exact and Truncated are treated as not needing the marker; any other note from Normalize
         // means the saved value was moved to a different list entry.
-        VM.IsRowLimitNormalized = note != Core.SqlAnalysis.RowLimitNote.Exact
-                                  && note != Core.SqlAnalysis.RowLimitNote.Truncated;
+        VM.IsRowLimitNormalized = note != Core.SqlAnalysis.RowLimitNote.Ok
+                                  && note != Core.SqlAnalysis.RowLimitNote.Missing;
         VM.RowLimitNormalizedTip = Themes.L.F("Res_RowLimit_Normalized_Tip",
             @"저장된 행수 제한 {0:N0}은 목록에 없어서 {1:N0}으로 맞췄어요. 「최대」를 한 번 고르면 이 표시가 사라져요.",
             saved, chosen);
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     private void ResultGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
     {
         // 열 종류별 맞춤과 헤더는 Controls.ResultColumnDecorator에서 만든다.
-        Controls.ResultColumnDecorator.Decorate(e, TryFindResource, enableNewlineHeader: true);
+        Controls.ResultColumnDecorator.Decorate(e, TryFindResource);
     }
 
     // 실행계획 결과 그리드(ExecPlanGrid) 열 맞춤: PLAN_TABLE_OUTPUT 열 이름을 화면 이름으로 바꾸고 코드 셀 스타일을 입힌다.

@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     /// </summary>
     private IReadOnlyList<MelraFen.Core.Services.TabState> CollectCurrentTabs()
         => VM?.QueryTabs?.OfType<QueryTabViewModel>()
-            .Select(t => new MelraFen.Core.Services.TabState(t.Title ?? "탭", t.SqlText ?? ""))
+            .Select(t => new MelraFen.Core.Services.TabState(t.Title ?? "탭", t.SqlText ?? "", 0, string.Empty))
             .ToList().AsReadOnly()
             ?? Array.Empty<MelraFen.Core.Services.TabState>().ToList().AsReadOnly();
 

@@ -351,13 +351,13 @@ namespace MelraFen.UI
         {
             if (_raStrengthSyncing) return;
             if (VM.SelectedSqlTab is not { } tab) return;
-            // Combo indexes map 1 to Balanced and 2 to Aggressive. Any other index, including -1
+            // Combo indexes map 1 to Moderate and 2 to Strong. Any other index, including -1
             // for no selection or a missing combo, falls back to Conservative. SyncRaStrengthCombo
             // uses the same mapping in reverse, and the two must stay in step.
             tab.RaStrength = (RaStrengthCombo?.SelectedIndex ?? 0) switch
             {
-                1 => RaStrength.Balanced,
-                2 => RaStrength.Aggressive,
+                1 => RaStrength.Moderate,
+                2 => RaStrength.Strong,
                 _ => RaStrength.Conservative,
             };
             RenderRaKatex();
@@ -371,8 +371,8 @@ namespace MelraFen.UI
             _raStrengthSyncing = true;
             RaStrengthCombo.SelectedIndex = _subscribedRaTab.RaStrength switch
             {
-                RaStrength.Balanced   => 1,
-                RaStrength.Aggressive => 2,
+                RaStrength.Moderate   => 1,
+                RaStrength.Strong     => 2,
                 _                     => 0,
             };
             _raStrengthSyncing = false;

@@ -56,7 +56,7 @@ public partial class ConnectionViewModel : BaseViewModel
     public bool IsTnsAliasAvailable => Provider == DbProviderId.Oracle;
 
     [ObservableProperty]
-    private ConnectionMode _mode = ConnectionMode.Regular;
+    private ConnectionMode _mode = ConnectionMode.Normal;
 
     [ObservableProperty]
     private string _userId = string.Empty;
@@ -77,7 +77,7 @@ public partial class ConnectionViewModel : BaseViewModel
     private DbProviderId _provider = DbProviderId.Oracle;
 
     [ObservableProperty]
-    private ConnectionInputMethod _inputMethod = ConnectionInputMethod.DirectInput;
+    private ConnectionInputMethod _inputMethod = ConnectionInputMethod.DirectFields;
 
     /// <summary>tnsnames.ora 所在的資料夾</summary>
     [ObservableProperty]
@@ -203,18 +203,18 @@ public partial class ConnectionViewModel : BaseViewModel
             Port = choice.DefaultPort;
         }
 
-        // 連線模式是 Oracle 專用，其他供應商回到 Regular。
+        // 連線模式是 Oracle 專用，其他供應商回到 Normal。
         if (value != DbProviderId.Oracle)
         {
-            Mode = ConnectionMode.Regular;
+            Mode = ConnectionMode.Normal;
         }
 
-        // TNS alias 輸入方式是 Oracle 專用，其他供應商回到 DirectInput。
+        // TNS alias 輸入方式是 Oracle 專用，其他供應商回到 DirectFields。
         if (value != DbProviderId.Oracle)
         {
             // Setting InputMethod here also runs OnInputMethodChanged, so IsDirectInput and
             // IsTnsAlias are refreshed.
-            InputMethod = ConnectionInputMethod.DirectInput;
+            InputMethod = ConnectionInputMethod.DirectFields;
         }
 
         // These computed properties depend on Provider and get no notification of their own;
@@ -233,10 +233,10 @@ public partial class ConnectionViewModel : BaseViewModel
 
     public bool IsDirectInput
     {
-        get => InputMethod == ConnectionInputMethod.DirectInput;
+        get => InputMethod == ConnectionInputMethod.DirectFields;
         // False is ignored so that clearing one option never changes the method; the option being
         // set to true decides it.
-        set { if (value) InputMethod = ConnectionInputMethod.DirectInput; }
+        set { if (value) InputMethod = ConnectionInputMethod.DirectFields; }
     }
 
     public bool IsTnsAlias

@@ -491,7 +491,7 @@ public partial class MainViewModel : BaseViewModel
         ("Tree_Cat_Index"    , "인덱스"   , OracleObjectType.Index),
         ("Tree_Cat_Trigger"  , "트리거"   , OracleObjectType.Trigger),
         ("Tree_Cat_Synonym"  , "동의어"   , OracleObjectType.Synonym),
-        ("Tree_Cat_DbLink"   , "DB 링크"  , OracleObjectType.DatabaseLink),
+        ("Tree_Cat_DbLink"   , "DB 링크"  , OracleObjectType.DBLink),
     ];
 
     private static string CategoryLabel(int index) => L.T(Categories[index].Key, Categories[index].Fallback);

@@ -112,7 +112,7 @@ public partial class ObjectTreeNode : ObservableObject
             OracleObjectType.Index     => "\uE71C",   // icon_key
             OracleObjectType.Trigger   => "\uE8BE",   // icon_trigger
             OracleObjectType.Synonym   => "\uE8A0",   // icon_tag
-            OracleObjectType.TypeObj   => "\uE706",   // icon_code_alt
+            OracleObjectType.Type      => "\uE706",   // icon_code_alt
             _ => "\uE8B7"
         },
         NodeType.SubCategory => "\uE8B7",   // Columns/Indexes
@@ -131,7 +131,7 @@ public partial class ObjectTreeNode : ObservableObject
             OracleObjectType.Index     => "\uE71C",
             OracleObjectType.Trigger   => "\uE8BE",
             OracleObjectType.Synonym   => "\uE8A0",
-            OracleObjectType.TypeObj   => "\uE706",
+            OracleObjectType.Type      => "\uE706",
             _ => "\uE8EC"
         }
     };

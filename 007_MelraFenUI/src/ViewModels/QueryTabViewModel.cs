@@ -199,12 +199,12 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
         {
             switch (d.Reason)
             {
-            case RowLimitSkipReason.SequenceReferenced:
+            // The dialect's only inline-view veto is a sequence pseudo-column (NEXTVAL/CURRVAL).
+            case RowLimitSkipReason.DialectVetoedWrap:
                 return L.T("Status_RowLimit_NotApplied_Sequence", "시퀀스(NEXTVAL/CURRVAL)가 있어서 상한을 못 걸었어요 — 「최대」와 상관없이 전부 가져올 수 있어요.");
-            case RowLimitSkipReason.HadOwnRowLimit:
-            case RowLimitSkipReason.NoLimitClauseSyntax:
-            case RowLimitSkipReason.CannotRebalance:
-            case RowLimitSkipReason.DialectUnsupported:
+            case RowLimitSkipReason.NotWrappable:
+            case RowLimitSkipReason.DialectNotAllowed:
+            case RowLimitSkipReason.NoDialect:
                 return L.T("Status_RowLimit_NotApplied", "이 문장에는 상한을 못 걸었어요 — 전부 가져올 수 있어요.");
             }
         }
@@ -256,7 +256,7 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
         var info = OracleErrorHelper.Parse(message);
         var title = info is not null ? info.Icon + " " + info.Title : null;
         var friendly = new DbError(DbFailureKind.Unknown, null, info?.Code, message, title, info?.Suggestion);
-        return ErrorMessageShortener.Shorten(friendly).ShortText;
+        return ErrorMessageShortener.Shorten(friendly, 120, 3).ShortText;
     }
 
     public QueryTabViewModel(IOracleSession session, string title)
@@ -388,7 +388,7 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
             int rows = result.Data?.Rows.Count ?? 0;
             mr.RowCount = rows;
             mr.HasGrid = true;
-            mr.Kind = rows == 0 ? MultiResultKind.Empty : MultiResultKind.Rows;
+            mr.Kind = rows == 0 ? MultiResultKind.RowsEmpty : MultiResultKind.Rows;
             mr.GridMaxHeight = GridHeightFor(rows);
             mr.AppliedRowLimit = appliedRowLimit;
             // Reaching the limit counts as truncated: with a limit of 500 and exactly 500 rows,
@@ -400,7 +400,7 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
         mr.AffectedRows = result.AffectedRows;
         mr.HasGrid = false;
         mr.GridMaxHeight = 0;
-        mr.Kind = result.AffectedRows == 0 ? MultiResultKind.NoChange : MultiResultKind.Affected;
+        mr.Kind = result.AffectedRows == 0 ? MultiResultKind.AffectedNone : MultiResultKind.Affected;
     }
 
     /// <summary>
@@ -414,7 +414,7 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
         var name = AppSettings.Instance.MultiErrorPolicy;
         var policy = MultiErrorPolicyResolver.Parse(name, out bool known);
         if (!known)
-            Log.Warning("Unknown multi-statement error policy '{Name}'; falling back to {Default}.", name, MultiErrorPolicy.Auto);
+            Log.Warning("Unknown multi-statement error policy '{Name}'; falling back to {Default}.", name, MultiErrorPolicyResolver.Default);
         return policy;
     }
 
@@ -565,12 +565,12 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
         {
             int total = statements.Count;
             bool writesAny = statements.Any(StatementKindClassifier.ChangesData);
-            // Under Auto, the batch stops at the first error only if some statement changes data;
+            // Under StopIfWriteInvolved, the batch stops at the first error only if some statement changes data;
             // a batch of reads alone runs to the end.
             bool stopOnError = CurrentMultiErrorPolicy() switch
             {
-                MultiErrorPolicy.Stop => true,
-                MultiErrorPolicy.Auto => writesAny,
+                MultiErrorPolicy.AlwaysStop => true,
+                MultiErrorPolicy.StopIfWriteInvolved => writesAny,
                 _ => false,
             };
 

@@ -202,7 +202,7 @@ namespace MelraFen.UI.ViewModels
         /// <summary>논리 읽기 불가 표시 - 세션 통계를 전혀 쓸 수 없을 때 true.</summary>
         public bool ShowLogicalReadsUnavailable
             => Capabilities != null
-               && Capabilities.Runtime == RuntimeCapabilityTier.None;
+               && Capabilities.Runtime == RuntimeCapabilityTier.TimingOnly;
 
         /// <summary>플랜 비용 실측 불가 표시 - DBMS_XPLAN을 쓸 수 없을 때 true.</summary>
         public bool ShowPlanCostUnavailable
@@ -210,11 +210,11 @@ namespace MelraFen.UI.ViewModels
 
         /// <summary>예상치 전용 모드 판단 - PLAN_TABLE 예상치만 가능할 때 true.</summary>
         public bool PlanEstimateOnly
-            => Capabilities != null && Capabilities.Plan == PlanCapabilityTier.PlanTableEstimateOnly;
+            => Capabilities != null && Capabilities.Plan == PlanCapabilityTier.PlanTable;
 
         /// <summary>플랜 비용을 실측할 수 없는 이유 문구.</summary>
         public string PlanCostUnavailableReasonText
-            => Capabilities?.Plan == PlanCapabilityTier.PlanTableEstimateOnly
+            => Capabilities?.Plan == PlanCapabilityTier.PlanTable
                 ? Themes.L.T("Status_SqlTournament_Cap_PlanEstimateOnly", "예상치만 가능해요 — 실측 통계는 DBMS_XPLAN 권한이 필요해요")
                 : Themes.L.T("Status_SqlTournament_Cap_NoPlan", "실행계획을 읽을 수 없어요(PLAN_TABLE도 안 돼요)");
 
@@ -434,7 +434,7 @@ namespace MelraFen.UI.ViewModels
             {
                 if (existingRuleIds.Contains(candidate.RuleId)) continue;
 
-                CandidateCards.Add(new CandidateCardViewModel(candidate, isAuto: true, displayLabel: null));
+                CandidateCards.Add(new CandidateCardViewModel(candidate, isAuto: true, manualDisplayLabel: null));
                 // The new id is also added to the set, so duplicate rule ids within one generation
                 // batch produce only one card.
                 existingRuleIds.Add(candidate.RuleId);
@@ -466,7 +466,7 @@ namespace MelraFen.UI.ViewModels
                     "",
                     null),
                 isAuto: false,
-                displayLabel: Themes.L.F("Win_SqlTournament_ManualCandidateDefaultLabel", "직접 입력 #{0}", _manualCandidateSeq))
+                manualDisplayLabel: Themes.L.F("Win_SqlTournament_ManualCandidateDefaultLabel", "직접 입력 #{0}", _manualCandidateSeq))
             {
                 IsExpanded = true,
             };
@@ -688,14 +688,14 @@ namespace MelraFen.UI.ViewModels
         private static string PlanLabel(PlanCapabilityTier t) => t switch
         {
             PlanCapabilityTier.DbmsXplan => Themes.L.T("Status_SqlTournament_Plan_DbmsXplan", "DBMS_XPLAN 가능"),
-            PlanCapabilityTier.PlanTableEstimateOnly => Themes.L.T("Status_SqlTournament_Plan_PlanTable", "PLAN_TABLE만 가능"),
+            PlanCapabilityTier.PlanTable => Themes.L.T("Status_SqlTournament_Plan_PlanTable", "PLAN_TABLE만 가능"),
             _ => Themes.L.T("Status_SqlTournament_NoAccess", "조회 불가"),
         };
 
         private static string RuntimeLabel(RuntimeCapabilityTier t) => t switch
         {
-            RuntimeCapabilityTier.FullSessionStats => Themes.L.T("Status_SqlTournament_Runtime_SessionStats", "세션 통계 가능"),
-            RuntimeCapabilityTier.RowsourceStatsOnly => Themes.L.T("Status_SqlTournament_Runtime_RowsourceStats", "행소스 통계 가능"),
+            RuntimeCapabilityTier.SessionStats => Themes.L.T("Status_SqlTournament_Runtime_SessionStats", "세션 통계 가능"),
+            RuntimeCapabilityTier.RowsourceStats => Themes.L.T("Status_SqlTournament_Runtime_RowsourceStats", "행소스 통계 가능"),
             _ => Themes.L.T("Status_SqlTournament_Runtime_ResponseTimeOnly", "응답시간만 비교"),
         };
 

@@ -12,5 +12,6 @@ public enum ViewState
     NotPermitted,
     Unknown,
     Failed,
-    Canceled
+    Canceled,
+    Unavailable
 }
