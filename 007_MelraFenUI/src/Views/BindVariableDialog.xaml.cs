@@ -89,7 +89,7 @@ namespace MelraFen.UI.Views
             var render = BindValueLiteral.Render(_dialect, Kind, Value);
             IsAutoKind = Kind == BindValueKind.Auto;
 
-            if (render.Status == BindRenderStatus.Valid)
+            if (render.Status == BindRenderStatus.Ok)
             {
                 Preview = render.Literal ?? "";
                 IsInvalid = false;

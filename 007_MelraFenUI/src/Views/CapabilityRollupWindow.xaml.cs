@@ -187,9 +187,9 @@ public partial class CapabilityRollupWindow : Window
                 ? string.Join(", ", block.MissingObjects)
                 : "-";
             Cause = L.F("Cap_Rollup_Cause", "공통 원인: {0}", missing);
-            // Only CapabilityScope.Owned counts as conditional. A missing requirement counts as
+            // Only CapabilityScope.OwnerScoped counts as conditional. A missing requirement counts as
             // not conditional.
-            var conditional = requirement?.Scope == MelraFen.Core.Capabilities.CapabilityScope.Owned;
+            var conditional = requirement?.Scope == MelraFen.Core.Capabilities.CapabilityScope.OwnerScoped;
             Note = conditional ? L.T("Cap_Rollup_Conditional", "조건부 — 자기 스키마는 사용 가능") : string.Empty;
             // The note's visibility follows the same flag, so an empty note leaves no blank line.
             NoteVisibility = conditional ? Visibility.Visible : Visibility.Collapsed;

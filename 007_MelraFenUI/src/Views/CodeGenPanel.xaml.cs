@@ -169,7 +169,7 @@ namespace MelraFen.UI.Views
         private async Task LoadColumnsFromSqlAsync(string sql)
         {
             var cols = await new SqlBasedCodeGenService(Session).ResolveResultColumnsAsync(sql);
-            _lastCommentSet = ColumnCommentSet.Empty(ColumnCommentState.NoSingleBaseTable);
+            _lastCommentSet = ColumnCommentSet.Empty(ColumnCommentState.SqlModeNoBaseTable);
             Columns = ToModelColumnsFromSql(cols, _lastCommentSet);
             var cls = ExtractClassNameFromSql(sql);
             SetStatus(L.F("Win_CodeGen_ColumnsLoaded", "✓ {0} — {1}개 컬럼 로드 완료", cls, Columns.Count)
@@ -201,7 +201,7 @@ namespace MelraFen.UI.Views
         /// <summary>테이블명칸이 쿼리인지 — 분류는 스테이트먼트 분류기에 맡긴다.</summary>
         private static bool LooksLikeQuery(string? text)
             => !string.IsNullOrWhiteSpace(text)
-                && StatementKindClassifier.Classify(text!) == StatementKind.Query;
+                && StatementKindClassifier.Classify(text!) == StatementKind.Read;
 
         // ── 코드 생성 ─────────────────────────────────────────────────────────
 
@@ -288,7 +288,7 @@ namespace MelraFen.UI.Views
             TxtMyBatis.Text = mybatis.GenerateResultMap(
                 tableName, cols, package, null,
                 string.IsNullOrWhiteSpace(sequence) ? null : sequence,
-                CdataStyle.IdentifierCdata);
+                CdataStyle.Span);
             TxtMapper.Text  = mybatis.GenerateMapperInterface(tableName, cols, package, null);
             TxtIBatis.Text  = mybatis.GenerateIBatisResultMap(
                 tableName, cols, package, null,
@@ -316,7 +316,7 @@ namespace MelraFen.UI.Views
                 return;
             }
 
-            var style = CodeGenStyle.Classic;
+            var style = CodeGenStyle.None;
             if (voOpts.UseLombok)  style |= CodeGenStyle.Lombok;
             if (voOpts.UseBuilder) style |= CodeGenStyle.Builder;
             if (voOpts.UseJpa)     style |= CodeGenStyle.Jpa;
@@ -338,7 +338,7 @@ namespace MelraFen.UI.Views
 
             var (sqlComments, sqlCommentSet) = await TryLoadSqlModeCommentsAsync(sql);
             var result = await new SqlBasedCodeGenService(Session)
-                .GenerateAsync(sql, className, package, style, CdataStyle.IdentifierCdata,
+                .GenerateAsync(sql, className, package, style, CdataStyle.Span,
                                sqlComments, ordinalResolution?.CommentByOrdinal);
 
             TxtJavaVo.Text     = result.JavaVo;
@@ -384,11 +384,11 @@ namespace MelraFen.UI.Views
         {
             // 미연결·기준표 모호·조회 실패 — 세 종류의 없음을 하나의 "없음"으로 합치지 않는다.
             if (Session is null)
-                return (null, ColumnCommentSet.Empty(ColumnCommentState.NoSession));
+                return (null, ColumnCommentSet.Empty(ColumnCommentState.NotConnected));
 
             var single = ExtractSingleBaseTable(sql);
             if (single is null)
-                return (null, ColumnCommentSet.Empty(ColumnCommentState.NoSingleBaseTable));
+                return (null, ColumnCommentSet.Empty(ColumnCommentState.SqlModeNoBaseTable));
 
             try
             {
@@ -457,7 +457,7 @@ namespace MelraFen.UI.Views
                 }
             }
             SetStatus(L.T("Win_CodeGen_SampleColumns", "Oracle 미연결 — 샘플 컬럼으로 미리보기 생성 (컬럼 코멘트 없음)"));
-            return (SampleColumns(tableName), ColumnCommentSet.Empty(ColumnCommentState.NoSession));
+            return (SampleColumns(tableName), ColumnCommentSet.Empty(ColumnCommentState.NotConnected));
         }
 
         private static List<ColumnInfo> SampleColumns(string tableName) => new()
@@ -480,7 +480,7 @@ namespace MelraFen.UI.Views
                 return ColumnCommentSet.Empty(ColumnCommentState.QueryFailed, failure.Kind, failure.Message);
             }
             return comments.Count == 0
-                ? ColumnCommentSet.Empty(ColumnCommentState.EmptyDictionary)
+                ? ColumnCommentSet.Empty(ColumnCommentState.DictionaryEmpty)
                 : ColumnCommentSet.Available(comments);
         }
 
@@ -492,9 +492,9 @@ namespace MelraFen.UI.Views
             => comments.State switch
             {
                 ColumnCommentState.Available            => " " + L.F("Win_CodeGen_CommentsLoaded", "· 코멘트 {0}/{1}", comments.CommentedCount, totalColumns),
-                ColumnCommentState.EmptyDictionary       => " " + L.T("Win_CodeGen_CommentsEmptyDict", "· ⚠ 컬럼 코멘트를 한 건도 못 읽었어요 — 컬럼명으로 대체했어요"),
-                ColumnCommentState.NoSession             => " " + L.T("Win_CodeGen_CommentsNoSession", "· 미연결이라 컬럼 코멘트는 붙이지 않았어요"),
-                ColumnCommentState.NoSingleBaseTable     => " " + L.T("Win_CodeGen_CommentsSqlMode", "· SQL 모드는 컬럼 코멘트를 붙이지 않아요 (결과 컬럼의 원본 테이블을 알 수 없어요)"),
+                ColumnCommentState.DictionaryEmpty       => " " + L.T("Win_CodeGen_CommentsEmptyDict", "· ⚠ 컬럼 코멘트를 한 건도 못 읽었어요 — 컬럼명으로 대체했어요"),
+                ColumnCommentState.NotConnected             => " " + L.T("Win_CodeGen_CommentsNoSession", "· 미연결이라 컬럼 코멘트는 붙이지 않았어요"),
+                ColumnCommentState.SqlModeNoBaseTable     => " " + L.T("Win_CodeGen_CommentsSqlMode", "· SQL 모드는 컬럼 코멘트를 붙이지 않아요 (결과 컬럼의 원본 테이블을 알 수 없어요)"),
                 ColumnCommentState.QueryFailed           => " " + (comments.FailureKind switch
                 {
                     DbFailureKind.NotPermitted => L.F("Win_CodeGen_CommentsNotPermitted", "· ⚠ 권한이 없어 컬럼 코멘트를 못 읽었어요 — 컬럼명으로 대체했어요 ({0})", comments.Detail ?? ""),
@@ -516,7 +516,7 @@ namespace MelraFen.UI.Views
             var mainSuffix = resolution.State switch
             {
                 ColumnCommentState.Available              => " " + L.F("Win_CodeGen_CommentsLoaded", "· 코멘트 {0}/{1}", resolution.Resolved, totalColumns),
-                ColumnCommentState.PartialOrigin          => " " + L.F("Win_CodeGen_CommentsPartial", "· 코멘트 {0}/{1} · ⚠ {2}칸은 수식·집계라 원본 컬럼을 알 수 없어 컬럼명으로 뒀어요", resolution.Resolved, totalColumns, resolution.NoOriginCount),
+                ColumnCommentState.PartiallyResolved          => " " + L.F("Win_CodeGen_CommentsPartial", "· 코멘트 {0}/{1} · ⚠ {2}칸은 수식·집계라 원본 컬럼을 알 수 없어 컬럼명으로 뒀어요", resolution.Resolved, totalColumns, resolution.NoOriginCount),
                 ColumnCommentState.AmbiguousOwner         => " " + L.T("Win_CodeGen_CommentsAmbiguousOwner", "· ⚠ 같은 이름의 표가 여러 스키마에 있어 어느 것인지 못 정했어요 — 코멘트를 붙이지 않았어요"),
                 ColumnCommentState.DescribeUnsupported    => " " + L.T("Win_CodeGen_CommentsDescribeUnsupported", "· 이 접속은 결과 컬럼의 원본을 알려주지 않아요 — 단일 표 SQL 만 코멘트가 붙어요"),
                 _                                         => " " + L.F("Win_CodeGen_CommentsLoaded", "· 코멘트 {0}/{1}", resolution.Resolved, totalColumns),

@@ -83,7 +83,7 @@ public partial class DDLSnapshotWindow : Window
             StatusText.Text = $"변경사항: {changes.Count}건 " +
                 $"(추가 {changes.Count(c => c.Kind == DdlChangeKind.Added)} / " +
                 $"삭제 {changes.Count(c => c.Kind == DdlChangeKind.Removed)} / " +
-                $"변경 {changes.Count(c => c.Kind == DdlChangeKind.Changed)})";
+                $"변경 {changes.Count(c => c.Kind == DdlChangeKind.Modified)})";
         }
         catch (Exception ex) { StatusText.Text = "오류: " + ex.Message; }
     }

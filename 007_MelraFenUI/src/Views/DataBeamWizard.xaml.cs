@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using MelraFen.Core.Connection;
+using MelraFen.Core.Models;
 using MelraFen.Core.Services;
 using Microsoft.Win32;
 namespace MelraFen.UI.Views;

@@ -8,6 +8,7 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Wpf;
+using SelectionMode = System.Windows.Controls.SelectionMode;
 
 namespace MelraFen.UI.Views;
 

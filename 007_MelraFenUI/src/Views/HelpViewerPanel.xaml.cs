@@ -88,7 +88,7 @@ public sealed partial class HelpViewerPanel : UserControl
         {
             switch (block.Kind)
             {
-                case HelpBlockKind.Ordered:
+                case HelpBlockKind.Steps:
                     // The lambda captures n and advances it as string.Join enumerates, restarting
                     // at 1 per block: lines "a", "b" give "1. a\n2. b".
                     int n = 1;
