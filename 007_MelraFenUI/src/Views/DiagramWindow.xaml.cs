@@ -69,8 +69,8 @@ public partial class DiagramWindow : Window
     private readonly List<string> _blockedHosts = new();
 
     // ── 미니 스펙 보기 설정 ──
-    private MiniSpecFigureScale _figScale = MiniSpecFigureScale.ShrinkToFit;
-    private MiniSpecFontScale _fontScale = MiniSpecFontScale.Medium;
+    private MiniSpecFigureScale _figScale = MiniSpecFigureScale.NaturalOnScreen;
+    private MiniSpecFontScale _fontScale = MiniSpecFontScale.Normal;
 
     private const char JsonQuote = '"';
 
@@ -128,7 +128,7 @@ public partial class DiagramWindow : Window
 
         RenderCombo.Items.Clear();
         RenderCombo.Items.Add(new ComboBoxItem { Content = L.T("Win_Diagram_RenderJsBundled", "앱 내장 렌더 (오프라인)"), Tag = DiagramRenderMode.JsBundled });
-        RenderCombo.Items.Add(new ComboBoxItem { Content = L.T("Win_Diagram_RenderTextOnly", "소스만 (외부 접속 없음)"), Tag = DiagramRenderMode.TextOnly });
+        RenderCombo.Items.Add(new ComboBoxItem { Content = L.T("Win_Diagram_RenderTextOnly", "소스만 (외부 접속 없음)"), Tag = DiagramRenderMode.SourceOnly });
         RenderCombo.Items.Add(new ComboBoxItem { Content = L.T("Win_Diagram_RenderLocalJar", "로컬 plantuml.jar"), Tag = DiagramRenderMode.LocalJar });
         RenderCombo.SelectedIndex = 0;
 
@@ -342,7 +342,7 @@ public partial class DiagramWindow : Window
         else
         {
             // 소스 없이 그래프만 받은 옛 경로 — 그래프가 있는 종류만 허용한다.
-            ViewCombo.Items.Add(new ComboBoxItem { Content = _labels.KindTableIo, Tag = DiagramKind.TableInOut });
+            ViewCombo.Items.Add(new ComboBoxItem { Content = _labels.KindTableIo, Tag = DiagramKind.TableIo });
             if (_current?.CallGraph != null)
                 ViewCombo.Items.Add(new ComboBoxItem { Content = _labels.KindCallGraph, Tag = DiagramKind.CallGraph });
         }
@@ -370,7 +370,7 @@ public partial class DiagramWindow : Window
     private static T TagValueOf<T>(ComboBox combo, T fallback) where T : struct
         => (combo.SelectedItem as ComboBoxItem)?.Tag is T value ? value : fallback;
 
-    private DiagramKind SelectedKind() => TagValueOf(ViewCombo, DiagramKind.TableInOut);
+    private DiagramKind SelectedKind() => TagValueOf(ViewCombo, DiagramKind.TableIo);
 
     private DiagramRenderMode SelectedRenderMode() => TagValueOf(RenderCombo, DiagramRenderMode.JsBundled);
 
@@ -380,7 +380,7 @@ public partial class DiagramWindow : Window
         {
             Dark = IsDarkThemeActive(),
             ClusterThreshold = ClusterCheck.IsChecked == true ? 40 : 0,   // 노드 40개 넘으면 묶기(체크 해제 시 펼친 그대로)
-            Axis = TagValueOf(LaneCombo, SwimlaneAxis.Auto),
+            Axis = TagValueOf(LaneCombo, SwimlaneAxis.Unit),
             StateColumn = TagOf<StateColumnCandidate>(StateColumnCombo),
             GraphOptions = BuildGraphOptions(),
             ColumnIo = BuildColumnIoOptions(),
@@ -462,7 +462,7 @@ public partial class DiagramWindow : Window
         var isLane = kind == DiagramKind.Swimlane;
         LaneAxisLabel.Visibility = LaneCombo.Visibility = isLane ? Visibility.Visible : Visibility.Collapsed;
         // The state column picker shows only when there is at least one candidate to choose from.
-        bool isState = kind == DiagramKind.StateMachine && StateColumnCombo.Items.Count > 0;   // 컬럼 고르는 자리는 상태도일 때만
+        bool isState = kind == DiagramKind.State && StateColumnCombo.Items.Count > 0;   // 컬럼 고르는 자리는 상태도일 때만
         StateColumnLabel.Visibility = StateColumnCombo.Visibility = isState ? Visibility.Visible : Visibility.Collapsed;
         // 컬럼 입출력 표 전용 조절 — 상위 N·“조건 보강된 것만”은 이 종류에만 보인다.
         bool isColumnIo = kind == DiagramKind.ColumnIo;
@@ -637,7 +637,7 @@ public partial class DiagramWindow : Window
         string status = _view == null ? string.Empty : _view.Title + " · " + _view.StatusNote;
         if (!string.IsNullOrEmpty(extraNote)) status += "  |  " + extraNote;
 
-        if (mode == DiagramRenderMode.TextOnly)
+        if (mode == DiagramRenderMode.SourceOnly)
         {
             ShowRenderPane(false);
             PlantUmlStatusText.Text = status + "  |  " + L.T("Win_Diagram_RenderTextOnlyNote", "소스만 표시 — 외부 접속 없음");
@@ -665,7 +665,7 @@ public partial class DiagramWindow : Window
 
         // An unconfigured, missing or unacknowledged external tool collapses the image pane
         // instead of showing a failure page.
-        if (plan.Reason is DiagramRenderReason.ExternalToolNotConfigured or DiagramRenderReason.ExternalToolJarMissing or DiagramRenderReason.ExternalToolNotAcknowledged)
+        if (plan.Reason is DiagramRenderReason.ExternalToolNotConfigured or DiagramRenderReason.ExternalToolMissing or DiagramRenderReason.LicenseNotAcknowledged)
         {
             // 외부 도구가 지정·동의되지 않은 경우 — 그림 칸을 접고 사유만 보여 준다.
             ShowRenderPane(false);
@@ -687,24 +687,24 @@ public partial class DiagramWindow : Window
         var policy = ExternalToolResolver.ParsePolicy(paths.DiscoveryPolicy, out var recognized);
         // An unrecognized policy name is logged, and ParsePolicy's fallback is used.
         if (!recognized) Serilog.Log.Warning("Unknown external tool discovery policy '{Name}'; falling back to StrictExplicit.", paths.DiscoveryPolicy);
-        var resolver = new ExternalToolResolver(paths.PlantUmlJarPath, paths.JavaExePath, policy, baseDirectory: AppDomain.CurrentDomain.BaseDirectory);
+        var resolver = new ExternalToolResolver(paths.PlantUmlJarPath, paths.JavaExePath, policy, appDir: AppDomain.CurrentDomain.BaseDirectory);
         return new LocalJarTarget(_renderer, resolver, paths.LicenseAcknowledged);
     }
 
     private string ReasonText(DiagramRenderPlan plan) => plan.Reason switch
     {
-        DiagramRenderReason.Rendered => plan.Mode == DiagramRenderMode.JsBundled
+        DiagramRenderReason.Ok => plan.Mode == DiagramRenderMode.JsBundled
             ? L.T("Win_Diagram_RenderedJs", "앱 내장 렌더 (Mermaid · 오프라인 · 무전송)")
             : L.T("Win_Diagram_PlantUmlLocalRender", "로컬 렌더 (plantuml.jar)"),
-        DiagramRenderReason.MermaidBundleMissing => L.F("Win_Diagram_BundleMissing", "앱 내장 렌더 파일을 찾지 못했습니다 ({0}). 소스는 그대로 쓸 수 있습니다.", plan.Detail),
-        DiagramRenderReason.MissingSource => _labels.EmptyGraph,
-        DiagramRenderReason.GraphvizMissing or DiagramRenderReason.JavaMissing => L.T("Win_Diagram_PlantUmlNoRender", "이미지 렌더 없음 — 로컬 plantuml.jar 를 찾지 못했습니다. 소스를 복사해 쓰세요."),
-        DiagramRenderReason.RenderFailed or DiagramRenderReason.ImageInvalid => L.F("Win_Diagram_PlantUmlRenderFailed", "렌더 실패: {0}", plan.Detail),
-        DiagramRenderReason.TextOnly => L.T("Win_Diagram_RenderTextOnlyNote", "소스만 표시 — 외부 접속 없음"),
+        DiagramRenderReason.BundleMissing => L.F("Win_Diagram_BundleMissing", "앱 내장 렌더 파일을 찾지 못했습니다 ({0}). 소스는 그대로 쓸 수 있습니다.", plan.Detail),
+        DiagramRenderReason.EmptyGraph => _labels.EmptyGraph,
+        DiagramRenderReason.JarNotFound or DiagramRenderReason.JavaNotFound => L.T("Win_Diagram_PlantUmlNoRender", "이미지 렌더 없음 — 로컬 plantuml.jar 를 찾지 못했습니다. 소스를 복사해 쓰세요."),
+        DiagramRenderReason.RenderFailed or DiagramRenderReason.JsRenderFailed => L.F("Win_Diagram_PlantUmlRenderFailed", "렌더 실패: {0}", plan.Detail),
+        DiagramRenderReason.SourceOnlySelected => L.T("Win_Diagram_RenderTextOnlyNote", "소스만 표시 — 외부 접속 없음"),
         DiagramRenderReason.ExternalToolNotConfigured => L.T("Win_Diagram_ExtToolNotConfigured", "외부 도구가 지정되지 않았습니다 — 옵션 > 외부 도구에서 plantuml.jar 경로를 지정하세요. 소스는 그대로 쓸 수 있습니다.")
             + (string.IsNullOrWhiteSpace(plan.Detail) ? string.Empty : "  |  " + plan.Detail),
-        DiagramRenderReason.ExternalToolJarMissing => L.F("Win_Diagram_ExtToolMissing", "지정한 외부 도구 파일이 없습니다: {0}", plan.Detail),
-        DiagramRenderReason.ExternalToolNotAcknowledged => L.T("Win_Diagram_ExtToolNotAcked", "외부 라이브러리 사용 고지에 동의하지 않아 실행하지 않았습니다 — 옵션 > 외부 도구"),
+        DiagramRenderReason.ExternalToolMissing => L.F("Win_Diagram_ExtToolMissing", "지정한 외부 도구 파일이 없습니다: {0}", plan.Detail),
+        DiagramRenderReason.LicenseNotAcknowledged => L.T("Win_Diagram_ExtToolNotAcked", "외부 라이브러리 사용 고지에 동의하지 않아 실행하지 않았습니다 — 옵션 > 외부 도구"),
         _ => L.T("Win_Diagram_RenderUnknown", "렌더 상태를 판정하지 못했습니다"),
     };
 
@@ -892,7 +892,7 @@ public partial class DiagramWindow : Window
     {
         var mode = SelectedRenderMode();
         // Text-only mode has nothing to draw, so an edit only updates the source.
-        if (mode == DiagramRenderMode.TextOnly) return;
+        if (mode == DiagramRenderMode.SourceOnly) return;
 
         // The jar runs outside the shell, so every edit means a full render through plantuml.jar.
         if (mode == DiagramRenderMode.LocalJar)
@@ -1224,7 +1224,7 @@ public partial class DiagramWindow : Window
         }
 
         SetMiniSpecButtons(true);
-        var html = BuildMiniSpecDocument(MiniSpecRenderMode.Preview, null);
+        var html = BuildMiniSpecDocument(MiniSpecRenderMode.Interactive, null);
         // The preview is written to disk and loaded by URL, not with NavigateToString, so it
         // resolves through the minispec.local mapping.
         var path = MiniSpecPaths.PreviewPath(_current.Context.Object.Name);
@@ -1246,7 +1246,7 @@ public partial class DiagramWindow : Window
     private async Task UpdateShrinkStatusAsync(int figCount, string path)
     {
         // 원본 크기 모드에서는 줄어드는 그림을 세지 않는다.
-        if (_figScale == MiniSpecFigureScale.Original) return;
+        if (_figScale == MiniSpecFigureScale.FitToPage) return;
         try
         {
             if (MiniSpecWebView.CoreWebView2 == null) return;
@@ -1282,15 +1282,24 @@ public partial class DiagramWindow : Window
     {
         var kinds = new List<DiagramKind>();
         // The DFD checkbox covers both DFD levels.
-        if (FigDfd.IsChecked == true) { kinds.Add(DiagramKind.Level0Dfd); kinds.Add(DiagramKind.Level1Dfd); }
-        if (FigActivity.IsChecked == true) kinds.Add(DiagramKind.ActivityDiagram);
+        if (FigDfd.IsChecked == true) { kinds.Add(DiagramKind.DfdContext); kinds.Add(DiagramKind.DfdLevel1); }
+        if (FigActivity.IsChecked == true) kinds.Add(DiagramKind.Activity);
         if (FigSwimlane.IsChecked == true) kinds.Add(DiagramKind.Swimlane);
         if (FigCallGraph.IsChecked == true) kinds.Add(DiagramKind.CallGraph);
-        if (FigSequence.IsChecked == true) kinds.Add(DiagramKind.SequenceDiagram);
+        if (FigSequence.IsChecked == true) kinds.Add(DiagramKind.Sequence);
         if (FigErd.IsChecked == true) kinds.Add(DiagramKind.Erd);
-        kinds.Add(DiagramKind.TableInOut);   // 표는 체크와 상관없이 항상 싣는다
+        kinds.Add(DiagramKind.TableIo);   // 표는 체크와 상관없이 항상 싣는다
         return kinds;
     }
+
+    /// <summary>미니 스펙 문서에 그림이 실리는 순서(3.1 DFD … 6.4 상태도) — 미리보기에서 거둔 그림 목록도 이 순서다.</summary>
+    private static IReadOnlyList<DiagramKind> DocumentFigureOrder() =>
+    [
+        DiagramKind.DfdContext, DiagramKind.DfdLevel1,
+        DiagramKind.Activity, DiagramKind.Swimlane,
+        DiagramKind.CallGraph, DiagramKind.Sequence, DiagramKind.Component,
+        DiagramKind.TableIo, DiagramKind.Erd, DiagramKind.State,
+    ];
 
     private string BuildMiniSpecDocument(MiniSpecRenderMode mode, IReadOnlyList<string>? svgs)
     {
@@ -1372,14 +1381,14 @@ public partial class DiagramWindow : Window
     /// <summary>그림 종류마다 근거가 된 분석 결과의 이름.</summary>
     private string SourceOfText(DiagramKind kind) => kind switch
     {
-        DiagramKind.ActivityDiagram or DiagramKind.Swimlane => "PlSqlCfg / DominatorTree",
+        DiagramKind.Activity or DiagramKind.Swimlane => "PlSqlCfg / DominatorTree",
         DiagramKind.CallGraph => "PlSqlCallGraph",
-        DiagramKind.SequenceDiagram => "ProcedureCalls / PlSqlStatement",
-        DiagramKind.Level0Dfd or DiagramKind.Level1Dfd => "PlSqlObject.Parameters / TableAccesses",
+        DiagramKind.Sequence => "ProcedureCalls / PlSqlStatement",
+        DiagramKind.DfdContext or DiagramKind.DfdLevel1 => "PlSqlObject.Parameters / TableAccesses",
         DiagramKind.Erd => "TableKeyInfo",
-        DiagramKind.TableInOut => "TableInOutGenerator",
-        DiagramKind.IoMap => "ProcedureCall.PackageName",
-        DiagramKind.StateMachine => "TableAccess.SqlFragment",
+        DiagramKind.TableIo => "TableInOutGenerator",
+        DiagramKind.Component => "ProcedureCall.PackageName",
+        DiagramKind.State => "TableAccess.SqlFragment",
         DiagramKind.ColumnIo => "ColumnIoAnalyzer / PlSqlStatementReader",
         _ => _labels.LabelSourceOf,
     };
@@ -1393,10 +1402,10 @@ public partial class DiagramWindow : Window
         if (w <= PageContentWidthPx && h <= PageContentHeightPx) return existing;
         // This is the same arithmetic as FigureSizeNotes, and both must be kept in step so the
         // in-document note and the size table agree. Fit to width mode adds no note.
-        var add = _figScale == MiniSpecFigureScale.ShrinkToFit
+        var add = _figScale == MiniSpecFigureScale.NaturalOnScreen
             ? L.F("MiniSpec_Shrink_InDoc", "이 그림은 종이에 맞추려고 원본의 {0}% 로 줄였습니다. 화면에서는 원본 크기로 보입니다.",
                 (int)Math.Round(Math.Min(PageContentWidthPx / w, PageContentHeightPx / h) * 100))
-            : _figScale == MiniSpecFigureScale.Cut
+            : _figScale == MiniSpecFigureScale.NaturalAlways
                 ? L.F("MiniSpec_Cut_InDoc", "이 그림은 종이보다 커서 오른쪽 {0}% 가 인쇄되지 않았습니다. 전체 그림은 화면이나 HTML 파일에서 보세요.",
                     (int)Math.Round(Math.Max(0d, 1 - PageContentWidthPx / w) * 100))
                 : null;
@@ -1406,8 +1415,8 @@ public partial class DiagramWindow : Window
 
     private string SeverityName(DiagramTuningRow row) => row.Source.Hint.Severity switch
     {
-        MelraFen.Core.Optimization.HintSeverity.High => _labels.SeverityHigh,
-        MelraFen.Core.Optimization.HintSeverity.Medium => _labels.SeverityMid,
+        MelraFen.Core.Optimization.HintSeverity.Critical => _labels.SeverityHigh,
+        MelraFen.Core.Optimization.HintSeverity.Warning => _labels.SeverityMid,
         _ => _labels.SeverityLow,
     };
 
@@ -1423,7 +1432,7 @@ public partial class DiagramWindow : Window
         // else becomes Original, so the XAML item order must match the enum order.
         // RestoreMiniSpecPreferences relies on the same mapping when it writes (int)_figScale back
         // into SelectedIndex.
-        _figScale = index is >= 1 and <= 3 ? (MiniSpecFigureScale)index : MiniSpecFigureScale.Original;
+        _figScale = index is >= 1 and <= 3 ? (MiniSpecFigureScale)index : MiniSpecFigureScale.FitToPage;
         MiniSpecSettings.Save(_figScale, _fontScale, ChkIncludeSource?.IsChecked == true);
         if (_current?.Context != null) RenderMiniSpecAsync(_current.MiniSpecHtml);
     }
@@ -1433,7 +1442,7 @@ public partial class DiagramWindow : Window
         if (!IsLoaded) return;
         _fontScale = FontS.IsChecked == true ? MiniSpecFontScale.Small
             : FontL.IsChecked == true ? MiniSpecFontScale.Large
-            : MiniSpecFontScale.Medium;
+            : MiniSpecFontScale.Normal;
         MiniSpecSettings.Save(_figScale, _fontScale, ChkIncludeSource?.IsChecked == true);
         if (_current?.Context != null) RenderMiniSpecAsync(_current.MiniSpecHtml);
     }
@@ -1451,7 +1460,7 @@ public partial class DiagramWindow : Window
         (_figScale, _fontScale, bool source) = MiniSpecSettings.Load();
         if (ChkIncludeSource != null) ChkIncludeSource.IsChecked = source;
         if (MiniSpecFigSize != null) MiniSpecFigSize.SelectedIndex = (int)_figScale;
-        if (FontS != null) { FontS.IsChecked = _fontScale == MiniSpecFontScale.Small; FontM.IsChecked = _fontScale == MiniSpecFontScale.Medium; FontL.IsChecked = _fontScale == MiniSpecFontScale.Large; }
+        if (FontS != null) { FontS.IsChecked = _fontScale == MiniSpecFontScale.Small; FontM.IsChecked = _fontScale == MiniSpecFontScale.Normal; FontL.IsChecked = _fontScale == MiniSpecFontScale.Large; }
     }
 
     /// <summary>그림마다 그려진 크기를 종이와 비교해, 종이에 안 맞는 그림의 목록을 만든다.</summary>
@@ -1477,7 +1486,7 @@ public partial class DiagramWindow : Window
             // In Cut mode the percentage is the share of width that falls off the right edge. For
             // a 1000 px wide figure that is 1 − 673/1000, about 33%. Only width is considered, so
             // a figure that overflows only in height reports 0%.
-            int pct = _figScale == MiniSpecFigureScale.Cut
+            int pct = _figScale == MiniSpecFigureScale.NaturalAlways
                 ? (int)Math.Round(Math.Max(0, (1 - PageContentWidthPx / w)) * 100)
                 : (int)Math.Round(fitRatio * 100);
             result.Add(new MiniSpecFigureSizeNote($"{number}. {fig.Title}", (int)Math.Round(w), (int)Math.Round(h), pct, why));
@@ -1525,7 +1534,7 @@ public partial class DiagramWindow : Window
     internal async Task<long> ExportMiniSpecHtmlAsync(string path)
     {
         var svgs = await HarvestFigureSvgsAsync();
-        var html = BuildMiniSpecDocument(MiniSpecRenderMode.AllInOneHtml, svgs);
+        var html = BuildMiniSpecDocument(MiniSpecRenderMode.Export, svgs);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         await File.WriteAllTextAsync(path, html, new UTF8Encoding(false));
         return new FileInfo(path).Length;
@@ -1534,7 +1543,7 @@ public partial class DiagramWindow : Window
     internal async Task<long> ExportMiniSpecPdfAsync(string pdfPath)
     {
         var svgs = await HarvestFigureSvgsAsync();
-        var html = BuildMiniSpecDocument(MiniSpecRenderMode.AllInOneHtml, svgs);
+        var html = BuildMiniSpecDocument(MiniSpecRenderMode.Export, svgs);
         MiniSpecPaths.EnsureFolder();
         // The "pdfsrc_" file name is the same one the failure message shows, so the user can open
         // the HTML left behind.
@@ -1569,7 +1578,7 @@ public partial class DiagramWindow : Window
     private async Task<bool> ConfirmFigureScaleAsync()
     {
         // In Original mode nothing is fitted to the paper, so there is nothing to ask about.
-        if (_figScale == MiniSpecFigureScale.Original) return true;
+        if (_figScale == MiniSpecFigureScale.FitToPage) return true;
         // 화면에 그려진 그림 치수를 읽어 종이와 견준다.
         var svgs = await HarvestFigureSvgsAsync();
         // If harvesting fails, the export goes ahead without asking instead of being blocked.
@@ -1593,7 +1602,7 @@ public partial class DiagramWindow : Window
         // Switch toggles between Cut and ShrinkToFit. The caller owns restoring the previous
         // value.
         if (choice == MiniSpecFigureChoice.Switch)
-            _figScale = _figScale == MiniSpecFigureScale.Cut ? MiniSpecFigureScale.ShrinkToFit : MiniSpecFigureScale.Cut;
+            _figScale = _figScale == MiniSpecFigureScale.NaturalAlways ? MiniSpecFigureScale.NaturalOnScreen : MiniSpecFigureScale.NaturalAlways;
         return true;
     }
 
@@ -1617,7 +1626,7 @@ public partial class DiagramWindow : Window
         {
             // The cut count is taken while _figScale is still the possibly switched value, before
             // the finally block restores it.
-            int cut = _figScale == MiniSpecFigureScale.Cut ? FigureSizeNotes(await ExportFiguresForNoticeAsync()).Count : 0;
+            int cut = _figScale == MiniSpecFigureScale.NaturalAlways ? FigureSizeNotes(await ExportFiguresForNoticeAsync()).Count : 0;
             var bytes = await ExportMiniSpecPdfAsync(dlg.FileName);
             MiniSpecStatusText.Text = L.F("MiniSpec_PdfSaved", "PDF 를 저장했습니다: {0} ({1:N0} 바이트)", dlg.FileName, bytes)
                 + "  " + (cut > 0 ? L.F("MiniSpec_SaveDone_Cut", "PDF 저장 완료 — 그림 {0}장 중 {1}장이 잘렸습니다", SelectedFigureKinds().Count, cut) : L.T("MiniSpec_SaveDone_NoCut", "PDF 저장 완료 — 잘린 그림 없음"));
