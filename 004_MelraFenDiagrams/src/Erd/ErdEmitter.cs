@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using MelraFen.Core.Lineage;
 
 namespace MelraFen.Diagrams.Erd;
 

@@ -158,7 +158,7 @@ public sealed class ErdGenerator
             inferred = t.InferredPkCandidates.Count > 0;
         }
         // Code-inferred keys count as guessed even when PkColumns is filled.
-        if (t.Source == KeySource.CodeInferred) inferred = true;
+        if (t.Source == KeySource.Inferred) inferred = true;
         fk.AddRange(t.FkColumns.Select(f => f.Column));
     }
 

@@ -1,3 +1,2 @@
-using MelraFen.Core.Lineage;
 
 namespace MelraFen.Diagrams.Erd;

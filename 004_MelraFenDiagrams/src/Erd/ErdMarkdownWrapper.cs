@@ -1,3 +1,2 @@
-using MelraFen.Diagrams.Pipeline;
 
 namespace MelraFen.Diagrams.Erd;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using MelraFen.Core.Dictionary;
 using MelraFen.Core.ObjectParser;
-using MelraFen.Core.Topology;
 
 namespace MelraFen.Diagrams.Erd;
 

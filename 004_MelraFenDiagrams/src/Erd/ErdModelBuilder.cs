@@ -408,11 +408,11 @@ public sealed class ErdModelBuilder
         // A sorted set removes a table found both in and out under Both, and yields neighbours in
         // key order.
         var result = new SortedSet<Key>();
-        if (direction is ErdExpandDirection.Out or ErdExpandDirection.Both)
+        if (direction is ErdExpandDirection.Outgoing or ErdExpandDirection.Both)
         {
             if (outgoing.TryGetValue(node, out var o)) foreach (var key in o) result.Add(key);
         }
-        if (direction is ErdExpandDirection.In or ErdExpandDirection.Both)
+        if (direction is ErdExpandDirection.Incoming or ErdExpandDirection.Both)
         {
             if (incoming.TryGetValue(node, out var i)) foreach (var key in i) result.Add(key);
         }
@@ -455,22 +455,20 @@ public sealed class ErdModelBuilder
         }
         else
         {
-            trust = ErdKeyTrust.None;
+            trust = ErdKeyTrust.Unknown;
         }
 
         return new ErdAttribute(
             Name: name,
-            DataType: DataTypeText(column),
+            DataTypeText: DataTypeText(column),
             Nullable: column.IsNullable,
-            IsPk: isPk,
-            IsFk: isFk,
-            Unique: unique,
-            UniqueName: null,
+            IsPrimaryKey: isPk,
+            IsForeignKey: isFk,
+            IsUnique: unique,
+            Comment: null,
             KeyTrust: trust,
-            PkPosition: isPk ? position + 1 : null,
-            DefaultValue: string.IsNullOrWhiteSpace(column.DefaultValue) ? null : column.DefaultValue,
-            Virtual: null,
-            Hidden: null,
+            PrimaryKeyPosition: isPk ? position + 1 : null,
+            DefaultText: string.IsNullOrWhiteSpace(column.DefaultValue) ? null : column.DefaultValue,
             CharLength: column.CharLength);
     }
 
@@ -546,8 +544,8 @@ public sealed class ErdModelBuilder
             To: new ErdRef(parent.Owner, parent.Table, parentColumns),
             Cardinality: cardinality,
             DeleteRule: MapDeleteRule(fk.DeleteRule),
-            SelfReference: fk.IsSelfReference,
-            CrossSchema: fk.IsCrossSchema == true,
+            IsSelfReference: fk.IsSelfReference,
+            CrossesSchema: fk.IsCrossSchema == true,
             Trust: ErdRelationTrust.Constraint,
             Enabled: MapEnabled(fk.State));
     }
@@ -628,7 +626,7 @@ public sealed class ErdModelBuilder
     private static bool? MapEnabled(FkConstraintState state) => state switch
     {
         FkConstraintState.Enabled => true,
-        FkConstraintState.Novalidate => true,
+        FkConstraintState.EnabledNotValidated => true,
         FkConstraintState.Disabled => false,
         _ => null,
     };

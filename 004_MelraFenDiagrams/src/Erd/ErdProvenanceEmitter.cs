@@ -1,4 +1,3 @@
 using System.Collections.Immutable;
-using MelraFen.Core.Lineage;
 
 namespace MelraFen.Diagrams.Erd;

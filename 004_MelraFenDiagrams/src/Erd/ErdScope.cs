@@ -3,16 +3,6 @@ using MelraFen.Abstractions;
 namespace MelraFen.Diagrams.Erd;
 
 /// <summary>
-/// How edges are followed when expanding the seed set.
-/// </summary>
-public enum ErdExpandDirection
-{
-    Both,
-    ParentsOnly,
-    ChildrenOnly
-}
-
-/// <summary>
 /// Constrains the graph ERD renders.
 /// </summary>
 /// <param name="Seeds">Tables, possibly schema-qualified.</param>

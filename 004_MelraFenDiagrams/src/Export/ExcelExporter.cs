@@ -24,8 +24,8 @@ public class ExcelExporter
         // within it.
         foreach (var t in obj.TableAccesses.OrderBy(t => t.AccessType).ThenBy(t => t.TableName))
         {
-            // Every access type other than Read is labelled OUT.
-            bool isRead = t.AccessType == TableAccessType.Read;
+            // Every access type other than Select is labelled OUT.
+            bool isRead = t.AccessType == TableAccessType.Select;
             ws.Cell(row, 1).Value = isRead ? "IN (읽기)" : "OUT (쓰기)";
             ws.Cell(row, 2).Value = t.TableName;
             ws.Cell(row, 3).Value = t.AccessType.ToString().ToUpper();

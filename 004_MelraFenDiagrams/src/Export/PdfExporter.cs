@@ -9,6 +9,9 @@ namespace MelraFen.Diagrams.Export;
 /// </summary>
 public class PdfExporter
 {
+    // PDFsharp finds no font unless told where fonts come from; this runs before the fonts below are made.
+    static readonly bool _fontsReady = MelraFen.Diagrams.Report.PdfFontResolver.EnsureInstalled();
+
     /// <summary>
     /// The fonts name a Korean system font because the headings and labels contain Hangul; a font
     /// without those glyphs would draw them as blanks.

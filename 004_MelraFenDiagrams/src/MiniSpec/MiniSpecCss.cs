@@ -1,4 +1,3 @@
-using MelraFen.Diagrams.Common;
 
 namespace MelraFen.Diagrams.MiniSpec;
 

@@ -21,7 +21,7 @@ public sealed class MiniSpecDocumentInput
     /// </summary>
     public IReadOnlyList<MiniSpecFigure> Figures { get; init; } = Array.Empty<MiniSpecFigure>();
     public IReadOnlyList<MiniSpecTuningRow> Tuning { get; init; } = Array.Empty<MiniSpecTuningRow>();
-    public IReadOnlyList<(string TableName, int BlockingDepth, string FirstRelocation, string DriverHint)> Statements { get; init; } = Array.Empty<(string, int, string, string)>();
+    public IReadOnlyList<(string Member, int Line, string Operation, string Text)> Statements { get; init; } = Array.Empty<(string, int, string, string)>();
     public IReadOnlyList<string> BalanceMismatches { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> CfgIncompleteReasons { get; init; } = Array.Empty<string>();
     /// <summary>분석불가 항목.</summary>

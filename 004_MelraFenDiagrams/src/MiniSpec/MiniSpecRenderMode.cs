@@ -3,8 +3,8 @@ namespace MelraFen.Diagrams.MiniSpec;
 public enum MiniSpecRenderMode
 {
     /// <summary>
-    /// Screen is the zero value, so an unset render mode means Screen.
+    /// Interactive (the screen) is the zero value, so an unset render mode means the screen.
     /// </summary>
-    Screen,
+    Interactive,
     Export
 }

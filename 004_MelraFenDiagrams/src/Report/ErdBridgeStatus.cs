@@ -11,11 +11,3 @@ public enum ErdBridgeStatus
     UnknownKind,
     NotInModel
 }
-
-public enum ErdWaitOutcome
-{
-    Ready,
-    Failed,
-    TimedOut,
-    Stopped
-}

@@ -1,4 +1,3 @@
-using MelraFen.Core.Enums;
 using MelraFen.Core.Models;
 
 namespace MelraFen.Diagrams.Report;

@@ -311,10 +311,10 @@ public static class SpecHtmlRenderer
             else
             {
                 Cell(sb, VerdictText(row.Verdict));
-                // A Capped verdict means the grade is a lower bound, so " 이상" is appended. For
+                // A GradedLowerBound verdict means the grade is a lower bound, so " 이상" is appended. For
                 // example, 12 becomes "12 이상". A missing grade prints an empty cell.
                 Cell(sb, row.Grade is { } g
-                    ? (row.Verdict == ComplexityVerdictKind.Capped
+                    ? (row.Verdict == ComplexityVerdictKind.GradedLowerBound
                         ? g.ToString(CultureInfo.InvariantCulture) + " 이상"
                         : g.ToString(CultureInfo.InvariantCulture))
                     : string.Empty);
@@ -409,10 +409,10 @@ public static class SpecHtmlRenderer
     public static string VerdictText(Core.Analysis.Complexity.ComplexityVerdictKind verdict)
         => verdict switch
         {
-            ComplexityVerdictKind.Ok => "정상",
-            ComplexityVerdictKind.Capped => "하한≥",
+            ComplexityVerdictKind.Graded => "정상",
+            ComplexityVerdictKind.GradedLowerBound => "하한≥",
             ComplexityVerdictKind.Undetermined => "미판정",
-            ComplexityVerdictKind.Unanalyzable => "분석불가",
+            ComplexityVerdictKind.NotAnalyzable => "분석불가",
             _ => "모름",
         };
 
