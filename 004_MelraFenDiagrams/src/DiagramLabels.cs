@@ -18,7 +18,7 @@ namespace MelraFen.Diagrams
             {
                 MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoUnknownKind.SelectStar             => ColIoUnknownSelectStar,
                 MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoUnknownKind.DynamicSql             => ColIoUnknownDynamicSql,
-                MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoUnknownKind.InsertWithoutColumnList => ColIoUnknownInsertNoColumnList,
+                MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoUnknownKind.InsertNoColumnList      => ColIoUnknownInsertNoColumnList,
                 MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoUnknownKind.RecordInsert           => ColIoUnknownRecordInsert,
                 MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoUnknownKind.CteNotSupported        => ColIoUnknownCteNotSupported,
                 MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoUnknownKind.SubqueryOpaque         => ColIoUnknownSubqueryOpaque,

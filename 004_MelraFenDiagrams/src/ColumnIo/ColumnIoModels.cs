@@ -22,7 +22,7 @@ public sealed class ColumnIoColumnRow
     public List<string> Members { get; } = new();
 
     /// <summary>
-    /// Lower sorts first: OUT columns, then join, then filter, then decision roles, then the rest.
+    /// Lower sorts first: OUT columns, then join, then filter, then the rest.
     /// Ties are broken by column name in the generator.
     /// </summary>
     public int SortWeight
@@ -30,9 +30,8 @@ public sealed class ColumnIoColumnRow
         get
         {
             if (Out) return 0;
-            if (Roles.Contains(ColumnIoRole.JoinCondition)) return 1;
-            if (Roles.Contains(ColumnIoRole.FilterCondition)) return 2;
-            if (Roles.Contains(ColumnIoRole.SelectionDecision) || Roles.Contains(ColumnIoRole.OperationalDecision)) return 3;
+            if (Roles.Contains(ColumnIoRole.Join)) return 1;
+            if (Roles.Contains(ColumnIoRole.Filter)) return 2;
             return 4;
         }
     }

@@ -91,7 +91,7 @@ public sealed class ColumnIoTableModel
 
             // In and Out accumulate across accesses, so a column both read and written ends up
             // with both flags set.
-            if (a.Direction == ColumnIoDirection.Read) row.In = true; else row.Out = true;
+            if (a.Direction == ColumnIoDirection.In) row.In = true; else row.Out = true;
             if (!row.Roles.Contains(a.Role)) row.Roles.Add(a.Role);
             // Line 0 or below is treated as no line and is not recorded.
             if (a.Line > 0 && !row.Lines.Contains(a.Line)) row.Lines.Add(a.Line);

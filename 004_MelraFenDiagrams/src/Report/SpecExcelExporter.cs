@@ -175,7 +175,7 @@ public sealed class SpecExcelExporter : ISpecExporter
             ws.Cell(row, 2).Value = t.Name.Name;
 
             // 읽은 코멘트는 그대로 잇고, 읽지 못했으면(권한 없음/안 읽음/못 읽음) 그 상태를 말로 적어요.
-            var commentInline = t.TableComment.State == SpecSectionState.Available
+            var commentInline = t.TableComment.State == SpecSectionState.Ok
                 ? string.Join(" ", t.TableComment.Values)
                 : Word(t.TableComment.State);
             ws.Cell(row, 3).Value = Cut(commentInline, "테이블목록", $"{t.Name} 코멘트", omissions);
@@ -183,7 +183,7 @@ public sealed class SpecExcelExporter : ISpecExporter
             // A section that could not be read shows its state word in place of a count, so it is
             // never shown as 0.
             ws.Cell(row, 4).Value = CountOrWord(t.Columns);
-            ws.Cell(row, 5).Value = t.PrimaryKeyColumns.State == SpecSectionState.Available
+            ws.Cell(row, 5).Value = t.PrimaryKeyColumns.State == SpecSectionState.Ok
                 ? string.Join(", ", t.PrimaryKeyColumns.Values)
                 : Word(t.PrimaryKeyColumns.State);
             ws.Cell(row, 6).Value = CountOrWord(t.OutgoingForeignKeys);
@@ -210,7 +210,7 @@ public sealed class SpecExcelExporter : ISpecExporter
             progress?.Report(new SpecExportProgress(n, tables.Count, t.Name.ToString()));
 
             // 컬럼을 읽지 못한 테이블은 행 하나에 그 상태와 사유를 적어요 — 테이블이 시트에서 조용히 사라지지 않게요.
-            if (t.Columns.State != SpecSectionState.Available)
+            if (t.Columns.State != SpecSectionState.Ok)
             {
                 ws.Cell(row, 1).Value = t.Name.ToString();
                 ws.Cell(row, 3).Value = Word(t.Columns.State);
@@ -257,7 +257,7 @@ public sealed class SpecExcelExporter : ISpecExporter
             ct.ThrowIfCancellationRequested();
 
             // 읽지 못한 경우는 행 하나로 적어요 — 인덱스가 0개라는 「사실」로 바꾸지 않아요.
-            if (t.Indexes.State != SpecSectionState.Available)
+            if (t.Indexes.State != SpecSectionState.Ok)
             {
                 ws.Cell(row, 1).Value = t.Name.ToString();
                 ws.Cell(row, 2).Value = Word(t.Indexes.State);
@@ -306,7 +306,7 @@ public sealed class SpecExcelExporter : ISpecExporter
     private static int WriteFkSection(IXLWorksheet ws, int row, TableSpec table, string direction,
                                       SpecSection<ForeignKeyInfo> section)
     {
-        if (section.State != SpecSectionState.Available)
+        if (section.State != SpecSectionState.Ok)
         {
             ws.Cell(row, 1).Value = direction;
             ws.Cell(row, 2).Value = Word(section.State);
@@ -567,7 +567,7 @@ public sealed class SpecExcelExporter : ISpecExporter
 
     private static string CountOrWord<T>(SpecSection<T> section)
     {
-        if (section.State != SpecSectionState.Available)
+        if (section.State != SpecSectionState.Ok)
         {
             return Word(section.State);
         }

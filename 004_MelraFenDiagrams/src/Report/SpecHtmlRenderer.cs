@@ -727,7 +727,7 @@ public static class SpecHtmlRenderer
         sb.Append("<div class=\"sec\"><h3>").Append(Esc(title));
         // The count appears only for collected sections. A collected section with zero values
         // still returns true and shows "(0)" with an empty table body.
-        if (state == SpecSectionState.Collected)
+        if (state == SpecSectionState.Ok)
         {
             sb.Append(" (").Append(count).Append(')');
         }
@@ -738,12 +738,12 @@ public static class SpecHtmlRenderer
         }
 
         sb.Append("</h3>");
-        if (state == SpecSectionState.Collected)
+        if (state == SpecSectionState.Ok)
         {
             return true;
         }
 
-        // For any state other than Collected, the state text explains why there is no content. The
+        // For any state other than Ok, the state text explains why there is no content. The
         // optional reason follows it in the same paragraph.
         sb.Append("<p class=\"state\">").Append(Esc(StateText(state, t)));
         if (!string.IsNullOrWhiteSpace(reason))

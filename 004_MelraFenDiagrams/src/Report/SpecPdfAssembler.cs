@@ -87,8 +87,9 @@ public static class SpecPdfAssembler
                 }
             }
 
+            var pageCount = output.PageCount;
             output.Save(filePath);
-            return new SpecPdfAssembly(output.PageCount, tocPages, toc, tocLines, fontFile ?? string.Empty,
+            return new SpecPdfAssembly(pageCount, tocPages, toc, tocLines, fontFile ?? string.Empty,
                 new FileInfo(filePath).Length, omissions);
         }
         finally
