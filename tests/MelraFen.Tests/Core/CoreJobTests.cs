@@ -1,7 +1,11 @@
+using MelraFen.Core.Input;
 using MelraFen.Core.Optimization;
+using MelraFen.Core.RelationalAlgebra;
 using MelraFen.Core.Services;
 using MelraFen.Core.SqlAnalysis;
 using MelraFen.Core.SqlBuilder;
+using MelraFen.Core.TestData;
+using ColumnInfo = MelraFen.Core.Models.ColumnInfo;
 
 namespace MelraFen.Tests.Core;
 
@@ -90,5 +94,104 @@ public class CoreJobTests
         {
             if (Directory.Exists(root)) Directory.Delete(root, true);
         }
+    }
+
+    [Fact]
+    public void Relational_algebra_joins_a_filtered_product_and_leaves_a_minimal_query_alone()
+    {
+        var joined = RaMinimalAnalyzer.Analyze("SELECT e.name FROM emp e, dept d WHERE e.dept_id = d.id");
+
+        Assert.Equal(RaStatus.Minimized, joined.Status);
+        Assert.Contains(joined.AppliedRules, r => r.Id == "N6");
+        Assert.Contains("JOIN", joined.MinimalSql, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(RaStatus.AlreadyMinimal, RaMinimalAnalyzer.Analyze("SELECT name FROM emp WHERE id = 1").Status);
+    }
+
+    [Fact]
+    public void Key_mapping_applies_overrides_reports_bad_ones_and_finds_clashes()
+    {
+        var result = ShortcutMap.BuildEffective(ShortcutCommandCatalog.All, new Dictionary<string, string>
+        {
+            ["Run.Execute"] = "shift+ctrl+f",   // same chord as Edit.Format
+            ["Edit.Upper"] = "Ctrl+K",
+            ["Edit.Lower"] = "Ctrl+K, L",       // starts with Edit.Upper's chord
+            ["File.Open"] = "Ctrl+",            // unparsable: keeps its default
+            ["No.Such"] = "F12",                // unknown command
+            ["Fav.Add"] = "",                   // unbinds
+        });
+
+        Assert.Equal(["File.Open", "No.Such"], result.Ignored.Select(i => i.CommandId).Order());
+        Assert.Equal("Ctrl+O", KeyGestureParser.Format(result.Effective["File.Open"]));
+        Assert.False(result.Effective.ContainsKey("Fav.Add"));
+
+        var conflicts = ShortcutConflictChecker.Find(result.Effective);
+        Assert.Equal(2, conflicts.Count);
+        Assert.Contains(conflicts, c => c.Kind == ShortcutConflictKind.Duplicate && c.Gesture == "Ctrl+Shift+F"
+            && new[] { c.CommandIdA, c.CommandIdB }.Order().SequenceEqual(["Edit.Format", "Run.Execute"]));
+        Assert.Contains(conflicts, c => c.Kind == ShortcutConflictKind.ChordPrefix
+            && c.CommandIdA == "Edit.Upper" && c.CommandIdB == "Edit.Lower");
+    }
+
+    [Fact]
+    public async Task Canvas_to_ddl_writes_create_and_foreign_key_scripts_and_refuses_unsafe_types()
+    {
+        var svc = new CanvasToDDLService();
+        var result = await svc.ParseAndGenerateAsync("hr", """
+            [ { "name": "DEPT", "columns": [ { "name": "ID", "dataType": "NUMBER(10)", "primaryKey": true, "nullable": false } ] },
+              { "name": "EMP", "columns": [ { "name": "ID", "dataType": "NUMBER", "primaryKey": true, "nullable": false },
+                                            { "name": "DEPT_ID", "dataType": "NUMBER(10)", "default": "0" } ],
+                "foreignKeys": [ { "constraintName": "FK_EMP_DEPT", "column": "DEPT_ID", "refTable": "DEPT", "refColumn": "ID" } ] } ]
+            """);
+
+        Assert.Equal(3, result.CreateStatements.Count);
+        Assert.StartsWith("CREATE TABLE \"HR\".\"DEPT\"", result.CreateStatements[0]);
+        Assert.Contains("CONSTRAINT \"PK_EMP\" PRIMARY KEY (\"ID\")", result.CreateStatements[1]);
+        Assert.Contains("\"DEPT_ID\" NUMBER(10) DEFAULT 0 NULL", result.CreateStatements[1]);
+        Assert.Contains("FOREIGN KEY (\"DEPT_ID\") REFERENCES \"HR\".\"DEPT\" (\"ID\");", result.CreateStatements[2]);
+        await Assert.ThrowsAsync<ArgumentException>(() => svc.ParseAndGenerateAsync("hr",
+            """[ { "name": "T", "columns": [ { "name": "C", "dataType": "NUMBER); DROP TABLE X; --" } ] } ]"""));
+    }
+
+    [Fact]
+    public void Test_data_writes_one_insert_per_row_without_binary_columns()
+    {
+        var cols = new List<ColumnInfo>
+        {
+            new() { ColumnName = "EMP_ID", DataType = "NUMBER" },
+            new() { ColumnName = "EMAIL", DataType = "VARCHAR2" },
+            new() { ColumnName = "PHOTO", DataType = "BLOB" },
+        };
+
+        var lines = new TestDataGenerator().Generate("HR.EMP", cols, 2).TrimEnd().Split(Environment.NewLine);
+
+        Assert.Equal(4, lines.Length);
+        Assert.StartsWith("INSERT INTO HR.EMP (EMP_ID, EMAIL) VALUES (1, 'user0001@", lines[1]);
+        Assert.Equal("COMMIT;", lines[3]);
+    }
+
+    [Fact]
+    public async Task Sql_translation_explains_each_clause_in_order()
+    {
+        var result = await new SqlTranslatorService().TranslateAsync(
+            "SELECT e.name FROM emp e JOIN dept d ON e.dept_id = d.id WHERE e.sal > 10 ORDER BY e.name");
+
+        Assert.Equal(5, result.Steps.Count);
+        Assert.Contains("e.name", result.Steps[0]);
+        Assert.Contains("emp e", result.Steps[1]);
+        Assert.Contains("dept", result.Steps[2]);
+        Assert.Contains("e.sal > 10", result.Steps[3]);
+        Assert.StartsWith("ORDER BY", result.Steps[4]);
+        Assert.Empty((await new SqlTranslatorService().TranslateAsync("COMMIT")).Steps);
+    }
+
+    [Fact]
+    public async Task Code_audit_flags_a_delete_without_where_and_passes_a_clean_query()
+    {
+        var svc = new AICodeAuditService();
+        var findings = (await svc.AuditAsync("delete from emp")).Findings;
+
+        Assert.Equal(AuditSeverity.Critical, findings[0].Severity);
+        Assert.Equal(["보안-C001", "스타일-I001", "스타일-I002"], findings.Select(f => f.Category));
+        Assert.Empty((await svc.AuditAsync("SELECT id FROM emp WHERE id = :id;")).Findings);
     }
 }
