@@ -212,7 +212,7 @@ public sealed class MsSqlForeignKeyReader : IForeignKeyReader
     public static FkConstraintState ParseState(bool? disabled, bool? notTrusted)
     {
         // SQL Server also marks a disabled key as not trusted. Checking notTrusted first would
-        // report every disabled key as NotValidated.
+        // report every disabled key as EnabledNotValidated.
         if (disabled == true)
         {
             return FkConstraintState.Disabled;
@@ -220,7 +220,7 @@ public sealed class MsSqlForeignKeyReader : IForeignKeyReader
 
         if (notTrusted == true)
         {
-            return FkConstraintState.NotValidated;
+            return FkConstraintState.EnabledNotValidated;
         }
 
         // Unknown only when both flags are missing; one missing and the other false gives Enabled.

@@ -85,7 +85,7 @@ public sealed class MsSqlObjectCatalogReader : IObjectCatalogReader
         var read = await _session.ExecuteAsync(SchemasSql, NoParameters(), ct).ConfigureAwait(false);
         if (read.TryGetValue(out var table))
         {
-            path = SchemaReadPath.Catalog;
+            path = SchemaReadPath.Modern;
             var names = table.Rows.Cast<DataRow>()
                 .Select(r => Text(r, "SCHEMA_NAME"))
                 .Where(n => !string.IsNullOrEmpty(n));
@@ -97,7 +97,7 @@ public sealed class MsSqlObjectCatalogReader : IObjectCatalogReader
         {
             // A failure keeps the Failure and MissingFeature values from the read, so the caller
             // can tell the reason apart from an empty catalog.
-            path = SchemaReadPath.None;
+            path = SchemaReadPath.Unknown;
             schemas = QueryOutcome<IReadOnlyList<SchemaEntry>>.Failed(read.Failure, read.MissingFeature);
         }
 
@@ -206,7 +206,7 @@ public sealed class MsSqlObjectCatalogReader : IObjectCatalogReader
             if (!string.IsNullOrEmpty(name))
                 into.Add(new CatalogObject(
                     new DbObject(new ObjectName(schema, name), DbObjectType.Index, null),
-                    CatalogInfoLevel.Basic));
+                    CatalogInfoLevel.Complete));
         }
         return null;
     }
@@ -267,7 +267,7 @@ public sealed class MsSqlObjectCatalogReader : IObjectCatalogReader
             : null;
 
         return QueryOutcome<ObjectSearchResult>.Ok(
-            new ObjectSearchResult(items, truncated, schemaCount, types, SchemaReadPath.Catalog));
+            new ObjectSearchResult(items, truncated, schemaCount, types, SchemaReadPath.Modern));
     }
 
     /// <summary>
@@ -378,7 +378,7 @@ public sealed class MsSqlObjectCatalogReader : IObjectCatalogReader
         DateTime? modified = null;
         // LAST_MODIFIED is NULL for indexes, so the type test leaves modified as null for them.
         if (row.Table.Columns.Contains("LAST_MODIFIED") && row["LAST_MODIFIED"] is DateTime dt) modified = dt;
-        return new CatalogObject(new DbObject(new ObjectName(schema, name), type.Value, modified), CatalogInfoLevel.Basic);
+        return new CatalogObject(new DbObject(new ObjectName(schema, name), type.Value, modified), CatalogInfoLevel.Complete);
     }
 
     /// <summary>

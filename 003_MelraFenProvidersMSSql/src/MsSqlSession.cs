@@ -235,13 +235,13 @@ public sealed class MsSqlSession : IDbSession
                     + "Oracle 의 DBMS_METADATA.GET_DDL 이나 MySQL 의 SHOW CREATE TABLE 에 해당하는 것이 없어서, "
                     + "sys.columns·sys.indexes·sys.foreign_keys 를 읽어 우리가 조립해야 해요. "
                     + "P2 는 그 조립을 만들지 않았어요 — 빈 문자열을 성공으로 돌려주면 '컬럼이 없는 테이블' 로 보여요.",
-                    identifier: name.ToString());
+                    objectName: name.ToString());
             case DbObjectType.Sequence:
                 return QueryOutcome<string>.Unknown(
                     $"SQL Server 2012+ 에는 시퀀스가 있고 '{name}' 도 sys.sequences 에서 찾을 수 있지만, "
                     + "그 DDL(시작값·증가값·최소·최대·순환·캐시)을 서버가 문장으로 만들어 주지는 않아요. "
                     + "P2 는 그 조립을 만들지 않았어요. ⚠ MySQL 은 시퀀스라는 개념 자체가 없어서 답이 다른 자리예요 — 베끼지 마세요.",
-                    identifier: name.ToString());
+                    objectName: name.ToString());
             case DbObjectType.Synonym:
                 return await SynonymDefinitionAsync(name, ct).ConfigureAwait(false);
             case DbObjectType.DatabaseLink:
@@ -252,19 +252,19 @@ public sealed class MsSqlSession : IDbSession
                     + "(로그인 매핑에는 비밀번호가 들어가서 원리적으로도 못 돌려줘요). "
                     + "목록 조회는 IMetadataRepository 의 일이고 P2 에는 그것이 없어요. "
                     + "⚠ MySQL 은 DB 링크 자체가 없어서 답이 다른 자리예요 — 베끼지 마세요.",
-                    identifier: name.ToString());
-            case DbObjectType.UserDefinedType:
+                    objectName: name.ToString());
+            case DbObjectType.Type:
                 return QueryOutcome<string>.Unknown(
                     $"SQL Server 에는 사용자 정의 타입이 있고 '{name}' 도 sys.types 에서 찾을 수 있지만, "
                     + "테이블 타입이면 컬럼 정의까지 조립해야 해서 서버가 문장 하나로 주지 않아요. "
                     + "P2 는 그 조립을 만들지 않았어요.",
-                    identifier: name.ToString());
+                    objectName: name.ToString());
             case DbObjectType.Index:
                 return QueryOutcome<string>.Unknown(
                     $"인덱스('{name}')는 어느 벤더에도 별도의 '소스' 가 없어요 — 카탈로그에서 조립해야 해요. "
                     + "이 사실을 NotSupported 로 답하지 못하는 이유는 DbFeature 에 대응하는 플래그가 없기 때문이에요 "
                     + "(impl_p1_2 W5 · P2-e 와 같은 자리).",
-                    identifier: name.ToString());
+                    objectName: name.ToString());
             case DbObjectType.Package:
             case DbObjectType.PackageBody:
                 return QueryOutcome<string>.NotSupported(
@@ -306,7 +306,7 @@ public sealed class MsSqlSession : IDbSession
                 $"'{name}' 의 {type} 원문을 받지 못했어요 (OBJECT_DEFINITION 이 NULL 이었어요). "
                 + "SQL Server 는 이 자리에서 오류를 내지 않아요 — 그래서 '그런 객체가 없다' · '권한이 없어 안 보인다' "
                 + "· 'WITH ENCRYPTION 으로 암호화됐다' 를 여기서는 구분할 수 없어요.",
-                identifier: name.ToString())
+                objectName: name.ToString())
             : QueryOutcome<string>.Ok(text);
     }
 
@@ -344,7 +344,7 @@ public sealed class MsSqlSession : IDbSession
             return QueryOutcome<string>.Unknown(
                 $"'{name}' 의 시노님 정의를 찾지 못했어요. "
                 + "sys.synonyms 는 권한이 없으면 오류 대신 0행을 주기 때문에, '없다' 와 '못 본다' 를 여기서는 구분할 수 없어요.",
-                identifier: name.ToString());
+                objectName: name.ToString());
         }
 
         // base_object_name is inserted as stored; SQL Server keeps it already bracketed, e.g.
@@ -364,7 +364,7 @@ public sealed class MsSqlSession : IDbSession
                 rejected = QueryOutcome<string>.Unknown(
                     $"'{part}' 은(는) 식별자로 쓸 수 없는 이름이에요. SQL 에 이어 붙이지 않았어요. "
                     + "⚠ SQL Server 는 대괄호 안에 공백·특수문자를 허용하지만, 이 도구의 정본 관문(SqlIdentifierGuard)은 전 벤더 공통으로 그보다 엄격해요.",
-                    identifier: name.ToString());
+                    objectName: name.ToString());
                 return false;
             }
         }

@@ -27,7 +27,7 @@ namespace MelraFen.Providers.MSSql
         public override char QuoteSuffix => ']';
 
         /// <inheritdoc />
-        public override IdentifierCase DefaultCase => IdentifierCase.Insensitive;
+        public override IdentifierCase DefaultCase => IdentifierCase.Preserve;
 
         /// <inheritdoc />
         protected override int MaxNameParts => 3;

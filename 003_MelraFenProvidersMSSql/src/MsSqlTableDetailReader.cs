@@ -282,11 +282,11 @@ public sealed class MsSqlTableDetailReader : ITableDetailReader
         var tableBytes = NullableNumber(data.Rows[0], "TABLE_BYTES");
         var lobBytes = NullableNumber(data.Rows[0], "LOB_BYTES");
 
-        // SUM over no matching stats rows is NULL, so a null tableBytes is reported as Unavailable
+        // SUM over no matching stats rows is NULL, so a null tableBytes is reported as Unknown
         // rather than zero.
         return QueryOutcome<TableStorageInfo>.Ok(new TableStorageInfo(null,
             tableBytes.HasValue
-                ? TableSpaceAllocation.PartitionOwnedBooked : TableSpaceAllocation.Unavailable,
+                ? TableSpaceAllocation.Allocated : TableSpaceAllocation.Unknown,
             tableBytes, lobBytes));
     }
 

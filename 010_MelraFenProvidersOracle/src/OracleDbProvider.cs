@@ -143,17 +143,12 @@ public sealed class OracleDbProvider : DbProviderBase
             "옛 모델에 대응하는 접속 모드가 없어요."),
     };
 
+    /// <summary>
+    /// Objects and schemas come from the catalog reader; the repository answers Unknown for the
+    /// members no reader covers yet.
+    /// </summary>
     public override IMetadataRepository CreateMetadataRepository(IDbSession session)
-    {
-        throw new NotSupportedException(
-            "Oracle 메타데이터 저장소(IMetadataRepository)는 아직 없어요. " +
-            "지금 카탈로그 SQL 은 ObjectBrowserRepository 와 서비스 67개에 있어요.");
-    }
+        => new ReaderBackedMetadataRepository(new OracleObjectCatalogReader(session));
 
-    public override IErrorTranslator CreateErrorTranslator()
-    {
-        throw new NotSupportedException(
-            "Oracle 오류 번역기(IErrorTranslator)는 아직 없어요. " +
-            "지금 쓰는 것은 Core.Capabilities.Oracle.OracleErrorClassifier 예요.");
-    }
+    public override IErrorTranslator CreateErrorTranslator() => new OracleErrorTranslator();
 }

@@ -153,8 +153,8 @@ public sealed class OracleForeignKeyReader : IForeignKeyReader
     {
         return QueryOutcome<IReadOnlyList<ForeignKeyInfo>>.Failed(new DbFailure(
             DbFailureKind.MissingObject,
-            errorCode: null,
-            message: why));
+            ErrorCode: null,
+            Message: why));
     }
 
     /// <summary>
@@ -194,15 +194,15 @@ public sealed class OracleForeignKeyReader : IForeignKeyReader
                 // Columns starts empty and is replaced with the collected pairs at the end.
                 entry = (new ForeignKeyInfo(
                         ConstraintName: constraint,
-                        From: new ObjectName(fromOwner, fromTable ?? string.Empty),
-                        To: new ObjectName(toOwner, toTable ?? string.Empty),
+                        FromTable: new ObjectName(fromOwner, fromTable ?? string.Empty),
+                        ToTable: new ObjectName(toOwner, toTable ?? string.Empty),
                         Columns: Array.Empty<ForeignKeyColumnPair>(),
                         DeleteRule: ParseDeleteRule(Text(row, "DELETE_RULE")),
-                        UpdateRule: FkUpdateRule.NotApplicable,
+                        UpdateRule: FkUpdateRule.NoAction,
                         State: ParseState(
                             Text(row, "STATUS"),
                             hasValidated ? Text(row, "VALIDATED") : null),
-                        CounterpartConstraintName: hasCounterpartName ? Text(row, "R_CONSTRAINT_NAME") : null),
+                        ReferencedConstraintName: hasCounterpartName ? Text(row, "R_CONSTRAINT_NAME") : null),
                     new List<ForeignKeyColumnPair>());
                 byConstraint[key] = entry;
                 order.Add(key);
@@ -318,15 +318,15 @@ public sealed class OracleForeignKeyReader : IForeignKeyReader
         if (validated is null)
         {
             // VALIDATED 칸이 없는 결과는 검증된 것으로 본다.
-            return FkConstraintState.EnabledValidated;
+            return FkConstraintState.Enabled;
         }
 
         // Any value other than NOT VALIDATED, including an unexpected one, counts as validated.
         return validated.Trim().ToUpperInvariant() switch
         {
-            "VALIDATED" => FkConstraintState.EnabledValidated,
+            "VALIDATED" => FkConstraintState.Enabled,
             "NOT VALIDATED" => FkConstraintState.EnabledNotValidated,
-            _ => FkConstraintState.EnabledValidated,
+            _ => FkConstraintState.Enabled,
         };
     }
 }

@@ -84,7 +84,7 @@ ORDER BY u.USERNAME";
         QueryOutcome<DataTable> modern = await _session.ExecuteAsync(ModernSchemasSql, NoParameters(), ct).ConfigureAwait(false);
         if (modern.TryGetValue(out DataTable modernRows))
         {
-            path = SchemaReadPath.AllUsers;
+            path = SchemaReadPath.Modern;
             IEnumerable<(string Name, string? Maintained)> named = modernRows.Rows.Cast<DataRow>()
                 .Select(r => (Name: Text(r, "USERNAME"), Maintained: Text(r, "ORACLE_MAINTAINED")))
                 .Where(x => !string.IsNullOrEmpty(x.Name) && !IsPublic(x.Name));
@@ -108,7 +108,7 @@ ORDER BY u.USERNAME";
             QueryOutcome<DataTable> legacy = await _session.ExecuteAsync(LegacySchemasSql, NoParameters(), ct).ConfigureAwait(false);
             if (legacy.TryGetValue(out DataTable legacyRows))
             {
-                path = SchemaReadPath.AllObjects;
+                path = SchemaReadPath.Legacy;
                 List<string> names = legacyRows.Rows.Cast<DataRow>()
                     .Select(r => Text(r, "USERNAME"))
                     .Where(n => !string.IsNullOrEmpty(n))
@@ -124,14 +124,14 @@ ORDER BY u.USERNAME";
             }
             else
             {
-                path = SchemaReadPath.None;
+                path = SchemaReadPath.Unknown;
                 schemas = QueryOutcome<IReadOnlyList<SchemaEntry>>.Failed(legacy.Failure, legacy.MissingFeature);
                 publicObjects = QueryOutcome<bool>.Failed(legacy.Failure, legacy.MissingFeature);
             }
         }
 
         // When both reads fail, the previously recorded path is left as it was.
-        if (path != SchemaReadPath.None)
+        if (path != SchemaReadPath.Unknown)
         {
             // This write is paired with the Volatile.Read in SearchAsync, so a search on another
             // thread sees the latest path.
@@ -339,12 +339,12 @@ WHERE  OWNER = :owner
         // After a schema read that fell back to ALL_OBJECTS, the search goes straight to the
         // legacy SQL. Otherwise it tries the ALL_USERS form first, then the legacy form, and keeps
         // the first one that succeeds.
-        SchemaReadPath[] paths = System.Threading.Volatile.Read(ref _knownPath) == (int)SchemaReadPath.AllObjects
-            ? new[] { SchemaReadPath.AllObjects }
-            : new[] { SchemaReadPath.AllUsers, SchemaReadPath.AllObjects };
+        SchemaReadPath[] paths = System.Threading.Volatile.Read(ref _knownPath) == (int)SchemaReadPath.Legacy
+            ? new[] { SchemaReadPath.Legacy }
+            : new[] { SchemaReadPath.Modern, SchemaReadPath.Legacy };
 
         QueryOutcome<DataTable> attempt = default;
-        SchemaReadPath usedPath = SchemaReadPath.None;
+        SchemaReadPath usedPath = SchemaReadPath.Unknown;
         foreach (SchemaReadPath path in paths)
         {
             usedPath = path;
@@ -400,7 +400,7 @@ WHERE  OWNER = :owner
 
     public static string SearchSql(IReadOnlyCollection<DbObjectType> types, bool includeSystemSchemas, SchemaReadPath path)
     {
-        bool legacy = path == SchemaReadPath.AllObjects;
+        bool legacy = path == SchemaReadPath.Legacy;
 
         var inner = new StringBuilder();
         inner.Append(@"
@@ -483,7 +483,7 @@ FROM (" + bounded + @"
 
     public static string SearchedSchemaCountSql(bool includeSystemSchemas, SchemaReadPath path)
         => "SELECT COUNT(DISTINCT o.OWNER) AS CNT FROM ALL_OBJECTS o WHERE 1 = 1"
-           + OwnerScope("o.OWNER", includeSystemSchemas, path == SchemaReadPath.AllObjects);
+           + OwnerScope("o.OWNER", includeSystemSchemas, path == SchemaReadPath.Legacy);
 
     private static IEnumerable<string> PatternBindNames(IReadOnlyCollection<DbObjectType> types)
     {
@@ -599,9 +599,9 @@ FROM (" + bounded + @"
         string seenIn = Text(row, "SEEN_IN") ?? SeenBoth;
         CatalogInfoLevel level = seenIn switch
         {
-            SeenBoth => CatalogInfoLevel.ExistenceAndDdlTime,
-            SeenDetailOnly => type == DbObjectType.Synonym ? CatalogInfoLevel.ExistenceOnly : CatalogInfoLevel.ExistenceAndDdlTime,
-            SeenObjectsOnly => type == DbObjectType.DatabaseLink ? CatalogInfoLevel.Existence : CatalogInfoLevel.ExistenceOnly,
+            SeenBoth => CatalogInfoLevel.Complete,
+            SeenDetailOnly => type == DbObjectType.Synonym ? CatalogInfoLevel.Partial : CatalogInfoLevel.Complete,
+            SeenObjectsOnly => type == DbObjectType.DatabaseLink ? CatalogInfoLevel.NameOnly : CatalogInfoLevel.Partial,
             _ => CatalogInfoLevel.Unknown
         };
 

@@ -147,9 +147,9 @@ WHERE  OWNER = :owner
             MaxValue: Text(row, "MAX_VALUE"),
             IncrementBy: Text(row, "INCREMENT_BY"),
             CacheSize: NullableLong(row, "CACHE_SIZE"),
-            Cycles: YesNo(Text(row, "CYCLE_FLAG")),
+            Cycle: YesNo(Text(row, "CYCLE_FLAG")),
             Ordered: YesNo(Text(row, "ORDER_FLAG")),
-            LastNumber: Text(row, "LAST_NUMBER")));
+            LastNumberOnDisk: Text(row, "LAST_NUMBER")));
     }
 
     public async Task<QueryOutcome<SynonymTargetInfo>> GetSynonymTargetAsync(ObjectName synonym, CancellationToken ct = default)
@@ -201,8 +201,8 @@ WHERE  OWNER = :owner
 
         DataRow row = table.Rows[0];
         return QueryOutcome<DbLinkInfo>.Ok(new DbLinkInfo(
-            Name: Text(row, "DB_LINK") ?? link.Name,
-            Username: Text(row, "USERNAME"),
+            LinkName: Text(row, "DB_LINK") ?? link.Name,
+            UserName: Text(row, "USERNAME"),
             Host: Text(row, "HOST"),
             Created: NullableDate(row, "CREATED")));
     }

@@ -285,13 +285,13 @@ public sealed class OracleRoutineSpecReader : IRoutineSpecReader
         if (!name.HasSchema)
         {
             return QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Unknown,
-                message: $"'{name}' 의 스키마를 모릅니다. 접속 계정 것으로 떨어뜨리지 않으려고 {what} 을(를) 조회하지 않았습니다."));
+                Message: $"'{name}' 의 스키마를 모릅니다. 접속 계정 것으로 떨어뜨리지 않으려고 {what} 을(를) 조회하지 않았습니다."));
         }
 
         if (string.IsNullOrWhiteSpace(name.Name))
         {
             return QueryOutcome<T>.Failed(new DbFailure(DbFailureKind.Unknown,
-                message: $"오브젝트 이름을 모르는 채로 {what} 을(를) 조회하려고 했습니다."));
+                Message: $"오브젝트 이름을 모르는 채로 {what} 을(를) 조회하려고 했습니다."));
         }
 
         return null;
@@ -316,7 +316,7 @@ public sealed class OracleRoutineSpecReader : IRoutineSpecReader
     {
         outcome.TryGetFailure(out var failure);
         return failure
-            ?? new DbFailure(DbFailureKind.SqlError, message: "사유를 받지 못했습니다.");
+            ?? new DbFailure(DbFailureKind.SqlError, Message: "사유를 받지 못했습니다.");
     }
 
     /// <summary>

@@ -154,7 +154,7 @@ public class OracleSession : IOracleSession, IDisposable, IResultColumnOriginDes
             Data = dt,
             Sql = sql,
             ElapsedMs = sw.ElapsedMilliseconds,
-            ResultType = QueryResultType.DataTable
+            ResultType = QueryResultType.Select
         };
     }
 
@@ -211,7 +211,7 @@ public class OracleSession : IOracleSession, IDisposable, IResultColumnOriginDes
     /// <summary>
     /// PL/SQL 블록 실행 + DBMS_OUTPUT 메시지 수집.
     /// </summary>
-    public async Task<(QueryResult Result, string DbmsOutput)> ExecutePlSqlAsync(
+    public async Task<(QueryResult Result, string Output)> ExecutePlSqlAsync(
         string sql, CancellationToken ct = default)
     {
         EnsureConnected();
@@ -367,7 +367,7 @@ public class OracleSession : IOracleSession, IDisposable, IResultColumnOriginDes
 
         // The classifier may count EXPLAIN as a query, so it is ruled out separately. A SchemaOnly
         // run of an EXPLAIN would execute it and write to PLAN_TABLE.
-        if (StatementKindClassifier.Classify(sql) != StatementKind.Query ||
+        if (StatementKindClassifier.Classify(sql) != StatementKind.Read ||
             StartsWithExplain(sql))
         {
             return QueryOutcome<IReadOnlyList<ResultColumnOrigin>>.Unknown(NotDescribableMessage);

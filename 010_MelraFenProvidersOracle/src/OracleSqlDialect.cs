@@ -110,7 +110,7 @@ public sealed class OracleSqlDialect : SqlDialectBase, ISqlDialect
         // case-insensitively.
         if (HasDottedPseudoColumn(bare, "NEXTVAL") || HasDottedPseudoColumn(bare, "CURRVAL"))
         {
-            return InlineViewVeto.SessionState;
+            return InlineViewVeto.SequencePseudoColumn;
         }
 
         return InlineViewVeto.None;
