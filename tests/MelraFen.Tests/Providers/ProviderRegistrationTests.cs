@@ -5,19 +5,18 @@ using MelraFen.Core.Providers;
 using MelraFen.Providers.Db2;
 using MelraFen.Providers.Informix;
 using MelraFen.Providers.MSSql;
+using MelraFen.Providers.MySql;
 using MelraFen.Providers.Oracle;
 
 namespace MelraFen.Tests.Providers;
 
 public class ProviderRegistrationTests
 {
-    /// <summary>
-    /// The bootstraps in the order App.OnStartup calls them. MySqlProviderBootstrap (006) is not
-    /// on main yet; it joins this list once it is.
-    /// </summary>
+    /// <summary>The bootstraps in the order App.OnStartup calls them.</summary>
     private static readonly (DbProviderId Id, Func<bool> Register, IDbProvider Instance)[] Bootstraps =
     [
         (DbProviderId.Oracle, OracleProviderBootstrap.Register, OracleDbProvider.Instance),
+        (DbProviderId.MySql, MySqlProviderBootstrap.Register, MySqlDbProvider.Instance),
         (DbProviderId.SqlServer, MsSqlProviderBootstrap.Register, MsSqlDbProvider.Instance),
         (DbProviderId.Db2, Db2ProviderBootstrap.Register, Db2DbProvider.Instance),
         (DbProviderId.Informix, InformixProviderBootstrap.Register, InformixDbProvider.Instance),
