@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     private void ResultGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
     {
         // 열 종류별 맞춤과 헤더는 Controls.ResultColumnDecorator에서 만든다.
-        Controls.ResultColumnDecorator.Decorate(e, TryFindResource, enableNewlineHeader: true);
+        Controls.ResultColumnDecorator.Decorate(e, TryFindResource);
     }
 
     // 실행계획 결과 그리드(ExecPlanGrid) 열 맞춤: PLAN_TABLE_OUTPUT 열 이름을 화면 이름으로 바꾸고 코드 셀 스타일을 입힌다.

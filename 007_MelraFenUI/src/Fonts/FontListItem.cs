@@ -26,6 +26,9 @@ namespace MelraFen.UI.Fonts
 
         public string TagText { get; }
 
+        // An editable ComboBox shows and returns the item's text: the family name is what gets saved.
+        public override string ToString() => FamilyName;
+
         private static string LabelOf(FontListTag tag) => tag switch
         {
             FontListTag.Symbol => Themes.L.T("Font_List_Tag_Symbol", "기호"),
@@ -38,7 +41,7 @@ namespace MelraFen.UI.Fonts
         {
             FontListGroup.Recommended => Themes.L.T("Font_List_Group_Recommended", "추천"),
             FontListGroup.ScriptOk => Themes.L.T("Font_List_Group_ScriptOk", "한글이 되는 글꼴"),
-            FontListGroup.Installed => Themes.L.F("Font_List_Group_All", "설치된 글꼴 전체 ({0})", installedCount),
+            FontListGroup.All => Themes.L.F("Font_List_Group_All", "설치된 글꼴 전체 ({0})", installedCount),
             FontListGroup.Monospace => Themes.L.T("Font_List_Group_Monospace", "고정폭 글꼴"),
             _ => Themes.L.T("Font_List_Group_Other", "그 밖의 글꼴")
         };

@@ -42,7 +42,7 @@ namespace MelraFen.UI.Fonts
                 // 잘못된 경고는 금지.
                 if (typeface == null || !typeface.TryGetGlyphTypeface(out var glyph))
                     result.Add(new InstalledFont(family.Source, displayName, Tri.Unknown,
-                        Tri.Unknown, Tri.Unknown, Tri.Unknown, Symbol: false));
+                        Tri.Unknown, Tri.Unknown, Tri.Unknown, IsSymbolFont: false));
                 else
                 {
                     // 아이콘/심볼(Symbol) 글꼴은 한글·고정폭 판정이 무의미하므로 판정을 건너뛴다.
@@ -51,11 +51,11 @@ namespace MelraFen.UI.Fonts
                     result.Add(new InstalledFont(
                         family.Source,
                         displayName,
-                        Monospaced: symbol ? Tri.Unknown : JudgeMonospaced(glyph),
-                        HangulOk:   symbol ? Tri.Unknown : JudgeHasGlyphs(glyph, HangulProbe),
-                        KanaOk:     symbol ? Tri.Unknown : JudgeHasGlyphs(glyph, KanaProbe),
-                        LatinOk:    symbol ? Tri.Unknown : JudgeHasGlyphs(glyph, LatinProbe),
-                        Symbol:     symbol));
+                        IsMonospaced: symbol ? Tri.Unknown : JudgeMonospaced(glyph),
+                        HasHangul:  symbol ? Tri.Unknown : JudgeHasGlyphs(glyph, HangulProbe),
+                        HasKana:    symbol ? Tri.Unknown : JudgeHasGlyphs(glyph, KanaProbe),
+                        HasLatin:   symbol ? Tri.Unknown : JudgeHasGlyphs(glyph, LatinProbe),
+                        IsSymbolFont: symbol));
                 }
             }
             return result;
@@ -78,8 +78,8 @@ namespace MelraFen.UI.Fonts
             try
             {
                 foreach (var codepoint in codepoints)
-                    if (!glyph.CharacterToGlyphMap.ContainsKey(codepoint)) return Tri.Absent;
-                return Tri.Present;
+                    if (!glyph.CharacterToGlyphMap.ContainsKey(codepoint)) return Tri.No;
+                return Tri.Yes;
             }
             catch
             {
@@ -103,9 +103,9 @@ namespace MelraFen.UI.Fonts
                     // The first advance width is the reference. Later ones may differ by at most
                     // 0.0001 in the font's advance-width units.
                     if (advance is null) advance = width;
-                    else if (Math.Abs(width - advance.Value) > 0.0001) return Tri.Absent;
+                    else if (Math.Abs(width - advance.Value) > 0.0001) return Tri.No;
                 }
-                return Tri.Present;
+                return Tri.Yes;
             }
             catch
             {

@@ -2,6 +2,7 @@ using MelraFen.Core;
 using MelraFen.Core.Models;
 using System.Windows;
 using System.Windows.Controls;
+using MelraFen.UI.Helpers;
 
 namespace MelraFen.UI.Views;
 
