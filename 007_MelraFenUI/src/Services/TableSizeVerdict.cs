@@ -1,4 +1,3 @@
-using MelraFen.Diagrams.TableCapacity;
 using MelraFen.UI.Themes;
 
 namespace MelraFen.UI.Services;
