@@ -37,7 +37,7 @@ public sealed class CapabilityProbeRunner
 
         var sessionId = session.Id;
         _registry.Activate(sessionId);
-        _registry.Replace(CapabilitySnapshot.Unknown(sessionId, stale: false));
+        _registry.Replace(CapabilitySnapshot.Unknown(sessionId, isComplete: false));
 
         // The probe task is not awaited; RunAsync catches every exception, so a failure becomes a
         // stale unknown snapshot instead of an unobserved fault.
@@ -60,18 +60,18 @@ public sealed class CapabilityProbeRunner
             if (snapshot.SessionId != sessionId)
             {
                 Log.Warning("권한 확인 결과의 세션이 달라요. 기대 {Expected}, 실제 {Actual}", sessionId, snapshot.SessionId);
-                snapshot = CapabilitySnapshot.Unknown(sessionId, stale: true);
+                snapshot = CapabilitySnapshot.Unknown(sessionId, isComplete: true);
             }
         }
         catch (OperationCanceledException)
         {
             Log.Information("권한 확인이 취소됐어요. 세션 {SessionId}", sessionId);
-            snapshot = CapabilitySnapshot.Unknown(sessionId, stale: true);
+            snapshot = CapabilitySnapshot.Unknown(sessionId, isComplete: true);
         }
         catch (Exception ex)
         {
             Log.Error(ex, "권한 확인이 실패했어요. 세션 {SessionId} — 전 기능을 모름으로 둡니다", sessionId);
-            snapshot = CapabilitySnapshot.Unknown(sessionId, stale: true);
+            snapshot = CapabilitySnapshot.Unknown(sessionId, isComplete: true);
         }
 
         // Every path, whether success, cancel or error, posts exactly one snapshot, so the

@@ -35,12 +35,12 @@ public sealed class CapabilityRegistry
         }
 
         // The fallback is built outside the lock and is never stored.
-        return CapabilitySnapshot.Unknown(sessionId, stale: false);
+        return CapabilitySnapshot.Unknown(sessionId, isComplete: false);
     }
 
     /// <summary>지금 세션의 결과예요. 활성 세션이 아직 없으면 모름이에요.</summary>
     public ICapabilityView Current
-        => CurrentSessionId is { } id ? For(id) : CapabilitySnapshot.Unknown(Guid.Empty, stale: false);
+        => CurrentSessionId is { } id ? For(id) : CapabilitySnapshot.Unknown(Guid.Empty, isComplete: false);
 
     /// <summary>활성 세션을 알려요. 아직 결과가 없으면 모름이 돼요.</summary>
     public void Activate(Guid sessionId)

@@ -109,19 +109,19 @@ public static class FeatureGuard
     {
         var key = feature switch
         {
-            AppFeature.MonitorSessions => "Menu_Tools_Monitor_Session",
-            AppFeature.MonitorLocks => "Menu_Tools_Monitor_Lock",
+            AppFeature.MonitorSession => "Menu_Tools_Monitor_Session",
+            AppFeature.MonitorLock => "Menu_Tools_Monitor_Lock",
             AppFeature.MonitorTablespace => "Menu_Tools_Monitor_Tablespace",
-            AppFeature.DbMonitor => "Menu_DbHeartbeat",
+            AppFeature.DbHeartbeat => "Menu_DbHeartbeat",
             AppFeature.SessionControl => "Menu_SessionControl",
-            AppFeature.ExecutionPlan => "Menu_AwrViewer",
+            AppFeature.AwrViewer => "Menu_AwrViewer",
             AppFeature.PlanDiff => "Menu_PlanDiff",
-            AppFeature.ActiveSessionHistory => "Menu_WaitRadar",
-            AppFeature.SqlTuningAdvisor => "Menu_TuneAdvisor",
-            AppFeature.EventStream => "Menu_AlertStream",
-            AppFeature.SqlMonitor => "Menu_BindSpy",
-            AppFeature.PlsqlProfiler => "Menu_LineProfiler",
-            AppFeature.EnvironmentRadar => "Menu_EnvRadar",
+            AppFeature.WaitRadar => "Menu_WaitRadar",
+            AppFeature.TuneAdvisor => "Menu_TuneAdvisor",
+            AppFeature.AlertStream => "Menu_AlertStream",
+            AppFeature.BindSpy => "Menu_BindSpy",
+            AppFeature.LineProfiler => "Menu_LineProfiler",
+            AppFeature.EnvRadar => "Menu_EnvRadar",
             _ => null
         };
         // Unmapped features, and keys the localisation lookup lacks, fall back to the enum name.

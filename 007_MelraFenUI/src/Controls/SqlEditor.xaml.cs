@@ -65,7 +65,7 @@ public partial class SqlEditor : UserControl
     /// 순수 체인 코어(<see cref="EditorInsertChain"/>)에 넘기는 상태이며,
     /// 채택된 삽입마다 갱신된다.
     /// </summary>
-    private ChainState? _lastChain;
+    private ChainState _lastChain;
 
     /// <summary>
     /// Last version object seen by DocVersion. A different instance means the document changed
@@ -366,7 +366,7 @@ public partial class SqlEditor : UserControl
 
     /// <summary>캐럿 위치에 텍스트 삽입.</summary>
     public void InsertAtCaret(string text)
-        => InsertAtCaret(text, InsertKind.Other);
+        => InsertAtCaret(text, InsertKind.Chunk);
 
     /// <summary>삽입 종류를 함께 넘기는 캐럿 삽입 — 체인 이어쓰기에 참여한다.</summary>
     public void InsertAtCaret(string text, InsertKind kind)
@@ -382,7 +382,7 @@ public partial class SqlEditor : UserControl
     {
         if (string.IsNullOrEmpty(text))
             return;
-        Insert(text, offset, InsertKind.Other, chainAllowed: false);
+        Insert(text, offset, InsertKind.Chunk, chainAllowed: false);
     }
 
     /// <summary>

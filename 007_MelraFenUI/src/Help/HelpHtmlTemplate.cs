@@ -450,8 +450,8 @@ pre.code code { font-family: inherit; background: none; border: 0; padding: 0; }
                     .Append(Esc(string.Join("\n", block.Lines)))
                     .Append("</code></pre>\n");
                 break;
-            case MelraFen.Core.Help.HelpBlockKind.Danger:
             case MelraFen.Core.Help.HelpBlockKind.Warning:
+            case MelraFen.Core.Help.HelpBlockKind.Caution:
             case MelraFen.Core.Help.HelpBlockKind.Note:
                 AppendCalloutBlock(sb, s, block, indent);
                 break;
@@ -465,13 +465,12 @@ pre.code code { font-family: inherit; background: none; border: 0; padding: 0; }
 
     private static void AppendCalloutBlock(StringBuilder sb, LangStrings s, MelraFen.Core.Help.HelpBlock block, string indent)
     {
-        // The label keys do not match the kind names. Danger uses the Warning label ("경고"),
-        // Warning uses the Caution label ("주의"), and Note and any other kind fall to info with the
-        // Note label.
+        // Warning ("경고") gets the danger style, Caution ("주의") the warn style, and Note and any
+        // other kind fall to info with the Note label.
         var (cssClass, labelKey, fallback) = block.Kind switch
         {
-            MelraFen.Core.Help.HelpBlockKind.Danger => ("danger", "Help_Markup_Warning_Label", "경고"),
-            MelraFen.Core.Help.HelpBlockKind.Warning => ("warn", "Help_Markup_Caution_Label", "주의"),
+            MelraFen.Core.Help.HelpBlockKind.Warning => ("danger", "Help_Markup_Warning_Label", "경고"),
+            MelraFen.Core.Help.HelpBlockKind.Caution => ("warn", "Help_Markup_Caution_Label", "주의"),
             _ => ("info", "Help_Markup_Note_Label", "참고"),
         };
         var label = Esc(s.Get(labelKey, fallback));

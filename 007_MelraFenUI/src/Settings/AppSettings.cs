@@ -83,7 +83,7 @@ public sealed class AppSettings
     public ExternalToolPaths ExternalTools { get; set; } = new();
 
     /// <summary>결과 화면에 한 번에 올릴 행 수.</summary>
-    public int ResultRowLimit { get; set; } = MelraFen.Core.Results.RowLimitDefaults.RowMax;
+    public int ResultRowLimit { get; set; } = MelraFen.Core.SqlAnalysis.RowLimitPolicy.Default;
 
     /// <summary>테이블 SELECT 상한 방식.</summary>
     public string TableBrowseLimitMode { get; set; } = "Rows";
