@@ -194,4 +194,27 @@ public class CoreJobTests
         Assert.Equal(["보안-C001", "스타일-I001", "스타일-I002"], findings.Select(f => f.Category));
         Assert.Empty((await svc.AuditAsync("SELECT id FROM emp WHERE id = :id;")).Findings);
     }
+
+    [Fact]
+    public void Favourites_store_adds_updates_and_deletes_by_id()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "melrafen-fav-" + Guid.NewGuid().ToString("N"), "favorites.json");
+        try
+        {
+            var repo = new MelraFen.Core.FavoriteRepository(file);
+            Assert.Empty(repo.Load());
+            var fav = new MelraFen.Core.Models.SqlFavorite { Name = "emps", Sql = "SELECT * FROM emp" };
+            repo.Add(fav);
+            fav.Sql = "SELECT id FROM emp";
+            repo.Update(fav);
+            Assert.Equal("SELECT id FROM emp", Assert.Single(repo.Load()).Sql);
+
+            repo.Delete(fav.Id);
+            Assert.Empty(repo.Load());
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(file)!, true);
+        }
+    }
 }
