@@ -494,6 +494,32 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>PL/SQL 오브젝트(프로시저·함수·패키지·트리거)의 소스를 새 편집기 탭에 연다.</summary>
+    private async void OpenSource_Click(object sender, RoutedEventArgs e)
+    {
+        if (ObjectTreeView.SelectedItem is not ObjectTreeNode { Type: NodeType.Object, OracleObj: { } obj } || VM.CurrentSession is null)
+        {
+            VM.StatusBar = L.T("Status_SelectObjectInTree", "오브젝트를 트리에서 선택하세요.");
+            return;
+        }
+        VM.StatusBar = L.F("Status_SourceLoading", "{0} 소스 로딩 중...", obj.Name);
+        try
+        {
+            var source = await VM.CurrentSession.GetObjectSourceAsync(obj.Owner, obj.Name, obj.Type);
+            if (string.IsNullOrEmpty(source))
+            {
+                VM.StatusBar = L.F("Status_SourceNotFound", "{0} — 소스를 찾을 수 없습니다", obj.Name);
+                return;
+            }
+            _editor.NewTab(source.TrimEnd(), obj.Name);
+            VM.StatusBar = L.F("Status_SourceLoaded", "{0} 소스 로드 완료", obj.Name);
+        }
+        catch (Exception ex)
+        {
+            VM.StatusBar = L.F("Status_SourceLoadError", "{0} 소스 로드 오류: {1}", obj.Name, ex.Message);
+        }
+    }
+
     private void CopyObjectName_Click(object sender, RoutedEventArgs e)
     {
         // node.Name is the display text, which for column and index nodes includes markers and

@@ -295,10 +295,54 @@ public partial class MainWindow : Window
 
     private void CommandHub_Click(object sender, RoutedEventArgs e)
     {
-        // The editor logging callback is a no-op, so anything the hub sends to it is discarded.
+        // The hub hands back the id of the command picked; RunHubCommand opens what the id names.
         _tools.Open("CommandHub", () => new CommandHubWindow(
             new CommandHubService(),
-            _ => { }));
+            RunHubCommand));
+    }
+
+    /// <summary>
+    /// 명령 허브에서 고른 명령을 실행한다 — 허브 목록(CommandHubService)의 id 가 가리키는 메뉴 처리기나 도구 창.
+    /// 목록에 없는 id(사용자가 등록한 명령 등)는 상태줄에 알린다.
+    /// </summary>
+    private void RunHubCommand(string id)
+    {
+        var none = new RoutedEventArgs();
+        switch (id)
+        {
+            case "exec.run": Invoke(VM.SelectedSqlTab?.ExecuteCommand); break;
+            case "exec.format": FormatSql_Click(this, none); break;
+            case "tool.sourcediff": SourceDiff_Click(this, none); break;
+            case "tool.envradar": EnvRadar_Click(this, none); break;
+            case "tool.lintscope": LintScope_Click(this, none); break;
+            case "tool.recompilechain": RecompileChain_Click(this, none); break;
+            case "tool.indexwhisperer": IndexWhisperer_Click(this, none); break;
+            case "tool.plandiff": PlanDiff_Click(this, none); break;
+            case "tool.awrviewer": AWRViewer_Click(this, none); break;
+            case "tool.waitradar": WaitRadar_Click(this, none); break;
+            case "tool.specbody": SpecBody_Click(this, none); break;
+            case "tool.plsqldebugger": PlsqlDebugger_Click(this, none); break;
+            case "tool.varwatcher": VarWatcher_Click(this, none); break;
+            case "tool.dependtree": DependTree_Click(this, none); break;
+            case "tool.ddlsnapshot": DDLSnapshot_Click(this, none); break;
+            case "tool.objectforge": ObjectForge_Click(this, none); break;
+            case "tool.partitionwizard": PartitionWizard_Click(this, none); break;
+            case "tool.naminglint": NamingLint_Click(this, none); break;
+            case "tool.canvastoDdl": CanvasToDDL_Click(this, none); break;
+            case "tool.databeam": _tools.Open("DataBeam", s => new DataBeamWizard(new DataBeamService(), s)); break;
+            case "tool.datashot": _tools.Open("DataShot", s => new DataShotWindow(new DataShotService(), s)); break;
+            case "tool.datadiff": _tools.Open("DataDiff", s => new DataDiffWindow(new DataDiffService(), s)); break;
+            case "tool.errorjumper": _tools.Open("ErrorJumper", s => new ErrorJumperWindow(new ErrorJumperService(s), s)); break;
+            case "tool.dataprofiler": _tools.Open("DataProfiler", s => new DataProfilerWindow(new DataProfilerService(), s)); break;
+            case "tool.datamask": _tools.Open("DataMask", s => new DataMaskWindow(new DataMaskService(), s)); break;
+            case "tool.databridge": _tools.Open("DataBridge", s => new DataBridgeWizard(new DataBridgeService(), s)); break;
+            case "tool.resultvault": _tools.Open("ResultVault", () => new ResultVaultWindow(new ResultVaultService())); break;
+            case "tool.orphanhunter": _tools.Open("OrphanHunter", s => new OrphanHunterWindow(new OrphanHunterService(), s)); break;
+            case "tool.qualityrules": _tools.Open("QualityRules", s => new QualityRulesWindow(new QualityRulesService(), s)); break;
+            default:
+                VM.StatusBar = L.F("Hub_NoRoute", "명령 허브: '{0}' 명령은 이 판에서 여는 곳이 없어요.", id);
+                break;
+        }
     }
 
     private void KeyForge_Click(object sender, RoutedEventArgs e)
