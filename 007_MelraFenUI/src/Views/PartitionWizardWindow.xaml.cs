@@ -76,9 +76,9 @@ public partial class PartitionWizardWindow : Window
             // empty.
             var spec = new PartitionSpec(
                 Owner: owner, TableName: table,
-                Type: partType, PartitionColumn: colName,
-                RangePartitions: existingParts,
-                IntervalExpression: IntervalBox.Text.Trim() is { Length: > 0 } v ? v : null);
+                Type: partType, ColumnName: colName,
+                Partitions: existingParts,
+                IntervalExpr: IntervalBox.Text.Trim() is { Length: > 0 } v ? v : null);
 
             // Only generates text; nothing is run against the database here.
             DdlBox.Text = _svc.GeneratePartitionDdl(spec);

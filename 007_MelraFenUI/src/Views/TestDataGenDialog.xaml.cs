@@ -81,7 +81,7 @@ public partial class TestDataGenDialog : Window
                 DataType     = c.DataType,
                 DataLength   = c.DataLength?.ToString() ?? "",
                 NullableStr  = c.Nullable ? "Y" : "N",
-                Sample       = gen.PreviewValue(c),
+                Sample       = gen.PreviewValue(c, 1),
                 Source       = c
             }).ToList();
 

@@ -133,6 +133,18 @@ public partial class StatManagerWindow : Window
     }
 
     /// <summary>
+    /// Shows one table's figures; figures that were never gathered show as "-".
+    /// </summary>
+    private void UpdateStatPanel(TableStatInfo stat)
+    {
+        NumRowsText.Text      = stat.NumRows?.ToString("N0") ?? "-";
+        BlocksText.Text       = stat.Blocks?.ToString("N0") ?? "-";
+        AvgRowLenText.Text    = stat.AvgRowLen?.ToString("N0") ?? "-";
+        LastAnalyzedText.Text = stat.LastAnalyzed?.ToString("yyyy-MM-dd HH:mm:ss") ?? "통계 미수집";
+        IsLockedText.Text     = stat.IsLocked ? "잠금" : "잠금 아님";
+    }
+
+    /// <summary>
     /// Reloads one table's figures first, then the schema summary; callers have already checked
     /// both names are non-empty.
     /// </summary>
