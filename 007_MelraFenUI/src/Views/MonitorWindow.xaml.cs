@@ -197,14 +197,14 @@ public partial class MonitorWindow : Window
         var (key, fallback) = f.Kind switch
         {
             ExportFailureKind.Locked => ("Export_FileLocked", "지금은 이 파일에 저장할 수 없어요. 다른 프로그램이 이 파일을 쓰고 있을 수 있어요. 그 프로그램을 닫거나, 다른 이름으로 저장해 보세요.\n경로: {0}"),
-            ExportFailureKind.AccessDenied => ("Export_FileDenied", "이 위치에는 저장할 수 없어요. 다른 폴더를 골라 보세요.\n경로: {0}"),
-            ExportFailureKind.PathInvalid => ("Export_PathProblem", "이 경로에 저장할 수 없어요. 폴더가 있는지, 경로가 너무 길지 않은지 확인하고 다른 위치를 골라 보세요.\n경로: {0}"),
+            ExportFailureKind.Denied => ("Export_FileDenied", "이 위치에는 저장할 수 없어요. 다른 폴더를 골라 보세요.\n경로: {0}"),
+            ExportFailureKind.PathProblem => ("Export_PathProblem", "이 경로에 저장할 수 없어요. 폴더가 있는지, 경로가 너무 길지 않은지 확인하고 다른 위치를 골라 보세요.\n경로: {0}"),
             _ => ("Export_WriteFailed", "파일을 저장하지 못했어요.\n경로: {0}"),
         };
         ErrorAlert.Show(this, string.Empty,
             L.T("Win_Monitor_Ts_Export_DlgTitle", "테이블스페이스 사용량 내보내기"),
             L.F(key, fallback, f.Path),
-            AlertSeverity.Warning, technicalDetail: f.Exception);
+            AlertSeverity.Warning, exception: f.Exception);
     }
 
     // 保存済み案内のリンク — 保存ファイルをフォルダで選択して表示(P2 保存後フィードバック)

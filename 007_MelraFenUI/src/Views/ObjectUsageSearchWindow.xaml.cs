@@ -32,9 +32,9 @@ public partial class ObjectUsageSearchWindow : Window
         ModeAnyRadio.IsChecked = true;
     }
 
-    private void ModeAnyRadio_Checked(object sender, RoutedEventArgs e) => _vm.Mode = SearchTermMode.Any;
+    private void ModeAnyRadio_Checked(object sender, RoutedEventArgs e) => _vm.Mode = SearchTermMode.AnyTerm;
 
-    private void ModeAllRadio_Checked(object sender, RoutedEventArgs e) => _vm.Mode = SearchTermMode.All;
+    private void ModeAllRadio_Checked(object sender, RoutedEventArgs e) => _vm.Mode = SearchTermMode.AllTerms;
 
     private async void Search_Click(object sender, RoutedEventArgs e)
     {
@@ -174,9 +174,9 @@ public sealed class ObjSearchStatusToTextConverter : IValueConverter
     /// </summary>
     public static string Label(DbObjectSearchStatus status) => status switch
     {
-        DbObjectSearchStatus.Match => L.T("Status_ObjSearch_Row_Matched", "일치"),
+        DbObjectSearchStatus.Matched => L.T("Status_ObjSearch_Row_Matched", "일치"),
         DbObjectSearchStatus.NotFound => L.T("Status_ObjSearch_Row_NotFound", "없음"),
-        DbObjectSearchStatus.NoAccess => L.T("Status_ObjSearch_Row_NoAccess", "권한없음"),
+        DbObjectSearchStatus.NoSourceAccess => L.T("Status_ObjSearch_Row_NoAccess", "권한없음"),
         _ => status.ToString()
     };
 }

@@ -172,9 +172,9 @@ public partial class OptionsDialog : Window
             Serilog.Log.Warning("Unknown SaveDefaultLocation {Value}; falling back to {Fallback}", raw, pref);
         // Parse always returns a value, so exactly one radio button ends up checked even for an
         // unrecognised stored value.
-        SaveDefaultAsk.IsChecked = pref == SaveDefaultPreference.AskEveryTime;
-        SaveDefaultWorkspace.IsChecked = pref == SaveDefaultPreference.Workspace;
-        SaveDefaultFile.IsChecked = pref == SaveDefaultPreference.File;
+        SaveDefaultAsk.IsChecked = pref == SaveDefaultPreference.Ask;
+        SaveDefaultWorkspace.IsChecked = pref == SaveDefaultPreference.AlwaysWorkspace;
+        SaveDefaultFile.IsChecked = pref == SaveDefaultPreference.AlwaysFile;
     }
 
     private void ApplySaveDefault()
@@ -616,10 +616,9 @@ public partial class OptionsDialog : Window
             ExtJarPathBox.Text,
             ExtJavaPathBox.Text,
             policy,
-            resourceExists: null,
-            environmentVariable: null,
-            applicationBase: AppDomain.CurrentDomain.BaseDirectory,
-            pathVariable: null);
+            fileExists: null,
+            env: null,
+            appDir: AppDomain.CurrentDomain.BaseDirectory);
     }
 
     private void LoadExternalTools()
@@ -648,7 +647,7 @@ public partial class OptionsDialog : Window
         var head = p.Status switch
         {
             ExternalToolStatus.NotConfigured => L.T("Win_Options_ExtNotConfigured", "미지정 — 이 기능은 동작하지 않습니다"),
-            ExternalToolStatus.Missing => L.F("Win_Options_ExtMissing", "지정한 파일이 없습니다: {0}", p.Path),
+            ExternalToolStatus.FileMissing => L.F("Win_Options_ExtMissing", "지정한 파일이 없습니다: {0}", p.Path),
             ExternalToolStatus.NotExecutable => L.F("Win_Options_ExtNotExecutable", "실행할 수 있는 파일이 아닙니다: {0}", p.Path),
             ExternalToolStatus.VersionUnknown => L.F("Win_Options_ExtVersionUnknown", "파일은 있으나 판본을 읽지 못했습니다 (출처: {0})", source),
             ExternalToolStatus.Ready => p.Version is { } v

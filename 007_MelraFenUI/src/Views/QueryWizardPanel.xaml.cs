@@ -935,7 +935,7 @@ public sealed partial class QueryWizardPanel : UserControl
         var result = _handoff.Send(TxtGeneratedSql.Text);
         switch (result.Outcome)
         {
-            case SqlHandoffOutcome.Empty:
+            case SqlHandoffOutcome.NoContent:
                 DiagramHint.Text = L.T("Wiz_Msg_NoSql", "생성된 SQL이 없습니다. 테이블이나 뷰를 먼저 추가하세요.");
                 break;
             case SqlHandoffOutcome.NoReceiver:

@@ -15,10 +15,10 @@ public partial class SaveTargetDialog : Window
     private const int MaxWorkNameOnButton = 24;
 
     /// <summary>
-    /// 선택 결과. Cancel이면 <see cref="SaveTargetKind.Cancel"/>.
-    /// (기본값 Cancel — 창이 닫히기 전에 내용을 읽는 호출부가 있어도 안전하다: 아무 일도 일어나지 않는다.)
+    /// 선택 결과. Cancel이면 <see cref="SaveTargetKind.Ask"/>.
+    /// (기본값 Ask — 창이 닫히기 전에 내용을 읽는 호출부가 있어도 안전하다: 아무 일도 일어나지 않는다.)
     /// </summary>
-    public SaveTargetKind Choice { get; private set; } = SaveTargetKind.Cancel;
+    public SaveTargetKind Choice { get; private set; } = SaveTargetKind.Ask;
 
     /// <summary>"다시 묻지 않기" 체크 여부.</summary>
     public bool RememberChoice => RememberCheck.IsChecked == true;
@@ -49,9 +49,9 @@ public partial class SaveTargetDialog : Window
         Loaded += (_, _) => ToWorkButton.Focus();
     }
 
-    private void ToWork_Click(object sender, RoutedEventArgs e) => Finish(SaveTargetKind.ToWork);
+    private void ToWork_Click(object sender, RoutedEventArgs e) => Finish(SaveTargetKind.Work);
 
-    private void ToFile_Click(object sender, RoutedEventArgs e) => Finish(SaveTargetKind.ToFile);
+    private void ToFile_Click(object sender, RoutedEventArgs e) => Finish(SaveTargetKind.File);
 
     /// <summary>
     /// IsCancel routes Esc here. Closing from the title bar skips this, and Choice keeps its
@@ -59,7 +59,7 @@ public partial class SaveTargetDialog : Window
     /// </summary>
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
-        Choice = SaveTargetKind.Cancel;
+        Choice = SaveTargetKind.Ask;
         DialogResult = false;
         Close();
     }

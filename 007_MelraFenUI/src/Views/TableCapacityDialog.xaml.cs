@@ -222,13 +222,13 @@ public partial class TableCapacityDialog : Window
         // five fields of CapacityRawRow in the same order.
         return new CapacityExportModel(
             Title:           L.T("Win_TableCapacity_Title", "테이블 용량 산정"),
-            Subtitle:        _owner + "." + _tableName,
+            Subject:         _owner + "." + _tableName,
             Meta:            meta,
-            Columns:         columns,
+            ColumnHeaders:   columns,
             Rows:            gridRows,
             RawRows:         rawRows,
-            MetaLabel:       L.T("Win_TableCapacity_Export_MetaLabel", "항목"),
-            MetaValue:       L.T("Win_TableCapacity_Export_MetaValue", "값"),
+            MetaLabelHeader: L.T("Win_TableCapacity_Export_MetaLabel", "항목"),
+            MetaValueHeader: L.T("Win_TableCapacity_Export_MetaValue", "값"),
             // 원시값 시트는 한 테이블의 기간×성장률 시나리오다 — 행을 더해도 아무 뜻이
             // 없다. 「현재 크기」는 「용량산정」 시트에 있다.
             RawNote:         L.T("Win_TableCapacity_Export_RawNote",
@@ -328,7 +328,7 @@ public partial class TableCapacityDialog : Window
 
         var (key, fallback) = f.Kind switch
         {
-            ExportFailureKind.FileInUse    => ("Export_FileLocked",
+            ExportFailureKind.Locked       => ("Export_FileLocked",
                 "지금은 이 파일에 저장할 수 없어요. 다른 프로그램이 이 파일을 쓰고 있을 수 있어요. 그 프로그램을 닫거나, 다른 이름으로 저장해 보세요.\n경로: {0}"),
             ExportFailureKind.Denied       => ("Export_FileDenied",
                 "이 위치에는 저장할 수 없어요. 다른 폴더를 골라 보세요.\n경로: {0}"),
