@@ -119,7 +119,7 @@ public partial class ReportObjectPicker
 		int dropped = _tree.ResetForConnection(change);
 		// A restored connection is the same one coming back, so it is not reported even when picks
 		// were dropped.
-		if (change != PickerConnectionChange.ConnectionRestored && dropped > 0)
+		if (change != PickerConnectionChange.SameConnection && dropped > 0)
 		{
 			ShowNotice(L.F("Report_Pick_ClearedOnConnection",
 				"연결이 바뀌었습니다. 이전 연결에서 선택한 {0}개를 비웠습니다.", dropped));
@@ -127,7 +127,7 @@ public partial class ReportObjectPicker
 
 		// Expanded rows are kept only for a restored connection; on a new one the old paths may
 		// name other schemas.
-		await LoadSchemasAsync(change == PickerConnectionChange.ConnectionRestored);
+		await LoadSchemasAsync(change == PickerConnectionChange.SameConnection);
 	}
 
 	/// <summary>
@@ -240,14 +240,14 @@ public partial class ReportObjectPicker
 				failed = true;
 				break;
 
-			case PickerLoadState.Cancelled:
+			case PickerLoadState.Stopped:
 				band = L.T("Report_Pick_SchemaListStopped", "스키마 목록 읽기를 멈췄습니다. 다시 읽기를 누르세요.");
 				failed = true;
 				break;
 
 			default:
 				SchemaListResult? list = _tree.LastSchemaList;
-				if (list is { Path: SchemaReadPath.VersionFallback })
+				if (list is { Path: SchemaReadPath.Legacy })
 				{
 					band = L.F("Report_Pick_LegacyPath",
 						"스키마 목록을 옛 방식(11g)으로 읽었습니다. 내장 스키마는 이름 목록으로 구분했습니다. 새 방식의 실패 사유: {0}",
@@ -383,10 +383,10 @@ public partial class ReportObjectPicker
 		// searching, an empty category shows no arrow.
 		return node.Kind switch
 		{
-			PickerNodeKind.Schema or PickerNodeKind.SystemGroup or PickerNodeKind.Invisible or PickerNodeKind.PublicGroup => true,
+			PickerNodeKind.Schema or PickerNodeKind.SystemGroup or PickerNodeKind.InvisibleGroup or PickerNodeKind.PublicSchema => true,
 			PickerNodeKind.Category => _tree.IsSearchActive
 				? node.VisibleChildren.Count > 0
-				: node.LoadState != PickerLoadState.Done,
+				: node.LoadState != PickerLoadState.Empty,
 			_ => false,
 		};
 	}
@@ -406,7 +406,7 @@ public partial class ReportObjectPicker
 			yield return L.F("Report_Pick_FailedReason", "읽지 못한 사유: {0}", node.Failure?.Message ?? string.Empty);
 		}
 
-		if (node.Kind == PickerNodeKind.Invisible)
+		if (node.Kind == PickerNodeKind.InvisibleGroup)
 		{
 			if (node.LoadState == PickerLoadState.Failed)
 			{
@@ -420,7 +420,7 @@ public partial class ReportObjectPicker
 			}
 		}
 
-		if (node.Kind == PickerNodeKind.PublicGroup)
+		if (node.Kind == PickerNodeKind.PublicSchema)
 		{
 			if (_tree.PublicCheckFailure is { } failure)
 			{
@@ -550,7 +550,7 @@ public partial class ReportObjectPicker
 	/// </summary>
 	private static string PathOf(PickerNode n) => n.Kind switch
 	{
-		PickerNodeKind.Schema or PickerNodeKind.PublicGroup => "S:" + n.Schema,
+		PickerNodeKind.Schema or PickerNodeKind.PublicSchema => "S:" + n.Schema,
 		PickerNodeKind.Category => "C:" + n.Schema + "/" + n.Category!.Type.ToString(),
 		_ => "G:" + n.Kind.ToString(),
 	};
@@ -596,7 +596,7 @@ public partial class ReportObjectPicker
 		// repeats the press with consent.
 		PickerPressResult result = await _tree.PressAsync(node, false);
 
-		if (result.Status == PickerPressStatus.NeedsSystemConfirmation)
+		if (result.Status == PickerPressStatus.NeedsConfirmation)
 		{
 			// The click has already flipped the checkbox on screen. Re-raising pushes the model's
 			// unchanged state back while the question is open.
@@ -656,7 +656,7 @@ public partial class ReportObjectPicker
 				e.Handled = true;
 				// The schema-list node re-reads the whole list; any other node re-reads only
 				// itself.
-				if (node.Kind == PickerNodeKind.Schemas)
+				if (node.Kind == PickerNodeKind.AllRow)
 				{
 					await LoadSchemasAsync(keepExpanded: true);
 				}
@@ -804,7 +804,7 @@ public partial class ReportObjectPicker
 				}
 				break;
 
-			case PickerSearchStatus.Done:
+			case PickerSearchStatus.Applied:
 				ObjectSearchResult? answer = outcome.Result;
 				if (answer is not null)
 				{
@@ -824,7 +824,7 @@ public partial class ReportObjectPicker
 
 		// Rows must exist before ExpandSearchHits can walk and open them.
 		Refresh();
-		if (outcome.Status == PickerSearchStatus.Done)
+		if (outcome.Status == PickerSearchStatus.Applied)
 		{
 			ExpandSearchHits();
 		}
@@ -896,7 +896,7 @@ public partial class ReportObjectPicker
 			{
 				// The schema list, the invisible group and objects are never unfolded here; only
 				// levels holding hits are.
-				if (row.Node is { Kind: not (PickerNodeKind.Schemas or PickerNodeKind.Invisible or PickerNodeKind.Object) } node && node.VisibleChildren.Count > 0)
+				if (row.Node is { Kind: not (PickerNodeKind.AllRow or PickerNodeKind.InvisibleGroup or PickerNodeKind.Object) } node && node.VisibleChildren.Count > 0)
 				{
 					row.IsExpanded = true;
 					Walk(row.Children);

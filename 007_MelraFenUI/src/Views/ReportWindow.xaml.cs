@@ -115,8 +115,8 @@ namespace MelraFen.UI.Views
 
             // 접속의 객체 저장소가 바뀌었는지를 목록에 알립니다.
             var pickerRepository = ReferenceEquals(_pickerRepository, conn.Objects)
-                ? PickerConnectionChange.Same
-                : PickerConnectionChange.Different;
+                ? PickerConnectionChange.SameConnection
+                : PickerConnectionChange.DifferentConnection;
             // Stored after the comparison, so the next call compares against this connection's
             // repository.
             _pickerRepository = conn.Objects;
@@ -344,7 +344,7 @@ namespace MelraFen.UI.Views
                 var word = L.F("Report_Erd_Drawn", "ERD 를 그렸습니다: 테이블 {0} · 관계 {1} · 읽은 시각 {2}",
                     draw.Emitted.EntityCount, draw.Emitted.RelationCount,
                     _erdDrawnAt.ToString("HH:mm:ss", CultureInfo.InvariantCulture));
-                if (draw.Style == ErdIdentifierStyle.GeneratedAlias)
+                if (draw.Style == ErdIdentifierStyle.AsciiAlias)
                     word += " · " + L.T("Report_Erd_AliasUsed", "원래 이름으로 그리지 못해 영문 별칭으로 그렸습니다(원래 이름은 그림의 범례에 있습니다)");
                 StatusText.Text = word;
             }
@@ -401,15 +401,15 @@ namespace MelraFen.UI.Views
             var lines = new List<string>();
             foreach (var n in model.Notices.OrderByDescending(n => n.Level))
             {
-                var glyph = n.Level == ErdNoticeLevel.Blocker ? "⛔ " :
-                    n.Level == ErdNoticeLevel.Warning ? "⚠ " : "ⓘ ";
+                var glyph = n.Level == ErdNoticeLevel.Blocked ? "⛔ " :
+                    n.Level == ErdNoticeLevel.Warn ? "⚠ " : "ⓘ ";
                 lines.Add(glyph + n.Text);
             }
 
             // 컬럼을 하나도 읽지 못한 상자를 맨 앞에 알립니다.
             var zeroColumns = model.Entities
-                .Where(e => e.Role != ErdEntityRole.DanglingReference
-                    && e.ColumnSource == ErdColumnSource.Metadata
+                .Where(e => e.Role != ErdEntityRole.Stub
+                    && e.ColumnSource == ErdColumnSource.Dictionary
                     && e.Attributes.Count == 0)
                 .Select(e => e.Owner + "." + e.Name)
                 .ToList();
@@ -443,15 +443,15 @@ namespace MelraFen.UI.Views
         /// </summary>
         private ErwinDdlEncoding ErdEncoding() => CmbErdEncoding.SelectedIndex switch
         {
-            1 => ErwinDdlEncoding.Ms949WithoutBom,
-            2 => ErwinDdlEncoding.Utf8WithoutBom,
-            _ => ErwinDdlEncoding.Cp949WithoutBom,
+            1 => ErwinDdlEncoding.Cp949,
+            2 => ErwinDdlEncoding.Utf8,
+            _ => ErwinDdlEncoding.Cp949,
         };
 
         private void UpdateErdEncodingNote()
         {
             if (ErdEncodingNoteText is null || CmbErdEncoding is null) return; // InitializeComponent 중에는 아직 없을 수 있습니다
-            ErdEncodingNoteText.Text = ErdEncoding() == ErwinDdlEncoding.Utf8WithoutBom
+            ErdEncodingNoteText.Text = ErdEncoding() == ErwinDdlEncoding.Utf8
                 ? L.T("Report_Erd_Enc_Utf8Warn", "⚠ UTF-8 은 erwin 역공학이 에러 없이 빈 모델로 끝날 수 있다는 조사 결과가 있습니다. 권장은 CP949 입니다.")
                 : L.T("Report_Erd_Enc_Note", "erwin 이 이 인코딩으로 읽어야 합니다. 다르면 한글이 깨지거나 모델이 비어 보일 수 있습니다. BOM 은 넣지 않습니다.");
         }
