@@ -642,8 +642,8 @@ namespace MelraFen.UI.Views
         private ErdFileResult SavePlantUml(ErdModel model, string path)
         {
             var emit = new PlantUmlIeEmitter().Emit(model, new ErdEmitOptions(
-                IncludeGeneratedWarning: false, RowCap: 0, IncludeCheckComments: true,
-                Style: ErdIdentifierStyle.Original, ShowColumns: ErdShowColumns(), IncludeMemberNotes: true));
+                MaxAttributes: int.MaxValue,
+                IdentifierStyle: ErdIdentifierStyle.Original, ShowAttributes: ErdShowColumns()));
             // A model that emits no entities fails this format instead of writing a file.
             if (emit.EntityCount == 0)
                 return ErdFileResult.Fail(L.T("Report_Erd_NothingToExport", "먼저 ERD 를 그리세요. 내보내는 것은 화면에 그린 그 그림입니다."));
@@ -653,6 +653,19 @@ namespace MelraFen.UI.Views
                 {
                     Notes = emit.Notices.Select(n => n.Text).ToList(),
                 };
+        }
+
+        /// <summary>
+        /// Writes the erwin DDL in the encoding picked on the tab. The plan's notices travel with the
+        /// result, also when the file was written.
+        /// </summary>
+        private ErdFileResult SaveErwinDdl(ErdModel model, string path)
+        {
+            var plan = ErwinDdlWriter.Plan(model, new ErwinDdlOptions(ErdEncoding(), DateTime.Now, _conn?.ConnectionLabel));
+            if (!plan.CanSave)
+                return ErdFileResult.Fail(L.T("Report_Erd_Erwin_Nothing", "DDL 로 쓸 테이블이 없습니다.") + " " +
+                    string.Join(" ", plan.Notices.Select(n => n.Text)));
+            return ErdExportFiles.FromErwin(ErwinDdlWriter.Save(plan, path), plan);
         }
 
         /// <summary>
