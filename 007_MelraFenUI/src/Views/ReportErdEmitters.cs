@@ -186,7 +186,7 @@ public sealed class PlantUmlIeEmitter : IErdEmitter
         var text = $"{mark}{Quote(name)} : {Quote(type)}";
         if (tags.Count > 0) text += " " + string.Join(" ", tags);
         if (a.Nullable is null) text += " " + labels.NullabilityUnknownSuffix;
-        if (!string.IsNullOrWhiteSpace(a.Comment)) text += " ' " + Quote(a.Comment!);
+        if (!string.IsNullOrWhiteSpace(a.Comment)) text += " — " + Quote(a.Comment!);
         return text;
     }
 
