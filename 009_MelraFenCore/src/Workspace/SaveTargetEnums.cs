@@ -4,4 +4,4 @@ namespace MelraFen.Core.Workspace;
 public enum SaveDefaultPreference { Ask, AlwaysWorkspace, AlwaysFile }
 
 /// <summary>저장 대상 종류.</summary>
-public enum SaveTargetKind { Work, File, Ask, Cancel }
+public enum SaveTargetKind { Work, File, Ask }
