@@ -1,0 +1,193 @@
+using System.Data;
+using MelraFen.Core.Grid;
+using MelraFen.Core.ObjectParser;
+using MelraFen.Core.Services;
+using MelraFen.Core.Tuning;
+
+namespace MelraFen.Tests.Core;
+
+/// <summary>
+/// Core classes the UI calls for its tools, each checked once through the entry its window uses;
+/// services that read the dictionary run on <see cref="CannedOracleSession"/>.
+/// </summary>
+public class CoreServiceJobTests
+{
+    [Fact]
+    public void PlSql_parser_finds_tables_outgoing_calls_and_dynamic_sql_of_a_package_body()
+    {
+        const string body = """
+            CREATE OR REPLACE PACKAGE BODY hr.emp_pkg AS
+              PROCEDURE log_it(p_msg VARCHAR2) IS
+              BEGIN
+                INSERT INTO audit_log (msg) VALUES (p_msg);
+              END log_it;
+
+              PROCEDURE raise_pay(p_id NUMBER) IS
+                v_sal NUMBER;
+              BEGIN
+                -- SELECT * FROM not_a_table
+                SELECT salary INTO v_sal FROM employees WHERE employee_id = p_id;
+                UPDATE employees SET salary = v_sal * 1.1 WHERE employee_id = p_id;
+                log_it('raised from old_pay');
+                notify_pkg.send(p_id);
+                EXECUTE IMMEDIATE 'DELETE FROM pay_cache WHERE emp_id = :1' USING p_id;
+              END raise_pay;
+            END emp_pkg;
+            """;
+
+        var obj = new PlSqlParser().Parse("EMP_PKG", PlSqlObjectType.PackageBody, body);
+
+        var accesses = obj.TableAccesses.Select(a => (a.TableName.ToUpperInvariant(), a.AccessType, a.IsDynamic)).ToList();
+        Assert.Equal(
+            [("AUDIT_LOG", TableAccessType.Insert, false), ("EMPLOYEES", TableAccessType.Select, false),
+             ("EMPLOYEES", TableAccessType.Update, false), ("PAY_CACHE", TableAccessType.Delete, true)],
+            accesses);
+
+        // The call to a member of the same package stays on the member; the object keeps the one leaving it.
+        Assert.Equal(["NOTIFY_PKG.SEND"], obj.ProcedureCalls.Select(c => c.FullName.ToUpperInvariant()));
+        Assert.Equal(["LOG_IT", "RAISE_PAY"], obj.Members.Select(m => m.Name.ToUpperInvariant()));
+        var raisePay = obj.Members[1];
+        Assert.Contains(raisePay.ProcedureCalls, c => c.FullName.Equals("log_it", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains(raisePay.TableAccesses, a => a.TableName.Equals("pay_cache", StringComparison.OrdinalIgnoreCase));
+
+        var dyn = Assert.Single(obj.DynamicSqlAccesses);
+        Assert.Equal(DynamicSqlType.ExecuteImmediate, dyn.DynType);
+        Assert.True(dyn.IsLiteral);
+        Assert.Equal(15, dyn.LineNumber);
+    }
+
+    [Fact]
+    public async Task Smart_seed_inserts_parents_first_and_points_foreign_keys_at_generated_parent_keys()
+    {
+        // REGION <- DEPT.REGION_ID, DEPT.CODE <- EMP.DEPT_CODE; AUDIT is unrelated.
+        var edges = CannedOracleSession.Table(["TABLE_NAME", "COLUMN_NAME", "R_TABLE", "R_COLUMN"],
+            ["DEPT", "REGION_ID", "REGION", "ID"], ["EMP", "DEPT_CODE", "DEPT", "CODE"]);
+        var columns = new Dictionary<string, object?[][]>
+        {
+            ["REGION"] = [["ID", "NUMBER", 22, 10, 0, "N", "NO", "NO"]],
+            ["DEPT"] = [["CODE", "VARCHAR2", 10, null, null, "N", "NO", "NO"], ["REGION_ID", "NUMBER", 22, 10, 0, "N", "NO", "NO"]],
+            ["EMP"] = [["ID", "NUMBER", 22, 10, 0, "N", "NO", "NO"], ["DEPT_CODE", "VARCHAR2", 10, null, null, "N", "NO", "NO"]],
+        };
+        var keys = new Dictionary<string, string> { ["REGION"] = "ID", ["DEPT"] = "CODE", ["EMP"] = "ID" };
+        var session = new CannedOracleSession((sql, p) =>
+            sql.Contains("CONSTRAINT_TYPE = 'R'") ? edges
+            : sql.Contains("FROM ALL_TABLES") ? CannedOracleSession.Table(["TABLE_NAME"], ["AUDIT"], ["DEPT"], ["EMP"], ["REGION"])
+            : sql.Contains("ALL_TAB_COLS") ? CannedOracleSession.Table(
+                ["COLUMN_NAME", "DATA_TYPE", "DATA_LENGTH", "DATA_PRECISION", "DATA_SCALE", "NULLABLE", "VIRTUAL_COLUMN", "IDENTITY_COLUMN"],
+                columns[(string)p!["tableName"]])
+            : sql.Contains("CONSTRAINT_TYPE = 'P'") ? CannedOracleSession.Table(["COLUMN_NAME"], [keys[(string)p!["tableName"]]])
+            : null);
+
+        var result = await new SmartSeedService().GenerateSeedSqlAsync(new SeedConfig("hr", "emp", 2, 0), session);
+
+        Assert.Equal(["REGION", "DEPT", "EMP"], result.TableOrder);
+        Assert.Equal(
+            ["INSERT INTO HR.REGION (ID) VALUES (1)", "INSERT INTO HR.REGION (ID) VALUES (2)",
+             "INSERT INTO HR.DEPT (CODE, REGION_ID) VALUES ('1', 1)", "INSERT INTO HR.DEPT (CODE, REGION_ID) VALUES ('2', 2)",
+             "INSERT INTO HR.EMP (ID, DEPT_CODE) VALUES (1, '1')", "INSERT INTO HR.EMP (ID, DEPT_CODE) VALUES (2, '2')"],
+            result.SqlStatements);
+        Assert.Empty(result.Warnings);
+        Assert.All(session.Sent, s => Assert.Equal("HR", s.Parameters!["owner"]));
+    }
+
+    [Fact]
+    public async Task Sensitive_shield_finds_luhn_card_numbers_and_emails_by_value_and_skips_other_digits()
+    {
+        var session = new CannedOracleSession((sql, _) =>
+            sql.Contains("ALL_TAB_COLUMNS") ? CannedOracleSession.Table(["TABLE_NAME", "COLUMN_NAME", "DATA_TYPE"],
+                ["CUSTOMER", "PAY_INFO", "VARCHAR2"], ["CUSTOMER", "CONTACT", "VARCHAR2"], ["CUSTOMER", "REF_NO", "VARCHAR2"])
+            : sql.Contains("HR.CUSTOMER") ? CannedOracleSession.Table(["PAY_INFO", "CONTACT", "REF_NO"],
+                ["4111 1111 1111 1111", "kim@example.com", "4111111111111112"],
+                ["5500-0000-0000-0004", "lee.s@mail.example.kr", "1234567812345678"],
+                ["4012888888881881", null, "9999888877776666"])
+            : null);
+
+        var result = await new SensitiveShieldService().ScanAsync("hr", session, 20);
+
+        Assert.Equal(1, result.TablesScanned);
+        Assert.Equal(
+            [("PAY_INFO", DetectedKind.CardNumber, 1.0), ("CONTACT", DetectedKind.Email, 1.0)],
+            result.Columns.Select(c => (c.ColumnName, c.Kind, c.Confidence)));
+        Assert.Equal(20, session.Sent[1].Parameters!["maxRows"]);
+    }
+
+    [Fact]
+    public async Task Stat_manager_reads_the_stat_row_and_calls_dbms_stats_with_bound_names()
+    {
+        var analyzed = new DateTime(2026, 12, 1, 3, 0, 0);
+        var session = new CannedOracleSession((sql, _) =>
+            sql.Contains("ALL_TAB_STATISTICS") ? CannedOracleSession.Table(
+                ["TABLE_NAME", "NUM_ROWS", "BLOCKS", "AVG_ROW_LEN", "LAST_ANALYZED", "STATTYPE_LOCKED"],
+                ["EMP", 14m, 5m, null, analyzed, "ALL"])
+            : sql.Contains("LOCK_TABLE_STATS") ? new DataTable()
+            : null);
+        var svc = new StatManagerService();
+
+        var stat = await svc.GetTableStatsAsync("hr", "emp", session);
+        await svc.UnlockTableStatsAsync("hr", "emp", session);
+
+        Assert.Equal(new TableStatInfo("EMP", 14, 5, null, analyzed, true), stat);
+        Assert.All(session.Sent, s =>
+        {
+            Assert.Equal("HR", s.Parameters!["owner"]);
+            Assert.Equal("EMP", s.Parameters!["tableName"]);
+        });
+        Assert.Equal("CALL DBMS_STATS.UNLOCK_TABLE_STATS(:owner, :tableName)", session.Sent[1].Sql);
+        // A failed call reaches the window as an error, not as silent success.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GatherTableStatsAsync("hr", "emp", session));
+    }
+
+    [Fact]
+    public async Task Result_fingerprints_match_for_equal_results_and_differ_otherwise()
+    {
+        var results = new Dictionary<string, DataTable>
+        {
+            ["base"] = CannedOracleSession.Table(["ID", "NAME"], [1m, "a"], [2m, "b"]),
+            ["alias"] = CannedOracleSession.Table(["X", "Y"], [1.0m, "a"], [2.00m, "b"]),
+            ["reordered"] = CannedOracleSession.Table(["ID", "NAME"], [2m, "b"], [1m, "a"]),
+            ["changed"] = CannedOracleSession.Table(["ID", "NAME"], [1m, "a"], [2m, "c"]),
+        };
+        var session = new CannedOracleSession((sql, _) => results[sql]);
+        var svc = new SqlResultFingerprintService();
+        async Task<SqlFingerprintResult> Of(string sql) => await svc.ComputeAsync(session, sql, new FingerprintOptions());
+
+        var baseline = await Of("base");
+        var alias = await Of("alias");
+        var reordered = await Of("reordered");
+        var changed = await Of("changed");
+
+        Assert.True(baseline.Succeeded);
+        Assert.Equal(2, baseline.RowCount);
+        Assert.Equal(baseline.OrderedHash, alias.OrderedHash);
+        Assert.NotEqual(baseline.OrderedHash, reordered.OrderedHash);
+        Assert.Equal(baseline.UnorderedHash, reordered.UnorderedHash);
+        Assert.NotEqual(baseline.OrderedHash, changed.OrderedHash);
+        Assert.NotEqual(baseline.UnorderedHash, changed.UnorderedHash);
+    }
+
+    [Fact]
+    public async Task Tuning_capability_probe_steps_down_to_the_views_the_account_can_read()
+    {
+        string[] denied = ["DBA_OBJECTS", "V$SQL_PLAN ", "V$SQL_PLAN_STATISTICS_ALL"];
+        var session = new CannedOracleSession((sql, _) => denied.Any(sql.Contains) ? null : new DataTable());
+
+        var caps = await new OracleTuningCapabilityService().ProbeAsync(session);
+
+        Assert.Equal(DictionaryCapabilityTier.All, caps.Dictionary);
+        Assert.Equal(PlanCapabilityTier.PlanTable, caps.Plan);
+        Assert.Equal(RuntimeCapabilityTier.SessionStats, caps.Runtime);
+        Assert.Equal(3, caps.Degradations.Count);
+    }
+
+    [Fact]
+    public void Markdown_table_escapes_pipes_breaks_lines_and_leaves_null_cells_empty()
+    {
+        var table = CannedOracleSession.Table(["A|B", "NOTE"], ["x|y", "line1\nline2"], [null, "ok"]);
+
+        var lines = MarkdownTableBuilder.Build(table).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+
+        Assert.Equal(
+            [@"| A\|B | NOTE |", "| --- | --- |", @"| x\|y | line1<br>line2 |", "|  | ok |"],
+            lines);
+    }
+}
