@@ -42,7 +42,14 @@ public partial class MainWindow : Window
         {
             // The window builds its panel; the panel gets its service here, over the debugger of this session.
             var window = new VarWatcherWindow();
-            (window.Content as VarWatcherPanel)?.Initialize(new VarWatcherService(new PlsqlDebuggerService(s)));
+            var svc = new VarWatcherService(new PlsqlDebuggerService(s));
+            if (window.Content is VarWatcherPanel panel)
+            {
+                panel.Initialize(svc);
+                // Inject puts the capture code for the named variables into the editor's PL/SQL.
+                panel.CodeInjected += names => _editor.TransformText(sql => svc.InjectVariableCapture(
+                    sql, names.Split(',', StringSplitOptions.RemoveEmptyEntries)));
+            }
             return window;
         });
 
