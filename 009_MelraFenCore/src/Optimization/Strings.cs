@@ -4,7 +4,7 @@ namespace MelraFen.Core;
 
 /// <summary>
 /// Core 수준 문자열 표. Core 는 UI 리소스(<c>MelraFen.UI.Themes.L</c>)를 볼 수 없으므로,
-/// 키로 찾고 없으면 호출부가 준 대신할 말(없으면 키 자체)을 돌려준다.
+/// 키로 찾고 없으면 키 자체를 돌려준다.
 /// 화면 쪽은 같은 키로 자기 리소스를 찾아 덮어쓸 수 있다.
 /// </summary>
 public static class Strings
@@ -18,9 +18,9 @@ public static class Strings
         ["PlsCleanTail"] = "FAIL 로 표시된 단계가 필요한 규칙은 건너뛰었어요 — 그 부분은 \"문제가 없다\"가 아니라 \"보지 못했다\"는 뜻이에요.",
     };
 
-    /// <summary>키의 문자열. 표에 없으면 <paramref name="fallback"/>, 그것도 없으면 키.</summary>
-    public static string T(string key, string? fallback = null)
-        => Table.TryGetValue(key, out var text) ? text : fallback ?? key;
+    /// <summary>키의 문자열. 표에 없으면 키.</summary>
+    public static string T(string key)
+        => Table.TryGetValue(key, out var text) ? text : key;
 
     /// <summary>키의 서식 문자열에 인자를 채운다. 서식과 인자가 맞지 않으면 서식 문자열 그대로.</summary>
     public static string Format(string key, params object?[] args)
