@@ -5,6 +5,8 @@ using MelraFen.Core.Models;
 using MelraFen.Core.Optimization;
 using MelraFen.Core.Optimization.PlSql;
 using MelraFen.Core.Providers;
+using MelraFen.Core.Services;
+using MelraFen.Core.SqlBuilder;
 using MelraFen.Providers.MySql;
 
 namespace MelraFen.Tests.Core;
@@ -119,5 +121,36 @@ public class CoreFlowRuleTests
         Assert.Equal(HintSeverity.Info, Assert.Single(rule.Evaluate("", Plan("ORDER BY", 110, 20_000))).Severity);
         Assert.Empty(rule.Evaluate("", Plan("ORDER BY", 110, 50)));
         Assert.Empty(rule.Evaluate("", Plan("ORDER BY STOPKEY", 900, 50_000)));
+    }
+}
+
+/// <summary>Rules of the table designer's snapshot and of the usage search's line numbers.</summary>
+public class CoreModelRuleTests
+{
+    [Fact]
+    public void Table_snapshot_finds_columns_by_any_case_picks_the_pk_and_refuses_columns_it_cannot_rebuild()
+    {
+        static SnapshotColumn Col(string name, bool isVirtual = false, bool identity = false) =>
+            new(name, "NUMBER", null, null, null, null, null, false, null, null, IsVirtual: isVirtual, IsIdentity: identity);
+        var pk = new SnapshotConstraint("PK_T", "P", ["ID"]);
+        var plain = new TableSnapshot("HR", "T", [Col("ID"), Col("AMT")],
+            [new SnapshotConstraint("UK_T", "U", ["AMT"]), pk], [], [], null);
+
+        Assert.Equal("AMT", plain.FindColumn("amt")?.Name);
+        Assert.Same(pk, plain.PrimaryKey);
+        Assert.False(plain.HasUnsupportedColumns);
+
+        var odd = plain with { Columns = [Col("ID", identity: true), Col("V", isVirtual: true)] };
+        Assert.True(odd.HasUnsupportedColumns);
+        Assert.Equal(2, odd.UnsupportedColumnReasons.Count);
+    }
+
+    [Fact]
+    public void Source_line_index_maps_offsets_to_one_based_lines()
+    {
+        var index = SourceLineIndex.BuildLineIndex("ab\ncd\n\nx");
+
+        Assert.Equal([0, 3, 6, 7], index);
+        Assert.Equal([1, 1, 2, 3, 4, 4], new[] { 0, 2, 3, 6, 7, 99 }.Select(o => SourceLineIndex.LineOf(index, o)));
     }
 }
