@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         try { RowLimitBox.SelectedIndex = RowLimitIndexOf(chosen); }
         finally { _restoringRowLimit = false; }
 
-        // Exact and Truncated are treated as not needing the marker; any other note from Normalize
+        // Ok and Missing are treated as not needing the marker; any other note from Normalize
         // means the saved value was moved to a different list entry.
         VM.IsRowLimitNormalized = note != Core.SqlAnalysis.RowLimitNote.Ok
                                   && note != Core.SqlAnalysis.RowLimitNote.Missing;
