@@ -147,6 +147,8 @@ public class DataMaskService : IDataMaskService
                                 $"||RPAD('*',GREATEST(LENGTH(\"{rule.ColumnName}\")-4,0),'*')" +
                                 $"||SUBSTR(\"{rule.ColumnName}\",-2)",
             MaskKind.Fixed   => $"'{EscapeSingleQuote(rule.FixedValue ?? "")}'",
+            // Fake: random letters of the original length, so no real value is copied.
+            MaskKind.Fake    => $"DBMS_RANDOM.STRING('U', LENGTH(\"{rule.ColumnName}\"))",
             _                => $"\"{rule.ColumnName}\""
         };
     }

@@ -190,4 +190,27 @@ public class CoreServiceJobTests
             [@"| A\|B | NOTE |", "| --- | --- |", @"| x\|y | line1<br>line2 |", "|  | ok |"],
             lines);
     }
+
+    [Fact]
+    public async Task Data_mask_preview_never_copies_the_real_value_of_a_masked_column()
+    {
+        var session = new CannedOracleSession((sql, _) =>
+        {
+            var t = new DataTable();
+            t.Columns.Add("EMAIL");
+            t.Columns.Add("NAME");
+            // The masked query answers with what the database would put in each masked column.
+            var masked = sql.Contains("DBMS_RANDOM", StringComparison.Ordinal);
+            t.Rows.Add(masked ? "QXZRTPLMNBVCWKJD" : "kim@example.com", masked ? "***" : "Kim");
+            return t;
+        });
+
+        var preview = await new DataMaskService().PreviewAsync("hr", "emp",
+            [new MaskRule("EMAIL", MaskKind.Fake), new MaskRule("NAME", MaskKind.Redact)], session);
+
+        var maskSql = session.Sent[1].Sql;
+        Assert.Contains("DBMS_RANDOM.STRING('U', LENGTH(\"EMAIL\")) \"EMAIL\"", maskSql);
+        Assert.Contains("'***' \"NAME\"", maskSql);
+        Assert.All(preview.Rows, r => Assert.NotEqual(r.Original, r.Masked));
+    }
 }
