@@ -89,8 +89,6 @@ public class TextEditor : ContentControl
         }
     }
 
-    public int LineCount => Document.LineCount;
-
     public int CaretOffset
     {
         get => TextArea.Caret.Offset;

@@ -28,8 +28,5 @@ public sealed class DocumentLine : ISegment
     /// <summary>Length of the line break (0 on the last line, 1 for \n or \r, 2 for \r\n).</summary>
     public int DelimiterLength { get; }
 
-    /// <summary>Length including the line break.</summary>
-    public int TotalLength => Length + DelimiterLength;
-
     public override string ToString() => $"[DocumentLine {LineNumber} Offset={Offset} Length={Length}]";
 }

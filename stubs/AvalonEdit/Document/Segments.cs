@@ -43,7 +43,5 @@ public readonly struct TextLocation : IEquatable<TextLocation>
     public bool Equals(TextLocation other) => Line == other.Line && Column == other.Column;
     public override bool Equals(object? obj) => obj is TextLocation other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(Line, Column);
-    public static bool operator ==(TextLocation a, TextLocation b) => a.Equals(b);
-    public static bool operator !=(TextLocation a, TextLocation b) => !a.Equals(b);
     public override string ToString() => $"(Line {Line}, Col {Column})";
 }

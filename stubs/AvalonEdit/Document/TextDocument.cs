@@ -64,11 +64,7 @@ public sealed class TextDocument
         return _text.Substring(offset, length);
     }
 
-    public string GetText(ISegment segment) => GetText(segment.Offset, segment.Length);
-
     public void Insert(int offset, string text) => Replace(offset, 0, text);
-
-    public void Remove(int offset, int length) => Replace(offset, length, string.Empty);
 
     public void Replace(ISegment segment, string text) => Replace(segment.Offset, segment.Length, text);
 

@@ -21,9 +21,7 @@ public sealed class Caret
     }
 
     public TextLocation Location => _textArea.Document.GetLocation(Math.Min(Offset, _textArea.Document.TextLength));
-    public TextViewPosition Position => new(Location);
     public int Line => Location.Line;
-    public int Column => Location.Column;
 
     internal void RaisePositionChanged() => PositionChanged?.Invoke(this, EventArgs.Empty);
 }

@@ -24,10 +24,6 @@ public class TextArea : ContentControl
     private int _lastCaret;
     private (int Start, int Length) _lastSelection;
 
-    public TextArea() : this(new TextEditorOptions())
-    {
-    }
-
     internal TextArea(TextEditorOptions options)
     {
         Options = options;

@@ -22,6 +22,4 @@ public class NewFolding
 
     /// <summary>Text shown for the region when it is folded.</summary>
     public string? Name { get; set; }
-
-    public bool DefaultClosed { get; set; }
 }

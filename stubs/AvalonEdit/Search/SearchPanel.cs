@@ -80,8 +80,6 @@ public class SearchPanel
         set => _searchBox.Text = value ?? string.Empty;
     }
 
-    public bool IsClosed => !_popup.IsOpen;
-
     public void Open()
     {
         if (_editor.SelectionLength > 0 && !_editor.SelectedText.Contains('\n'))
