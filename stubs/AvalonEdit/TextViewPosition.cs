@@ -17,8 +17,8 @@ public struct TextViewPosition : IEquatable<TextViewPosition>
     {
     }
 
-    public int Line { get; set; }
-    public int Column { get; set; }
+    public int Line { get; }
+    public int Column { get; }
     public TextLocation Location => new(Line, Column);
 
     public bool Equals(TextViewPosition other) => Line == other.Line && Column == other.Column;

@@ -17,11 +17,7 @@ public class TextSegment : ISegment
     public int StartOffset { get; set; }
     public int EndOffset { get; set; }
 
-    public int Length
-    {
-        get => EndOffset - StartOffset;
-        set => EndOffset = StartOffset + value;
-    }
+    public int Length => EndOffset - StartOffset;
 
     int ISegment.Offset => StartOffset;
 

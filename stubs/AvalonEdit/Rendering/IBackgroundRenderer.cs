@@ -7,10 +7,7 @@ namespace ICSharpCode.AvalonEdit.Rendering;
 
 public enum KnownLayer
 {
-    Background,
     Selection,
-    Text,
-    Caret,
 }
 
 public interface IBackgroundRenderer
