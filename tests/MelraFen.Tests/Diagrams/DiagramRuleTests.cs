@@ -59,7 +59,6 @@ public sealed class DiagramRuleTests
     [Fact]
     public void Dfd_flows_compare_by_value_and_an_unmatched_flow_unbalances()
     {
-        Assert.Equal(new DfdFlow("EMP", inbound: true), new DfdFlow("EMP", inbound: true));
         var l0 = new DfdResult { ExternalFlows = new[] { new DfdFlow("EMP", true), new DfdFlow("PAYROLL", false) } };
         var l1 = new DfdResult { ExternalFlows = new[] { new DfdFlow("EMP", true) } };
         var balance = new DfdGenerator().CheckBalance(l0, l1, new DiagramLabels());

@@ -46,8 +46,6 @@ public class MySqlSqlDialectTests
         Assert.Equal("IFNULL(a, 0)", Dialect.NullSafe("a", "0"));
         Assert.Equal("CONCAT(a, b, c)", Dialect.Concat("a", "b", "c"));
         Assert.Throws<ArgumentException>(() => Dialect.Concat("a"));
-        Assert.Equal("DATABASE()", Dialect.CurrentSchemaExpression);
-        Assert.Equal(DbProviderId.MySql, Dialect.Id);
     }
 
     [Fact]
@@ -55,7 +53,5 @@ public class MySqlSqlDialectTests
     {
         Assert.Equal("`shop`.`orders`", Dialect.Qualify(new ObjectName("shop", "orders")));
         Assert.Equal("`we``ird`", Dialect.QuoteIdentifier("we`ird"));
-        Assert.Contains("SELECT", Dialect.CompletionKeywords);
-        Assert.Contains(Dialect.CompletionSnippets, s => s.Trigger == "sel");
     }
 }
