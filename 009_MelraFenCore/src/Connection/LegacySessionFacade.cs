@@ -58,6 +58,16 @@ public sealed class LegacySessionFacade : IOracleSession
         ArgumentNullException.ThrowIfNull(sql);
         ArgumentNullException.ThrowIfNull(parameters);
 
+        // Statements that change data report the count the session returns, not rows read.
+        if (MelraFen.Core.SqlAnalysis.StatementKindClassifier.ChangesData(sql))
+        {
+            var changed = await _session.ExecuteNonQueryAsync(sql, parameters, ct).ConfigureAwait(false);
+            if (!changed.TryGetValue(out var count))
+                return Failure(changed.Failure, sql);
+
+            return new QueryResult { IsSuccess = true, AffectedRows = count, Sql = sql, ResultType = QueryResultType.NonQuery };
+        }
+
         var outcome = await _session.ExecuteAsync(sql, parameters, ct).ConfigureAwait(false);
 
         // The neutral session reports failure as a value, not an exception, so this method turns

@@ -2,6 +2,7 @@ using MelraFen.Abstractions;
 using MelraFen.Abstractions.ObjectCatalog;
 using MelraFen.Core.Connection;
 using MelraFen.Core.Diagnostics;
+using MelraFen.Core.Models;
 using MelraFen.Providers.MySql;
 using MySqlConnector;
 
@@ -63,6 +64,22 @@ public class MySqlServerJobTests
             $"SELECT name FROM `{_db.Schema}`.parent WHERE code = :code",
             new Dictionary<string, object?> { ["code"] = "B" });
         Assert.Equal("beta", Assert.Single(bound.Value.Rows.Cast<System.Data.DataRow>())["name"]);
+    }
+
+    [Fact]
+    public async Task Data_changing_sql_reports_the_rows_it_changed()
+    {
+        var created = await _db.Session.ExecuteAsync($"CREATE TABLE `{_db.Schema}`.tally (n INT NOT NULL)");
+        Assert.True(created.IsSuccess, created.ErrorMessage);
+
+        var inserted = await _db.Session.ExecuteAsync($"INSERT INTO `{_db.Schema}`.tally (n) VALUES (1), (2), (3)");
+        Assert.True(inserted.IsSuccess, inserted.ErrorMessage);
+        Assert.Equal(QueryResultType.NonQuery, inserted.ResultType);
+        Assert.Equal(3, inserted.AffectedRows);
+
+        var read = await _db.Session.ExecuteAsync($"SELECT n FROM `{_db.Schema}`.tally ORDER BY n");
+        Assert.Equal(QueryResultType.Select, read.ResultType);
+        Assert.Equal(3, read.Data!.Rows.Count);
     }
 
     [Fact]
