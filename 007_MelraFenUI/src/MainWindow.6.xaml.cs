@@ -43,7 +43,13 @@ public partial class MainWindow : Window
 
     private void ResultDiff_Click(object sender, RoutedEventArgs e)
     {
-        _tools.Open(() => new Views.ResultDiffWindow(new MelraFen.Core.Services.ResultDiffService()));
+        // Left is the selected tab's result, right the result of the nearest other query tab that holds one.
+        var tabs = VM.QueryTabs.OfType<QueryTabViewModel>().ToList();
+        var left = VM.SelectedSqlTab;
+        int at = left is null ? 0 : tabs.IndexOf(left);
+        var right = tabs.Where(t => t != left && t.ResultData is not null)
+            .OrderBy(t => Math.Abs(tabs.IndexOf(t) - at)).FirstOrDefault();
+        _tools.Open(() => new Views.ResultDiffWindow(new MelraFen.Core.Services.ResultDiffService(), left?.ResultData, right?.ResultData));
     }
 
     private void FoldingView_Toggle_Click(object sender, RoutedEventArgs e)

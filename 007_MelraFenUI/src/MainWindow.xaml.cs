@@ -401,8 +401,15 @@ public partial class MainWindow : Window
 	/// </summary>
 	private void WirePreExecute(QueryTabViewModel tab)
 	{
+		tab.RowLimit = GetRowLimit();
 		tab.PreExecuteAsync = script =>
 		{
+			string? bound = SubstituteBindVariables(script);
+			if (bound is null)
+			{
+				return System.Threading.Tasks.Task.FromResult<string?>(null);
+			}
+			script = bound;
 			if (!ProductionExecutionGuard.RequiresConfirmation(tab.IsProductionConnection, AppSettings.Instance.ConfirmProductionExecution))
 			{
 				return System.Threading.Tasks.Task.FromResult<string>(script);
@@ -435,6 +442,24 @@ public partial class MainWindow : Window
 				MessageBoxImage.Warning);
 			return System.Threading.Tasks.Task.FromResult<string>(answer == MessageBoxResult.OK ? script : null);
 		};
+	}
+
+	/// <summary>:name 바인드가 있으면 값을 묻고 리터럴로 바꾼다. 취소하면 null.</summary>
+	private string? SubstituteBindVariables(string script)
+	{
+		var dialect = CurrentDialect();
+		var scan = MelraFen.Core.SqlAnalysis.BindVariableScanner.Extract(script, dialect);
+		if (scan.Status != MelraFen.Core.SqlAnalysis.BindScanStatus.Ok || scan.Names.Count == 0)
+		{
+			return script;
+		}
+		var dialog = new Views.BindVariableDialog(scan.Names, dialect!) { Owner = this };
+		if (dialog.ShowDialog() != true)
+		{
+			return null;
+		}
+		return MelraFen.Core.SqlAnalysis.BindVariableScanner.Substitute(script, dialect,
+			dialog.Variables.Select(v => new MelraFen.Core.SqlAnalysis.BindValueInput(v.Name, v.Kind, v.Value))).Sql;
 	}
 
 	/// <summary>

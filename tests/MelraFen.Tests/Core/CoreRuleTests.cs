@@ -6,8 +6,10 @@ using MelraFen.Core.Optimization;
 using MelraFen.Core.Optimization.PlSql;
 using MelraFen.Core.Providers;
 using MelraFen.Core.Services;
+using MelraFen.Core.SqlAnalysis;
 using MelraFen.Core.SqlBuilder;
 using MelraFen.Providers.MySql;
+using MelraFen.Providers.Oracle;
 
 namespace MelraFen.Tests.Core;
 
@@ -152,5 +154,29 @@ public class CoreModelRuleTests
 
         Assert.Equal([0, 3, 6, 7], index);
         Assert.Equal([1, 1, 2, 3, 4, 4], new[] { 0, 2, 3, 6, 7, 99 }.Select(o => SourceLineIndex.LineOf(index, o)));
+    }
+}
+
+/// <summary>Bind variables that the run hook asks for and substitutes before a script is sent.</summary>
+public class CoreBindVariableRuleTests
+{
+    [Fact]
+    public void Binds_in_literals_and_comments_are_skipped_and_real_binds_take_rendered_literals()
+    {
+        var dialect = OracleSqlDialect.Instance;
+        const string sql = "SELECT ':skip' FROM t -- :gone\nWHERE id = :id AND name = :name /* :hidden */";
+
+        var scan = BindVariableScanner.Extract(sql, dialect);
+        Assert.Equal(BindScanStatus.Ok, scan.Status);
+        Assert.Equal(["id", "name"], scan.Names);
+
+        var done = BindVariableScanner.Substitute(sql, dialect,
+            [new("id", BindValueKind.Auto, "7"), new("name", BindValueKind.Auto, "O'Neil")]);
+        Assert.Equal("SELECT ':skip' FROM t -- :gone\nWHERE id = 7 AND name = 'O''Neil' /* :hidden */", done.Sql);
+
+        // A bind left without a value gives no SQL, so the run hook cancels instead of sending it.
+        var partial = BindVariableScanner.Substitute(sql, dialect,
+            [new("id", BindValueKind.Auto, "7")]);
+        Assert.Null(partial.Sql);
     }
 }
