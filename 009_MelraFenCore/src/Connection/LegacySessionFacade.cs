@@ -58,8 +58,9 @@ public sealed class LegacySessionFacade : IOracleSession
         ArgumentNullException.ThrowIfNull(sql);
         ArgumentNullException.ThrowIfNull(parameters);
 
-        // Statements that change data report the count the session returns, not rows read.
-        if (MelraFen.Core.SqlAnalysis.StatementKindClassifier.ChangesData(sql))
+        // Known writes and DDL return no rows: they report the count the session returns. Everything
+        // else (SELECT, SHOW, DESCRIBE, EXEC, an unknown word) is read as rows.
+        if (MelraFen.Core.SqlAnalysis.StatementKindClassifier.IsKnownWriteOrDdl(sql))
         {
             var changed = await _session.ExecuteNonQueryAsync(sql, parameters, ct).ConfigureAwait(false);
             if (!changed.TryGetValue(out var count))

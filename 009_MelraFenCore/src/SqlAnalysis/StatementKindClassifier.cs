@@ -30,20 +30,8 @@ public static class StatementKindClassifier
     /// <summary>단일 문의 실행 분류. 주석 전용·빈 문·알 수 없는 첫 토큰은 안전쪽(Write).</summary>
     public static StatementKind Classify(string statement)
     {
-        // A blank statement is treated as Write, never Read, so callers err toward treating it as
-        // a change.
-        if (string.IsNullOrWhiteSpace(statement)) return StatementKind.Write;
-
-        var s = SqlScrub.StripComments(statement.Replace('\r', '\n')).TrimStart();
-        while (s.Length > 0 && s[0] == '(') s = s[1..].TrimStart();  // '(' + SELECT.. 서브쿼리식 문 구제
-
-        // The first keyword must be followed by one of the separators. For example, "SELECT*FROM
-        // t" yields the token "SELECT*FROM", which is classified as Write.
-        var words = s.Split(WordSeparators, StringSplitOptions.RemoveEmptyEntries);
-        // A statement that held only comments ends up here as Write.
-        if (words.Length == 0) return StatementKind.Write;
-
-        var w1 = words[0].TrimStart('(');
+        var w1 = FirstWord(statement);
+        if (w1 is null) return StatementKind.Write;
 
         // ① 알려진 읽기 → Read.
         foreach (var r in ReadWords)
@@ -64,6 +52,29 @@ public static class StatementKindClassifier
     /// <summary>Read 가 아니면 전부 true(DDL 이 데이터까지 변경하므로 필연).
     /// 쓰기 여부를 이 함수 하나로만 판단하게 단일화한다.</summary>
     public static bool ChangesData(string statement) => Classify(statement) != StatementKind.Read;
+
+    /// <summary>첫 토큰이 알려진 쓰기·DDL 인 문(결과 집합 없음)만 true. 읽기·미지 토큰은 false.</summary>
+    public static bool IsKnownWriteOrDdl(string statement) =>
+        FirstWord(statement) is { } w1 && WriteWords.Concat(DdlWords).Any(k => Same(w1, k));
+
+    /// <summary>주석·여는 괄호를 걷어낸 첫 토큰. 빈 문·주석 전용 문은 null.</summary>
+    private static string? FirstWord(string statement)
+    {
+        // A blank statement is treated as Write, never Read, so callers err toward treating it as
+        // a change.
+        if (string.IsNullOrWhiteSpace(statement)) return null;
+
+        var s = SqlScrub.StripComments(statement.Replace('\r', '\n')).TrimStart();
+        while (s.Length > 0 && s[0] == '(') s = s[1..].TrimStart();  // '(' + SELECT.. 서브쿼리식 문 구제
+
+        // The first keyword must be followed by one of the separators. For example, "SELECT*FROM
+        // t" yields the token "SELECT*FROM", which is classified as Write.
+        var words = s.Split(WordSeparators, StringSplitOptions.RemoveEmptyEntries);
+        // A statement that held only comments ends up here as Write.
+        if (words.Length == 0) return null;
+
+        return words[0].TrimStart('(');
+    }
 
     /// <summary>
     /// The comparison ignores case, so "select" and "Select" classify the same as "SELECT".

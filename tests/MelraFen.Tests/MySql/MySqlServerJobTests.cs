@@ -80,6 +80,11 @@ public class MySqlServerJobTests
         var read = await _db.Session.ExecuteAsync($"SELECT n FROM `{_db.Schema}`.tally ORDER BY n");
         Assert.Equal(QueryResultType.Select, read.ResultType);
         Assert.Equal(3, read.Data!.Rows.Count);
+
+        var described = await _db.Session.ExecuteAsync($"DESCRIBE `{_db.Schema}`.tally");
+        Assert.True(described.IsSuccess, described.ErrorMessage);
+        Assert.Equal(QueryResultType.Select, described.ResultType);
+        Assert.Equal(1, described.Data!.Rows.Count);
     }
 
     [Fact]
