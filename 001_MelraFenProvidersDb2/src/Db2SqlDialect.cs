@@ -159,6 +159,11 @@ public sealed class Db2SqlDialect : SqlDialectBase
         // FROM t;" with take 50 becomes SELECT * FROM (SELECT a FROM t) AS followed by the quoted
         // alias, then FETCH FIRST 50 ROWS ONLY.
         var inner = StripTrailingSeparator(selectSql);
+        // A line comment on the last line would swallow the closing parenthesis, so it ends there.
+        if (inner[(inner.LastIndexOf('\n') + 1)..].Contains("--", StringComparison.Ordinal))
+        {
+            inner += "\n";
+        }
         var alias = QuoteIdentifier(LimitAlias);
         // Invariant culture keeps take as plain digits.
         return string.Create(CultureInfo.InvariantCulture,
@@ -323,9 +328,32 @@ public sealed class Db2SqlDialect : SqlDialectBase
     private static string StripTrailingSeparator(string sql)
     {
         var trimmed = sql.TrimEnd();
-        // Only one trailing ';' is removed, and only when it is the last non-whitespace character.
-        // So "SELECT 1; -- x" keeps its ';', and "a;;" becomes "a;".
-        return trimmed.EndsWith(';') ? trimmed[..^1].TrimEnd() : trimmed;
+        // Only one trailing ';' is removed, and only when nothing but whitespace and comments
+        // follows it. So "SELECT 1; -- x" becomes "SELECT 1 -- x", and "a;;" becomes "a;".
+        var lastSeparator = -1;
+        for (var i = 0; i < trimmed.Length; i++)
+        {
+            var skipTo = SkipNonCode(trimmed, i);
+            if (skipTo > i)
+            {
+                if (trimmed[i] == '\'' || trimmed[i] == '"')
+                {
+                    lastSeparator = -1;
+                }
+                i = skipTo - 1;
+            }
+            else if (trimmed[i] == ';')
+            {
+                lastSeparator = i;
+            }
+            else if (!char.IsWhiteSpace(trimmed[i]))
+            {
+                lastSeparator = -1;
+            }
+        }
+        return lastSeparator >= 0
+            ? (trimmed[..lastSeparator] + trimmed[(lastSeparator + 1)..]).TrimEnd()
+            : trimmed;
     }
 
     private static void RequireExpression(string expr, string paramName)
