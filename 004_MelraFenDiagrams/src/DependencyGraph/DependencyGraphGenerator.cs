@@ -21,6 +21,8 @@ public class DependencyGraphGenerator
         // 노드: 파싱된 객체
         foreach (var obj in objs)
         {
+            if (graph.Nodes.Any(n => n.Id == obj.Name.ToUpper()))
+                continue;
             // Source text is capped at 12 KiB in Meta with a truncation marker. lineCount is taken
             // from the full text, so "a\nb" gives 2, and it stays exact after truncation.
             var src = obj.SourceCode ?? "";
