@@ -437,7 +437,7 @@ public sealed class DiagramSourceBuilder
         {
             // 空を「未対応」と混同しない。解析した文があったのに書き込みが無ければ、それは「書き込みがない」という答え。
             return Unavailable(DiagramKind.ColumnIo, _labels.KindColumnIo,
-                res.SqlStatementsSeen == 0 ? _labels.EmptyGraph : _labels.NotAvailable);
+                res.SqlStatementsSeen == 0 ? _labels.NotAvailable : _labels.EmptyGraph);
         }
         var gen = new ColumnIoDiagramGenerator();
         var graph = gen.Generate(_obj.Name, model, _labels, options.ColumnIo, _columnInfos);
