@@ -55,16 +55,38 @@ public class PdfExporter
         y = DrawSection(gfx, "■ IN (읽기)", _inColor, MarginX, y, cw);
         // Select counts as a read; every other access type is listed as a write.
         var tableIn = obj.TableAccesses.Where(t => t.AccessType == TableAccessType.Select).ToList();
-        y = DrawTableRows(gfx, tableIn, MarginX, y, cw, _inColor);
+        gfx = DrawRowsPaged(doc, gfx, tableIn, MarginX, ref y, cw, _inColor);
         y += 12;
 
         y = DrawSection(gfx, "■ OUT (쓰기)", _outColor, MarginX, y, cw);
         var tableOut = obj.TableAccesses.Where(t => t.AccessType != TableAccessType.Select).ToList();
-        // Everything is drawn on one page with no page breaks, so long lists run past the bottom
-        // edge.
-        DrawTableRows(gfx, tableOut, MarginX, y, cw, _outColor);
+        // Long lists continue on new pages once the rows reach the bottom margin.
+        gfx = DrawRowsPaged(doc, gfx, tableOut, MarginX, ref y, cw, _outColor);
 
         doc.Save(filePath);
+    }
+
+    XGraphics DrawRowsPaged(PdfDocument doc, XGraphics gfx, List<TableAccess> rows, double x, ref double y, double w, XColor color)
+    {
+        double bottom = gfx.PageSize.Height - x;
+        int i = 0;
+        do
+        {
+            int fit = (int)((bottom - y - 20) / 18);
+            if (fit < 1 && i < rows.Count)
+            {
+                gfx.Dispose();
+                var page = doc.AddPage();
+                page.Size = PdfSharp.PageSize.A4;
+                gfx = XGraphics.FromPdfPage(page);
+                y = x;
+                continue;
+            }
+            var chunk = rows.Skip(i).Take(fit).ToList();
+            y = DrawTableRows(gfx, chunk, x, y, w, color);
+            i += chunk.Count;
+        } while (i < rows.Count);
+        return gfx;
     }
 
     double DrawSection(XGraphics gfx, string title, XColor color, double x, double y, double w)
