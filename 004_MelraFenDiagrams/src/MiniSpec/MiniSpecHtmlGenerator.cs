@@ -357,9 +357,9 @@ function showTab(i){{
             var badgeCss = g.IsDynamic  ? "badge-dyn" :
                            hasRead && hasWrite ? "badge-rw" :
                            hasRead  ? "badge-r" : "badge-w";
-            // The id is built from the table name. It has to match between the onclick handler and
-            // the detail body id for togD to find the element.
-            var detId = $"dtl_{g.Name}";
+            // The id is built from the table's position in the list. It has to match between the
+            // onclick handler and the detail body id for togD to find the element.
+            var detId = $"dtl_{groups.IndexOf(g)}";
 
             sb.Append($@"<div class=""tbl-detail"">
   <div class=""tbl-hdr"" style=""cursor:pointer"" onclick=""togD('{detId}')"">
