@@ -141,6 +141,12 @@ public sealed class MySqlSqlDialect : SqlDialectBase
 
         // 감싸기 전에 끝의 세미콜론을 떼어내요. (SELECT …; ) AS page LIMIT 30 은 SQL 오류예요.
         var inner = StripTrailingSeparator(selectSql);
+        // A line comment (-- or #) on the last line would swallow the closing parenthesis, so it ends there.
+        var lastLine = inner[(inner.LastIndexOf('\n') + 1)..];
+        if (lastLine.Contains("--", StringComparison.Ordinal) || lastLine.Contains('#'))
+        {
+            inner += "\n";
+        }
         var alias = QuoteIdentifier(LimitAlias);
 
         // For example, take 30 and skip 60 give "... AS `soldalor_page` LIMIT 30 OFFSET 60".
