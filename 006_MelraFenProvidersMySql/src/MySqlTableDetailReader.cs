@@ -187,10 +187,12 @@ public sealed class MySqlTableDetailReader : ITableDetailReader
                 objectName: $"{table}");
 
         var partitions = new List<TablePartitionInfo>();
+        var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (DataRow row in table0.Rows)
         {
             var name = Text(row, "PARTITION_NAME");
             if (string.IsNullOrEmpty(name)) continue;   // The non-partitioned marker row.
+            if (!seen.Add(name)) continue;   // Later subpartition rows of the same partition.
             var method = Text(row, "PARTITION_METHOD");
             var submethod = Text(row, "SUBPARTITION_METHOD");
             partitions.Add(new TablePartitionInfo(
