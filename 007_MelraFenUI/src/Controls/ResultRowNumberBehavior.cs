@@ -102,6 +102,7 @@ public static class ResultRowNumberBehavior
         NotifyCollectionChangedEventHandler handler = (_, _) =>
             grid.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>
             {
+                SyncWidth(grid);
                 RenumberRealized(grid);
             });
         incc.CollectionChanged += handler;
@@ -250,8 +251,8 @@ public static class ResultRowNumberBehavior
             // Worked example: 1234 rows at a widest digit of 7.2 gives 4 × 7.2 + 10 + 1 + 6 =
             // 45.8, rounded up to 46.
             var computed = (maxCharWidth * maxDigits) + paddingH + borderH + extra;
-            // The width is recomputed only on attach, load and font change. Item changes renumber
-            // rows but do not resize this column.
+            // The width is recomputed on attach, load, font change and item changes, so the
+            // column follows the current row count.
             grid.RowHeaderWidth = Math.Ceiling(computed);
         }
         catch
