@@ -941,8 +941,9 @@ public partial class SqlEditor : UserControl
         {
             // With no SELECT on the line, the hint goes at the caret followed by one space, and
             // the caret moves past that space.
-            Editor.Document.Insert(Editor.CaretOffset, hint + " ");
-            Editor.CaretOffset += hint.Length + 1;
+            var caret = Editor.CaretOffset;
+            Editor.Document.Insert(caret, hint + " ");
+            Editor.CaretOffset = caret + hint.Length + 1;
         }
         Editor.Focus();
     }
