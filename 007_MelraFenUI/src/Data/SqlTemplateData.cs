@@ -67,7 +67,7 @@ public static class SqlTemplateData
             "-- MERGE INTO: 있으면 UPDATE, 없으면 INSERT (UPSERT)\r\nMERGE INTO target_table t\r\nUSING (\r\n  SELECT id, name, amount, update_dt\r\n    FROM source_table\r\n   WHERE update_dt >= TRUNC(SYSDATE)\r\n) s ON (t.id = s.id)\r\nWHEN MATCHED THEN\r\n  UPDATE SET t.name      = s.name,\r\n             t.amount    = s.amount,\r\n             t.update_dt = s.update_dt\r\n  WHERE t.amount <> s.amount          -- 변경된 경우만 UPDATE\r\nWHEN NOT MATCHED THEN\r\n  INSERT (id, name, amount, update_dt)\r\n  VALUES (s.id, s.name, s.amount, s.update_dt)"),
 
         new("Tpl_Cat_MergeDml", "MERGE / DML", "Tpl_Name_15", "INSERT ALL (다중 테이블 INSERT)",
-            "-- INSERT ALL: 한 SELECT로 여러 테이블에 동시 삽입\r\nINSERT ALL\r\n  WHEN amount >= 10000 THEN\r\n    INTO large_orders (order_id, cust_id, amount)\r\n    VALUES (order_id, cust_id, amount)\r\n  WHEN amount < 10000 THEN\r\n    INTO small_orders (order_id, cust_id, amount)\r\n    VALUES (order_id, cust_id, amount)\r\n  INTO order_archive (order_id, amount, archived_at)\r\n    VALUES (order_id, amount, SYSDATE)\r\nSELECT order_id, cust_id, amount FROM new_orders"),
+            "-- INSERT ALL: 한 SELECT로 여러 테이블에 동시 삽입\r\nINSERT ALL\r\n  WHEN amount >= 10000 THEN\r\n    INTO large_orders (order_id, cust_id, amount)\r\n    VALUES (order_id, cust_id, amount)\r\n  WHEN amount < 10000 THEN\r\n    INTO small_orders (order_id, cust_id, amount)\r\n    VALUES (order_id, cust_id, amount)\r\n  WHEN 1 = 1 THEN\r\n    INTO order_archive (order_id, amount, archived_at)\r\n    VALUES (order_id, amount, SYSDATE)\r\nSELECT order_id, cust_id, amount FROM new_orders"),
 
         // ═══════════════════════════════════════════════════════
         // 6. 날짜 처리
