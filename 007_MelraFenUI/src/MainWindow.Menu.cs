@@ -403,7 +403,8 @@ public partial class MainWindow
         VM.StatusBar = Themes.L.F("Status_Compiling", "{0} 컴파일 중...", node.OracleObj.Name);
         // The name is wrapped in double quotes with embedded quotes doubled, so it is matched
         // exactly as stored, case included.
-        var quotedName = "\"" + node.OracleObj.Name.Replace("\"", "\"\"") + "\"";
+        var quotedName = (string.IsNullOrWhiteSpace(node.OracleObj.Owner) ? "" : "\"" + node.OracleObj.Owner.Replace("\"", "\"\"") + "\".")
+            + "\"" + node.OracleObj.Name.Replace("\"", "\"\"") + "\"";
         var result = await VM.CurrentSession.ExecuteAsync($"ALTER {objType} {quotedName} COMPILE");
 
         if (result.IsSuccess)
@@ -423,7 +424,7 @@ public partial class MainWindow
 
     private async void ShowPlSqlErrors_Click(object sender, RoutedEventArgs e)
     {
-        if (ObjectTreeView.SelectedItem is not ObjectTreeNode { Type: NodeType.Object } node) { MessageBox.Show(this, Themes.L.T("Win_MainWindow_SelectObject_Message", "오브젝트를 선택하세요."), Themes.L.T("Win_MainWindow_CompileErrorCheck_Title", "컴파일 오류 확인")); return; }
+        if (ObjectTreeView.SelectedItem is not ObjectTreeNode { Type: NodeType.Object, OracleObj: { } } node) { MessageBox.Show(this, Themes.L.T("Win_MainWindow_SelectObject_Message", "오브젝트를 선택하세요."), Themes.L.T("Win_MainWindow_CompileErrorCheck_Title", "컴파일 오류 확인")); return; }
         await ShowPlSqlErrorsForAsync(node.OracleObj.Name, node.OracleObj.Type, node.OracleObj.Owner);
     }
 
