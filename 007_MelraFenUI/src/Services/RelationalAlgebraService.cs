@@ -270,10 +270,10 @@ public class RelationalAlgebraService
         // Placeholders are expanded back only inside the WHERE, HAVING and projection text.
         // Subqueries that contain SELECT are converted recursively.
         string ReplaceSubs(string s) =>
-            subMap.Aggregate(s, (cur, kv) => cur.Replace(kv.Key,
+            subMap.Aggregate(s, (cur, kv) => cur.Replace(_latexMode ? EscapeLatex(kv.Key) : kv.Key,
                 Regex.IsMatch(kv.Value, @"^\s*SELECT\b", RegexOptions.IgnoreCase)
-                    ? "(" + ParseSelect(kv.Value) + ")"
-                    : "(" + kv.Value + ")"));
+                    ? (_latexMode ? "}(" + ParseSelect(kv.Value) + @")\text{" : "(" + ParseSelect(kv.Value) + ")")
+                    : "(" + (_latexMode ? EscapeLatex(kv.Value) : kv.Value) + ")"));
 
         bool distinct = HasDistinct(sql);
         string selectCols = ExtractSelectCols(sql);
@@ -288,7 +288,7 @@ public class RelationalAlgebraService
 
         if (!string.IsNullOrEmpty(whereText))
         {
-            string filterStr = Shorten(ReplaceSubs(whereText), latex: _latexMode);
+            string filterStr = ReplaceSubs(Shorten(whereText, latex: _latexMode));
             expr = $"{S}_{{{filterStr}}}({expr})";
         }
         if (!string.IsNullOrEmpty(groupText))
@@ -300,10 +300,10 @@ public class RelationalAlgebraService
             expr = $"{GM}_{{{Shorten(groupKey, latex: _latexMode)}}}({expr})";
             // HAVING is only applied when GROUP BY is present.
             if (!string.IsNullOrEmpty(havingText))
-                expr = $"{S}_{{{Shorten(ReplaceSubs(havingText), latex: _latexMode)}}}({expr})";
+                expr = $"{S}_{{{ReplaceSubs(Shorten(havingText, latex: _latexMode))}}}({expr})";
         }
 
-        string projList = Shorten(ReplaceSubs(NormCols(selectCols)), latex: _latexMode);
+        string projList = ReplaceSubs(Shorten(NormCols(selectCols), latex: _latexMode));
         expr = $"{P}_{{{projList}}}({expr})";
 
         if (distinct)
@@ -358,21 +358,34 @@ public class RelationalAlgebraService
 
     private static string ExtractSelectCols(string sql)
     {
-        var m = Regex.Match(sql, @"\bSELECT\s+(?:DISTINCT\s+)?(.*?)\s+\bFROM\b",
+        var m = Regex.Match(MaskParens(sql), @"\bSELECT\s+(?:DISTINCT\s+)?(.*?)\s+\bFROM\b",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         // If FROM cannot be found, the projection falls back to "*".
-        return m.Success ? m.Groups[1].Value.Trim() : "*";
+        return m.Success ? sql.Substring(m.Groups[1].Index, m.Groups[1].Length).Trim() : "*";
+    }
+
+    private static string MaskParens(string sql)
+    {
+        var chars = sql.ToCharArray();
+        int depth = 0;
+        for (int i = 0; i < chars.Length; i++)
+        {
+            if (chars[i] == '(') depth++;
+            else if (chars[i] == ')') { if (depth > 0) depth--; }
+            else if (depth > 0) chars[i] = ' ';
+        }
+        return new string(chars);
     }
 
     private static string ExtractFrom(string sql, out string joinText)
     {
         joinText = "";
-        var m = Regex.Match(sql,
+        var m = Regex.Match(MaskParens(sql),
             @"\bFROM\s+(.*?)(?:\b(?:WHERE|GROUP\s+BY|HAVING|ORDER\s+BY|CONNECT\s+BY|START\s+WITH)\b|$)",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         if (!m.Success) return "?";
 
-        string fromPart = m.Groups[1].Value.Trim();
+        string fromPart = sql.Substring(m.Groups[1].Index, m.Groups[1].Length).Trim();
 
         var joinRx = new Regex(
             @"\b(?:INNER\s+JOIN|LEFT\s+(?:OUTER\s+)?JOIN|RIGHT\s+(?:OUTER\s+)?JOIN|FULL\s+(?:OUTER\s+)?JOIN|CROSS\s+JOIN|NATURAL\s+JOIN|JOIN)\b",
@@ -422,7 +435,7 @@ public class RelationalAlgebraService
         if (string.IsNullOrEmpty(joinText)) return baseExpr;
 
         var rejoinRx = new Regex(
-            @"\b(INNER\s+JOIN|LEFT\s+(?:OUTER\s+)?JOIN|RIGHT\s+(?:OUTER\s+)?JOIN|FULL\s+(?:OUTER\s+)?JOIN|CROSS\s+JOIN|NATURAL\s+JOIN|JOIN)\s+(\S+)(?:\s+(?:AS\s+)?\w+)?\s+ON\s+(.*?)(?=\b(?:INNER\s+JOIN|LEFT\s+JOIN|RIGHT\s+JOIN|FULL\s+JOIN|CROSS\s+JOIN|JOIN)\b|$)",
+            @"\b(INNER\s+JOIN|LEFT\s+(?:OUTER\s+)?JOIN|RIGHT\s+(?:OUTER\s+)?JOIN|FULL\s+(?:OUTER\s+)?JOIN|CROSS\s+JOIN|NATURAL\s+JOIN|JOIN)\s+(\S+(?:\s+(?:AS\s+)?(?!(?:ON|USING|INNER|LEFT|RIGHT|FULL|CROSS|NATURAL|JOIN)\b)\w+)?)(?:\s+(?:ON|USING)\s+(.*?))?(?=\s*\b(?:INNER\s+JOIN|LEFT\s+(?:OUTER\s+)?JOIN|RIGHT\s+(?:OUTER\s+)?JOIN|FULL\s+(?:OUTER\s+)?JOIN|CROSS\s+JOIN|NATURAL\s+JOIN|JOIN)\b|\s*$)",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         // Each JOIN wraps the expression built so far, so joins nest from the left: ((A ⨝ B) ⟕ C).
@@ -441,7 +454,7 @@ public class RelationalAlgebraService
                 _                                => BW,
             };
             // CROSS joins, and joins with no ON text, get no subscript.
-            baseExpr = string.IsNullOrEmpty(onCond) || joinType.StartsWith("CROSS")
+            baseExpr = m.Groups[3].Length == 0 || joinType.StartsWith("CROSS")
                 ? $"({baseExpr} {sym} {table})"
                 : $"({baseExpr} {sym}_{{{onCond}}} {table})";
         }
