@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using MelraFen.Core.Grid;
@@ -89,17 +90,19 @@ public static class SmartCopyService
         // Double single quotes so the literal stays closed. For example, O'Brien becomes
         // 'O''Brien'.
         if (v is string s) return $"'{s.Replace("'", "''")}'";
+        if (v is DateTime dt) return $"'{dt.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture)}'";
         return v.ToString() ?? "NULL";
     }
 
     private static string JsonVal(object? v)
     {
         if (v == null || v == DBNull.Value) return "null";
-        if (v is string s) return $"\"{s.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
+        if (v is string s) return $"\"{s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t")}\"";
         if (v is bool b) return b ? "true" : "false";
         // Values whose text parses as a double, such as 42 or 3.5, are written bare. Anything else
         // falls through to a quoted string.
-        if (double.TryParse(v.ToString(), out _)) return v.ToString()!;
+        var inv = Convert.ToString(v, CultureInfo.InvariantCulture);
+        if (double.TryParse(inv, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && double.IsFinite(d)) return inv!;
         return $"\"{v}\"";
     }
 }
