@@ -226,7 +226,7 @@ SELECT SUM(s.BYTES) AS BYTES
 FROM   DBA_SEGMENTS s
 WHERE  s.OWNER        = :owner
 AND    s.SEGMENT_NAME = :tableName
-AND    s.SEGMENT_TYPE = 'TABLE'", ps, ct);
+AND    s.SEGMENT_TYPE IN ('TABLE', 'TABLE PARTITION', 'TABLE SUBPARTITION')", ps, ct);
 
         // SUM over zero matching rows yields a single NULL row. TryReadSum treats that as unread,
         // so an unallocated segment falls through to USER_SEGMENTS.
@@ -240,7 +240,7 @@ AND    s.SEGMENT_TYPE = 'TABLE'", ps, ct);
 SELECT SUM(s.BYTES) AS BYTES
 FROM   USER_SEGMENTS s
 WHERE  s.SEGMENT_NAME = :tableName
-AND    s.SEGMENT_TYPE = 'TABLE'
+AND    s.SEGMENT_TYPE IN ('TABLE', 'TABLE PARTITION', 'TABLE SUBPARTITION')
 AND    :owner         = USER", ps, ct);
 
         if (TryReadSum(user, out long userBytes))
