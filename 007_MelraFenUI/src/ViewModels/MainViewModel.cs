@@ -323,7 +323,7 @@ public partial class MainViewModel : BaseViewModel
         catch (Exception ex)
         {
             StatusBar = "연결 실패: " + ex.Message;
-            IsConnected = false;
+            IsConnected = OpenConnections.Count > 0;
             // The full exception text is returned to the caller, and a null return means success.
             return ex.ToString();
         }
@@ -375,7 +375,7 @@ public partial class MainViewModel : BaseViewModel
         catch (Exception ex)
         {
             StatusBar = "연결 실패: " + ex.Message;
-            IsConnected = false;
+            IsConnected = OpenConnections.Count > 0;
             return ex.ToString();
         }
     }
