@@ -78,6 +78,7 @@ public static class PlsqlStructureAnalyzer
                 root.Add(topNode);
                 subNode    = null;
                 beginNode  = null;
+                declNode   = null;
                 ctrlStack.Clear();
                 inParamList = inDeclare = inExceptions = inBegin = false;
                 continue;
@@ -99,6 +100,7 @@ public static class PlsqlStructureAnalyzer
                 root.Add(topNode);
                 subNode = null;
                 beginNode = null;
+                declNode = null;
                 ctrlStack.Clear();
                 // A header counts as an unfinished parameter list when it has "(" but no ")" on
                 // the same line. Parameters are then read from the following lines until one
@@ -136,6 +138,7 @@ public static class PlsqlStructureAnalyzer
                 root.Add(topNode);
                 subNode = null;
                 beginNode = null;
+                declNode = null;
                 ctrlStack.Clear();
                 bool hasOpen  = line.Contains('(');
                 bool hasClose = line.Contains(')');
@@ -162,6 +165,7 @@ public static class PlsqlStructureAnalyzer
                 root.Add(topNode);
                 subNode = null;
                 beginNode = null;
+                declNode = null;
                 ctrlStack.Clear();
                 // A trigger header never opens a parameter list or declaration part here. Its body
                 // is only recognised through a following DECLARE or BEGIN line.
@@ -281,6 +285,7 @@ public static class PlsqlStructureAnalyzer
                     // A new subprogram drops the previous BEGIN section. Otherwise its statements
                     // would keep going to the earlier subprogram's BEGIN node.
                     beginNode = null;
+                    declNode = null;
                     ctrlStack.Clear();
                     bool hasOpen  = line.Contains('(');
                     bool hasClose = line.Contains(')');
@@ -306,6 +311,7 @@ public static class PlsqlStructureAnalyzer
                     if (retM.Success) subNode.Detail = "→ " + retM.Groups[1].Value;
                     topNode!.Children.Add(subNode);
                     beginNode = null;
+                    declNode = null;
                     ctrlStack.Clear();
                     bool hasOpen  = line.Contains('(');
                     bool hasClose = line.Contains(')');
@@ -322,7 +328,7 @@ public static class PlsqlStructureAnalyzer
             // Package-level variables are taken only outside any subprogram, parameter list,
             // declaration part or BEGIN block. This keeps locals from being listed as package
             // members.
-            if (topKind is "PACKAGE_SPEC" or "PACKAGE_BODY" && subNode == null && !inBegin && !inDeclare && !inParamList)
+            if (topKind is "PACKAGE_SPEC" or "PACKAGE_BODY" && (subNode == null || topKind is "PACKAGE_SPEC") && !inBegin && !inDeclare && !inParamList)
             {
                 var mVar = RxVar.Match(line);
                 // The Keywords filter stops indented statement lines such as "  RETURN x;" from
@@ -367,6 +373,12 @@ public static class PlsqlStructureAnalyzer
                     // open for the next line.
                     if (!line.Contains(')')) continue;
                     inParamList = false;
+                    if (parent.Kind == "FUNCTION" && string.IsNullOrEmpty(parent.Detail))
+                    {
+                        var retP = System.Text.RegularExpressions.Regex.Match(line, @"\bRETURN\s+([\w%$]+(?:\([^)]*\))?)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        if (retP.Success) parent.Detail = "→ " + retP.Groups[1].Value;
+                    }
+                    if (RxIsAs.IsMatch(line)) inDeclare = true;
                     continue;
                 }
                 else if (line.Contains(')') || RxIsAs.IsMatch(line))
@@ -478,9 +490,9 @@ public static class PlsqlStructureAnalyzer
                 // END IF
                 if (RxEndIf.IsMatch(trim))
                 {
-                    // Every consecutive IF, ELSIF or ELSE frame on top is popped. An IF with ELSIF
-                    // and ELSE branches therefore leaves the stack in one step.
-                    while (ctrlStack.Count > 0 &&
+                    // Only the top IF, ELSIF or ELSE frame is popped. ELSIF and ELSE replace the
+                    // earlier branch, so one frame closes the whole IF.
+                    if (ctrlStack.Count > 0 &&
                            ctrlStack.Peek().Kind is "IF" or "ELSIF" or "ELSE")
                         ctrlStack.Pop();
                     continue;
@@ -489,7 +501,7 @@ public static class PlsqlStructureAnalyzer
                 // END LOOP / END CASE
                 if (RxEndLoop.IsMatch(trim))
                 {
-                    while (ctrlStack.Count > 0 &&
+                    if (ctrlStack.Count > 0 &&
                            ctrlStack.Peek().Kind is "WHILE_LOOP" or "FOR_LOOP" or "SIMPLE_LOOP")
                         ctrlStack.Pop();
                     continue;
@@ -507,7 +519,7 @@ public static class PlsqlStructureAnalyzer
                 {
                     // ELSIF and ELSE first pop the open branch. This makes the new node a sibling
                     // of the IF under the enclosing parent, not a child of the previous branch.
-                    while (ctrlStack.Count > 0 &&
+                    if (ctrlStack.Count > 0 &&
                            ctrlStack.Peek().Kind is "IF" or "ELSIF" or "ELSE")
                         ctrlStack.Pop();
                     var node = new PlsqlStructureItem
@@ -527,7 +539,7 @@ public static class PlsqlStructureAnalyzer
                 // ELSE
                 if (RxElse.IsMatch(trim))
                 {
-                    while (ctrlStack.Count > 0 &&
+                    if (ctrlStack.Count > 0 &&
                            ctrlStack.Peek().Kind is "IF" or "ELSIF" or "ELSE")
                         ctrlStack.Pop();
                     var node = new PlsqlStructureItem
@@ -749,7 +761,7 @@ public static class PlsqlStructureAnalyzer
     private static readonly System.Text.RegularExpressions.Regex RxParam =
         new(@"^\s+(\w+)\s+(IN\s+OUT|IN|OUT)\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     private static readonly System.Text.RegularExpressions.Regex RxVar =
-        new(@"^\s{2,6}(\w+)\s+(?:(CONSTANT)\s+)?(\w[\w%$]*(?:\([\d,\s]+\))?)\s*(?::=|DEFAULT|;)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        new(@"^\s{2,6}(\w+)\s+(?:(CONSTANT)\s+)?(\w[\w%$.]*(?:\([\d,\s]+\))?)\s*(?::=|DEFAULT|;)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     /// <summary>
     /// The lazy capture stops at the first " THEN". For example, "  WHEN NO_DATA_FOUND THEN" gives
     /// "NO_DATA_FOUND". Names joined with OR are captured together because \s is included.
