@@ -792,9 +792,14 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
     {
         try
         {
-            // Without a CREATE target, the query falls back to every error for the current user's
-            // objects, since no NAME condition is added.
+            // Without a CREATE target there is no object to look up, so the error list is cleared.
             var match = _createObjRegex.Match(sql);
+            if (!match.Success)
+            {
+                PlsqlErrors.Clear();
+                HasPlsqlErrors = false;
+                return;
+            }
             // The name is upper-cased to match how ALL_ERRORS stores names that were not quoted; a
             // quoted mixed-case name will not match.
             var fullName = match.Success ? match.Groups[1].Value.ToUpperInvariant() : string.Empty;
@@ -1072,7 +1077,7 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
             // Table and column names are spliced into the UPDATE text; only the values travel as
             // bind parameters.
             var result = await _session.ExecuteAsync($"UPDATE {tableName} SET {setClause} WHERE {whereClause}", parameters, CancellationToken.None);
-            if (result.IsSuccess) success++;
+            if (result.IsSuccess && result.AffectedRows > 0) success++;
         }
 
         // Changes are accepted only when every row succeeded; if even one fails, all rows stay
