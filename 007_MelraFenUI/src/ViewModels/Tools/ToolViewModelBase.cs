@@ -114,7 +114,8 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
             // 취소된 실행은 어떤 결과도 반영하지 않는다 (후착 결과 덮어쓰기 방지).
-            SetState(ViewState.Canceled, null, DbFailureKind.None);
+            if (ReferenceEquals(_cts, cts))
+                SetState(ViewState.Canceled, null, DbFailureKind.None);
             return;
         }
         catch (Exception ex)
@@ -130,7 +131,8 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
         {
             // The work may ignore the token and still return after a newer run or CancelCurrent
             // cancelled it. Its result is dropped so it cannot overwrite newer data.
-            SetState(ViewState.Canceled, null, DbFailureKind.None);
+            if (ReferenceEquals(_cts, cts))
+                SetState(ViewState.Canceled, null, DbFailureKind.None);
             return;
         }
 
