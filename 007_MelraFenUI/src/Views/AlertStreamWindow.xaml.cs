@@ -25,12 +25,17 @@ public partial class AlertStreamWindow : Window
         _session = session;
         LogList.ItemsSource = _allLines;
         Closed += (_, _) => _cts?.Cancel();
+        Closed += (_, _) => TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
         Loaded += (_, _) =>
         {
             TutorialController.Instance.Show(this, "alert-stream");
-            TutorialState.Instance.OnChanged += (_, _) => TutorialController.Instance.Show(this, "alert-stream");
+            TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+            TutorialState.Instance.OnChanged += TutorialState_OnChanged;
         };
     }
+
+    private void TutorialState_OnChanged(object? sender, EventArgs e) =>
+        TutorialController.Instance.Show(this, "alert-stream");
 
     private async void Start_Click(object sender, RoutedEventArgs e)
     {
@@ -39,6 +44,7 @@ public partial class AlertStreamWindow : Window
         BtnStart.IsEnabled = false;
         BtnStop.IsEnabled  = true;
         StatusText.Text    = "스트림 시작...";
+        var failed = false;
 
         try
         {
@@ -65,6 +71,7 @@ public partial class AlertStreamWindow : Window
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
+            failed = true;
             Dispatcher.Invoke(() => StatusText.Text = "오류: " + ex.Message);
         }
         finally
@@ -73,7 +80,7 @@ public partial class AlertStreamWindow : Window
             {
                 BtnStart.IsEnabled = true;
                 BtnStop.IsEnabled  = false;
-                StatusText.Text    = "중지됨";
+                if (!failed) StatusText.Text = "중지됨";
             });
         }
     }
