@@ -38,8 +38,15 @@ public partial class AuditTrailWindow : Window
     {
         var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = $"audit_{DateTime.Now:yyyyMMdd}.csv" };
         if (dlg.ShowDialog() != true) return;
-        await _audit.ExportToCsvAsync(dlg.FileName);
-        StatusText.Text = "CSV 저장: " + dlg.FileName;
+        try
+        {
+            await _audit.ExportToCsvAsync(dlg.FileName);
+            StatusText.Text = "CSV 저장: " + dlg.FileName;
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "CSV 저장 실패: " + ex.Message;
+        }
     }
     private void Clear_Click(object sender, RoutedEventArgs e)
     {
