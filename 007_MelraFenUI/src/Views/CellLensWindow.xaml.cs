@@ -160,7 +160,7 @@ public partial class CellLensWindow : Window
         {
             using var doc = JsonDocument.Parse(s);
             // Re-serializing the parsed document produces indented output from the parse tree.
-            result = JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true });
+            result = JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
             return true;
         }
         catch
@@ -200,6 +200,10 @@ public partial class CellLensWindow : Window
 
         // 이전 표시 모드의 안내(예: "전체 N바이트 중 64KB만 표시")가 남지 않도록 새 모드로 표시하기 전에 숨긴다
         HideTruncationBanner();
+        // Match offsets point into the previous mode's text; the next search runs on the new content.
+        _searchMatches.Clear();
+        _searchMatchIndex = -1;
+        if (SearchStatusText is not null) SearchStatusText.Text = string.Empty;
 
         switch (mode)
         {
