@@ -54,8 +54,16 @@ namespace MelraFen.UI.Views
         {
             _sessionGetter = sessionGetter ?? throw new ArgumentNullException(nameof(sessionGetter));
             InitializeComponent();
-            // 사람이 테이블명을 고치면 명시 스키마는 더 이상 맞지 않는다 — 프로그램이 채운 값은 예외.
-            TxtTable.TextChanged += (_, _) => { if (!_settingTableProgrammatically) _tableOwner = null; };
+            // 사람이 테이블명을 고치면 명시 스키마와 로드한 컬럼은 더 이상 맞지 않는다 — 프로그램이 채운 값은 예외.
+            TxtTable.TextChanged += (_, _) =>
+            {
+                if (!_settingTableProgrammatically)
+                {
+                    _tableOwner = null;
+                    Columns = null;
+                    _lastCommentSet = null;
+                }
+            };
         }
 
         /// <summary>
@@ -69,6 +77,9 @@ namespace MelraFen.UI.Views
             {
                 TxtTable.Text = name ?? string.Empty;
                 _tableOwner = string.IsNullOrWhiteSpace(owner) ? null : owner;
+                // 다른 테이블로 바뀌면 로드한 컬럼도 그 테이블 것이 아니다.
+                Columns = null;
+                _lastCommentSet = null;
             }
             finally { _settingTableProgrammatically = false; }
         }
