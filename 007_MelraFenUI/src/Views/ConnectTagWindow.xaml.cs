@@ -29,9 +29,12 @@ public partial class ConnectTagWindow : Window
     {
         await LoadTagsAsync();
         Tutorial.TutorialController.Instance.Show(this, "connect-tag");
-        Tutorial.TutorialState.Instance.OnChanged += (_, _) =>
-            Tutorial.TutorialController.Instance.Show(this, "connect-tag");
+        Tutorial.TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+        Tutorial.TutorialState.Instance.OnChanged += TutorialState_OnChanged;
     }
+
+    private void TutorialState_OnChanged(object? sender, EventArgs e) =>
+        Tutorial.TutorialController.Instance.Show(this, "connect-tag");
 
     private async Task LoadTagsAsync()
     {
@@ -142,6 +145,7 @@ public partial class ConnectTagWindow : Window
     private async void EditBtn_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedRow == null) { SetStatus("수정할 태그를 선택하세요.", isError: true); return; }
+        var oldName = _selectedRow.ProfileName;
         var name = ProfileNameBox.Text.Trim();
         if (string.IsNullOrEmpty(name)) { SetStatus("프로파일명을 입력하세요.", isError: true); return; }
         if (name.Length > 100) { SetStatus("프로파일명은 100자 이하.", isError: true); return; }
@@ -160,6 +164,8 @@ public partial class ConnectTagWindow : Window
                 AutoEnableProdGuard = ProdGuardCheck.IsChecked == true
             };
             await _service.SaveTagAsync(row.ToRecord(), _cts.Token);
+            if (!string.Equals(oldName, name, StringComparison.Ordinal))
+                await _service.RemoveTagAsync(oldName, _cts.Token);
             _isDirty = true;
             await LoadTagsAsync();
             SetStatus($"'{name}' 태그가 수정되었습니다.");
@@ -197,6 +203,7 @@ public partial class ConnectTagWindow : Window
     {
         // Cancel before disposing so awaits still pending in the service end with
         // OperationCanceledException, which every handler here swallows without showing a status.
+        Tutorial.TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
         _cts.Cancel();
         _cts.Dispose();
         base.OnClosed(e);
