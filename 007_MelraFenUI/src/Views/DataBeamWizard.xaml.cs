@@ -81,7 +81,9 @@ public partial class DataBeamWizard : Window
             // The step is switched before awaiting so the progress panel is visible while rows are
             // processed.
             SetStep(3);
-            await RunImportAsync();
+            BtnBack.IsEnabled = false;
+            try { await RunImportAsync(); }
+            finally { BtnBack.IsEnabled = true; }
         }
     }
 
@@ -105,7 +107,7 @@ public partial class DataBeamWizard : Window
         };
         BtnBack.IsEnabled    = step > 1;
         BtnNext.Content      = step == 2 ? MelraFen.UI.Themes.L.T("Win_DataBeam_Run", "실행 ▶") : MelraFen.UI.Themes.L.T("Win_DataBeam_Next", "다음 ▶");
-        // Next is disabled on step 3, so the import cannot be started twice from the button.
+        // Next is disabled on step 3 and Back is disabled while an import runs, so the import cannot be started twice from the button.
         BtnNext.IsEnabled    = step < 3;
     }
 
