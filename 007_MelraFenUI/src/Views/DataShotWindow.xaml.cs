@@ -45,7 +45,8 @@ public partial class DataShotWindow : Window
         if (string.IsNullOrWhiteSpace(FilePathBox.Text))
         { StatusText.Text = "저장 경로를 선택하세요."; return; }
 
-        // A new source per export; Cancel only reaches the most recent run.
+        // A new source per export; only one export runs at a time.
+        if (_cts != null) return;
         _cts = new System.Threading.CancellationTokenSource();
         BtnCancel.IsEnabled = true;
         ExportProgress.IsIndeterminate = true;
@@ -92,6 +93,8 @@ public partial class DataShotWindow : Window
         {
             ExportProgress.IsIndeterminate = false;
             BtnCancel.IsEnabled = false;
+            _cts.Dispose();
+            _cts = null;
         }
     }
 
