@@ -105,7 +105,16 @@ public partial class DdlHarvestWindow : Window
             FileName = $"ddl_harvest_{DateTime.Now:yyyyMMdd}.sql"
         };
         if (dlg.ShowDialog() == true)
-            System.IO.File.WriteAllText(dlg.FileName, DdlBox.Text, System.Text.Encoding.UTF8);
+        {
+            try
+            {
+                System.IO.File.WriteAllText(dlg.FileName, DdlBox.Text, System.Text.Encoding.UTF8);
+            }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+            {
+                StatusText.Text = "오류: " + ex.Message;
+            }
+        }
     }
 
     private void Copy_Click(object sender, RoutedEventArgs e)
