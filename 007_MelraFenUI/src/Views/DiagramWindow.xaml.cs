@@ -66,10 +66,13 @@ public partial class DiagramWindow : Window
     private DispatcherTimer? _debounce;
     private bool _shellReady;
     private bool _shellHandlerHooked;
+    private bool _shellExpected;
     private readonly List<string> _blockedHosts = new();
 
     // ── 미니 스펙 보기 설정 ──
     private MiniSpecFigureScale _figScale = MiniSpecFigureScale.NaturalOnScreen;
+    // The print path can leave the preview built with a switched scale; the next print rebuilds it.
+    private bool _previewScaleSwitched;
     private MiniSpecFontScale _fontScale = MiniSpecFontScale.Normal;
 
     private const char JsonQuote = '"';
@@ -806,7 +809,7 @@ public partial class DiagramWindow : Window
         // Handlers must be attached only once. Attaching twice would double-count blocked hosts.
         if (_shellHandlerHooked) return;
         _shellHandlerHooked = true;
-        PlantUmlWebView.CoreWebView2.NavigationCompleted += (_, _) => _shellReady = true;
+        PlantUmlWebView.CoreWebView2.NavigationCompleted += (_, _) => _shellReady = _shellExpected;
         // Every request passes through the filter, so anything that is not inline or the local
         // bundle host gets a 403.
         PlantUmlWebView.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
@@ -836,6 +839,7 @@ public partial class DiagramWindow : Window
         // The flag is cleared before navigating so that an old NavigationCompleted cannot count as
         // the new page.
         _shellReady = false;
+        _shellExpected = fromLocal;
         PlantUmlWebView.NavigateToString(html);
 
         if (!fromLocal) return;
@@ -852,6 +856,7 @@ public partial class DiagramWindow : Window
         // A guide page is not the render shell, so the next edit must navigate again instead of
         // calling window.__render.
         _shellReady = false;
+        _shellExpected = false;
         PlantUmlWebView.NavigateToString(BuildGuideHtml(message));
     }
 
@@ -1312,15 +1317,13 @@ public partial class DiagramWindow : Window
         // 문서 순서대로, 체크한 그림만 빌드해 싣는다.
         var ordered = DocumentFigureOrder();
         int k = 0;
-        // The index k advances for every wanted kind, including ones whose view is unavailable, so
-        // svgs[k] lines up with the harvested list only if the preview emitted one entry per
-        // wanted kind in this same order.
+        // The index k advances only for available views, since the preview emits one entry per
+        // available kind in this same order, so svgs[k] lines up with the harvested list.
         foreach (var kind in ordered.Where(wanted.Contains))
         {
             var view = _builder!.Build(kind, buildOpts);
-            // An unavailable kind still uses up an svgs slot, which keeps later figures paired
-            // with their own image.
-            if (!view.Available) { k++; continue; }
+            // An unavailable kind has no figure in the preview, so it uses up no svgs slot.
+            if (!view.Available) continue;
 
             figures.Add(new MiniSpecFigure
             {
@@ -1591,8 +1594,8 @@ public partial class DiagramWindow : Window
         {
             if (_builder == null) break;
             var view = _builder.Build(kind, BuildOptions());
-            if (view.Available)
-                figures.Add(new MiniSpecFigure { Kind = kind, Title = view.Title, Svg = k < svgs.Count ? svgs[k] : null });
+            if (!view.Available) continue;
+            figures.Add(new MiniSpecFigure { Kind = kind, Title = view.Title, Svg = k < svgs.Count ? svgs[k] : null });
             k++;
         }
         var notes = FigureSizeNotes(figures);
@@ -1648,13 +1651,13 @@ public partial class DiagramWindow : Window
         if (svgs == null || _builder == null) return figs;
         int k = 0;
         var wanted = SelectedFigureKinds();
-        // This mirrors the loop in BuildMiniSpecDocument, and k has to advance on unavailable
+        // This mirrors the loop in BuildMiniSpecDocument, and k advances only on available
         // views in the same way.
         foreach (var kind in DocumentFigureOrder().Where(wanted.Contains))
         {
             var view = _builder.Build(kind, BuildOptions());
-            if (view.Available)
-                figs.Add(new MiniSpecFigure { Kind = kind, Title = view.Title, Svg = k < svgs.Count ? svgs[k] : null });
+            if (!view.Available) continue;
+            figs.Add(new MiniSpecFigure { Kind = kind, Title = view.Title, Svg = k < svgs.Count ? svgs[k] : null });
             k++;
         }
         return figs;
@@ -1667,6 +1670,21 @@ public partial class DiagramWindow : Window
         if (!await ConfirmFigureScaleAsync()) return;
         try
         {
+            // A switched fit mode only reaches the printout once the preview is rebuilt with it.
+            var core = MiniSpecWebView.CoreWebView2;
+            if ((_figScale != chosen || _previewScaleSwitched) && core != null)
+            {
+                _previewScaleSwitched = _figScale != chosen;
+                var loaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                EventHandler<CoreWebView2NavigationCompletedEventArgs> onLoaded = (_, _) => loaded.TrySetResult();
+                core.NavigationCompleted += onLoaded;
+                try
+                {
+                    await RenderMiniSpecAsync(_current?.MiniSpecHtml);
+                    await loaded.Task;
+                }
+                finally { core.NavigationCompleted -= onLoaded; }
+            }
             MiniSpecWebView.CoreWebView2?.ShowPrintUI();
         }
         catch (Exception ex) { MiniSpecStatusText.Text = L.F("MiniSpec_PrintFailed", "인쇄 실패: {0}", ex.Message); }
