@@ -76,7 +76,11 @@ public partial class IndexWhispererWindow : Window
             return;
         }
         var owner = OwnerBox.Text.Trim().ToUpper();
-        await _svc.EnableMonitoringAsync(row.IndexName, owner, _session);
-        StatusText.Text = $"{row.IndexName} 모니터링 활성화";
+        try
+        {
+            await _svc.EnableMonitoringAsync(row.IndexName, owner, _session);
+            StatusText.Text = $"{row.IndexName} 모니터링 활성화";
+        }
+        catch (Exception ex) { StatusText.Text = "오류: " + ex.Message; }
     }
 }
