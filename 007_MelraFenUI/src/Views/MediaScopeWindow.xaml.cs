@@ -21,11 +21,18 @@ public partial class MediaScopeWindow : Window
         Loaded += (_, _) =>
         {
             Tutorial.TutorialController.Instance.Show(this, "media-scope");
-            // The handler is added to a shared singleton every time the window loads and is never
-            // removed, so it keeps a reference to this window.
+            // The handler is added to a shared singleton once per window and removed when the
+            // window closes.
+            Tutorial.TutorialState.Instance.OnChanged -= OnTutorialStateChanged;
             Tutorial.TutorialState.Instance.OnChanged +=
-                (_, _) => Tutorial.TutorialController.Instance.Show(this, "media-scope");
+                OnTutorialStateChanged;
         };
+        Closed += (_, _) => Tutorial.TutorialState.Instance.OnChanged -= OnTutorialStateChanged;
+    }
+
+    private void OnTutorialStateChanged(object? sender, EventArgs e)
+    {
+        Tutorial.TutorialController.Instance.Show(this, "media-scope");
     }
 
     private async void LoadList_Click(object sender, RoutedEventArgs e)
