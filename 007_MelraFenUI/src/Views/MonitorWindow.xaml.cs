@@ -48,6 +48,7 @@ public partial class MonitorWindow : Window
     /// </summary>
     private void MonitorTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        if (!ReferenceEquals(e.OriginalSource, MonitorTabs)) return;
         switch (MonitorTabs.SelectedIndex)
         {
             case 0: _ = RefreshSessionsAsync(); break;
