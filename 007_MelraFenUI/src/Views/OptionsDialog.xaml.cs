@@ -62,6 +62,7 @@ public partial class OptionsDialog : Window
     private ICollectionView? _codeFontView;
     private int _installedFontCount;
     private bool _suppressFontFilter;
+    private bool _closed;
 
     /// <summary>
     /// At or below this percentage the interface is smaller than usual, so the dialog
@@ -268,7 +269,8 @@ public partial class OptionsDialog : Window
                 // resolve names. It happens before the preview is re-applied so that the preview
                 // uses it.
                 FontManager.Catalog = catalog;
-                ApplyDraftFontPreview();
+                if (!_closed)
+                    ApplyDraftFontPreview();
                 UpdateFontDefaultResolvedHint();
             });
         }
@@ -451,8 +453,8 @@ public partial class OptionsDialog : Window
             ? UiScaleSteps[CurrentUiScaleIndex()]
             : _originalFonts.UiScalePercent;
         // An unparsable size such as "" or "12pt" falls back to 14 pt instead of failing. Parsing
-        // uses the current culture, while the box is filled with the invariant format.
-        var size = double.TryParse(EditorSizeBox.Text, out var parsed) ? parsed : 14;
+        // uses the invariant culture, matching the format the box is filled with.
+        var size = double.TryParse(EditorSizeBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 14;
         return new FontPreferences
         {
             UiFontFamily = UiFamilyBox.Text ?? "",
@@ -596,6 +598,7 @@ public partial class OptionsDialog : Window
     /// missing one of those two paths is exactly the bug this prevents.</summary>
     protected override void OnClosed(EventArgs e)
     {
+        _closed = true;
         _uiScaleApplyTimer.Stop();
         // Anything other than a successful Save, including a DialogResult of null from the X
         // button, restores the fonts captured at load.
