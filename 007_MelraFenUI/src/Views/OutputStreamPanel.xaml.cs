@@ -29,7 +29,15 @@ public partial class OutputStreamPanel : UserControl
     private async void Enable_Click(object sender, RoutedEventArgs e)
     {
         if (_svc == null || _session == null) return;
-        await _svc.EnableAsync(_session);
+        try
+        {
+            await _svc.EnableAsync(_session);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message);
+            return;
+        }
         _svc.StartPolling(_session, lines =>
         {
             // The polling callback may run off the UI thread, so text is appended through the
@@ -51,7 +59,14 @@ public partial class OutputStreamPanel : UserControl
         // Polling stops before output is disabled, so no poll runs against a session whose output
         // is being turned off.
         _svc.StopPolling();
-        await _svc.DisableAsync(_session);
+        try
+        {
+            await _svc.DisableAsync(_session);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message);
+        }
         BtnEnable.IsEnabled  = true;
         BtnDisable.IsEnabled = false;
     }
