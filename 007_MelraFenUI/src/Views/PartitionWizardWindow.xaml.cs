@@ -12,6 +12,8 @@ public partial class PartitionWizardWindow : Window
 {
     private readonly IPartitionWizardService _svc;
     private readonly IOracleSession _session;
+    private string? _loadedOwner;
+    private string? _loadedTable;
 
     public PartitionWizardWindow(IPartitionWizardService svc, IOracleSession session)
     {
@@ -37,6 +39,8 @@ public partial class PartitionWizardWindow : Window
         {
             var parts = await _svc.GetPartitionsAsync(owner, table, _session);
             PartitionGrid.ItemsSource = parts;
+            _loadedOwner = owner;
+            _loadedTable = table;
             StatusText.Text = $"{parts.Count}개 파티션 조회됨";
         }
         catch (Exception ex) { StatusText.Text = $"오류: {ex.Message}"; }
@@ -66,13 +70,13 @@ public partial class PartitionWizardWindow : Window
             };
 
             // 현재 파티션 목록을 RangePartitionDef으로 변환해 Spec에 포함
-            var existingParts = (IReadOnlyList<RangePartitionDef>?)(PartitionGrid.ItemsSource as IEnumerable<PartitionInfo>)
+            var existingParts = (IReadOnlyList<RangePartitionDef>?)((owner == _loadedOwner && table == _loadedTable ? PartitionGrid.ItemsSource : null) as IEnumerable<PartitionInfo>)
                 ?.Select(p => new RangePartitionDef(p.Name, p.HighValue!))
                 .ToList().AsReadOnly()
                 ?? Array.Empty<RangePartitionDef>();
 
-            // Existing partitions come from whatever the grid last loaded, which may belong to a
-            // different owner or table than the boxes now name; with nothing loaded the list is
+            // Existing partitions come from the grid only when it was last loaded for the owner
+            // and table the boxes now name; otherwise, or with nothing loaded, the list is
             // empty.
             var spec = new PartitionSpec(
                 Owner: owner, TableName: table,
@@ -119,6 +123,8 @@ public partial class PartitionWizardWindow : Window
             // fails, the add has still happened.
             var parts = await _svc.GetPartitionsAsync(owner, table, _session);
             PartitionGrid.ItemsSource = parts;
+            _loadedOwner = owner;
+            _loadedTable = table;
         }
         catch (Exception ex) { StatusText.Text = $"오류: {ex.Message}"; }
     }
