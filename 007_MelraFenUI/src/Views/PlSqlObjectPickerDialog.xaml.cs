@@ -24,6 +24,7 @@ public partial class PlSqlObjectPickerDialog : Window
     private readonly List<PlSqlPickRow> _all = new();
     private bool _suppress;   // 초기화 중 이벤트 무시
     private bool _loading;    // 목록 로딩 중 재진입 방지
+    private bool _reloadPending;   // 로딩 중에 들어온 변경 — 끝나면 다시 읽는다
 
     /// <summary>
     /// 스키마 전체 분석으로 시작할지.
@@ -86,9 +87,9 @@ public partial class PlSqlObjectPickerDialog : Window
 
     private async Task LoadAsync()
     {
-        // A call made while a load is running returns at once, so a schema or type change made
-        // during that load is not queried until the next load.
-        if (_loading) return;
+        // A call made while a load is running returns at once and marks a reload, so a schema or
+        // type change made during that load is queried as soon as that load finishes.
+        if (_loading) { _reloadPending = true; return; }
         var owner = SchemaCombo.SelectedItem as string;
         var types = CheckedTypes();
         _loading = true;
@@ -97,6 +98,7 @@ public partial class PlSqlObjectPickerDialog : Window
         // never mix with the new ones.
         _all.Clear();
         _rows.Clear();
+        UpdateFooter();
 
         // 한 타입이 실패해도 나머지는 보여 주고(이슈 #32 H2·M1) 실패한 타입을 알린다 — "못 읽음"은 "없음"이 아니다.
         var failures = new List<string>();
@@ -133,6 +135,13 @@ public partial class PlSqlObjectPickerDialog : Window
             // load blocked.
             _loading = false;
             LoadingBar.Visibility = Visibility.Collapsed;
+        }
+
+        if (_reloadPending)
+        {
+            _reloadPending = false;
+            await LoadAsync();
+            return;
         }
 
         // Sorted once after all types are gathered, so rows of different types interleave by name,
@@ -203,6 +212,7 @@ public partial class PlSqlObjectPickerDialog : Window
             // Analyze_Click can fall back to the grid's selected rows.
             BtnAnalyze.IsEnabled = _rows.Count > 0;
         }
+        if (_loading) BtnAnalyze.IsEnabled = false;
     }
 
     private async void SchemaCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
