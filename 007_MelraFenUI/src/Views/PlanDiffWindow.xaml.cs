@@ -48,15 +48,14 @@ public partial class PlanDiffWindow : Window
             StatusText.Text = "비교할 계획 2개를 선택하세요 (Ctrl+클릭).";
             return;
         }
-        // SelectedIndex is the first selected row; the plan compared with it is the next row in
-        // history, not necessarily the second selected row. With the last row selected first, both
-        // sides are the same plan.
-        var selectedIdx = HistoryGrid.SelectedIndex;
+        // The two selected rows are compared, the earlier row in history order first.
+        var idxA = HistoryGrid.Items.IndexOf(HistoryGrid.SelectedItems[0]);
+        var idxB = HistoryGrid.Items.IndexOf(HistoryGrid.SelectedItems[1]);
         StatusText.Text = "비교 중...";
         try
         {
-            var before = _history[selectedIdx];
-            var after  = _history[Math.Min(selectedIdx + 1, _history.Count - 1)];
+            var before = _history[Math.Min(idxA, idxB)];
+            var after  = _history[Math.Max(idxA, idxB)];
             var grid   = after.Steps;
             // The grid shows the steps of the later plan of the pair.
             PlanGrid.ItemsSource = grid;
