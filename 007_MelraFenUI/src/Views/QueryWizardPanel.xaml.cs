@@ -25,6 +25,7 @@ public sealed partial class QueryWizardPanel : UserControl
 
     private BuilderTable? _dragTable;
     private WPoint _dragOffset;
+    private int _nextTableIndex;
     private BuilderColumn? _linkFrom;
     private System.Windows.Shapes.Line? _rubberBand;
 
@@ -294,12 +295,13 @@ public sealed partial class QueryWizardPanel : UserControl
 
     private async Task AddTableAsync(string qualifiedName)
     {
+        var index = _nextTableIndex++;
         var table = new BuilderTable
         {
             TableName = qualifiedName,
-            Alias = JoinSqlBuilder.SuggestAlias(Tables.Count),
+            Alias = JoinSqlBuilder.SuggestAlias(index),
         };
-        PlaceOnFreeSpot(table, Tables.Count);
+        PlaceOnFreeSpot(table, index);
 
         var repo = _repo();
         if (repo is null)
@@ -458,6 +460,7 @@ public sealed partial class QueryWizardPanel : UserControl
     {
         Tables.Clear();
         _joins.Clear();
+        _nextTableIndex = 0;
 
         UpdateHint();
         RebuildSql();
