@@ -283,8 +283,8 @@ namespace MelraFen.UI.Views
 
             // Also cancels a running complexity build, since both use _building.
             _building?.Cancel();
-            _building = new CancellationTokenSource();
-            var ct = _building.Token;
+            var cts = _building = new CancellationTokenSource();
+            var ct = cts.Token;
             SpecProgress.Visibility = Visibility.Visible;
             SpecProgress.Value = 0;
             // Re-enabled through UpdateStatus in finally.
@@ -335,8 +335,8 @@ namespace MelraFen.UI.Views
             finally
             {
                 SpecProgress.Visibility = Visibility.Collapsed;
-                _building?.Dispose();
-                _building = null;
+                cts.Dispose();
+                if (ReferenceEquals(_building, cts)) _building = null;
                 UpdateStatus();
                 StatusText.Text = carry.After(StatusText.Text);
             }
@@ -460,8 +460,8 @@ namespace MelraFen.UI.Views
             if (wantExcel) jobs.Add(new SpecExcelExporter(options));
             if (wantPdf) jobs.Add(new SpecPdfExporter(this, options, BuildPdfLabels()));
 
-            _exporting = new CancellationTokenSource();
-            var ct = _exporting.Token;
+            var cts = _exporting = new CancellationTokenSource();
+            var ct = cts.Token;
             int made = 0, failed = 0;
             // Disables the export button while _exporting is set.
             UpdateStatus();
@@ -531,8 +531,8 @@ namespace MelraFen.UI.Views
                 SpecProgress.Visibility = Visibility.Collapsed;
                 // UpdateStatus runs after the summary is built, and that also re-enables the
                 // export button.
-                _exporting?.Dispose();
-                _exporting = null;
+                cts.Dispose();
+                if (ReferenceEquals(_exporting, cts)) _exporting = null;
             }
 
             var summary = L.F("Report_Export_Done", "{0}개를 만들었습니다.", made);
@@ -615,8 +615,8 @@ namespace MelraFen.UI.Views
 
             // Also cancels a running spec build, since both use _building.
             _building?.Cancel();
-            _building = new CancellationTokenSource();
-            var ct = _building.Token;
+            var cts = _building = new CancellationTokenSource();
+            var ct = cts.Token;
             CxProgress.Visibility = Visibility.Visible;
             CxProgress.Value = 0;
             // UpdateStatus does not touch this button, so finally re-enables it explicitly.
@@ -660,8 +660,8 @@ namespace MelraFen.UI.Views
             finally
             {
                 CxProgress.Visibility = Visibility.Collapsed;
-                _building?.Dispose();
-                _building = null;
+                cts.Dispose();
+                if (ReferenceEquals(_building, cts)) _building = null;
                 BtnBuildComplexity.IsEnabled = true;
                 UpdateStatus();
                 StatusText.Text = carry.After(StatusText.Text);
@@ -751,8 +751,8 @@ namespace MelraFen.UI.Views
             var lines = new List<string>();
             var notices = new List<string>();
             int made = 0, failed = 0;
-            _exporting = new CancellationTokenSource();
-            var ct = _exporting.Token;
+            var cts = _exporting = new CancellationTokenSource();
+            var ct = cts.Token;
             CxProgress.Visibility = Visibility.Visible;
             try
             {
@@ -801,8 +801,8 @@ namespace MelraFen.UI.Views
             finally
             {
                 CxProgress.Visibility = Visibility.Collapsed;
-                _exporting?.Dispose();
-                _exporting = null;
+                cts.Dispose();
+                if (ReferenceEquals(_exporting, cts)) _exporting = null;
             }
 
             var summary = L.F("Report_Export_Done", "{0}개를 만들었습니다.", made);
