@@ -260,8 +260,9 @@ namespace MelraFen.UI.Views
 
             // A second draw cancels the one in flight before replacing the token source.
             _erdDrawing?.Cancel();
-            _erdDrawing = new CancellationTokenSource();
-            var ct = _erdDrawing.Token;
+            var cts = new CancellationTokenSource();
+            _erdDrawing = cts;
+            var ct = cts.Token;
             ErdProgress.Visibility = Visibility.Visible;
             ErdProgress.IsIndeterminate = true;
             UpdateErdButtons();
@@ -366,8 +367,8 @@ namespace MelraFen.UI.Views
             {
                 ErdProgress.Visibility = Visibility.Collapsed;
                 // Reset on every path, including cancellation, so the buttons come back.
-                _erdDrawing?.Dispose();
-                _erdDrawing = null;
+                cts.Dispose();
+                if (ReferenceEquals(_erdDrawing, cts)) _erdDrawing = null;
                 UpdateErdButtons();
             }
         }
