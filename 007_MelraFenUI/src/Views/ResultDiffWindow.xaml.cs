@@ -29,10 +29,14 @@ public partial class ResultDiffWindow : Window
         Loaded += (_, _) =>
         {
             MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "result-diff");
-            MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged += (_, _) =>
-                MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "result-diff");
+            MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged -= OnTutorialChanged;
+            MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged += OnTutorialChanged;
         };
+        Closed += (_, _) => MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged -= OnTutorialChanged;
     }
+
+    private void OnTutorialChanged(object? sender, EventArgs e) =>
+        MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "result-diff");
 
     /// <summary>
     /// Setting either side re-runs the diff only once both sides are present, using whatever key
