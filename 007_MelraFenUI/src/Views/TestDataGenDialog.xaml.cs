@@ -30,6 +30,7 @@ public partial class TestDataGenDialog : Window
 {
     private readonly IOracleSession? _session;
     private List<ColumnPreviewRow> _columns = [];
+    private string _columnsTable = "";
 
     public TestDataGenDialog(IOracleSession? session = null)
     {
@@ -86,6 +87,7 @@ public partial class TestDataGenDialog : Window
             }).ToList();
 
             ColumnGrid.ItemsSource = _columns;
+            _columnsTable = tableName;
             TxtStatus.Text = $"{cols.Count}개 컬럼 조회 완료";
         }
         catch (Exception ex)
@@ -107,7 +109,7 @@ public partial class TestDataGenDialog : Window
 
         // The columns come from the last successful lookup. The table name is read again from the
         // text box.
-        if (_columns.Count == 0)
+        if (_columns.Count == 0 || tableName != _columnsTable)
         {
             MessageBox.Show(this, "먼저 '컬럼 조회' 버튼을 눌러 컬럼을 불러오세요.", "생성");
             return;
