@@ -24,18 +24,22 @@ public partial class WorkSessionWindow : Window
         _getCurrentTabs = getCurrentTabs;
         _onLoad = onLoad;
         Loaded += Window_Loaded;
+        Closed += (_, _) => MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged -= TutorialState_Changed;
     }
 
+    private void TutorialState_Changed(object? sender, EventArgs e)
+        => MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "work-session");
+
     /// <summary>
-    /// Subscribes to TutorialState.OnChanged on every load and never unsubscribes, so the handler
-    /// keeps this window reachable after it closes and calls Show with it on later changes.
+    /// Subscribes to TutorialState.OnChanged once per window; the handler is removed when the
+    /// window closes.
     /// </summary>
     private async void Window_Loaded(object sender, RoutedEventArgs e)
     {
         await RefreshAsync();
         MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "work-session");
-        MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged += (_, _) =>
-            MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "work-session");
+        MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged -= TutorialState_Changed;
+        MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged += TutorialState_Changed;
     }
 
     /// <summary>
