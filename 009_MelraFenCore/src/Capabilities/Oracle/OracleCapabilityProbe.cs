@@ -354,7 +354,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
 
         // Any uncertain blocking object makes the whole feature Unknown, even under AnyOf where
         // another object is already Present.
-        if (blocking.Any(x => x is ObjectVerdict.Indeterminate or ObjectVerdict.Defect or ObjectVerdict.Denied)) {
+        if (blocking.Any(x => x is ObjectVerdict.Indeterminate or ObjectVerdict.Defect or ObjectVerdict.Denied or ObjectVerdict.NeedsProbe)) {
             return (CapabilityState.Unknown, DbFailureKind.Indeterminate);
         }
 
