@@ -20,9 +20,8 @@ public class JavaVoGenerator
     }
 
     /// <summary>
-    /// Every property defaults to null so the data class can be built with no arguments. A non-null
-    /// property therefore gets a nullable default, which does not compile unless the column is
-    /// nullable.
+    /// Nullable properties default to null. A non-null property has no default and must be passed
+    /// to the constructor.
     /// </summary>
     public string GenerateKotlin(string tableName, List<ColumnInfo> columns, JavaVoOptions options)
     {
@@ -41,7 +40,7 @@ public class JavaVoGenerator
         sb.AppendLine();
 
         // The JPA import sits after the other imports, and @Entity goes straight above the class
-        // header. Unlike the Java path, no @Id is placed on any property.
+        // header. As in the Java path, @Id goes on the first property.
         if (options.UseJpa)
         {
             sb.AppendLine("import jakarta.persistence.*");
@@ -58,12 +57,14 @@ public class JavaVoGenerator
             var kotlinType = ToKotlinType(OracleTypeMapper.ToJavaType(col.DataType, col.DataPrecision, col.DataScale));
             var propName = OracleTypeMapper.ToCamelCase(col.ColumnName);
             var nullable = col.Nullable ? "?" : "";
+            var defaultValue = col.Nullable ? " = null" : "";
+            var idAnnotation = options.UseJpa && props.Count == 0 ? "@Id\n    " : "";
             var cmt = CommentTextSanitizer.Normalize(col.Comment);
             // An empty or null comment falls back to the raw column name, so every property
             // carries a doc comment.
             var cmtBlock = CommentTextSanitizer.ForJavaBlockComment(string.IsNullOrEmpty(cmt) ? col.ColumnName : cmt);
-            var annotation = options.UseJpa ? $"    @Column(name = \"{col.ColumnName}\")\n    " : "    ";
-            props.Add($"    /** {cmtBlock} */\n{annotation}val {propName}: {kotlinType}{nullable} = null");
+            var annotation = options.UseJpa ? $"    {idAnnotation}@Column(name = \"{col.ColumnName}\")\n    " : "    ";
+            props.Add($"    /** {cmtBlock} */\n{annotation}val {propName}: {kotlinType}{nullable}{defaultValue}");
         }
 
         // Properties are joined with ",\n\n", so the last one has no trailing comma before the
