@@ -71,8 +71,8 @@ public static class SqlSelectParser
             else if (c == ')') depth--;
             else if (depth == 0 && i + 4 < afterSelect.Length
                      && string.Equals(afterSelect.Substring(i, 4), "FROM", System.StringComparison.OrdinalIgnoreCase)
-                     && (i == 0 || !char.IsLetterOrDigit(afterSelect[i - 1]))
-                     && !char.IsLetterOrDigit(afterSelect[i + 4]))
+                     && (i == 0 || (!char.IsLetterOrDigit(afterSelect[i - 1]) && afterSelect[i - 1] != '_'))
+                     && !char.IsLetterOrDigit(afterSelect[i + 4]) && afterSelect[i + 4] != '_')
             {
                 return afterSelect[..i].Trim();
             }
