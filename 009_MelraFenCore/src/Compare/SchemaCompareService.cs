@@ -167,7 +167,7 @@ public class SchemaCompareService : ISchemaCompareService
     {
         // COLUMN_ID ordering keeps each table's columns in their defined order, which the
         // generated CREATE TABLE follows.
-        const string sql = "SELECT TABLE_NAME, COLUMN_NAME, DATA_TYPE, DATA_LENGTH, DATA_PRECISION, DATA_SCALE, NULLABLE, DATA_DEFAULT FROM ALL_TAB_COLUMNS ORDER BY TABLE_NAME, COLUMN_ID";
+        const string sql = "SELECT TABLE_NAME, COLUMN_NAME, DATA_TYPE, DATA_LENGTH, DATA_PRECISION, DATA_SCALE, NULLABLE, DATA_DEFAULT FROM ALL_TAB_COLUMNS WHERE OWNER = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA') ORDER BY TABLE_NAME, COLUMN_ID";
         // §fail-closed: 실패를 '빈 컬럼셋'으로 삼키면(`?? ""`) 양쪽이 다 비어 구조 해금(=DDL 스크립트 생성) 같은
         // 가드를 속일 수 있다. 실패하면 명시적으로 던져 상류가 처리/표시하게 한다.
         DataTable dt = QueryFailureGuard.RequireTable(await session.ExecuteAsync(sql, ct), "스키마 비교용 컬럼 목록(ALL_TAB_COLUMNS)");
@@ -185,7 +185,11 @@ public class SchemaCompareService : ISchemaCompareService
                 DataType: row["DATA_TYPE"]?.ToString() ?? "",
                 DataLength: row["DATA_LENGTH"]?.ToString() ?? "",
                 Nullable: row["NULLABLE"]?.ToString() ?? "Y",
-                Default: row["DATA_DEFAULT"]?.ToString() ?? ""));
+                Default: row["DATA_DEFAULT"]?.ToString() ?? "")
+            {
+                Precision = row["DATA_PRECISION"]?.ToString() ?? "",
+                Scale = row["DATA_SCALE"]?.ToString() ?? ""
+            });
         }
         return result;
     }
@@ -227,7 +231,7 @@ public class SchemaCompareService : ISchemaCompareService
 
     private static string BuildCreateTableDdl(string tableName, List<ColumnDef> cols)
     {
-        // Example: Name "ID", NUMBER length 22, Nullable "N", default "0" gives "    ID NUMBER(22)
+        // Example: Name "ID", NUMBER precision 10 scale 0, Nullable "N", default "0" gives "    ID NUMBER(10)
         // NOT NULL DEFAULT 0".
         var colDefs = cols.Select(c =>
             $"    {c.Name} {c.TypeSpec}{(c.Nullable == "N" ? " NOT NULL" : "")}{(string.IsNullOrEmpty(c.Default) ? "" : " DEFAULT " + c.Default)}");
@@ -241,13 +245,17 @@ public class SchemaCompareService : ISchemaCompareService
         string Name, string DataType, string DataLength,
         string Nullable, string Default)
     {
+        public string Precision { get; init; } = "";
+        public string Scale { get; init; } = "";
+
         /// <summary>
         /// Matches DATA_TYPE exactly and case-sensitively; any type other than the ones listed is
         /// written bare, with no length.
         /// </summary>
         public string TypeSpec => DataType switch
         {
-            "NUMBER" when DataLength != "" => $"NUMBER({DataLength})",
+            "NUMBER" when Precision != "" => Scale is "" or "0" ? $"NUMBER({Precision})" : $"NUMBER({Precision},{Scale})",
+            "NUMBER" when Scale != "" => $"NUMBER(*,{Scale})",
             "NUMBER" => "NUMBER",
             "VARCHAR2" or "NVARCHAR2" or "CHAR" => $"{DataType}({DataLength})",
             _ => DataType
