@@ -4,8 +4,8 @@ namespace MelraFen.Core.Connection;
 
 /// <summary>
 /// Tracks open sessions plus a per-session lease count and a retiring set; lease and retire state
-/// change under _sync, while CreateSessionAsync, CloseSession and Dispose touch _sessions without
-/// taking the lock.
+/// change under _sync, as do the _sessions writes in CreateSessionAsync and CloseSession, while
+/// Dispose touches _sessions without taking the lock.
 /// </summary>
 public class ConnectionManager : IDisposable, ISessionLifecycleSource
 {
@@ -41,7 +41,7 @@ public class ConnectionManager : IDisposable, ISessionLifecycleSource
         await session.ConnectAsync(ct);
         // A session is registered only after ConnectAsync succeeds; if connecting throws, nothing
         // is added and no SessionOpened is raised.
-        _sessions[session.Id] = session;
+        lock (_sync) _sessions[session.Id] = session;
         SessionOpened?.Invoke(this, session.Id);
         return session;
     }
@@ -51,12 +51,20 @@ public class ConnectionManager : IDisposable, ISessionLifecycleSource
     /// </summary>
     public CloseOutcome CloseSession(Guid sessionId)
     {
-        if (_sessions.TryGetValue(sessionId, out var session))
+        var closed = false;
+        lock (_sync)
         {
-            // Closes immediately even if leases are outstanding; lease counts and the retiring
-            // mark are left as they are.
-            session.Dispose();
-            _sessions.Remove(sessionId);
+            if (_sessions.TryGetValue(sessionId, out var session))
+            {
+                // Closes immediately even if leases are outstanding; lease counts and the retiring
+                // mark are left as they are.
+                session.Dispose();
+                _sessions.Remove(sessionId);
+                closed = true;
+            }
+        }
+        if (closed)
+        {
             SessionClosed?.Invoke(this, sessionId);
             return CloseOutcome.Closed;
         }
