@@ -794,7 +794,7 @@ namespace MelraFen.Core.Connection
             OracleObjectType.Trigger => "TRIGGER",
             OracleObjectType.Index => "INDEX",
             OracleObjectType.Type => "TYPE",
-            OracleObjectType.DBLink => "DB LINK",
+            OracleObjectType.DBLink => "DATABASE LINK",
             _ => "TABLE"
         };
 
