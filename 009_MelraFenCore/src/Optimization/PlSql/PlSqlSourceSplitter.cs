@@ -43,6 +43,8 @@ namespace MelraFen.Core.Optimization.PlSql
             // depthArmed stops an END that closes a nested construct before the body's BEGIN from
             // ending the unit early.
             bool depthArmed = false; // IS/AS 이후 첫 BEGIN이 본체 시작
+            // Local subprograms declared before the body's BEGIN; each one's closing END is skipped.
+            int nestedDecls = 0;
 
             // 첫 단위 이전에 등장한 문장(선언부 등)을 담을 초기 스텁
             var initial = new PlSqlMemberUnit { Name = fallbackName, Kind = "BODY", StartLine = 1 };
@@ -68,6 +70,7 @@ namespace MelraFen.Core.Optimization.PlSql
                     };
                     depth = 0;
                     depthArmed = false;
+                    nestedDecls = 0;
                     current.Statements.Add(st);
                     continue;
                 }
@@ -81,6 +84,8 @@ namespace MelraFen.Core.Optimization.PlSql
                 }
 
                 current.Statements.Add(st);
+
+                if (startsMember && !depthArmed) nestedDecls++;
 
                 switch (st.Kind)
                 {
@@ -107,7 +112,13 @@ namespace MelraFen.Core.Optimization.PlSql
                         depth--;
                         // Example: BEGIN (1), IF (2), END IF (1), END (0) closes the unit at the
                         // final END.
-                        if (depthArmed && depth <= 0)
+                        if (depthArmed && depth <= 0 && nestedDecls > 0)
+                        {
+                            nestedDecls--;
+                            depth = 0;
+                            depthArmed = false;
+                        }
+                        else if (depthArmed && depth <= 0)
                         {
                             units.Add(current);
                             current = null;
