@@ -111,6 +111,17 @@ namespace MelraFen.Core.Optimization.PlSql
                     continue;
                 }
 
+                // A label "<<name>>" is emitted as its own piece so the keyword after it opens the next one.
+                if (c == '>' && i + 1 < masked.Length && masked[i + 1] == '>'
+                    && masked.Substring(start, i - start).TrimStart().StartsWith("<<", StringComparison.Ordinal))
+                {
+                    Emit(start, i + 2);
+                    i += 2;
+                    start = i;
+                    lastWord = string.Empty;
+                    continue;
+                }
+
                 if (!IsWordChar(c)) { i++; continue; }
 
                 int ws = i;
