@@ -257,8 +257,10 @@ public sealed class ReachingDefinitions
         // counts, taken from the RHS.
         if (assign.Success) text = assign.Groups[2].Value;
         // A variable the statement itself defines is excluded from the reads, e.g. the FOR loop
-        // variable or INTO targets.
-        var defined = new HashSet<string>(DefinedBy(st), StringComparer.OrdinalIgnoreCase);
+        // variable or INTO targets; an assignment keeps every read of its RHS.
+        var defined = st.Kind == PlSqlStatementKind.Assignment
+            ? new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            : new HashSet<string>(DefinedBy(st), StringComparer.OrdinalIgnoreCase);
         var used = new List<string>();
         foreach (Match m in RxIdent.Matches(text))
         {
