@@ -26,7 +26,7 @@ public sealed class SqlBenchmarkService : ISqlBenchmarkService
     /// <summary>대기 이벤트 스냅샷 — 이 세션의 V$SESSION_EVENT를 읽는다.</summary>
     public const string WaitSql =
         "SELECT EVENT AS EVENT, WAIT_CLASS AS WAIT_CLASS, TOTAL_WAITS AS TOTAL_WAITS, " +
-        "TIME_WAITED AS TIME_WAITED FROM V$SESSION_EVENT WHERE SID = :sid";
+        "TIME_WAITED_MICRO AS TIME_WAITED FROM V$SESSION_EVENT WHERE SID = :sid";
 
     /// <summary>통계를 읽을 수 없을 때 Note에 들어갈 문구.</summary>
     public const string PermissionNoteKey = "Bench_NoPriv";
