@@ -74,6 +74,13 @@ public abstract partial class SqlDialectBase : ISqlDialect
         // part stays inside its quotes and never splits the name.
         if (name.HasCatalog)
         {
+            if (!name.HasSchema)
+            {
+                throw new ArgumentException(
+                    $"'{name}' 에 카탈로그는 있는데 스키마가 없어요. 2단으로 쓰면 카탈로그가 스키마 자리로 읽혀요.",
+                    nameof(name));
+            }
+
             sb.Append(QuoteIdentifier(name.Catalog!)).Append('.');
         }
 
