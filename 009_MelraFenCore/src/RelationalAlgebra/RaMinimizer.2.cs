@@ -562,6 +562,8 @@ public static class RaMinimizer
             // Outputs are matched to columns by position, so one unnamed output skips this
             // subquery.
             if (outputs.Any(string.IsNullOrEmpty)) continue;
+            // 위에 열을 추리는 투영이 없으면 뷰의 열이 모두 결과로 나가요.
+            if (ReachesUnprojected(root, sq)) continue;
 
             var refs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Names are gathered from the whole tree except this subquery's own subtree. Any
@@ -627,6 +629,15 @@ public static class RaMinimizer
         }
 
         foreach (var c in e.Children()) CollectWords(c, skip, into);
+    }
+
+    /// <summary>열을 추리는 π·G 를 거치지 않고 대상 인라인 뷰에 닿는지예요.</summary>
+    private static bool ReachesUnprojected(RaExpr e, RaSubquery target)
+    {
+        if (ReferenceEquals(e, target)) return true;
+        // v.* 처럼 뷰 이름을 붙인 별표도 뷰의 열을 모두 내보내요.
+        if (e is RaProject { IsStar: false } p && !p.Columns.Any(c => c.TrimEnd().EndsWith(".*", StringComparison.Ordinal)) || e is RaGroup) return false;
+        return e.Children().Any(c => ReachesUnprojected(c, target));
     }
 
     private static void AddWords(string text, HashSet<string> into)
