@@ -38,7 +38,8 @@ public static class RaSqlRenderer
         expr switch
         {
             RaUnsupported u => throw new InvalidOperationException(u.Reason),
-            RaSetOp so => Render(so.Left) + "\n" + SetKeyword(so.Kind) + "\n" + Render(so.Right),
+            RaSetOp so => Render(so.Left) + "\n" + SetKeyword(so.Kind) + "\n"
+                          + (so.Right is RaSetOp ? "(" + Render(so.Right) + ")" : Render(so.Right)),
             _ => RenderSelect(expr),
         };
 
@@ -105,9 +106,19 @@ public static class RaSqlRenderer
                     group = g;
                     stop = true;
                     cur = g.Child;
+                    // A σ taken above the group filters grouped rows, so it belongs with HAVING.
+                    if (where != null)
+                    {
+                        var hv = new List<RaCondition>();
+                        if (having != null)
+                            hv.AddRange(RaConditions.Flatten(having));
+                        hv.AddRange(RaConditions.Flatten(where));
+                        having = RaConditions.Combine(hv);
+                        where = null;
+                    }
                     break;
                 // A second σ below the first is not merged here; it ends the walk and is lifted by
-                // RenderFrom.
+                // RenderFrom, or wrapped as an inline view when its child cannot stand in FROM.
                 case RaSelect sel when where == null:
                     where = sel.Condition;
                     stop = true;
@@ -158,10 +169,10 @@ public static class RaSqlRenderer
     }
 
     /// <summary>
-    /// RaSelect counts as a source because RenderFrom lifts its condition into WHERE.
+    /// RaSelect counts as a source when its child does, because RenderFrom lifts its condition into WHERE.
     /// </summary>
     private static bool IsFromSource(RaExpr e) =>
-        e is RaRelation or RaSubquery or RaJoin or RaProduct or RaSelect;
+        e is RaRelation or RaSubquery or RaJoin or RaProduct || e is RaSelect s && IsFromSource(s.Child);
 
     /// <summary>
     /// Lifted σ conditions are collected into lifted; underOuter is set once any enclosing join is
