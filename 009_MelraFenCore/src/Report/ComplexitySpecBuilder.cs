@@ -166,8 +166,8 @@ namespace MelraFen.Core.Report
             var cancelled = false;
             foreach (var key in valid)
             {
-                // Cancellation is checked only between items. An item already started runs to the
-                // end, so done always equals entries.Count when the note is written.
+                // Cancellation is checked between items. An item cancelled midway is dropped, so
+                // done always equals entries.Count when the note is written.
                 if (ct.IsCancellationRequested)
                 {
                     cancelled = true;
@@ -178,9 +178,18 @@ namespace MelraFen.Core.Report
                 // listener sees the item start at done and finish at done+1.
                 progress?.Report(new SpecBuildProgress(done, total, key.Schema + "." + key.Name));
 
-                ComplexityEntry entry = key.Type == DbObjectType.View
-                    ? await BuildViewEntryAsync(key, depths, depQueryFailed, ct).ConfigureAwait(false)
-                    : await BuildPlSqlEntryAsync(key, ct).ConfigureAwait(false);
+                ComplexityEntry entry;
+                try
+                {
+                    entry = key.Type == DbObjectType.View
+                        ? await BuildViewEntryAsync(key, depths, depQueryFailed, ct).ConfigureAwait(false)
+                        : await BuildPlSqlEntryAsync(key, ct).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    cancelled = true;
+                    break;
+                }
                 entries.Add(entry);
                 done++;
                 progress?.Report(new SpecBuildProgress(done, total, key.Schema + "." + key.Name));
