@@ -25,7 +25,7 @@ public class AIOptimizationService : IAIOptimizationService
             // DBMS_XPLAN.DISPLAY, so the two calls must stay in this order.
             await session.ExecuteAsync($"EXPLAIN PLAN FOR {sql}", ct);
             var planResult = await session.ExecuteAsync(
-                "SELECT PLAN_TABLE_OUTPUT FROM TABLE(DBMS_XPLAN.DISPLAY('PLAN_TABLE',NULL,'BASIC'))", ct);
+                "SELECT PLAN_TABLE_OUTPUT FROM TABLE(DBMS_XPLAN.DISPLAY('PLAN_TABLE',NULL,'BASIC +COST'))", ct);
             if (planResult.Data != null && planResult.Data.Rows.Count > 0)
             {
                 var sb = new StringBuilder();
@@ -42,7 +42,7 @@ public class AIOptimizationService : IAIOptimizationService
 
                 // 실행 계획에서 FULL TABLE SCAN 감지 시 WHERE 절의 첫 컬럼으로 인덱스 제안
                 var fullScanMatches = Regex.Matches(planSummary,
-                    @"TABLE ACCESS\s+FULL\s+(?:OF\s+)?['""]?([\w\$#]+)['""]?",
+                    @"TABLE ACCESS\s+FULL\s*\|?\s*(?:OF\s+)?['""]?([\w\$#]+)['""]?",
                     RegexOptions.IgnoreCase);
                 foreach (Match fsMatch in fullScanMatches)
                 {
@@ -67,10 +67,11 @@ public class AIOptimizationService : IAIOptimizationService
                 }
 
                 // COST 기반 통계 정보 갱신 제안
-                var costMatch = Regex.Match(planSummary, @"Cost=(\d+)", RegexOptions.IgnoreCase);
-                // Only the first Cost= value is read. Cost=10000 adds nothing, and Cost=10001 adds
-                // a GatherStats suggestion.
-                if (costMatch.Success && int.TryParse(costMatch.Groups[1].Value, out var cost) && cost > 10000)
+                var costMatch = Regex.Match(planSummary, @"\|\s*(\d+)([KMG]?)\s*\(\d+\)\s*\|", RegexOptions.IgnoreCase);
+                // Only the first Cost value is read. A cost of 10000 adds nothing, and 10001 adds
+                // a GatherStats suggestion. The plan shows costs over 99999 with K, M or G.
+                if (costMatch.Success && long.TryParse(costMatch.Groups[1].Value, out var cost)
+                    && (cost *= costMatch.Groups[2].Value.ToUpperInvariant() switch { "K" => 1000, "M" => 1000000, "G" => 1000000000, _ => 1 }) > 10000)
                 {
                     suggestions.Add(new OptimizationSuggestion(
                         SuggestionKind.GatherStats,
