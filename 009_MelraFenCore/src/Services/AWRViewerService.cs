@@ -58,7 +58,7 @@ public class AWRViewerService : IAWRViewerService
         // 2,500,000 becomes 2.5. The LEFT JOIN keeps SQL with no stored text, which then shows as
         // an empty string.
         var sql = $"SELECT s.SQL_ID, " +
-                  $"       SUBSTR(t.SQL_TEXT, 1, 100) SQL_TEXT, " +
+                  $"       DBMS_LOB.SUBSTR(t.SQL_TEXT, 100, 1) SQL_TEXT, " +
                   $"       SUM(s.EXECUTIONS_DELTA) EXECUTIONS, " +
                   $"       ROUND(SUM(s.ELAPSED_TIME_DELTA)/1e6, 2) ELAPSED_SEC, " +
                   $"       ROUND(SUM(s.CPU_TIME_DELTA)/1e6, 2) CPU_SEC, " +
@@ -67,7 +67,7 @@ public class AWRViewerService : IAWRViewerService
                   $"FROM DBA_HIST_SQLSTAT s " +
                   $"LEFT JOIN DBA_HIST_SQLTEXT t ON t.SQL_ID=s.SQL_ID " +
                   $"WHERE s.SNAP_ID BETWEEN {snapId1} AND {snapId2} " +
-                  $"GROUP BY s.SQL_ID, SUBSTR(t.SQL_TEXT,1,100) " +
+                  $"GROUP BY s.SQL_ID, DBMS_LOB.SUBSTR(t.SQL_TEXT, 100, 1) " +
                   $"ORDER BY ELAPSED_SEC DESC FETCH FIRST {n} ROWS ONLY";
         var dt = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(sql, ct),
