@@ -99,8 +99,8 @@ public class CodePressService : ICodePressService
         var s = WhitespaceRun.Replace(code, " ");
         // 연산자·괄호·구두점 양쪽 공백 제거  ( ,(3) → ,(3) / DECODE(a , 'x') → DECODE(a,'x') )
         s = AroundOperators.Replace(s, "$1");
-        // 단어 사이에는 공백이 필요하다 — INT 컬럼이 NUMBER 로 이어 붙으면 안 된다(식별자 경계 강제)
-        s = AroundWords.Replace(s, m => " " + m.Value + " ");
+        // 단어 사이의 공백은 그대로 둔다 — INT 컬럼이 NUMBER 로 이어 붙으면 안 된다(식별자 경계 유지)
+        s = AroundWords.Replace(s, m => m.Value);
         return DoubleSpaces.Replace(s, " ");
     }
 
@@ -151,7 +151,29 @@ public class CodePressService : ICodePressService
         // Keywords match only with whitespace on both sides, so one at the very start or right
         // after a parenthesis stays on its line. Matched keywords are written in upper case from
         // this list.
-        var s = Regex.Replace(sql, @"[\r\n\t ]+", " ").Trim();
+        var output = new StringBuilder(sql.Length);
+        int i = 0, codeStart = 0;
+        while (i < sql.Length)
+        {
+            var ch = sql[i];
+            int end;
+            if ((ch == 'q' || ch == 'Q') && i + 2 < sql.Length && sql[i + 1] == '\''
+                && !IsIdentifierChar(i > 0 ? sql[i - 1] : ' '))
+                end = EndOfAlternativeQuote(sql, i);
+            else if (ch == '\'' || ch == '"')
+                end = EndOfDelimited(sql, i, ch);
+            else { i++; continue; }
+            output.Append(BeautifyCode(sql.Substring(codeStart, i - codeStart)));
+            output.Append(sql, i, end - i);
+            i = codeStart = end;
+        }
+        output.Append(BeautifyCode(sql.Substring(codeStart)));
+        return output.ToString().Trim();
+    }
+
+    private static string BeautifyCode(string code)
+    {
+        var s = Regex.Replace(code, @"[\r\n\t ]+", " ");
         foreach (var kw in new[] { "SELECT", "FROM", "WHERE", "AND", "OR", "ORDER BY", "GROUP BY",
                                    "HAVING", "JOIN", "LEFT JOIN", "INNER JOIN", "INSERT", "UPDATE",
                                    "DELETE", "SET", "VALUES" })
@@ -159,7 +181,7 @@ public class CodePressService : ICodePressService
             s = Regex.Replace(s, $@"\s+{kw}\s+",
                               m => "\n" + kw + " ", RegexOptions.IgnoreCase);
         }
-        return s.Trim();
+        return s;
     }
 
     private static readonly Regex WhitespaceRun    = new(@"[\r\n\t ]+",            RegexOptions.Compiled);
