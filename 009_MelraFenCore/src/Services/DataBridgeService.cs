@@ -1,5 +1,6 @@
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using MelraFen.Core.Connection;
 using MelraFen.Core.Models;
@@ -26,14 +27,6 @@ public class DataBridgeService : IDataBridgeService
 
         try
         {
-            if (options.Truncate)
-            {
-                var truncSql = $"TRUNCATE TABLE \"{targetOwner}\".\"{targetTable}\"";
-                var truncResult = await session.ExecuteAsync(truncSql, ct);
-                if (!truncResult.IsSuccess)
-                    return new BridgeResult(0, sw.Elapsed, "TRUNCATE 실패: " + truncResult.ErrorMessage);
-            }
-
             var selectSql = new StringBuilder($"SELECT * FROM \"{sourceOwner}\".\"{sourceTable}\"");
             if (!string.IsNullOrWhiteSpace(options.WhereClause))
                 selectSql.Append($" WHERE {options.WhereClause}");
@@ -41,6 +34,14 @@ public class DataBridgeService : IDataBridgeService
             var queryResult = await session.ExecuteAsync(selectSql.ToString(), ct);
             if (!queryResult.IsSuccess)
                 return new BridgeResult(0, sw.Elapsed, "SELECT 실패: " + queryResult.ErrorMessage);
+
+            if (options.Truncate)
+            {
+                var truncSql = $"TRUNCATE TABLE \"{targetOwner}\".\"{targetTable}\"";
+                var truncResult = await session.ExecuteAsync(truncSql, ct);
+                if (!truncResult.IsSuccess)
+                    return new BridgeResult(0, sw.Elapsed, "TRUNCATE 실패: " + truncResult.ErrorMessage);
+            }
 
             var sourceTableData = queryResult.Data;
             if (sourceTableData == null)
@@ -65,7 +66,9 @@ public class DataBridgeService : IDataBridgeService
                 {
                     var val = row[c];
                     if (val == null || val == DBNull.Value) return "NULL";
-                    if (val is short or int or long or float or double or decimal) return val.ToString()!;
+                    if (val is short or int or long or float or double or decimal) return Convert.ToString(val, CultureInfo.InvariantCulture)!;
+                    if (val is DateTime dt)
+                        return $"TO_TIMESTAMP('{dt.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture)}', 'YYYY-MM-DD HH24:MI:SS.FF7')";
                     var escaped = val.ToString()!.Replace("'", "''");
                     return $"'{escaped}'";
                 });
