@@ -143,9 +143,11 @@ public class DataMaskService : IDataMaskService
         {
             MaskKind.Redact  => $"'***'",
             MaskKind.Hash    => $"STANDARD_HASH(\"{rule.ColumnName}\", 'MD5')",
-            MaskKind.Partial => $"SUBSTR(\"{rule.ColumnName}\",1,2)" +
+            MaskKind.Partial => $"CASE WHEN LENGTH(\"{rule.ColumnName}\") > 4 THEN " +
+                                $"SUBSTR(\"{rule.ColumnName}\",1,2)" +
                                 $"||RPAD('*',GREATEST(LENGTH(\"{rule.ColumnName}\")-4,0),'*')" +
-                                $"||SUBSTR(\"{rule.ColumnName}\",-2)",
+                                $"||SUBSTR(\"{rule.ColumnName}\",-2)" +
+                                $" ELSE RPAD('*',LENGTH(\"{rule.ColumnName}\"),'*') END",
             MaskKind.Fixed   => $"'{EscapeSingleQuote(rule.FixedValue ?? "")}'",
             // Fake: random letters of the original length, so no real value is copied.
             MaskKind.Fake    => $"DBMS_RANDOM.STRING('U', LENGTH(\"{rule.ColumnName}\"))",
