@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using MelraFen.Core.Connection;
 using ClosedXML.Excel;
 
@@ -87,11 +88,15 @@ public class DataShotService : IDataShotService
             var vals = string.Join(", ", cols.Select(c =>
             {
                 var v = row[c];
-                // Every non-null value is written as a quoted string, numbers and dates included,
-                // using ToString in the current culture.
-                return v == null || v == DBNull.Value
-                    ? "NULL"
-                    : "'" + v.ToString()!.Replace("'", "''") + "'";
+                // Numbers are written unquoted and dates as TO_TIMESTAMP, both in the invariant
+                // culture; other non-null values are written as quoted strings.
+                if (v == null || v == DBNull.Value) return "NULL";
+                if (v is DateTime d)
+                    return "TO_TIMESTAMP('" + d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture)
+                        + "', 'YYYY-MM-DD HH24:MI:SS.FF7')";
+                if (v is decimal || v is double x && double.IsFinite(x) || v is float f && float.IsFinite(f) || v is int || v is long || v is short || v is byte)
+                    return Convert.ToString(v, CultureInfo.InvariantCulture)!;
+                return "'" + Convert.ToString(v, CultureInfo.InvariantCulture)!.Replace("'", "''") + "'";
             }));
             writer.WriteLine($"INSERT INTO {table} ({colList}) VALUES ({vals});");
             if (++count % 1000 == 0)
