@@ -21,7 +21,7 @@ public class DdlHarvestService : IDdlHarvestService
         IProgress<(int current, int total, string objectName)>? progress = null,
         CancellationToken ct = default)
     {
-        // Keys are "TYPE.NAME" compared without regard to case, so the same object under another
+        // Keys are "TYPE.OWNER.NAME" compared without regard to case, so the same object under another
         // case of its type overwrites the earlier entry.
         Dictionary<string, string> result = new(StringComparer.OrdinalIgnoreCase);
 
@@ -33,37 +33,38 @@ public class DdlHarvestService : IDdlHarvestService
 
             // Failing to list a type throws through RequireTable, but failures for single objects
             // below are only reported.
-            List<string> names = QueryFailureGuard.RequireTable(
+            List<(string Owner, string Name)> names = QueryFailureGuard.RequireTable(
                 await session.ExecuteAsync(
-                    "SELECT OBJECT_NAME FROM ALL_OBJECTS WHERE OBJECT_TYPE = :objType ORDER BY OBJECT_NAME",
+                    "SELECT OWNER, OBJECT_NAME FROM ALL_OBJECTS WHERE OBJECT_TYPE = :objType ORDER BY OWNER, OBJECT_NAME",
                     new Dictionary<string, object?> { ["objType"] = objType.ToUpper() }, ct),
                 "ALL_OBJECTS " + objType.ToUpper() + " 목록")
-                .Rows.Cast<DataRow>().Select(r => r["OBJECT_NAME"]?.ToString() ?? "")
-                .Where(s => !string.IsNullOrEmpty(s)).ToList();
+                .Rows.Cast<DataRow>().Select(r => (Owner: r["OWNER"]?.ToString() ?? "", Name: r["OBJECT_NAME"]?.ToString() ?? ""))
+                .Where(s => !string.IsNullOrEmpty(s.Name)).ToList();
 
             int idx = 0;
-            foreach (string name in names)
+            foreach ((string owner, string name) in names)
             {
                 if (ct.IsCancellationRequested) break;
                 // idx goes up before the query runs, so the progress count covers the object being
                 // fetched, from 1 to names.Count.
-                progress?.Report((++idx, names.Count, objType + ": " + name));
+                progress?.Report((++idx, names.Count, objType + ": " + owner + "." + name));
 
                 try
                 {
                     QueryResult ddl = await session.ExecuteAsync(
-                        "SELECT DBMS_METADATA.GET_DDL(:objType, :objName) AS DDL FROM DUAL",
+                        "SELECT DBMS_METADATA.GET_DDL(:objType, :objName, :objOwner) AS DDL FROM DUAL",
                         new Dictionary<string, object?>
                         {
                             ["objType"] = objType.ToUpper(),
-                            ["objName"] = name.ToUpper()
+                            ["objName"] = name.ToUpper(),
+                            ["objOwner"] = owner
                         }, ct);
 
                     // A successful query that returns no row is skipped without any report.
                     if (ddl.IsSuccess && ddl.Data?.Rows.Count > 0)
                     {
                         string ddlText = ddl.Data.Rows[0]["DDL"]?.ToString() ?? "";
-                        result[objType + "." + name] = ddlText;
+                        result[objType + "." + owner + "." + name] = ddlText;
                     }
                     else if (!ddl.IsSuccess)
                     {
