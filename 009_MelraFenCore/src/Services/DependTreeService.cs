@@ -34,7 +34,7 @@ public class DependTreeService : IDependTreeService
         string key = $"{owner}.{name}.{type}";
         // Depth 0 is the root, so at most three levels of children are expanded, and a node at
         // depth 3 comes back with empty lists.
-        if (!visited.Add(key) || depth >= 3)
+        if (depth >= 3 || !visited.Add(key))
             return new DependNode(owner, name, type,
                 Array.Empty<DependNode>(), Array.Empty<DependNode>());
 
