@@ -70,7 +70,7 @@ public class LintScopeService : ILintScopeService
         // 오브젝트 이름/타입 인자도 방어적으로 동일하게 검증한다.
         SqlIdentifierGuard.ValidateQualified(owner, maxLength: 128);
         SqlIdentifierGuard.ValidateQualified(name, maxLength: 128);
-        SqlIdentifierGuard.ValidateQualified(type, maxLength: 128);
+        SqlIdentifierGuard.ValidateQualified(type.Replace(' ', '_'), maxLength: 128);
 
         DataTable result = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(
@@ -92,7 +92,7 @@ public class LintScopeService : ILintScopeService
         string owner, string name, string type, List<(int Line, string Text)> lines)
     {
         var issues = new List<LintIssue>();
-        string combined = string.Join("\n", lines.Select(l => l.Text));
+        string combined = string.Join("\n", lines.Select(l => l.Text.TrimEnd('\r', '\n')));
 
         foreach (var (code, pattern, severity, message) in _rules)
         {
