@@ -21,12 +21,15 @@ namespace MelraFen.Core.Services
 
             // The name is bound and upper-cased to match how the dictionary stores unquoted names.
             // Ordering by POSITION keeps key columns in constraint order.
+            var dot = tableName.LastIndexOf('.');
+            var owner = dot >= 0 ? tableName.Substring(0, dot) : "";
+            var bareName = dot >= 0 ? tableName.Substring(dot + 1) : tableName;
             var result = await _session.ExecuteAsync(
                 "SELECT cols.COLUMN_NAME FROM ALL_CONSTRAINTS con " +
                 "JOIN ALL_CONS_COLUMNS cols   ON con.CONSTRAINT_NAME=cols.CONSTRAINT_NAME AND con.OWNER=cols.OWNER " +
-                "WHERE con.CONSTRAINT_TYPE='P' AND con.TABLE_NAME = :tableName " +
+                "WHERE con.CONSTRAINT_TYPE='P' AND con.OWNER = NVL(:owner, SYS_CONTEXT('USERENV','CURRENT_SCHEMA')) AND con.TABLE_NAME = :tableName " +
                 "ORDER BY cols.POSITION",
-                new Dictionary<string, object?> { ["tableName"] = tableName.ToUpper() }, ct);
+                new Dictionary<string, object?> { ["owner"] = owner.ToUpper(), ["tableName"] = bareName.ToUpper() }, ct);
             var dt = QueryFailureGuard.RequireTable(result, $"{tableName} 기본키 컬럼(ALL_CONSTRAINTS)");
             // Empty names are dropped. A table with no primary key returns an empty list.
             return dt.Rows.Cast<System.Data.DataRow>()
@@ -81,7 +84,7 @@ namespace MelraFen.Core.Services
         private static string SqlLiteral(string? v)
         {
             if (v == null || v == "(NULL)") return "NULL";
-            if (long.TryParse(v, out _) || double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out _)) return v;
+            if (long.TryParse(v, out _) || (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && double.IsFinite(d))) return v;
             return $"'{v.Replace("'", "''")}'";
         }
     }
