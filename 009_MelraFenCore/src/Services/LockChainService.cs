@@ -20,7 +20,7 @@ namespace MelraFen.Core.Services
             const string sql =
                 "SELECT b.SID AS BLOCKER_SID, b.USERNAME AS BLOCKER_USER, b.STATUS AS BLOCKER_STATUS, " +
                 "       w.SID AS WAITER_SID,  w.USERNAME AS WAITER_USER, " +
-                "       l2.OBJECT AS WAITER_OBJECT, " +
+                "       w.ROW_WAIT_OBJ# AS WAITER_OBJECT, " +
                 "       ROUND(w.SECONDS_IN_WAIT,0) AS WAIT_SECONDS " +
                 "FROM V$SESSION b " +
                 "JOIN V$LOCK l1 ON b.SID = l1.SID AND l1.BLOCK = 1 " +
