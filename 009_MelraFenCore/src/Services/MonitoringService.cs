@@ -28,9 +28,10 @@ namespace MelraFen.Core.Services
             // If no row comes back or CNT does not parse, TryParse leaves the count at 0.
             if (activeDt.Rows.Count > 0) int.TryParse(activeDt.Rows[0]["CNT"]?.ToString(), out active);
 
-            // Counts sessions waiting in the Concurrency wait class. It does not read V$LOCK.
+            // Counts sessions waiting in the Concurrency wait class or on enqueues in the Application
+            // wait class (row locks). It does not read V$LOCK.
             var lockResult = await _session.ExecuteAsync(
-                "SELECT COUNT(*) CNT FROM V$SESSION WHERE WAIT_CLASS='Concurrency' AND STATE='WAITING'", ct);
+                "SELECT COUNT(*) CNT FROM V$SESSION WHERE (WAIT_CLASS='Concurrency' OR (WAIT_CLASS='Application' AND EVENT LIKE 'enq:%')) AND STATE='WAITING'", ct);
             int lockWaits = 0;
             var lockDt = Connection.QueryFailureGuard.RequireTable(lockResult, "V$SESSION 잠금 대기 수");
             if (lockDt.Rows.Count > 0) int.TryParse(lockDt.Rows[0]["CNT"]?.ToString(), out lockWaits);
