@@ -29,7 +29,7 @@ public class NamingLintService : INamingLintService
         DataTable tablesResult = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(
                 "SELECT TABLE_NAME FROM ALL_TABLES WHERE OWNER = :owner ORDER BY TABLE_NAME",
-                new Dictionary<string, object?> { ["owner"] = owner.ToUpper() }, ct),
+                new Dictionary<string, object?> { ["owner"] = owner.ToUpperInvariant() }, ct),
             $"{owner} 스키마 테이블 목록(ALL_TABLES)");
         foreach (DataRow row in tablesResult.Rows)
         {
@@ -50,7 +50,7 @@ public class NamingLintService : INamingLintService
         DataTable colsResult = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(
                 "SELECT TABLE_NAME, COLUMN_NAME FROM ALL_TAB_COLUMNS WHERE OWNER = :owner ORDER BY TABLE_NAME, COLUMN_ID",
-                new Dictionary<string, object?> { ["owner"] = owner.ToUpper() }, ct),
+                new Dictionary<string, object?> { ["owner"] = owner.ToUpperInvariant() }, ct),
             $"{owner} 스키마 컬럼 목록(ALL_TAB_COLUMNS)");
         foreach (DataRow row in colsResult.Rows)
         {
@@ -72,7 +72,7 @@ public class NamingLintService : INamingLintService
         DataTable consResult = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(
                 "SELECT CONSTRAINT_NAME, CONSTRAINT_TYPE, TABLE_NAME FROM ALL_CONSTRAINTS WHERE OWNER = :owner AND CONSTRAINT_TYPE IN ('P','R') ORDER BY TABLE_NAME, CONSTRAINT_NAME",
-                new Dictionary<string, object?> { ["owner"] = owner.ToUpper() }, ct),
+                new Dictionary<string, object?> { ["owner"] = owner.ToUpperInvariant() }, ct),
             $"{owner} 스키마 제약조건 목록(ALL_CONSTRAINTS)");
         foreach (DataRow row in consResult.Rows)
         {
@@ -98,8 +98,8 @@ public class NamingLintService : INamingLintService
     {
         DataTable idxResult = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(
-                "SELECT INDEX_NAME, TABLE_NAME FROM ALL_INDEXES WHERE TABLE_OWNER = :owner AND USER_GENERATED = 'YES' ORDER BY TABLE_NAME, INDEX_NAME",
-                new Dictionary<string, object?> { ["owner"] = owner.ToUpper() }, ct),
+                "SELECT INDEX_NAME, TABLE_NAME FROM ALL_INDEXES WHERE TABLE_OWNER = :owner AND GENERATED = 'N' ORDER BY TABLE_NAME, INDEX_NAME",
+                new Dictionary<string, object?> { ["owner"] = owner.ToUpperInvariant() }, ct),
             $"{owner} 스키마 인덱스 목록(ALL_INDEXES)");
         var validPrefix = new Regex(@"^(PK_|UK_|IX_)", RegexOptions.IgnoreCase);
         foreach (DataRow row in idxResult.Rows)
