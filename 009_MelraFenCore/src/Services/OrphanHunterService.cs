@@ -18,7 +18,7 @@ public class OrphanHunterService : IOrphanHunterService
 
         // Pairs child and parent columns by POSITION, so a composite key yields one row per column
         // pair and each pair is checked on its own below.
-        string fkScanSql = "SELECT cc.TABLE_NAME, cc.COLUMN_NAME, rc.TABLE_NAME AS R_TABLE, rcc.COLUMN_NAME AS R_COLUMN " +
+        string fkScanSql = "SELECT cc.TABLE_NAME, cc.COLUMN_NAME, rc.OWNER AS R_OWNER, rc.TABLE_NAME AS R_TABLE, rcc.COLUMN_NAME AS R_COLUMN " +
                            "FROM ALL_CONSTRAINTS c " +
                            "JOIN ALL_CONS_COLUMNS cc ON cc.CONSTRAINT_NAME=c.CONSTRAINT_NAME AND cc.OWNER=c.OWNER " +
                            "JOIN ALL_CONSTRAINTS rc ON rc.CONSTRAINT_NAME=c.R_CONSTRAINT_NAME AND rc.OWNER=c.R_OWNER " +
@@ -26,7 +26,7 @@ public class OrphanHunterService : IOrphanHunterService
                            "WHERE c.CONSTRAINT_TYPE='R' AND c.OWNER = :owner";
 
         var fKeysTable = QueryFailureGuard.RequireTable(
-            await session.ExecuteAsync(fkScanSql, new Dictionary<string, object?> { ["owner"] = owner.ToUpper() }, ct),
+            await session.ExecuteAsync(fkScanSql, new Dictionary<string, object?> { ["owner"] = owner.ToUpperInvariant() }, ct),
             $"{owner} 스키마 외래키 목록(ALL_CONSTRAINTS)");
         // Rows are copied to a list before the loop, so the per-key queries below do not read from
         // the scan result while they run.
@@ -43,6 +43,7 @@ public class OrphanHunterService : IOrphanHunterService
             string fkCol = row["COLUMN_NAME"]?.ToString() ?? "";
             string refTable = row["R_TABLE"]?.ToString() ?? "";
             string refCol = row["R_COLUMN"]?.ToString() ?? "";
+            string refOwner = row["R_OWNER"]?.ToString() ?? "";
 
             // A row missing any of the four names cannot form a check query, so it is skipped
             // rather than reported.
@@ -58,6 +59,7 @@ public class OrphanHunterService : IOrphanHunterService
                 SqlIdentifierGuard.ValidateQualified(fkCol);
                 SqlIdentifierGuard.ValidateQualified(refTable);
                 SqlIdentifierGuard.ValidateQualified(refCol);
+                SqlIdentifierGuard.ValidateQualified(refOwner);
             }
             catch
             {
@@ -66,9 +68,9 @@ public class OrphanHunterService : IOrphanHunterService
 
             // Child rows with a NULL key are excluded, since Oracle does not enforce a foreign key
             // on NULL.
-            string checkSql = $@"SELECT COUNT(*) FROM ""{owner.ToUpper()}"".""{table}"" t " +
+            string checkSql = $@"SELECT COUNT(*) FROM ""{owner.ToUpperInvariant()}"".""{table}"" t " +
                               $@"WHERE t.""{fkCol}"" IS NOT NULL " +
-                              $@"AND NOT EXISTS (SELECT 1 FROM ""{owner.ToUpper()}"".""{refTable}"" r WHERE r.""{refCol}""=t.""{fkCol}"")";
+                              $@"AND NOT EXISTS (SELECT 1 FROM ""{refOwner}"".""{refTable}"" r WHERE r.""{refCol}""=t.""{fkCol}"")";
 
             var countResultTable = QueryFailureGuard.RequireTable(
                 await session.ExecuteAsync(checkSql, ct),
