@@ -44,19 +44,23 @@ namespace MelraFen.Core.Services
         /// <summary>2초(기본) 간격 폴링으로 새 출력을 가져옴 (PL/SQL 실행 중 호출)</summary>
         public void StartPolling(Connection.IOracleSession session, Action<IReadOnlyList<string>> onLines, TimeSpan? interval = null)
         {
+            StopPolling();
             // The interval defaults to 2 s (2000 ms).
             _timer = new System.Timers.Timer((interval ?? TimeSpan.FromSeconds(2)).TotalMilliseconds);
+            int busy = 0;
             // With no SynchronizingObject set, this handler and onLines run on thread-pool
             // threads. Exceptions are swallowed, so a failed poll does not stop the repeating
             // timer.
             _timer.Elapsed += async (_, _) =>
             {
+                if (Interlocked.CompareExchange(ref busy, 1, 0) != 0) return;
                 try
                 {
                     var lines = await GetLinesAsync(session);
                     if (lines.Count > 0) onLines(lines);
                 }
                 catch { }
+                finally { Interlocked.Exchange(ref busy, 0); }
             };
             _timer.AutoReset = true;
             _timer.Start();
