@@ -30,13 +30,13 @@ public class PlanDiffService : IPlanDiffService
         // Average elapsed time per execution for each plan and snapshot interval, newest ten rows.
         // NULLIF turns zero executions into NULL instead of a divide error.
         var dt = QueryFailureGuard.RequireTable(await session.ExecuteAsync(
-            "SELECT DISTINCT p.PLAN_HASH_VALUE, s.BEGIN_INTERVAL_TIME," +
-            "        SUM(s.ELAPSED_TIME_DELTA)/NULLIF(SUM(s.EXECUTIONS_DELTA),0) ELAPSED_AVG" +
+            "SELECT DISTINCT p.PLAN_HASH_VALUE, sn.BEGIN_INTERVAL_TIME," +
+            "        ROUND(SUM(s.ELAPSED_TIME_DELTA)/NULLIF(SUM(s.EXECUTIONS_DELTA),0)) ELAPSED_AVG" +
             " FROM DBA_HIST_SQL_PLAN p" +
             " JOIN DBA_HIST_SQLSTAT s ON s.SQL_ID=p.SQL_ID AND s.PLAN_HASH_VALUE=p.PLAN_HASH_VALUE" +
             " JOIN DBA_HIST_SNAPSHOT sn ON sn.SNAP_ID=s.SNAP_ID" +
-            " WHERE p.SQL_ID = :sqlId GROUP BY p.PLAN_HASH_VALUE, s.BEGIN_INTERVAL_TIME" +
-            " ORDER BY s.BEGIN_INTERVAL_TIME DESC FETCH FIRST 10 ROWS ONLY",
+            " WHERE p.SQL_ID = :sqlId GROUP BY p.PLAN_HASH_VALUE, sn.BEGIN_INTERVAL_TIME" +
+            " ORDER BY sn.BEGIN_INTERVAL_TIME DESC FETCH FIRST 10 ROWS ONLY",
             new Dictionary<string, object?> { ["sqlId"] = sqlId }, ct),
             "DBA_HIST_SQL_PLAN 실행계획 이력");
 
@@ -46,8 +46,8 @@ public class PlanDiffService : IPlanDiffService
             var hashVal = row["PLAN_HASH_VALUE"]?.ToString() ?? "";
             // One extra query per history row, so up to ten.
             var steps   = await GetPlanStepsAsync(session, sqlId, hashVal, ct);
-            // ELAPSED_TIME_DELTA is in microseconds, so 2500000 becomes 2500 ms. NULL or a
-            // fractional value fails the parse and leaves the time null.
+            // ELAPSED_TIME_DELTA is in microseconds, so 2500000 becomes 2500 ms. The query rounds
+            // the average to a whole number; NULL fails the parse and leaves the time null.
             long? avgExecMs = long.TryParse(row["ELAPSED_AVG"]?.ToString(), out var avg) ? avg / 1000 : null;
             // A row whose interval time cannot be parsed is left out of the result.
             if (DateTime.TryParse(row["BEGIN_INTERVAL_TIME"]?.ToString(), out var dt2))
