@@ -95,9 +95,9 @@ public class PlsqlDebuggerService(IOracleSession session) : IPlsqlDebuggerServic
         {
             sb.AppendLine(srcLines[i]);
             var trimmed = srcLines[i].Trim();
-            // Only lines that hold nothing but BEGIN or DECLARE get a marker. The reported line is
+            // Only lines that hold nothing but BEGIN get a marker. The reported line is
             // one-based and counts only the source lines, not the header or earlier markers.
-            if (Regex.IsMatch(trimmed, @"^(BEGIN|DECLARE)\s*$", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(trimmed, @"^BEGIN\s*$", RegexOptions.IgnoreCase))
                 sb.AppendLine($"  DBMS_OUTPUT.PUT_LINE('[탐정] {objectName} L{i + 1} 진입 ' || TO_CHAR(SYSTIMESTAMP,'HH24:MI:SS.FF3'));");
         }
         return sb.ToString();
