@@ -17,7 +17,7 @@ public class ProcedureExecutionService(IOracleSession session) : IProcedureExecu
         // owners or packages are all returned together. ORDER BY POSITION puts the function return
         // value, at position 0, first.
         var dt = QueryFailureGuard.RequireTable(await _session.ExecuteAsync("""
-            SELECT ARGUMENT_NAME, DATA_TYPE, IN_OUT, POSITION, NVL(DEFAULT_VALUE,'') AS DEFAULT_VALUE
+            SELECT ARGUMENT_NAME, DATA_TYPE, IN_OUT, POSITION, DEFAULT_VALUE
             FROM ALL_ARGUMENTS
             WHERE OBJECT_NAME = UPPER(:name) ORDER BY POSITION
             """, new Dictionary<string, object> { ["name"] = objectName }, ct), $"{objectName} 파라미터 목록(ALL_ARGUMENTS)");
