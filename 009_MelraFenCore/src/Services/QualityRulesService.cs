@@ -48,7 +48,7 @@ public class QualityRulesService : IQualityRulesService
     /// <inheritdoc />
     public async Task SaveRuleAsync(QualityRule rule, CancellationToken ct = default)
     {
-        var rules = (await ListRulesAsync(ct)).ToList();
+        var rules = await LoadRulesForWriteAsync(ct);
 
         int idx = rules.FindIndex(r => r.Id == rule.Id);
         if (idx >= 0)
@@ -64,7 +64,7 @@ public class QualityRulesService : IQualityRulesService
     /// <inheritdoc />
     public async Task DeleteRuleAsync(string id, CancellationToken ct = default)
     {
-        var rules = (await ListRulesAsync(ct)).ToList();
+        var rules = await LoadRulesForWriteAsync(ct);
         rules.RemoveAll(r => r.Id == id);
 
         Directory.CreateDirectory(Path.GetDirectoryName(_rulesPath)!);
@@ -88,7 +88,7 @@ public class QualityRulesService : IQualityRulesService
         if (rule.Kind == RuleKind.Custom)
         {
             // 파라미터에 저장된 조건식을 FROM 절과 합쳐 전체 SQL 구성
-            checkSql = $"SELECT COUNT(*) FROM \"{rule.Owner.ToUpper()}\".\"{rule.TableName.ToUpper()}\" WHERE {rule.Parameter}";
+            checkSql = $"SELECT COUNT(*) FROM \"{rule.Owner.ToUpperInvariant()}\".\"{rule.TableName.ToUpper()}\" WHERE {rule.Parameter}";
         }
         else
         {
@@ -98,7 +98,7 @@ public class QualityRulesService : IQualityRulesService
             SqlIdentifierGuard.ValidateQualified(rule.TableName, maxLength: 128);
             SqlIdentifierGuard.ValidateQualified(rule.ColumnName, maxLength: 128);
 
-            string owner = rule.Owner.ToUpper();
+            string owner = rule.Owner.ToUpperInvariant();
             string table = rule.TableName.ToUpper();
             string col = rule.ColumnName.ToUpper();
 
@@ -149,6 +149,17 @@ public class QualityRulesService : IQualityRulesService
     }
 
     // ── 내부 헬퍼 ─────────────────────────────────────────────
+
+    private static async Task<List<QualityRule>> LoadRulesForWriteAsync(CancellationToken ct)
+    {
+        // 읽기/파싱 오류는 그대로 던져 기존 파일을 덮어쓰지 않게 한다.
+        if (!File.Exists(_rulesPath))
+            return new List<QualityRule>();
+
+        string json = await File.ReadAllTextAsync(_rulesPath, ct);
+        return JsonSerializer.Deserialize<List<QualityRule>>(json, _jsonOptions)
+               ?? new List<QualityRule>();
+    }
 
     private static string BuildRangeSql(string owner, string table, string col, string parameter)
     {
