@@ -12,7 +12,7 @@ public class QueryNoteService : IQueryNoteService
 
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
 
-    private async Task<List<QueryNote>> LoadAsync(CancellationToken ct)
+    private async Task<List<QueryNote>> LoadAsync(CancellationToken ct, bool forWrite = false)
     {
         // A missing file is treated as an empty note list, so the first save creates it rather
         // than failing on read.
@@ -20,11 +20,11 @@ public class QueryNoteService : IQueryNoteService
         try
         {
             var bytes = await File.ReadAllBytesAsync(DataPath, ct);
-            // A file that holds "null" or is malformed yields an empty list, and the next save
-            // then overwrites it, dropping the unreadable notes.
+            // A file that holds "null" or is malformed yields an empty list. For save and delete a
+            // malformed file throws instead, so the unreadable notes are not overwritten.
             return JsonSerializer.Deserialize<List<QueryNote>>(bytes, JsonOpts) ?? [];
         }
-        catch (JsonException) { return []; }
+        catch (JsonException) when (!forWrite) { return []; }
     }
 
     private async Task SaveAllAsync(List<QueryNote> records, CancellationToken ct)
@@ -58,7 +58,7 @@ public class QueryNoteService : IQueryNoteService
 
     public async Task SaveAsync(QueryNote note, CancellationToken ct = default)
     {
-        var records = await LoadAsync(ct);
+        var records = await LoadAsync(ct, forWrite: true);
         // Ids act as the key: a matching id replaces that note in place, otherwise the note is
         // appended.
         var idx = records.FindIndex(n => n.Id == note.Id);
@@ -69,7 +69,7 @@ public class QueryNoteService : IQueryNoteService
 
     public async Task DeleteAsync(string id, CancellationToken ct = default)
     {
-        var records = await LoadAsync(ct);
+        var records = await LoadAsync(ct, forWrite: true);
         // Removes every note with the id, and an unknown id still rewrites the file unchanged.
         records.RemoveAll(n => n.Id == id);
         await SaveAllAsync(records, ct);
