@@ -27,7 +27,7 @@ public class RecompileChainService(IOracleSession session) : IRecompileChainServ
                   " ORDER BY OWNER, OBJECT_TYPE, OBJECT_NAME";
         var parameters = new Dictionary<string, object>();
         // The owner is upper-cased to match dictionary storage.
-        if (owner != null) parameters["owner"] = owner.ToUpper();
+        if (owner != null) parameters["owner"] = owner.ToUpperInvariant();
         var dt = QueryFailureGuard.RequireTable(await effectiveSession.ExecuteAsync(sql, parameters, ct), "INVALID 오브젝트 목록(ALL_OBJECTS)");
         return dt.Rows.Cast<System.Data.DataRow>().Select(r => new InvalidObject(
             r["OWNER"]?.ToString() ?? "", r["OBJECT_NAME"]?.ToString() ?? "",
