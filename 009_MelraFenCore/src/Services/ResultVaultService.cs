@@ -56,7 +56,7 @@ public class ResultVaultService : IResultVaultService
         var csvPath = Path.Combine(_baseDir, id + ".csv");
         if (!File.Exists(csvPath)) return null;
 
-        var lines = await File.ReadAllLinesAsync(csvPath, Encoding.UTF8, ct);
+        var lines = SplitCsvRecords(await File.ReadAllTextAsync(csvPath, Encoding.UTF8, ct));
         // An empty file gives a table with no columns.
         if (lines.Length == 0) return new DataTable();
 
@@ -113,9 +113,33 @@ public class ResultVaultService : IResultVaultService
     private static string EscapeCsv(string value)
     {
         // Quoting example: a"b,c becomes "a""b,c".
-        if (value.Contains(',') || value.Contains('"') || value.Contains('\n'))
+        if (value.Contains(',') || value.Contains('"') || value.Contains('\n') || value.Contains('\r'))
             return "\"" + value.Replace("\"", "\"\"") + "\"";
         return value;
+    }
+
+    private static string[] SplitCsvRecords(string text)
+    {
+        var records = new List<string>();
+        var current = new StringBuilder();
+        bool inQuotes = false;
+        for (int i = 0; i < text.Length; i++)
+        {
+            char c = text[i];
+            if (c == '"') inQuotes = !inQuotes;
+            if ((c == '\r' || c == '\n') && !inQuotes)
+            {
+                if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
+                records.Add(current.ToString());
+                current.Clear();
+            }
+            else
+            {
+                current.Append(c);
+            }
+        }
+        if (current.Length > 0) records.Add(current.ToString());
+        return records.ToArray();
     }
 
     private static List<string> ParseCsvLine(string line)
