@@ -18,21 +18,21 @@ public class SchemaMetadataService : ISchemaMetadataService
         if (tableFilter != null) param["tableFilter"] = tableFilter;
 
         var tablesResult = await _session.ExecuteAsync(
-            $"SELECT t.TABLE_NAME, NVL(tc.COMMENTS,'') AS COMMENTS " +
+            $"SELECT t.OWNER, t.TABLE_NAME, NVL(tc.COMMENTS,'') AS COMMENTS " +
             $"FROM ALL_TABLES t LEFT JOIN ALL_TAB_COMMENTS tc " +
-            $"ON t.TABLE_NAME = tc.TABLE_NAME AND tc.TABLE_TYPE = 'TABLE' " +
+            $"ON t.OWNER = tc.OWNER AND t.TABLE_NAME = tc.TABLE_NAME AND tc.TABLE_TYPE = 'TABLE' " +
             $"WHERE {whereClause} ORDER BY t.TABLE_NAME", param, ct);
 
         // Rows whose table name comes back null or empty are dropped before any lookup.
         var tableNames = QueryFailureGuard.RequireTable(tablesResult, "테이블 목록(ALL_TABLES)").Rows.Cast<System.Data.DataRow>()
-            .Select(r => new { TableName = r["TABLE_NAME"]?.ToString() ?? "", Comments = r["COMMENTS"]?.ToString() ?? "" })
+            .Select(r => new { Owner = r["OWNER"]?.ToString() ?? "", TableName = r["TABLE_NAME"]?.ToString() ?? "", Comments = r["COMMENTS"]?.ToString() ?? "" })
             .Where(t => !string.IsNullOrEmpty(t.TableName)).ToList();
 
         // Returning early when nothing matches skips the column and key queries.
         if (tableNames.Count == 0) return Array.Empty<TableMeta>();
 
         var c = await _session.ExecuteAsync(
-            "SELECT c.TABLE_NAME, c.COLUMN_NAME, c.DATA_TYPE, " +
+            "SELECT c.OWNER, c.TABLE_NAME, c.COLUMN_NAME, c.DATA_TYPE, " +
             "       NVL(TO_CHAR(c.DATA_LENGTH),'') AS DATA_LENGTH, " +
             "       c.NULLABLE, c.DATA_DEFAULT, " +
             "       NVL(cc.COMMENTS,'') AS COMMENTS " +
@@ -46,7 +46,8 @@ public class SchemaMetadataService : ISchemaMetadataService
         {
             var tbl = row["TABLE_NAME"]?.ToString() ?? "";
             if (string.IsNullOrEmpty(tbl)) continue;
-            if (!colsByTable.TryGetValue(tbl, out var list)) { list = new(); colsByTable[tbl] = list; }
+            var key = (row["OWNER"]?.ToString() ?? "") + "." + tbl;
+            if (!colsByTable.TryGetValue(key, out var list)) { list = new(); colsByTable[key] = list; }
             list.Add((row["COLUMN_NAME"]?.ToString() ?? "", row["DATA_TYPE"]?.ToString() ?? "",
                       row["DATA_LENGTH"]?.ToString() ?? "", row["NULLABLE"]?.ToString() ?? "",
                       row["DATA_DEFAULT"]?.ToString() ?? "", row["COMMENTS"]?.ToString() ?? ""));
@@ -73,7 +74,7 @@ public class SchemaMetadataService : ISchemaMetadataService
         {
             var cols = new List<ColumnMeta>();
             // A table with no column rows still appears, with an empty column list.
-            if (colsByTable.TryGetValue(t.TableName, out var cs))
+            if (colsByTable.TryGetValue(t.Owner + "." + t.TableName, out var cs))
                 cols.AddRange(cs.Select(c => new ColumnMeta(c.Name, c.Type, c.Len, c.Nullable, c.Default, c.Comment, pkSet.Contains($"{t.TableName}.{c.Name}"))));
             result.Add(new TableMeta(t.TableName, t.Comments, cols.AsReadOnly()));
         }
@@ -88,8 +89,8 @@ public class SchemaMetadataService : ISchemaMetadataService
             "       b.TABLE_NAME AS TO_TABLE, bc.COLUMN_NAME AS TO_COLUMN " +
             "FROM ALL_CONSTRAINTS a " +
             "JOIN ALL_CONS_COLUMNS ac ON a.CONSTRAINT_NAME=ac.CONSTRAINT_NAME AND a.OWNER=ac.OWNER " +
-            "JOIN ALL_CONSTRAINTS b ON a.R_CONSTRAINT_NAME=b.CONSTRAINT_NAME " +
-            "JOIN ALL_CONS_COLUMNS bc ON b.CONSTRAINT_NAME=bc.CONSTRAINT_NAME AND b.OWNER=bc.OWNER " +
+            "JOIN ALL_CONSTRAINTS b ON a.R_CONSTRAINT_NAME=b.CONSTRAINT_NAME AND a.R_OWNER=b.OWNER " +
+            "JOIN ALL_CONS_COLUMNS bc ON b.CONSTRAINT_NAME=bc.CONSTRAINT_NAME AND b.OWNER=bc.OWNER AND ac.POSITION=bc.POSITION " +
             "WHERE a.CONSTRAINT_TYPE='R' ORDER BY a.TABLE_NAME, a.CONSTRAINT_NAME", ct);
 
         return QueryFailureGuard.RequireTable(r, "외래키 목록(ALL_CONSTRAINTS)").Rows.Cast<System.Data.DataRow>()
