@@ -22,7 +22,7 @@ namespace MelraFen.Core.Services
             // empty. The text is cut to 80 characters.
             var sql = "SELECT s.SID, s.SERIAL#, s.USERNAME, s.STATUS, s.OSUSER, s.MACHINE, s.PROGRAM, " +
                       "SUBSTR(q.SQL_TEXT, 1, 80) AS SQL_TEXT " +
-                      "FROM V$SESSION s LEFT JOIN V$SQL q ON s.SQL_ID = q.SQL_ID " +
+                      "FROM V$SESSION s LEFT JOIN V$SQL q ON s.SQL_ID = q.SQL_ID AND s.SQL_CHILD_NUMBER = q.CHILD_NUMBER " +
                       "WHERE s.TYPE = 'USER' ORDER BY s.STATUS, s.SID";
             var result = await _session.ExecuteAsync(sql, ct);
             var dt = Connection.QueryFailureGuard.RequireTable(result, "V$SESSION 사용자 세션 목록");
