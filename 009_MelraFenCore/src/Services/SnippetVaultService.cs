@@ -17,11 +17,18 @@ public class SnippetVaultService : ISnippetVaultService
 
     private async Task<List<SnippetRecord>> LoadAsync(CancellationToken ct)
     {
-        // A missing or unparsable file reads as an empty list. The next save then overwrites an
-        // unparsable file with that list.
+        // A missing or unparsable file reads as an empty list. Save and delete load through
+        // LoadForWriteAsync instead, so an unparsable file is never overwritten.
         if (!File.Exists(DataPath)) return [];
         try { return JsonSerializer.Deserialize<List<SnippetRecord>>(await File.ReadAllBytesAsync(DataPath, ct), JsonOpts) ?? []; }
         catch (JsonException) { return []; }
+    }
+
+    private async Task<List<SnippetRecord>> LoadForWriteAsync(CancellationToken ct)
+    {
+        // Unlike LoadAsync, a parse error propagates so the stored file is left untouched.
+        if (!File.Exists(DataPath)) return [];
+        return JsonSerializer.Deserialize<List<SnippetRecord>>(await File.ReadAllBytesAsync(DataPath, ct), JsonOpts) ?? [];
     }
 
     private async Task SaveAllAsync(List<SnippetRecord> records, CancellationToken ct)
@@ -57,7 +64,7 @@ public class SnippetVaultService : ISnippetVaultService
 
     public async Task SaveAsync(SnippetRecord snippet, CancellationToken ct = default)
     {
-        var records = await LoadAsync(ct);
+        var records = await LoadForWriteAsync(ct);
         // A matching Id replaces the record in place and keeps its position; a new Id is appended.
         var idx = records.FindIndex(s => s.Id == snippet.Id);
         if (idx >= 0) records[idx] = snippet;
@@ -67,7 +74,7 @@ public class SnippetVaultService : ISnippetVaultService
 
     public async Task DeleteAsync(string id, CancellationToken ct = default)
     {
-        var records = await LoadAsync(ct);
+        var records = await LoadForWriteAsync(ct);
         // An unknown id removes nothing, but the file is still rewritten.
         records.RemoveAll(s => s.Id == id);
         await SaveAllAsync(records, ct);
