@@ -38,7 +38,7 @@ public class SqlFormatterService : ISqlFormatterService
             // exactly one space after the keyword. For example, "a from t" becomes "a\nFROM t".
             result = Regex.Replace(
                 result,
-                @$"\s*\b{keyword.Replace(" ", @"\s+")}\b\s*",
+                @$"{(keyword == "JOIN" ? @"(?<!\b(?:LEFT|RIGHT|INNER|OUTER)\s*)" : "")}\s*\b{keyword.Replace(" ", @"\s+")}\b\s*",
                 _ => $"\n{keyword} ",
                 RegexOptions.IgnoreCase);
         }
