@@ -18,13 +18,13 @@ public class SqlMonitorService : ISqlMonitorService
         return QueryFailureGuard.RequireTable(await _session.ExecuteAsync(
             """
             SELECT s.SQL_ID, s.SID, s.USERNAME, s.STATUS, s.EVENT AS WAIT_EVENT,
-                   ROUND(s.CPU_TIME/1000000,2) AS CPU_SEC,
-                   ROUND(s.ELAPSED_TIME/1000000,2) AS ELAPSED_SEC,
-                   s.BUFFER_GETS, s.DISK_READS,
+                   ROUND(q.CPU_TIME/1000000,2) AS CPU_SEC,
+                   ROUND(q.ELAPSED_TIME/1000000,2) AS ELAPSED_SEC,
+                   q.BUFFER_GETS, q.DISK_READS,
                    SUBSTR(q.SQL_TEXT,1,120) AS SQL_TEXT
-            FROM V$SESSION s LEFT JOIN V$SQL q ON s.SQL_ID = q.SQL_ID
+            FROM V$SESSION s LEFT JOIN V$SQL q ON s.SQL_ID = q.SQL_ID AND s.SQL_CHILD_NUMBER = q.CHILD_NUMBER
             WHERE s.TYPE='USER' AND s.STATUS='ACTIVE'
-            ORDER BY s.ELAPSED_TIME DESC
+            ORDER BY s.LAST_CALL_ET DESC
             """, ct), "V$SESSION 실행 중 SQL").Rows.Cast<DataRow>().Select(r => new ActiveSqlInfo(
             r["SQL_ID"]?.ToString()??"", r["SID"]?.ToString()??"", r["USERNAME"]?.ToString()??"",
             r["STATUS"]?.ToString()??"", r["WAIT_EVENT"]?.ToString()??"",
