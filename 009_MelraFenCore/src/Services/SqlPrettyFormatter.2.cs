@@ -114,7 +114,8 @@ public static class SqlPrettyFormatter
                 // With a semicolon present, every statement gets its own ";" and statements are
                 // split by a blank line. For example, "a;b" gives "a;\n\nb;" even though b had no
                 // semicolon.
-                result = string.Join("\n\n", rendered.ConvertAll(s => s + ";"));
+                result = string.Join("\n\n", rendered.Select((s, k) =>
+                    s + (statements[k][^1].Kind == SqlTokenKind.LineComment ? "\n;" : ";")));
             }
             else
             {
@@ -630,6 +631,7 @@ public static class SqlPrettyFormatter
             SqlToken tok = tokens[idx];
 
             if (tok.Kind == SqlTokenKind.Word
+                && (parens.Count == 0 || parens.Peek().IsSubquery)
                 && TryMatchClause(tokens, idx, out string display, out int consumed, out ClauseKind kind))
             {
                 string original = OriginalDisplay(tokens, idx, consumed);
