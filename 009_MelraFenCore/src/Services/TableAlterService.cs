@@ -80,7 +80,7 @@ public sealed class TableAlterService : ITableAlterService
         var col = QueryFailureGuard.RequireTable(await session.ExecuteAsync(
             $"SELECT c.CONSTRAINT_NAME, c.CONSTRAINT_TYPE, " +
             $"LISTAGG(cc.COLUMN_NAME,',') WITHIN GROUP(ORDER BY cc.POSITION) AS COLS, " +
-            $"NVL(c.R_OWNER||'.'||rc.TABLE_NAME,'') AS REF_TABLE " +
+            $"NVL2(rc.TABLE_NAME, c.R_OWNER||'.'||rc.TABLE_NAME, NULL) AS REF_TABLE " +
             $"FROM ALL_CONSTRAINTS c " +
             $"JOIN ALL_CONS_COLUMNS cc ON c.CONSTRAINT_NAME = cc.CONSTRAINT_NAME AND c.OWNER = cc.OWNER " +
             $"LEFT JOIN ALL_CONSTRAINTS rc ON c.R_CONSTRAINT_NAME = rc.CONSTRAINT_NAME AND c.R_OWNER = rc.OWNER " +
