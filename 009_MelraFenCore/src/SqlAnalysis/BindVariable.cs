@@ -21,9 +21,10 @@ public static class BindVariableScanner
         // follows first appearance.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var result = new List<string>();
-        foreach (Match m in Regex.Matches(noBlockComments, @":([A-Za-z_]\w*)"))
+        foreach (Match m in Regex.Matches(noBlockComments, @"(?<!:):([A-Za-z_]\w*)"))
         {
             string name = m.Groups[1].Value;
+            if (ReservedTriggerNames.Contains(name, StringComparer.OrdinalIgnoreCase)) continue;
             if (seen.Add(name)) result.Add(name);
         }
         return result;
