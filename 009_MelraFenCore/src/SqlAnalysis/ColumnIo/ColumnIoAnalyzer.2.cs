@@ -73,7 +73,7 @@ public static class ColumnRefExtractor
             {
                 // A "(" followed by SELECT or WITH is a subquery, skipped up to its matching ")".
                 // No frame is pushed, so the skipped ")" leaves the stack balanced.
-                if (i + 1 < r.End && (t[i + 1].Is("SELECT") || t[i + 1].Is("WITH")))
+                if (i + 1 < r.End && i + 1 < t.Count && (t[i + 1].Is("SELECT") || t[i + 1].Is("WITH")))
                 {
                     int close = SqlClauseSlicer.MatchParen(t, i, r.End);
                     // An unmatched subquery paren ends the scan, keeping whatever was found before
@@ -109,7 +109,7 @@ public static class ColumnRefExtractor
             bool isStar = false;
             // Collects a dotted chain, so `a.b.c` gives ["a","b","c"]. A "." that is the last
             // token in the range is not consumed.
-            while (k + 1 < r.End && t[k].IsSymbol("."))
+            while (k + 1 < r.End && k + 1 < t.Count && t[k].IsSymbol("."))
             {
                 if (t[k + 1].Kind == RaTokenKind.Word || t[k + 1].Kind == RaTokenKind.QuotedName)
                 { parts.Add(SqlClauseSlicer.NameOf(t[k + 1])); k += 2; }
@@ -134,20 +134,20 @@ public static class ColumnRefExtractor
 
             // A keyword call such as `EXISTS(` or `CAST(` is not a function frame. Leaving i on
             // the "(" lets the next pass skip a subquery or push a plain frame.
-            if (k < r.End && t[k].IsSymbol("(") && parts.Count == 1 && NonColumnWords.Contains(parts[0]))
+            if (k < r.End && k < t.Count && t[k].IsSymbol("(") && parts.Count == 1 && NonColumnWords.Contains(parts[0]))
             {
                 // function / pseudo-column call; argument range covered later
                 i = k; // continue scanning over the paren
                 continue;
             }
 
-            int openParen = k < r.End && t[k].IsSymbol("(") ? k : -1;
+            int openParen = k < r.End && k < t.Count && t[k].IsSymbol("(") ? k : -1;
             if (openParen >= 0)
             {
                 int closeParen = SqlClauseSlicer.MatchParen(t, openParen, r.End);
                 // `col(+)` → old-style outer-join marker, NOT a function call. Emit the column and skip the whole
                 // `ident(+)` sequence without opening a function frame.
-                if (openParen + 2 < r.End && t[openParen + 1].IsSymbol("+") && t[openParen + 2].IsSymbol(")"))
+                if (openParen + 2 < r.End && openParen + 2 < t.Count && t[openParen + 1].IsSymbol("+") && t[openParen + 2].IsSymbol(")"))
                 {
                     Emit(res, parts, ExpressionOf(stack, sql), skipNames);
                     i = openParen + 3;
