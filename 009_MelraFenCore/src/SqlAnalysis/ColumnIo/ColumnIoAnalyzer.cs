@@ -172,14 +172,20 @@ public sealed class ColumnIoAnalyzer
 
                     case PlSqlStatementKind.OpenCursor:
                         {
-                            // SELECT must have a plain space on both sides. Slicing from idx+1
+                            // SELECT must have whitespace on both sides. Slicing from idx+1
                             // starts at SELECT: "OPEN c FOR SELECT a FROM t" gives "SELECT a FROM
                             // t".
-                            var idx = s.Text.IndexOf(" SELECT ", StringComparison.OrdinalIgnoreCase);
+                            var sel = Regex.Match(s.Text, @"\sSELECT\s", RegexOptions.IgnoreCase);
+                            var idx = sel.Success ? sel.Index : -1;
                             if (idx >= 0)
                             {
                                 hasSql = true;
                                 parseOk = io.AnalyzeSql(s.Text[(idx + 1)..], ctx);
+                            }
+                            else if (Regex.IsMatch(s.Text, @"\sFOR\s", RegexOptions.IgnoreCase))
+                            {
+                                hasSql = true;
+                                io.AddUnknown(ColumnIoUnknownKind.DynamicSql, null, null, ctx, s.Raw);
                             }
                             break;
                         }
@@ -334,6 +340,8 @@ public sealed class ColumnIoAnalyzer
         // Concatenation before the first quote means the SQL is built at run time, so the result
         // is null.
         if (raw[..start].Contains("||", StringComparison.Ordinal)) return null;
+        // A quote that first appears in the USING clause is a bind argument, not the SQL text.
+        if (Regex.IsMatch(raw[..start], @"\bUSING\b", RegexOptions.IgnoreCase)) return null;
         var sb = new System.Text.StringBuilder();
         var i = start + 1;
         while (i < raw.Length)
