@@ -147,7 +147,11 @@ public sealed class StatementColumnIo
         Harvest(sql, t, b.Having, scope, ctx, ColumnIoDirection.In, ColumnIoRole.Filter);
         Harvest(sql, t, b.GroupBy, scope, ctx, ColumnIoDirection.In, ColumnIoRole.Group);
         Harvest(sql, t, b.OrderBy, scope, ctx, ColumnIoDirection.In, ColumnIoRole.Order);
+        Harvest(sql, t, b.ConnectBy, scope, ctx, ColumnIoDirection.In, ColumnIoRole.Filter);
+        Harvest(sql, t, b.StartWith, scope, ctx, ColumnIoDirection.In, ColumnIoRole.Filter);
         HarvestSubqueries(sql, t, b.Where, scope, ctx);
+        HarvestSubqueries(sql, t, b.Having, scope, ctx);
+        HarvestSubqueries(sql, t, b.SelectList, scope, ctx);
         var map = new Dictionary<string, ColumnOrigin>(System.StringComparer.OrdinalIgnoreCase);
         foreach (var item in SplitTopLevel(t, b.SelectList))
         {
