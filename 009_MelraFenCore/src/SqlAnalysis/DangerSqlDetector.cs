@@ -6,7 +6,7 @@ public record DangerWarning(string Statement, string Reason, bool IsBlocking);
 
 public static class DangerSqlDetector
 {
-    private static readonly Regex _truncate = new(@"\bTRUNCATE\b\s+TABLE\b",
+    private static readonly Regex _truncate = new(@"\bTRUNCATE\b\s+TABLE\b\s*([^\s;]*)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _dropTable = new(@"\bDROP\b\s+TABLE\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -25,7 +25,7 @@ public static class DangerSqlDetector
 
         // The body stops at the first ';', so each statement in a script is judged by its own
         // WHERE. A WHERE in a subquery of the same statement also counts.
-        foreach (Match m in Regex.Matches(stripped, @"\bDELETE\b(?:\s+FROM)?\s+(\S+)([^;]*)",
+        foreach (Match m in Regex.Matches(stripped, @"(?<!(?:\b(?:ON|AFTER|BEFORE|FOR|OR|OF)\s+|,\s*))\bDELETE\b(?:\s+FROM)?\s+(\S+)([^;]*)",
                      RegexOptions.IgnoreCase))
         {
             if (!Regex.IsMatch(m.Groups[2].Value, @"\bWHERE\b", RegexOptions.IgnoreCase))
@@ -42,7 +42,7 @@ public static class DangerSqlDetector
         }
 
         foreach (Match m in _truncate.Matches(stripped))
-            warnings.Add(new(m.Value.Trim(), "TRUNCATE — 테이블 전체 데이터가 삭제됩니다! (롤백 불가)", true));
+            warnings.Add(new(m.Value.Trim(), $"TRUNCATE — 테이블 '{m.Groups[1].Value}' 전체 데이터가 삭제됩니다! (롤백 불가)", true));
 
         // DROP TABLE is reported but not blocking, so NewlyAppearedBlocking never returns it.
         foreach (Match m in _dropTable.Matches(stripped))
