@@ -23,7 +23,7 @@ public class ExecutionPlanAnalyzer
 
         // DBMS_XPLAN output line: | Id | Operation | Name | Rows | Bytes | Cost (%CPU) | Time |
         var nodeRegex = new Regex(
-            @"^\|\s*(?<id>\d+)\s*\|\s*(?<op>[^|]+?)\s*\|\s*(?<name>[^|]*?)\s*\|\s*(?<rows>[^|]*?)\s*\|\s*(?<bytes>[^|]*?)\s*\|\s*(?<cost>[^|]*?)\s*\|",
+            @"^\|\s*\*?\s*(?<id>\d+)\s*\|(?<op>[^|]+?)\s*\|\s*(?<name>[^|]*?)\s*\|\s*(?<rows>[^|]*?)\s*\|\s*(?<bytes>[^|]*?)\s*\|\s*(?<cost>[^|]*?)\s*\|",
             RegexOptions.Compiled);
 
         foreach (var line in lines)
@@ -32,20 +32,20 @@ public class ExecutionPlanAnalyzer
             // Header, separator and predicate lines have no numeric Id cell, so they are skipped.
             if (!m.Success) continue;
 
-            var rawOp  = m.Groups["op"].Value.Trim();
+            var rawOp  = m.Groups["op"].Value;
             ParseOperation(rawOp, out var op, out var options);
 
             // The Id is always digits here, so only a value too large for int falls back to 0.
             var node = new ExecutionPlanNode
             {
                 Id          = int.TryParse(m.Groups["id"].Value.Trim(), out var id) ? id : 0,
-                Depth       = CountLeadingSpaces(rawOp) / 3,
+                Depth       = Math.Max(0, CountLeadingSpaces(rawOp) - 1),
                 Operation   = op,
                 Options     = options,
                 ObjectName  = m.Groups["name"].Value.Trim(),
                 Cardinality = ParseLong(m.Groups["rows"].Value),
                 Bytes       = ParseLong(m.Groups["bytes"].Value),
-                Cost        = ParseLong(m.Groups["cost"].Value)
+                Cost        = ParseLong(m.Groups["cost"].Value.Split('(')[0])
             };
 
             tree.AllNodes.Add(node);
