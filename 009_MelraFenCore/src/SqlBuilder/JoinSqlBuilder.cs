@@ -69,7 +69,8 @@ public static class JoinSqlBuilder
         sb.AppendLine($"FROM {chainStart.Name} {alias[chainStart.Id]}");
 
         // A table is placed only once a table it joins to is already placed. Because that partner
-        // may come later in the list, passes repeat until one adds nothing.
+        // may come later in the list, passes repeat. When a pass adds nothing, the first unplaced
+        // table in list order is cross joined and the passes go on, so its partners still join by condition.
         bool grew = true;
         while (grew)
         {
@@ -98,6 +99,19 @@ public static class JoinSqlBuilder
                 visited.Add(t.Id);
                 placed.Add(t);
                 grew = true;
+            }
+
+            if (!grew)
+            {
+                foreach (var t in tables)
+                {
+                    if (visited.Contains(t.Id)) continue;
+                    sb.AppendLine($"CROSS JOIN {t.Name} {alias[t.Id]}");
+                    visited.Add(t.Id);
+                    placed.Add(t);
+                    grew = true;
+                    break;
+                }
             }
         }
 
