@@ -21,7 +21,10 @@ public static class OracleTypeSpec
     {
         // The character length is preferred over the byte length.
         var length = c.CharLength ?? c.DataLength;
-        return FormatCore(c.DataType, c.Precision, c.Scale, length, c.CharUsed);
+        // RAW carries its length in the data length field rather than the precision.
+        var number1 = c.Precision
+            ?? (string.Equals(c.DataType?.Trim(), "RAW", StringComparison.OrdinalIgnoreCase) ? c.DataLength : null);
+        return FormatCore(c.DataType, number1, c.Scale, length, c.CharUsed);
     }
 
     public static string FormatForEdit(EditColumn edit, SnapshotColumn? before)
