@@ -185,10 +185,9 @@ public static class SqlScrub
             if (sql[i] == '/' && i + 1 < sql.Length && sql[i + 1] == '*')
             {
                 // /* */ — 여러 줄이어도 통째로 공백. 안의 줄바꿈도 살린다.
-                for (; i < sql.Length && !(sql[i] == '*' && i + 1 < sql.Length && sql[i + 1] == '/'); i++)
-                    sb.Append(sql[i] == '\n' ? '\n' : ' ');
-                sb.Append("  ");
-                i++;
+                int stop = ScanBlockComment(sql, i, out _);
+                Blank(sb, sql, i, stop);
+                i = stop - 1;
                 continue;
             }
 
