@@ -174,7 +174,7 @@ public sealed class SqlTournamentService : ISqlTournamentService
             long medianMs = Median(rounds);
             // Example: baseline 200 ms and candidate 150 ms give 25.0; a candidate at 250 ms gives
             // -25.0.
-            double? improvementPct = baselineMedianMs > 0
+            double? improvementPct = baselineMedianMs > 0 && rounds.Any(r => !r.TimedOut)
                 ? (double)(baselineMedianMs - medianMs) / baselineMedianMs * 100.0
                 : null;
 
@@ -210,7 +210,7 @@ public sealed class SqlTournamentService : ISqlTournamentService
         // 5) 순위 — 통과한 안(Alive) 이 중앙값 오름차순으로 앞에, 실행 실패한 안(Alive = false) 은 맨 뒤에. 순위는 1..N.
         var ordered = entries
             .OrderBy(kv => !kv.Value.Alive ? 1 : 0)
-            .ThenBy(kv => kv.Value.Alive ? kv.Value.MedianMs : long.MaxValue)
+            .ThenBy(kv => kv.Value.Alive && kv.Value.Rounds.Any(r => !r.TimedOut) ? kv.Value.MedianMs : long.MaxValue)
             .ToList();
         var finalEntries = new CandidateTournamentEntry[candidates.Count];
         // Rank is written back at the original index, so finalEntries stays in input order while
