@@ -40,9 +40,11 @@ public sealed class OracleDbProvider : DbProviderBase
         // With pooling off, closing a session drops its physical connection instead of keeping it
         // for reuse. A connect attempt gives up after 10 seconds.
         builder.Append("Connection Timeout=10;Pooling=false;");
-        // Only Sysdba adds a privilege clause. Normal and Sysoper produce the same string.
+        // Sysdba and Sysoper add a privilege clause. Normal adds none.
         if (info.Mode == DbConnectionMode.Sysdba)
             builder.Append("DBA Privilege=SYSDBA;");
+        else if (info.Mode == DbConnectionMode.Sysoper)
+            builder.Append("DBA Privilege=SYSOPER;");
         return builder.ToString();
     }
 
@@ -60,6 +62,8 @@ public sealed class OracleDbProvider : DbProviderBase
             builder.Append("TNS_ADMIN=").Append(QuoteValueIfNeeded(info.TnsAdmin)).Append(';');
         if (info.Mode == DbConnectionMode.Sysdba)
             builder.Append("DBA Privilege=SYSDBA;");
+        else if (info.Mode == DbConnectionMode.Sysoper)
+            builder.Append("DBA Privilege=SYSOPER;");
         return builder.ToString();
     }
 
