@@ -180,6 +180,8 @@ public sealed class OracleRoutineSpecReader : IRoutineSpecReader
         var items = new List<RoutineArgumentInfo>(table.Rows.Count);
         foreach (DataRow row in table.Rows)
         {
+            // A row with neither name nor type is the no-parameter placeholder; the return value keeps its type.
+            if (Text(row, "ARGUMENT_NAME") is null && Text(row, "DATA_TYPE") is null) continue;
             items.Add(new RoutineArgumentInfo(
                 Text(row, "ARGUMENT_NAME"),
                 (int)(NullableLong(row, "POSITION") ?? 0),
