@@ -75,8 +75,13 @@ public class OracleSession : IOracleSession, IDisposable, IResultColumnOriginDes
         try
         {
             // Trim comes first so that a trailing ";" followed by spaces or a newline is still
-            // removed. A statement ending in ";" is rejected by the driver.
-            var statement = sql.Trim().TrimEnd(';');
+            // removed. A statement ending in ";" is rejected by the driver. A PL/SQL block keeps its
+            // closing ";", which its syntax requires.
+            var trimmed = sql.Trim();
+            var upperTrimmed = trimmed.ToUpperInvariant();
+            var statement = upperTrimmed.StartsWith("BEGIN") || upperTrimmed.StartsWith("DECLARE")
+                ? trimmed
+                : trimmed.TrimEnd(';');
             var head = statement.TrimStart().ToUpperInvariant();
             // The statement is classified only by its first word. A SELECT that starts with a
             // comment or a parenthesis is therefore run as a non-query.
@@ -195,7 +200,7 @@ public class OracleSession : IOracleSession, IDisposable, IResultColumnOriginDes
 
         // EXPLAIN PLAN writes into PLAN_TABLE for this session. DISPLAY then shows the most recent
         // statement explained there.
-        using var cmd = new OracleCommand($"EXPLAIN PLAN FOR {sql.TrimEnd(';')}", _connection!);
+        using var cmd = new OracleCommand($"EXPLAIN PLAN FOR {sql.Trim().TrimEnd(';')}", _connection!);
         await cmd.ExecuteNonQueryAsync(ct);
 
         using var planCmd = new OracleCommand(
