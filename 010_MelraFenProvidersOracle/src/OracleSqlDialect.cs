@@ -71,6 +71,11 @@ public sealed class OracleSqlDialect : SqlDialectBase, ISqlDialect
 
         // Only one trailing semicolon is removed, together with the whitespace around it.
         var inner = StripTrailingSeparator(selectSql);
+        // 마지막 줄의 줄 주석이 닫는 괄호를 삼키지 않게, 그럴 때만 줄을 끝낸다.
+        if (inner[(inner.LastIndexOf('\n') + 1)..].Contains("--", StringComparison.Ordinal))
+        {
+            inner += "\n";
+        }
         // skip + take → long 으로 계산해 int.MaxValue 근방의 정수 오버플로우를 피한다.
         var cap = (long)skip + take;
 
