@@ -152,6 +152,11 @@ namespace MelraFen.Providers.MSSql
             // A trailing semicolon inside the derived table parentheses would be a syntax error,
             // so it is removed before wrapping; "SELECT 1;  " becomes "SELECT 1".
             string inner = StripTrailingSeparator(selectSql);
+            // A line comment on the last line would swallow the closing parenthesis, so it ends there.
+            if (inner[(inner.LastIndexOf('\n') + 1)..].Contains("--", StringComparison.Ordinal))
+            {
+                inner += "\n";
+            }
 
             string alias = QuoteIdentifier(LimitAlias);
             // The alias is required because SQL Server rejects a derived table without one;

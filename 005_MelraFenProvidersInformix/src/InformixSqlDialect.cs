@@ -142,6 +142,11 @@ public sealed class InformixSqlDialect : SqlDialectBase
         // For example, "SELECT a FROM t;" with take 50 and skip 100 becomes
         // SELECT SKIP 100 FIRST 50 * FROM (SELECT a FROM t) soldalor_page. SKIP must come before FIRST.
         var inner = StripTrailingSeparator(selectSql);
+        // A line comment on the last line would swallow the closing parenthesis, so it ends there.
+        if (inner[(inner.LastIndexOf('\n') + 1)..].Contains("--", StringComparison.Ordinal))
+        {
+            inner += "\n";
+        }
         return skip == 0
             ? string.Create(CultureInfo.InvariantCulture,
                 $"SELECT FIRST {take} * FROM ({inner}) {LimitAlias}")
