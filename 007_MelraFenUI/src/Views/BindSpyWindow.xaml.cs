@@ -16,13 +16,18 @@ public partial class BindSpyWindow : Window
         _svc = svc;
         _session = session;
         Loaded += Window_Loaded;
+        Closed += (_, _) => TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
     }
+
+    private void TutorialState_OnChanged(object? sender, System.EventArgs e) =>
+        TutorialController.Instance.Show(this, "bind-spy");
 
     private void Window_Loaded(object sender, RoutedEventArgs e)
     {
         TutorialController.Instance.Show(this, "bind-spy");
         // Each load also re-shows the tutorial whenever the shared tutorial state changes.
-        TutorialState.Instance.OnChanged += (_, _) => TutorialController.Instance.Show(this, "bind-spy");
+        TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+        TutorialState.Instance.OnChanged += TutorialState_OnChanged;
     }
 
     private async void SearchById_Click(object sender, RoutedEventArgs e)

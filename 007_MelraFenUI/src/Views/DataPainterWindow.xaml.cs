@@ -25,12 +25,17 @@ public partial class DataPainterWindow : Window
 
         AggregateCombo.ItemsSource = new[] { "Sum", "Average", "Count", "Max", "Min" };
         AggregateCombo.SelectedIndex = 0;
+        Closed += (_, _) => MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
     }
+
+    private void TutorialState_OnChanged(object? sender, EventArgs e) =>
+        MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "data-painter");
 
     private void Window_Loaded(object sender, RoutedEventArgs e)
     {
         MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "data-painter");
-        MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged += (_, _) => MelraFen.UI.Tutorial.TutorialController.Instance.Show(this, "data-painter");
+        MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+        MelraFen.UI.Tutorial.TutorialState.Instance.OnChanged += TutorialState_OnChanged;
 
         // With no rows, a placeholder model is shown and drawing is disabled. The method returns
         // before the combos are filled, so they stay empty.

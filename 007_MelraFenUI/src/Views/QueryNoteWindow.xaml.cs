@@ -28,9 +28,12 @@ public partial class QueryNoteWindow : Window
     {
         await RefreshAsync();
         TutorialController.Instance.Show(this, "query-note");
-        TutorialState.Instance.OnChanged += (_, _2) =>
-            TutorialController.Instance.Show(this, "query-note");
+        TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+        TutorialState.Instance.OnChanged += TutorialState_OnChanged;
     }
+
+    private void TutorialState_OnChanged(object? sender, EventArgs e) =>
+        TutorialController.Instance.Show(this, "query-note");
 
     /// <summary>
     /// An empty keyword lists everything; any other text goes through the service search. Errors
@@ -143,6 +146,7 @@ public partial class QueryNoteWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
         // Cancel comes before Dispose because a disposed source cannot be cancelled.
         _cts.Cancel();
         _cts.Dispose();

@@ -28,10 +28,13 @@ namespace MelraFen.UI.Views
             Loaded += (_, _) =>
             {
                 TutorialController.Instance.Show(this, "sensitive-shield");
-                TutorialState.Instance.OnChanged += (_, _) =>
-                    TutorialController.Instance.Show(this, "sensitive-shield");
+                TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+                TutorialState.Instance.OnChanged += TutorialState_OnChanged;
             };
         }
+
+        private void TutorialState_OnChanged(object? sender, System.EventArgs e) =>
+            TutorialController.Instance.Show(this, "sensitive-shield");
 
         private async void Scan_Click(object sender, RoutedEventArgs e)
         {
@@ -174,6 +177,7 @@ namespace MelraFen.UI.Views
             // controls that are gone.
             _cts?.Cancel();
             _cts?.Dispose();
+            TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
         }
     }
 }

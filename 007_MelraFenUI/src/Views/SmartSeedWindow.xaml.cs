@@ -23,10 +23,14 @@ namespace MelraFen.UI.Views
             Loaded += (_, _) =>
             {
                 TutorialController.Instance.Show(this, "smart-seed");
-                TutorialState.Instance.OnChanged += (_, _) =>
-                    TutorialController.Instance.Show(this, "smart-seed");
+                TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+                TutorialState.Instance.OnChanged += TutorialState_OnChanged;
             };
+            Closed += (_, _) => TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
         }
+
+        private void TutorialState_OnChanged(object? sender, System.EventArgs e) =>
+            TutorialController.Instance.Show(this, "smart-seed");
 
         private async void Generate_Click(object sender, RoutedEventArgs e)
         {

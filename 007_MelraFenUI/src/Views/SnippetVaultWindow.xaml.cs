@@ -26,7 +26,7 @@ public partial class SnippetVaultWindow : Window
         _svc = svc;
         _insertToEditor = insertToEditor;
         // The XAML also wires Loaded to this handler, so with this line it runs twice per load:
-        // two refreshes and a second OnChanged subscription.
+        // two refreshes, but still one OnChanged subscription.
         Loaded += Window_Loaded;
     }
 
@@ -34,11 +34,14 @@ public partial class SnippetVaultWindow : Window
     {
         await RefreshAsync();
         TutorialController.Instance.Show(this, "snippet-vault");
-        // The lambda captures this window and is never removed, so the tutorial state keeps a
-        // reference to it after it closes.
-        TutorialState.Instance.OnChanged += (_, _2) =>
-            TutorialController.Instance.Show(this, "snippet-vault");
+        // The handler is removed in OnClosed, so the tutorial state keeps no reference to this
+        // window after it closes.
+        TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
+        TutorialState.Instance.OnChanged += TutorialState_OnChanged;
     }
+
+    private void TutorialState_OnChanged(object? sender, EventArgs e) =>
+        TutorialController.Instance.Show(this, "snippet-vault");
 
     /// <summary>
     /// An empty keyword lists everything; any other text goes through the service search. Errors
@@ -172,6 +175,7 @@ public partial class SnippetVaultWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        TutorialState.Instance.OnChanged -= TutorialState_OnChanged;
         // Cancel comes before Dispose because a disposed source cannot be cancelled.
         _cts.Cancel();
         _cts.Dispose();
