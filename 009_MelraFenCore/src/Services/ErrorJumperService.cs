@@ -74,7 +74,7 @@ public class ErrorJumperService : IErrorJumperService
     {
         SqlIdentifierGuard.ValidateQualified(owner, 128);
         SqlIdentifierGuard.ValidateQualified(name, 128);
-        SqlIdentifierGuard.ValidateQualified(objectType, 128);
+        SqlIdentifierGuard.ValidateQualified(objectType.Replace(' ', '_'), 128);
         // Owner, name and type are all fixed here, so sorting by LINE alone gives the errors in
         // source order.
         const string sql =
@@ -105,7 +105,7 @@ public class ErrorJumperService : IErrorJumperService
     {
         SqlIdentifierGuard.ValidateQualified(owner, 128);
         SqlIdentifierGuard.ValidateQualified(name, 128);
-        SqlIdentifierGuard.ValidateQualified(objectType, 128);
+        SqlIdentifierGuard.ValidateQualified(objectType.Replace(' ', '_'), 128);
         const string sql =
             "SELECT LINE, TEXT FROM ALL_SOURCE WHERE OWNER = :owner AND NAME = :name AND TYPE = :type ORDER BY LINE";
         QueryResult r = await session.ExecuteAsync(sql, new Dictionary<string, object>
