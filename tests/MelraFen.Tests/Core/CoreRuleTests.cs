@@ -107,6 +107,36 @@ public class CoreFlowRuleTests
     }
 
     [Fact]
+    public void Package_member_keeps_its_local_procedure_and_finds_a_labelled_loop()
+    {
+        const string source = """
+            PACKAGE BODY pk IS
+            PROCEDURE p IS
+              PROCEDURE q IS
+              BEGIN
+                NULL;
+              END;
+            BEGIN
+              <<outer>>
+              LOOP
+                EXIT WHEN x > 5;
+              END LOOP;
+            END;
+            PROCEDURE r IS
+            BEGIN
+              NULL;
+            END;
+            END;
+            """;
+        var units = PlSqlSourceSplitter.Split(PlSqlStatementReader.Read(source), "PK");
+        var p = units.Single(u => u.Name == "P");
+
+        Assert.Equal(["PK", "P", "R"], units.Select(u => u.Name));
+        Assert.Equal(PlSqlStatementKind.LoopStart,
+            Assert.Single(new PlSqlCfgBuilder().Build(p.Name, p.Statements).Loops).HeaderStatement!.Kind);
+    }
+
+    [Fact]
     public void Order_by_cost_warns_on_a_costly_sort_and_skips_small_and_top_n_sorts()
     {
         static ExecutionPlanTree Plan(string options, long sortCost, long rows)

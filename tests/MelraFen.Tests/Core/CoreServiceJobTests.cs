@@ -213,4 +213,72 @@ public class CoreServiceJobTests
         Assert.Contains("'***' \"NAME\"", maskSql);
         Assert.All(preview.Rows, r => Assert.NotEqual(r.Original, r.Masked));
     }
+
+    [Fact]
+    public async Task Ai_optimization_reads_full_scans_and_cost_from_the_plan_display()
+    {
+        string[] plan =
+        [
+            "Plan hash value: 3956160932",
+            "| Id  | Operation         | Name   | Cost (%CPU)|",
+            "|   0 | SELECT STATEMENT  |        |   120K  (1)|",
+            "|   1 |  TABLE ACCESS FULL| ORDERS |   120K  (1)|",
+        ];
+        var session = new CannedOracleSession((sql, _) => sql.Contains("DBMS_XPLAN")
+            ? CannedOracleSession.Table(["PLAN_TABLE_OUTPUT"], plan.Select(l => new object?[] { l }).ToArray())
+            : new DataTable());
+
+        var result = await new AIOptimizationService().SuggestAsync("SELECT id FROM orders WHERE cust_id = 7", session);
+
+        Assert.Contains("+COST", session.Sent[1].Sql);
+        Assert.Equal(
+            [(SuggestionKind.CreateIndex, "CREATE INDEX IX_ORDERS_CUST_ID ON \"ORDERS\"(\"CUST_ID\")"),
+             (SuggestionKind.GatherStats, "EXEC DBMS_STATS.GATHER_SCHEMA_STATS(USER, CASCADE => TRUE)")],
+            result.Suggestions.Select(s => (s.Kind, s.ActionSql)));
+    }
+
+    [Fact]
+    public async Task Data_bridge_truncates_only_after_the_source_query_and_writes_invariant_literals()
+    {
+        var hired = new DateTime(2026, 12, 1, 3, 0, 0);
+        var session = new CannedOracleSession((sql, _) =>
+            sql.Contains("WHERE bad") ? null
+            : sql.StartsWith("SELECT") ? CannedOracleSession.Table(["ID", "PAY", "HIRED"], [7m, 1.5m, hired])
+            : new DataTable());
+        var svc = new DataBridgeService();
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        BridgeResult failed, copied;
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            failed = await svc.CopyTableAsync("HR", "EMP", "HR", "EMP_COPY", session, new BridgeOptions(true, 100, "bad"));
+            copied = await svc.CopyTableAsync("HR", "EMP", "HR", "EMP_COPY", session, new BridgeOptions(true, 100, null));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+
+        // A failed SELECT leaves the target as it was.
+        Assert.StartsWith("SELECT", failed.Error);
+        Assert.Equal(1, copied.RowsCopied);
+        Assert.Equal(
+            ["SELECT * FROM \"HR\".\"EMP\" WHERE bad", "SELECT * FROM \"HR\".\"EMP\"", "TRUNCATE TABLE \"HR\".\"EMP_COPY\"",
+             "INSERT INTO \"HR\".\"EMP_COPY\" (\"ID\", \"PAY\", \"HIRED\") VALUES (7, 1.5, " +
+             "TO_TIMESTAMP('2026-12-01 03:00:00.0000000', 'YYYY-MM-DD HH24:MI:SS.FF7'))"],
+            session.Sent.Select(s => s.Sql));
+    }
+
+    [Fact]
+    public async Task Lint_scope_lints_the_package_bodies_of_a_schema_at_their_real_lines()
+    {
+        var session = new CannedOracleSession((sql, _) =>
+            sql.Contains("ALL_OBJECTS") ? CannedOracleSession.Table(["OBJECT_NAME", "OBJECT_TYPE"], ["EMP_PKG", "PACKAGE BODY"])
+            : sql.Contains("ALL_SOURCE") ? CannedOracleSession.Table(["LINE", "TEXT"],
+                [1m, "PACKAGE BODY emp_pkg AS\n"], [2m, "  PROCEDURE p IS\n"], [3m, "  BEGIN\n"],
+                [4m, "    GOTO done;\n"], [5m, "    <<done>> NULL;\n"], [6m, "  END p;\n"], [7m, "END emp_pkg;\n"])
+            : null);
+
+        var issues = await new LintScopeService().AnalyzeSchemaAsync("hr", session);
+
+        Assert.Equal([("LINT002", 4)], issues.Select(i => (i.RuleCode, i.Line)));
+        Assert.Equal("PACKAGE BODY", session.Sent[1].Parameters!["type"]);
+    }
 }

@@ -76,7 +76,9 @@ public sealed class DiagramJobTests : IDisposable
     public void Dependency_call_and_component_graphs()
     {
         var other = new MelraFen.Core.ObjectParser.PlSqlObject { Name = "AUDIT_PKG", Type = MelraFen.Core.ObjectParser.PlSqlObjectType.Package };
-        var dependency = new DependencyGraphGenerator().Generate(new[] { DiagramsInput.Package(), other }, "deps");
+        var spec = new MelraFen.Core.ObjectParser.PlSqlObject { Name = "PKG_PAY", Type = MelraFen.Core.ObjectParser.PlSqlObjectType.Package };
+        var dependency = new DependencyGraphGenerator().Generate(new[] { spec, DiagramsInput.Package(), other }, "deps");
+        Assert.Single(dependency.Nodes, n => n.Id == "PKG_PAY");
         var options = PlantUmlOptions.Readable(dark: false);
         var mermaid = new MermaidEmitter().Emit(dependency, options);
         var plantUml = new PlantUmlEmitter().Emit(dependency, options);
@@ -191,6 +193,15 @@ public sealed class DiagramJobTests : IDisposable
         Assert.Contains("PKG_PAY — TABLE IN/OUT 명세", text);
         Assert.Contains("PAYROLL", text);
         Assert.Contains("UPDATE", text);
+
+        var many = new MelraFen.Core.ObjectParser.PlSqlObject { Name = "PKG_MANY", Type = MelraFen.Core.ObjectParser.PlSqlObjectType.PackageBody };
+        many.TableAccesses.AddRange(Enumerable.Range(1, 90).Select(i => new MelraFen.Core.ObjectParser.TableAccess { TableName = $"TAB_{i:000}", LineNumber = i,
+            AccessType = i % 2 == 0 ? MelraFen.Core.ObjectParser.TableAccessType.Select : MelraFen.Core.ObjectParser.TableAccessType.Insert }));
+        var manyPath = Path.Combine(_dir, "tableio-many.pdf");
+        new PdfExporter().ExportTableInOut(many, manyPath);
+        using var paged = PdfDocument.Open(manyPath);
+        var shown = string.Concat(paged.GetPages().SelectMany(p => p.Letters).Where(l => l.GlyphRectangle.Bottom > 0).Select(l => l.Value));
+        Assert.All(Enumerable.Range(1, 90), i => Assert.Contains($"TAB_{i:000}", shown));
     }
 
     [Fact]

@@ -64,6 +64,12 @@ public class MySqlServerJobTests
             $"SELECT name FROM `{_db.Schema}`.parent WHERE code = :code",
             new Dictionary<string, object?> { ["code"] = "B" });
         Assert.Equal("beta", Assert.Single(bound.Value.Rows.Cast<System.Data.DataRow>())["name"]);
+
+        // A paging wrap of text that ends in a line comment still runs.
+        var paged = await _db.Session.ExecuteAsync(MySqlSqlDialect.Instance.ApplyLimit(
+            $"SELECT id FROM `{_db.Schema}`.parent ORDER BY id -- first page", 1));
+        Assert.True(paged.IsSuccess, paged.ErrorMessage);
+        Assert.Single(paged.Data!.Rows);
     }
 
     [Fact]

@@ -42,6 +42,8 @@ public class Db2ProviderTests
         Assert.Equal("EMP", Dialect.NormalizeIdentifier("emp"));
         Assert.Equal("SELECT * FROM (SELECT a FROM t) AS \"soldalor_page\" FETCH FIRST 50 ROWS ONLY",
             Dialect.ApplyLimit("SELECT a FROM t;", 50));
+        Assert.Equal("SELECT * FROM (SELECT a FROM t -- x\n) AS \"soldalor_page\" FETCH FIRST 50 ROWS ONLY",
+            Dialect.ApplyLimit("SELECT a FROM t; -- x", 50));
         Assert.Throws<NotSupportedException>(() => Dialect.ApplyLimit("SELECT a FROM t", 50, 10));
         Assert.Throws<ArgumentOutOfRangeException>(() => Dialect.ApplyLimit("SELECT a FROM t", 0));
         Assert.Equal("SYSIBM.SYSDUMMY1", Dialect.DualTable);
