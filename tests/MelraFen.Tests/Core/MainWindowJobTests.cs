@@ -23,6 +23,19 @@ public class MainWindowJobTests
         Assert.Equal(2, tree.AllNodes.Count);
         Assert.True(tree.AllNodes[1].IsFullTableScan);
         Assert.Contains(result.Hints, h => h.RuleId == "FTS001");
+
+        var nested = new DataTable();
+        nested.Columns.Add("PLAN_TABLE_OUTPUT", typeof(string));
+        nested.Rows.Add("|   0 | SELECT STATEMENT            |        |     1 |    20 |     3   (0)| 00:00:01 |");
+        nested.Rows.Add("|   1 |  TABLE ACCESS BY INDEX ROWID| EMP    |     1 |    20 |     3   (0)| 00:00:01 |");
+        nested.Rows.Add("|*  2 |   INDEX RANGE SCAN          | EMP_IX |     1 |       |     2   (0)| 00:00:01 |");
+
+        var deep = new ExecutionPlanAnalyzer().Parse(nested);
+
+        Assert.Equal(3, deep.AllNodes.Count);
+        Assert.Equal(0, deep.Root!.Id);
+        Assert.Equal((2, 1), (deep.AllNodes[2].Depth, deep.AllNodes[2].ParentId));
+        Assert.Equal(3, deep.TotalCost);
     }
 
     [Fact]
