@@ -42,7 +42,7 @@ ORDER BY PARTITION_POSITION";
 
         var partitionTable = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(sql,
-                new Dictionary<string, object?> { ["owner"] = owner.ToUpper(), ["tableName"] = tableName.ToUpper() }, ct),
+                new Dictionary<string, object?> { ["owner"] = owner.ToUpperInvariant(), ["tableName"] = tableName.ToUpper() }, ct),
             $"{owner}.{tableName} 파티션 목록(ALL_TAB_PARTITIONS)");
         return partitionTable.Rows.Cast<DataRow>().Select(r => new PartitionInfo(
             r["PARTITION_NAME"]?.ToString() ?? "",
@@ -143,7 +143,7 @@ ORDER BY PARTITION_POSITION";
 
         // Owner and table are upper-cased inside quotes to match how Oracle stores unquoted names;
         // the partition name is left unquoted and so is folded by Oracle.
-        string ddl = $@"ALTER TABLE ""{owner.ToUpper()}"".""{tableName.ToUpper()}"" " +
+        string ddl = $@"ALTER TABLE ""{owner.ToUpperInvariant()}"".""{tableName.ToUpper()}"" " +
                      $"ADD PARTITION {newPartition.PartitionName} VALUES LESS THAN ({newPartition.HighValue})";
 
         QueryFailureGuard.RequireSuccess(

@@ -28,7 +28,7 @@ public class SourceDiffService : ISourceDiffService
         SqlIdentifierGuard.ValidateQualified(name);
         SqlIdentifierGuard.ValidateQualified(type);
         var result = await session.ExecuteAsync("SELECT TEXT FROM ALL_SOURCE WHERE OWNER = :owner AND NAME = :name AND TYPE = :type ORDER BY LINE",
-            new Dictionary<string, object> { ["owner"] = owner.ToUpper(), ["name"] = name.ToUpper(), ["type"] = type.ToUpper() }, ct);
+            new Dictionary<string, object> { ["owner"] = owner.ToUpperInvariant(), ["name"] = name.ToUpper(), ["type"] = type.ToUpper() }, ct);
         var dt = QueryFailureGuard.RequireTable(result, $"{owner}.{name} 소스(ALL_SOURCE)");
         // ALL_SOURCE TEXT rows normally end with their own newline, so they are joined with no
         // separator.

@@ -33,7 +33,7 @@ public class SpecBodyService(IOracleSession session) : ISpecBodyService
         SqlIdentifierGuard.ValidateQualified(type);
         var r = await session.ExecuteAsync(
             "SELECT TEXT FROM ALL_SOURCE WHERE OWNER = :owner AND NAME = :name AND TYPE = :type ORDER BY LINE",
-            new Dictionary<string, object> { ["owner"] = owner.ToUpper(), ["name"] = name.ToUpper(), ["type"] = type.ToUpper() }, ct);
+            new Dictionary<string, object> { ["owner"] = owner.ToUpperInvariant(), ["name"] = name.ToUpper(), ["type"] = type.ToUpper() }, ct);
         var dt = QueryFailureGuard.RequireTable(r, $"{owner}.{name} ({type}) 소스(ALL_SOURCE)");
         return string.Join("", dt.Rows.Cast<System.Data.DataRow>().Select(row => row["TEXT"]?.ToString() ?? ""));
     }

@@ -25,7 +25,7 @@ public class StatManagerService : IStatManagerService
                   "WHERE OWNER = :owner AND TABLE_NAME = :tableName AND OBJECT_TYPE = 'TABLE'";
         var table = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(sql,
-                new Dictionary<string, object> { ["owner"] = owner.ToUpper(), ["tableName"] = tableName.ToUpper() }, ct),
+                new Dictionary<string, object> { ["owner"] = owner.ToUpperInvariant(), ["tableName"] = tableName.ToUpper() }, ct),
             $"{owner}.{tableName} 통계(ALL_TAB_STATISTICS)");
 
         // No row means the table does not exist or is not visible to this user; that is not the
@@ -57,7 +57,7 @@ public class StatManagerService : IStatManagerService
         var sql = StatColumns +
                   "WHERE OWNER = :owner AND OBJECT_TYPE = 'TABLE' ORDER BY TABLE_NAME";
         var table = QueryFailureGuard.RequireTable(
-            await session.ExecuteAsync(sql, new Dictionary<string, object> { ["owner"] = owner.ToUpper() }, ct),
+            await session.ExecuteAsync(sql, new Dictionary<string, object> { ["owner"] = owner.ToUpperInvariant() }, ct),
             $"{owner} 스키마 통계 현황(ALL_TAB_STATISTICS)");
         return table.Rows.Cast<DataRow>().Select(ToStat).ToList().AsReadOnly();
     }
@@ -72,7 +72,7 @@ public class StatManagerService : IStatManagerService
         SqlIdentifierGuard.ValidateQualified(owner);
         SqlIdentifierGuard.ValidateQualified(tableName);
         var result = await session.ExecuteAsync($"CALL {procedure}(:owner, :tableName)",
-            new Dictionary<string, object> { ["owner"] = owner.ToUpper(), ["tableName"] = tableName.ToUpper() }, ct);
+            new Dictionary<string, object> { ["owner"] = owner.ToUpperInvariant(), ["tableName"] = tableName.ToUpper() }, ct);
         if (!result.IsSuccess)
             throw new InvalidOperationException($"{owner}.{tableName} {what} 실패: {result.ErrorMessage ?? procedure + " 실행 실패"}");
     }
