@@ -23,6 +23,24 @@ public class CoreJobTests
         Assert.Contains(lines, l => l.StartsWith("WHERE", StringComparison.OrdinalIgnoreCase));
         Assert.Contains(lines, l => l.StartsWith("ORDER BY", StringComparison.OrdinalIgnoreCase));
         Assert.Equal("", SqlPrettyFormatter.Format("   ").Text.Trim());
+
+        // A statement ending in a line comment keeps its ";" outside the comment, and the ORDER BY
+        // of WITHIN GROUP stays inside its parentheses.
+        var script = SqlPrettyFormatter.Format("select a from t -- note\n;select b from u").Text.Split('\n');
+        Assert.DoesNotContain(script, l => l.Contains("--") && l.EndsWith(";"));
+        Assert.Contains("(ORDER BY name)", SqlPrettyFormatter.Format(
+            "select listagg(name, ',') within group (order by name) from emp").Text);
+    }
+
+    [Fact]
+    public void Debugger_instruments_begin_lines_but_not_a_declare_section()
+    {
+        var code = new PlsqlDebuggerService(new CannedOracleSession((_, _) => null))
+            .GenerateInstrumentedCode("DECLARE\n  v NUMBER;\nBEGIN\n  v := 1;\nEND;", "BLK");
+
+        var lines = code.Split('\n').Select(l => l.Trim()).ToList();
+        Assert.Single(lines, l => l.StartsWith("DBMS_OUTPUT.PUT_LINE"));
+        Assert.StartsWith("DBMS_OUTPUT.PUT_LINE('[탐정] BLK L3", lines[lines.IndexOf("BEGIN") + 1]);
     }
 
     [Fact]
