@@ -64,7 +64,7 @@ public class RecompileChainService(IOracleSession session) : IRecompileChainServ
     {
         SqlIdentifierGuard.ValidateQualified(owner);
         SqlIdentifierGuard.ValidateQualified(name);
-        SqlIdentifierGuard.ValidateQualified(objectType);
+        SqlIdentifierGuard.ValidateQualified(objectType.Replace(' ', '_'));
         // "PACKAGE BODY" becomes ALTER PACKAGE ... COMPILE BODY, because ALTER takes the base type
         // with the BODY keyword at the end.
         var bodyKeyword = objectType.Contains("BODY") ? " BODY" : "";

@@ -26,7 +26,7 @@ public class SourceDiffService : ISourceDiffService
     {
         SqlIdentifierGuard.ValidateQualified(owner);
         SqlIdentifierGuard.ValidateQualified(name);
-        SqlIdentifierGuard.ValidateQualified(type);
+        SqlIdentifierGuard.ValidateQualified(type.Replace(' ', '_'));
         var result = await session.ExecuteAsync("SELECT TEXT FROM ALL_SOURCE WHERE OWNER = :owner AND NAME = :name AND TYPE = :type ORDER BY LINE",
             new Dictionary<string, object> { ["owner"] = owner.ToUpperInvariant(), ["name"] = name.ToUpper(), ["type"] = type.ToUpper() }, ct);
         var dt = QueryFailureGuard.RequireTable(result, $"{owner}.{name} 소스(ALL_SOURCE)");

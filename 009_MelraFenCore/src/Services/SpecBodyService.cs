@@ -30,7 +30,7 @@ public class SpecBodyService(IOracleSession session) : ISpecBodyService
     {
         SqlIdentifierGuard.ValidateQualified(owner);
         SqlIdentifierGuard.ValidateQualified(name);
-        SqlIdentifierGuard.ValidateQualified(type);
+        SqlIdentifierGuard.ValidateQualified(type.Replace(' ', '_'));
         var r = await session.ExecuteAsync(
             "SELECT TEXT FROM ALL_SOURCE WHERE OWNER = :owner AND NAME = :name AND TYPE = :type ORDER BY LINE",
             new Dictionary<string, object> { ["owner"] = owner.ToUpperInvariant(), ["name"] = name.ToUpper(), ["type"] = type.ToUpper() }, ct);

@@ -281,4 +281,17 @@ public class CoreServiceJobTests
         Assert.Equal([("LINT002", 4)], issues.Select(i => (i.RuleCode, i.Line)));
         Assert.Equal("PACKAGE BODY", session.Sent[1].Parameters!["type"]);
     }
+
+    [Fact]
+    public async Task Spec_and_body_load_matches_each_spec_routine_to_its_body_line()
+    {
+        var session = new CannedOracleSession((sql, p) => (string)p!["type"] == "PACKAGE"
+            ? CannedOracleSession.Table(["TEXT"], ["PACKAGE emp_pkg AS\n"], ["  PROCEDURE hire(p_id NUMBER);\n"], ["END;\n"])
+            : CannedOracleSession.Table(["TEXT"], ["PACKAGE BODY emp_pkg AS\n"], ["\n"], ["  PROCEDURE hire(p_id NUMBER) IS BEGIN NULL; END;\n"], ["END;\n"]));
+
+        var pair = await new SpecBodyService(session).LoadAsync("hr", "emp_pkg", session);
+
+        Assert.Equal([("hire", 2, (int?)3)], pair.Items.Select(i => (i.Name, i.SpecLine, i.BodyLine)));
+        Assert.Equal("PACKAGE BODY", session.Sent[1].Parameters!["type"]);
+    }
 }
