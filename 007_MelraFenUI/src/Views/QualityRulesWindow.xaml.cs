@@ -76,7 +76,7 @@ namespace MelraFen.UI.Views
             var rule = new QualityRule(
                 Id: id,
                 Name: name,
-                Owner: OwnerBox.Text.Trim().ToUpper(),
+                Owner: OwnerBox.Text.Trim().ToUpperInvariant(),
                 TableName: TableBox.Text.Trim().ToUpper(),
                 ColumnName: ColumnBox.Text.Trim().ToUpper(),
                 Kind: kind,
