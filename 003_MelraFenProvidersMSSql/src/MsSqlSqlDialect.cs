@@ -5,6 +5,7 @@ using System.Text;
 using MelraFen.Abstractions;
 using MelraFen.Core.Providers;
 using MelraFen.Core.Security;
+using MelraFen.Core.Text;
 
 namespace MelraFen.Providers.MSSql
 {
@@ -441,9 +442,11 @@ namespace MelraFen.Providers.MSSql
         private static string StripTrailingSeparator(string sql)
         {
             string trimmed = sql.TrimEnd();
-            if (trimmed.EndsWith(';'))
+            // A ';' followed by nothing but comments counts as the last character too.
+            int last = SqlScrub.StripComments(trimmed.Replace('\r', '\n')).TrimEnd().Length - 1;
+            if (last >= 0 && trimmed[last] == ';')
             {
-                return trimmed[..^1].TrimEnd();
+                return (trimmed[..last] + trimmed[(last + 1)..]).TrimEnd();
             }
 
             return trimmed;

@@ -1,6 +1,7 @@
 using MelraFen.Abstractions;
 using MelraFen.Core.Providers;
 using MelraFen.Core.Security;
+using MelraFen.Core.Text;
 using System.Globalization;
 using System.Text;
 
@@ -316,8 +317,9 @@ public sealed class InformixSqlDialect : SqlDialectBase
     private static string StripTrailingSeparator(string sql)
     {
         var trimmed = sql.TrimEnd();
-        // Only one trailing ';' is removed, and only when it is the last non-whitespace character.
-        return trimmed.EndsWith(';') ? trimmed[..^1].TrimEnd() : trimmed;
+        // Only one trailing ';' is removed, and only when nothing but whitespace and comments follows it.
+        var last = SqlScrub.StripComments(trimmed.Replace('\r', '\n')).TrimEnd().Length - 1;
+        return last >= 0 && trimmed[last] == ';' ? (trimmed[..last] + trimmed[(last + 1)..]).TrimEnd() : trimmed;
     }
 
     private static void RequireExpression(string expr, string paramName)

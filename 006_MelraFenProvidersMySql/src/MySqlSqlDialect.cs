@@ -5,6 +5,7 @@ using System.Text;
 using MelraFen.Abstractions;
 using MelraFen.Core.Providers;
 using MelraFen.Core.Security;
+using MelraFen.Core.Text;
 
 namespace MelraFen.Providers.MySql;
 
@@ -396,13 +397,15 @@ public sealed class MySqlSqlDialect : SqlDialectBase
     private static string StripTrailingSeparator(string sql)
     {
         var trimmed = sql.TrimEnd();
-        if (trimmed.EndsWith(';') == false)
+        // A ';' followed by nothing but comments counts as the last character too.
+        var last = SqlScrub.StripComments(trimmed.Replace('\r', '\n')).TrimEnd().Length - 1;
+        if (last < 0 || trimmed[last] != ';')
         {
             return trimmed;
         }
 
         // For example, "SELECT 1 ;  " becomes "SELECT 1".
-        return trimmed[..^1].TrimEnd();
+        return (trimmed[..last] + trimmed[(last + 1)..]).TrimEnd();
     }
 
     private static void RequireExpression(string expr, string paramName)

@@ -484,8 +484,9 @@ public sealed class OracleSqlDialect : SqlDialectBase, ISqlDialect
     private static string StripTrailingSeparator(string sql)
     {
         var trimmed = sql.TrimEnd();
-        // Only one semicolon is removed. "x;;" becomes "x;".
-        return trimmed.EndsWith(';') ? trimmed[..^1].TrimEnd() : trimmed;
+        // Only one semicolon is removed, also when only comments follow it. "x;;" becomes "x;".
+        var last = SqlScrub.StripComments(trimmed.Replace('\r', '\n')).TrimEnd().Length - 1;
+        return last >= 0 && trimmed[last] == ';' ? (trimmed[..last] + trimmed[(last + 1)..]).TrimEnd() : trimmed;
     }
 
     private static void RequireExpression(string expr, string paramName)

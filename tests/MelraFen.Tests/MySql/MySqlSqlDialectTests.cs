@@ -27,7 +27,7 @@ public class MySqlSqlDialectTests
             Dialect.ApplyLimit("SELECT 1", 30, 60));
         // A line comment on the last line must not swallow the closing parenthesis.
         Assert.Equal("SELECT * FROM (SELECT 1 -- one\n) AS `soldalor_page` LIMIT 30",
-            Dialect.ApplyLimit("SELECT 1 -- one", 30));
+            Dialect.ApplyLimit("SELECT 1; -- one", 30));
         Assert.Throws<ArgumentOutOfRangeException>(() => Dialect.ApplyLimit("SELECT 1", 0));
         Assert.Throws<ArgumentOutOfRangeException>(() => Dialect.ApplyLimit("SELECT 1", 1, -1));
     }
