@@ -802,7 +802,7 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
             }
             // The name is upper-cased to match how ALL_ERRORS stores names that were not quoted; a
             // quoted mixed-case name will not match.
-            var fullName = match.Success ? match.Groups[1].Value.ToUpperInvariant() : string.Empty;
+            var fullName = match.Groups[1].Value.ToUpperInvariant();
             string? owner = null;
             var objectName = fullName;
             int dot = fullName.IndexOf('.');

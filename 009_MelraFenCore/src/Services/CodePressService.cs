@@ -99,8 +99,6 @@ public class CodePressService : ICodePressService
         var s = WhitespaceRun.Replace(code, " ");
         // 연산자·괄호·구두점 양쪽 공백 제거  ( ,(3) → ,(3) / DECODE(a , 'x') → DECODE(a,'x') )
         s = AroundOperators.Replace(s, "$1");
-        // 단어 사이의 공백은 그대로 둔다 — INT 컬럼이 NUMBER 로 이어 붙으면 안 된다(식별자 경계 유지)
-        s = AroundWords.Replace(s, m => m.Value);
         return DoubleSpaces.Replace(s, " ");
     }
 
@@ -186,6 +184,5 @@ public class CodePressService : ICodePressService
 
     private static readonly Regex WhitespaceRun    = new(@"[\r\n\t ]+",            RegexOptions.Compiled);
     private static readonly Regex AroundOperators  = new(@"\s*([,;=<>!+\-*/()])\s*", RegexOptions.Compiled);
-    private static readonly Regex AroundWords      = new(@"\b([A-Za-z_]\w*)\b",    RegexOptions.Compiled);
     private static readonly Regex DoubleSpaces     = new(@"\s{2,}",                RegexOptions.Compiled);
 }
