@@ -9,7 +9,7 @@ public partial class AWRViewerWindow : Window
 {
     private readonly IAWRViewerService _svc;
     private readonly IOracleSession _session;
-    private IReadOnlyList<AvrSnapshot> _snapshots = Array.Empty<AvrSnapshot>();
+    private IReadOnlyList<AwrSnapshot> _snapshots = Array.Empty<AwrSnapshot>();
 
     public AWRViewerWindow(IAWRViewerService svc, IOracleSession session)
     {

@@ -97,10 +97,10 @@ public static class RaSqlRenderer
                     break;
                 // A σ directly over a group is HAVING, not WHERE; this case must stay ahead of the
                 // plain RaSelect case.
-                case RaSelect { Child: RaGroup } sth when having == null && group == null:
-                    having = sth.Condition;
+                case RaSelect { Child: RaGroup } havingSelect when having == null && group == null:
+                    having = havingSelect.Condition;
                     stop = true;
-                    cur = sth.Child;
+                    cur = havingSelect.Child;
                     break;
                 case RaGroup g when group == null:
                     group = g;

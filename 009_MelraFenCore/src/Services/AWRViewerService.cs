@@ -19,7 +19,7 @@ public class AWRViewerService : IAWRViewerService
     /// <summary>
     /// 최근 N개 AWR 스냅샷 조회
     /// </summary>
-    public async Task<IReadOnlyList<AvrSnapshot>> GetSnapshotsAsync(int lastN = 20, IOracleSession? session = null, CancellationToken ct = default)
+    public async Task<IReadOnlyList<AwrSnapshot>> GetSnapshotsAsync(int lastN = 20, IOracleSession? session = null, CancellationToken ct = default)
     {
         // Keeps the row count in 1..200, e.g. 0 becomes 1 and 500 becomes 200, so FETCH FIRST
         // always gets a positive number.
@@ -35,7 +35,7 @@ public class AWRViewerService : IAWRViewerService
             "DBA_HIST_SNAPSHOT AWR 스냅샷");
 
         // Values that fail to parse become 0 or DateTime.MinValue instead of throwing.
-        return dt.Rows.Cast<System.Data.DataRow>().Select(r => new AvrSnapshot(
+        return dt.Rows.Cast<System.Data.DataRow>().Select(r => new AwrSnapshot(
             long.TryParse(r["SNAP_ID"]?.ToString(), out var sid) ? sid : 0,
             DateTime.TryParse(r["BEGIN_INTERVAL_TIME"]?.ToString(), out var bt) ? bt : DateTime.MinValue,
             DateTime.TryParse(r["END_INTERVAL_TIME"]?.ToString(), out var et) ? et : DateTime.MinValue,
@@ -46,7 +46,7 @@ public class AWRViewerService : IAWRViewerService
     /// <summary>
     /// 두 스냅샷 사이의 Top SQL 조회 (DBA_HIST_SQLSTAT 비교)
     /// </summary>
-    public async Task<IReadOnlyList<AvrTopSql>> GetTopSqlBetweenSnapshotsAsync(
+    public async Task<IReadOnlyList<AwrTopSql>> GetTopSqlBetweenSnapshotsAsync(
         long snapId1, long snapId2, int topN, IOracleSession session, CancellationToken ct = default)
     {
         // Non-positive IDs throw before any query runs. BETWEEN is inclusive at both ends and
@@ -73,7 +73,7 @@ public class AWRViewerService : IAWRViewerService
             await session.ExecuteAsync(sql, ct),
             "DBA_HIST_SQLSTAT 구간 상위 SQL");
 
-        return dt.Rows.Cast<System.Data.DataRow>().Select(r => new AvrTopSql(
+        return dt.Rows.Cast<System.Data.DataRow>().Select(r => new AwrTopSql(
             r["SQL_ID"]?.ToString() ?? "",
             r["SQL_TEXT"]?.ToString() ?? "",
             long.TryParse(r["EXECUTIONS"]?.ToString(), out var ex) ? ex : 0,

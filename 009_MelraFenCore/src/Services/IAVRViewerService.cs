@@ -11,13 +11,13 @@ public interface IAWRViewerService
     /// <summary>
     /// 최근 스냅샷 목록 조회
     /// </summary>
-    Task<IReadOnlyList<AvrSnapshot>> GetSnapshotsAsync(int lastN = 20, IOracleSession? session = null,
+    Task<IReadOnlyList<AwrSnapshot>> GetSnapshotsAsync(int lastN = 20, IOracleSession? session = null,
         CancellationToken ct = default);
 
     /// <summary>
     /// 두 스냅샷 사이의 Top SQL 조회
     /// </summary>
-    Task<IReadOnlyList<AvrTopSql>> GetTopSqlBetweenSnapshotsAsync(long snapId1, long snapId2,
+    Task<IReadOnlyList<AwrTopSql>> GetTopSqlBetweenSnapshotsAsync(long snapId1, long snapId2,
         int topN, IOracleSession session, CancellationToken ct = default);
 
     /// <summary>
@@ -28,7 +28,7 @@ public interface IAWRViewerService
 }
 
 /// <summary>AWR 스냅샷 정보</summary>
-public record AvrSnapshot(
+public record AwrSnapshot(
     long SnapId,
     DateTime BeginTime,
     DateTime EndTime,
@@ -36,7 +36,7 @@ public record AvrSnapshot(
     int Sessions);
 
 /// <summary>AWR 구간 Top SQL 정보</summary>
-public record AvrTopSql(
+public record AwrTopSql(
     string SqlId,
     string SqlText,
     long Executions,

@@ -7,10 +7,8 @@ using MelraFen.Abstractions.ObjectCatalog;
 using MelraFen.Core.Diagnostics;
 using MelraFen.Core.ObjectParser;
 
-using ErrorClassifier = MelraFen.Core.Diagnostics.IDbErrorClassifier;
-
 /// <summary>
-/// "오브젝트 찾기" 애플리케이션 서비스 (DBA-201). 한 DB 세션의 오브젝트를
+/// "오브젝트 찾기" 애플리케이션 서비스. 한 DB 세션의 오브젝트를
 /// 지정한 검색 단어(단어 경계 기준 문자열 매치)로 검색해 사용처를 찾는다 — 비동기 작업 패턴
 /// (<c>CancellationToken</c> + <c>IProgress&lt;T&gt;</c>).
 /// </summary>
@@ -51,7 +49,7 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
     private readonly IObjectCatalogReader _catalogReader;
     private readonly IRoutineSpecReader _routineReader;
     private readonly IObjectSpecReader _objectSpecReader;
-    private readonly ErrorClassifier _errorClassifier;
+    private readonly IDbErrorClassifier _errorClassifier;
     private readonly ISchedulerService? _schedulerService;
 
     /// <summary>의존성을 주입해 서비스를 만든다.</summary>
@@ -62,7 +60,7 @@ public sealed class ObjectUsageSearchService : IObjectUsageSearchService
     /// <param name="schedulerService">선택. <c>IncludeScheduledJobs</c> 가 <c>true</c> 일 때만 쓴다(null 이면 그 단계 건너뜀).</param>
     public ObjectUsageSearchService(
         IObjectCatalogReader catalogReader, IRoutineSpecReader routineReader, IObjectSpecReader objectSpecReader,
-        ErrorClassifier errorClassifier, ISchedulerService? schedulerService = null)
+        IDbErrorClassifier errorClassifier, ISchedulerService? schedulerService = null)
     {
         _catalogReader = catalogReader ?? throw new ArgumentNullException(nameof(catalogReader));
         _routineReader = routineReader;

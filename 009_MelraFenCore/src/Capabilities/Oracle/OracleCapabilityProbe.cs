@@ -8,7 +8,6 @@ using MelraFen.Core.Connection;
 using MelraFen.Core.Diagnostics;
 using MelraFen.Core.Models;
 using MelraFen.Core.Security;
-using CancellationSource = System.Threading.CancellationTokenSource;
 
 namespace MelraFen.Core.Capabilities.Oracle;
 
@@ -52,7 +51,7 @@ public sealed class OracleCapabilityProbe : ICapabilityProbe {
         IReadOnlyList<CapabilityRequirement> targets = SelectRequirements(requirements, options);
         IReadOnlyList<CatalogObject> objects = CollectObjects(targets);
 
-        using CancellationSource budget = CancellationSource.CreateLinkedTokenSource(ct);
+        using CancellationTokenSource budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
         budget.CancelAfter(options.EffectiveBudget);
 
         bool sessionLost = false;

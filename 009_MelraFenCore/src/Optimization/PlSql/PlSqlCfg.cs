@@ -404,11 +404,11 @@ public sealed class PlSqlCfgBuilder
             case PlSqlStatementKind.WhenHandler:
                 {
                     // CASE 안의 WHEN과 예외 WHEN을 구분해서 처리한다.
-                    if (Peek<CaseCtx>() is { } csw)
+                    if (Peek<CaseCtx>() is { } caseCtx)
                     {
-                        csw.Ends.Add(_cur);
+                        caseCtx.Ends.Add(_cur);
                         var at = NewBlock();
-                        AddEdge(csw.Cond, at);
+                        AddEdge(caseCtx.Cond, at);
                         _cur = at;
                         Emit(st);
                     }
