@@ -20,7 +20,7 @@ public static class RowLimitPolicy
     /// <summary>
     /// Same as int.MaxValue. It means no cap, and Apply never wraps with it.
     /// </summary>
-    public const int Unlimited = 2147483647;
+    public const int Unlimited = int.MaxValue;
     public const int Default = 1000;
 
     /// <summary>
@@ -50,7 +50,7 @@ public static class RowLimitPolicy
     {
         50 => 0,
         200 => 1,
-        1000 => 2,
+        Default => 2,
         5000 => 3,
         Unlimited => 4,
         _ => 2

@@ -27,7 +27,7 @@ public static class ResultPaneLayoutPolicy
     public static double AutoHeightFor(int uiScalePercent)
     {
         // Inputs below 50 or above 400 are clamped to that range before scaling.
-        var clamped = Math.Clamp(uiScalePercent, 50, 400);
+        var clamped = Math.Clamp(uiScalePercent, FontPolicy.MinUiScalePercent, FontPolicy.MaxUiScalePercent);
         // The scale is capped at 1, so UI scales above 100% never make the pane taller than
         // BaseHeightPx.
         var scale = Math.Min(1.0d, clamped / 100.0d);
@@ -45,14 +45,14 @@ public static class ResultPaneLayoutPolicy
     {
         // A zero result is the only "unset" signal. Any positive saved value is clamped to at
         // least MinSavedHeightPx, so it can never turn into zero.
-        var normalizedSaved = NormalizeSaved(savedPx, out var logicalRatioRecovered);
+        var normalizedSaved = NormalizeSaved(savedPx, out _);
         if (normalizedSaved <= 0)
         {
             return new ResultPaneHeight(AutoHeightFor(uiScalePercent), FromUser: false);
         }
 
         // A saved height is used as is and is not adjusted for the current UI scale.
-        return new ResultPaneHeight((double)normalizedSaved, FromUser: true);
+        return new ResultPaneHeight(normalizedSaved, FromUser: true);
     }
 
     /// <summary>
