@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Capabilities
 {
-    /// <summary>접근 가능 범위 종류(설계 문서 §6.4.5).</summary>
+    /// <summary>접근 가능 범위 종류.</summary>
     public enum CapabilityScope
     {
         /// <summary>

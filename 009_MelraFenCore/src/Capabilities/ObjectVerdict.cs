@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Capabilities
 {
-    /// <summary>대상 판정(설계 문서 §6.4.4). Indeterminate는 기능 부족 단정 금지.</summary>
+    /// <summary>대상 판정. Indeterminate는 기능 부족 단정 금지.</summary>
     public enum ObjectVerdict
     {
         Present,

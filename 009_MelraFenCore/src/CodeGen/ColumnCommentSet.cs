@@ -45,7 +45,7 @@ public sealed class ColumnCommentSet
     {
         ArgumentNullException.ThrowIfNull(map);
 
-        // G-INV-3: 성공(Available) + 빈 사전 조합(= 성공인데 코멘트 0건, '성공 위장')은 만들 수 없다 —
+        // 성공(Available) + 빈 사전 조합(= 성공인데 코멘트 0건, '성공 위장')은 만들 수 없다 —
         // 코멘트가 0건이면 Empty(ColumnCommentState.DictionaryEmpty) 를 써라.
         if (map.Count == 0)
         {
@@ -70,7 +70,7 @@ public sealed class ColumnCommentSet
         DbFailureKind kind = DbFailureKind.Unknown,
         string? detail = null)
     {
-        // G-INV-3: 성공(Available) + 빈 사전 조합은 구성 불가 — 성공은 Available(map) 로만.
+        // 성공(Available) + 빈 사전 조합은 구성 불가 — 성공은 Available(map) 로만.
         if (why == ColumnCommentState.Available)
         {
             throw new ArgumentException(

@@ -1,6 +1,6 @@
 namespace MelraFen.Core.CodeGen;
 
-/// <summary>열 주석 해석의 상태(스펙 §6.5, §11.4).</summary>
+/// <summary>열 주석 해석의 상태.</summary>
 public enum ColumnCommentState
 {
     /// <summary>일반 테이블에 주석이 달림.</summary>
@@ -17,13 +17,13 @@ public enum ColumnCommentState
     QueryFailed,
     /// <summary>열 질의 실패.</summary>
     ColumnQueryFailed,
-    /// <summary>알 수 없음 — 아직 발급 전(§11.4).</summary>
+    /// <summary>알 수 없음 — 아직 발급 전.</summary>
     NotQueried,
-    /// <summary>일부 해석됨(애매 제외) — 사후 플래그 전용(§11.5).</summary>
+    /// <summary>일부 해석됨(애매 제외) — 사후 플래그 전용.</summary>
     PartiallyResolved,
-    /// <summary>소유자 후보가 둘 이상(§11.4).</summary>
+    /// <summary>소유자 후보가 둘 이상.</summary>
     AmbiguousOwner,
-    /// <summary>DESCRIBE 미지원 타입(REF CURSOR 등), §11.4.</summary>
+    /// <summary>DESCRIBE 미지원 타입(REF CURSOR 등).</summary>
     DescribeUnsupported,
     /// <summary>동명 열 위치 불일치, 사후 플래그 전용.</summary>
     OrdinalMismatch,

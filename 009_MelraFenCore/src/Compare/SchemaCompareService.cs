@@ -168,7 +168,7 @@ public class SchemaCompareService : ISchemaCompareService
         // COLUMN_ID ordering keeps each table's columns in their defined order, which the
         // generated CREATE TABLE follows.
         const string sql = "SELECT TABLE_NAME, COLUMN_NAME, DATA_TYPE, DATA_LENGTH, DATA_PRECISION, DATA_SCALE, NULLABLE, DATA_DEFAULT FROM ALL_TAB_COLUMNS WHERE OWNER = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA') ORDER BY TABLE_NAME, COLUMN_ID";
-        // §fail-closed: 실패를 '빈 컬럼셋'으로 삼키면(`?? ""`) 양쪽이 다 비어 구조 해금(=DDL 스크립트 생성) 같은
+        // 실패를 '빈 컬럼셋'으로 삼키면(`?? ""`) 양쪽이 다 비어 구조 해금(=DDL 스크립트 생성) 같은
         // 가드를 속일 수 있다. 실패하면 명시적으로 던져 상류가 처리/표시하게 한다.
         DataTable dt = QueryFailureGuard.RequireTable(await session.ExecuteAsync(sql, ct), "스키마 비교용 컬럼 목록(ALL_TAB_COLUMNS)");
 

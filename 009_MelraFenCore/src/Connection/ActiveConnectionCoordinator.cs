@@ -2,7 +2,7 @@ namespace MelraFen.Core.Connection;
 
 /// <summary>
 /// 축 D — <see cref="ISessionLifecycleSource"/> 의 세션 수명주기를 듣는 단일 받침. 보기 모델의 각자
-/// 구독 대신 놓여, ActiveConnection 교체는 ActiveChanged 한 신호로만 일어나게 한다(INV-5).
+/// 구독 대신 놓여, ActiveConnection 교체는 ActiveChanged 한 신호로만 일어나게 한다.
 /// </summary>
 public sealed class ActiveConnectionCoordinator<T> : IDisposable
     where T : class, ISessionScopedRepositoryHolder
@@ -37,7 +37,7 @@ public sealed class ActiveConnectionCoordinator<T> : IDisposable
     public bool IsRetiring(Guid sessionId) => _retiring.Contains(sessionId);
 
     /// <summary>
-    /// 세션 ID 로 열린 접속의 도메인 레포를 찾는다(INV-2).
+    /// 세션 ID 로 열린 접속의 도메인 레포를 찾는다.
     /// </summary>
     public IObjectRepository RepoFor(Guid sessionId)
         => SessionRepositoryLookup.RepoFor(OpenConnections, sessionId);

@@ -5,7 +5,7 @@ using MelraFen.Abstractions;
 
 namespace MelraFen.Core.Connection
 {
-    /// <summary>결과 열 출처 지정 계약(설계 문서 §6.2.3).</summary>
+    /// <summary>결과 열 출처 지정 계약.</summary>
     public interface IResultColumnOriginDescriber
     {
         /// <summary>실행하지 않고 열 출처를 지정한다.</summary>

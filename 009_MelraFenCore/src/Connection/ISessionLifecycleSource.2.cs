@@ -3,7 +3,7 @@ using System;
 namespace MelraFen.Core.Connection {
     /// <summary>
     /// 세션 라이프사이클 이벤트 출처.
-    /// 구독만 있고 아직 이벤트를 내지 않는 상태는 정상 상태(설계 문서 §12.3.1).
+    /// 구독만 있고 아직 이벤트를 내지 않는 상태는 정상 상태.
     /// </summary>
     public interface ISessionLifecycleSource
     {

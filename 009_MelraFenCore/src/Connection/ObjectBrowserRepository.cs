@@ -80,7 +80,7 @@ namespace MelraFen.Core.Connection
             return await DdlCoreAsync(type, obj, eff, ct);
         }
 
-        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 DDL을 반환한다(ADMIN-060, ADR-008).</summary>
+        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 DDL을 반환한다.</summary>
         public async Task<string> GetDdlExactAsync(
             OracleObjectType type, string name, string owner, CancellationToken ct = default)
         {
@@ -121,7 +121,7 @@ namespace MelraFen.Core.Connection
             return await ColumnsCoreAsync(tbl, ownerFilter, ps, ct);
         }
 
-        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 컬럼을 조회한다(ADMIN-060, ADR-008).</summary>
+        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 컬럼을 조회한다.</summary>
         public async Task<List<ColumnInfo>> GetColumnsExactAsync(
             string tableName, string owner, CancellationToken ct = default)
         {
@@ -172,7 +172,7 @@ namespace MelraFen.Core.Connection
             return await IndexesCoreAsync(tbl, ownerFilter, ps, ct);
         }
 
-        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 인덱스를 조회한다(ADMIN-060, ADR-008).</summary>
+        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 인덱스를 조회한다.</summary>
         public async Task<DataTable> GetIndexesExactAsync(
             string tableName, string owner, CancellationToken ct = default)
         {
@@ -221,7 +221,7 @@ namespace MelraFen.Core.Connection
             return await TriggersCoreAsync(tbl, ownerFilter, ps, ct);
         }
 
-        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 트리거를 조회한다(ADMIN-060, ADR-008).</summary>
+        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 트리거를 조회한다.</summary>
         public async Task<DataTable> GetTriggersExactAsync(
             string tableName, string owner, CancellationToken ct = default)
         {
@@ -399,7 +399,7 @@ namespace MelraFen.Core.Connection
             return await PrimaryKeyColumnsCoreAsync(tbl, ownerFilter, ps, ct);
         }
 
-        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 기본키 구성 컬럼을 조회한다(ADMIN-060, ADR-008).</summary>
+        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 기본키 구성 컬럼을 조회한다.</summary>
         public async Task<List<string>> GetPrimaryKeyColumnsExactAsync(
             string tableName, string owner, CancellationToken ct = default)
         {
@@ -455,7 +455,7 @@ namespace MelraFen.Core.Connection
             return ToCommentDictionary(result.Data ?? new DataTable());
         }
 
-        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 컬럼 주석을 조회한다(ADMIN-060, ADR-008).</summary>
+        /// <summary>스키마 판단이 끝난 결과 이름과 소유자를 그대로 받아 컬럼 주석을 조회한다.</summary>
         public async Task<Dictionary<string, string>> GetColumnCommentsExactAsync(
             string tableName, string owner, CancellationToken ct = default)
         {
@@ -470,7 +470,7 @@ namespace MelraFen.Core.Connection
             return ToCommentDictionary(result.Data ?? new DataTable());
         }
 
-        /// <summary>컬럼 주석 조회의 DB 실패 분기표(ADR-015) — 던지지 않는다. 던지는 버전과 달리
+        /// <summary>컬럼 주석 조회의 DB 실패 분기표 — 던지지 않는다. 던지는 버전과 달리
         /// 실패 사유를 분류해 결과에 그대로 싣는다.</summary>
         public async Task<MelraFen.Abstractions.QueryOutcome<IReadOnlyDictionary<string, string>>>
             GetColumnCommentsOutcomeAsync(
@@ -524,7 +524,7 @@ namespace MelraFen.Core.Connection
         }
 
         /// <summary>테이블 이름으로 소유자를 해석한다(ALL_TABLES). 반환은 대문자 테이블명 → 소유자 목록(Abstractions.QueryOutcome,
-        /// ADR-015·ADR-016 — IReadOnlyDictionary에 담아 컴포넌트 횡단 호출에서 가변 참조가 유출되지 않도록 한다).
+        /// IReadOnlyDictionary에 담아 컴포넌트 횡단 호출에서 가변 참조가 유출되지 않도록 한다).
         /// 같은 이름이 여러 스키마에 있으면(중복 주의) 모두 모은다 — 호출자가 연결 사용자 스키마를 우선해 고른다.</summary>
         public async Task<MelraFen.Abstractions.QueryOutcome<IReadOnlyDictionary<string, IReadOnlyList<string>>>>
             ResolveTableOwnersAsync(IReadOnlyList<string> tableNames, CancellationToken ct = default)
@@ -588,7 +588,7 @@ namespace MelraFen.Core.Connection
 
         /// <summary>시노님 이름(대소문자 불문)을 실제 테이블로 풀기 위해 ALL_SYNONYMS에서
         /// 시노님 → (참조 테이블 소유자, 테이블명)을 반환한다. IReadOnlyDictionary 반환 계약과 QueryOutcome 이유는
-        /// ResolveTableOwnersAsync와 동일하다(ADR-016). 개인 시노님과 PUBLIC 시노님이 함께 있으면 개인 시노님을 우선한다.</summary>
+        /// ResolveTableOwnersAsync와 동일하다. 개인 시노님과 PUBLIC 시노님이 함께 있으면 개인 시노님을 우선한다.</summary>
         public async Task<MelraFen.Abstractions.QueryOutcome<IReadOnlyDictionary<string, (string? RefOwner, string RefTable)>>>
             ResolveSynonymsAsync(IReadOnlyList<string> synonymNames, CancellationToken ct = default)
         {
@@ -722,7 +722,7 @@ namespace MelraFen.Core.Connection
             return ($"AND {column} = :owner", ps);
         }
 
-        // 소유자 미지정은 계정 것으로 떨어뜨리지 않고 계약 위반(ADR-008)으로 막는다(ADMIN-060).
+        // 소유자 미지정은 계정 것으로 떨어뜨리지 않고 계약 위반으로 막는다.
         private static (string Clause, Dictionary<string, object?> Ps) ExactOwnerFilter(
             string name, string owner, string column = "OWNER")
         {
@@ -749,7 +749,7 @@ namespace MelraFen.Core.Connection
         }
 
         /// <summary>식별자를 (소유자, 이름)으로 분해한다.
-        /// rawName이 "SCHEMA.OBJECT"이고 owner 미지정이면 그 스키마로(명시적 스키마 판단, ADMIN-059),
+        /// rawName이 "SCHEMA.OBJECT"이고 owner 미지정이면 그 스키마로(명시적 스키마 판단),
         /// 아니면 owner를 쓰되 결정되지 않으면 null(로그인 계정 것).
         /// 두 값 모두 앞뒤 공백과 양끝 따옴표(")를 없애고 대문자로 바꾼다.</summary>
         public static (string? Owner, string Name) SplitQualified(string rawName, string? owner)
@@ -799,7 +799,7 @@ namespace MelraFen.Core.Connection
         };
 
         /// <summary>DBMS_METADATA.GET_DDL이 요구하는 오브젝트 종류 이름.
-        /// PACKAGE BODY·DB LINK는 공백 대신 밑줄로 잇는다(ADMIN-060).</summary>
+        /// PACKAGE BODY·DB LINK는 공백 대신 밑줄로 잇는다.</summary>
         private static string MetadataTypeToString(OracleObjectType type) => type switch
         {
             OracleObjectType.PackageBody => "PACKAGE_BODY",

@@ -5,7 +5,7 @@ using MelraFen.Core.Models;
 namespace MelraFen.Core.Connection;
 
 /// <summary>
-/// 실패한 조회·실행을 예외로 바꾸는 규칙 — QueryResult 는 throw 하지 않으므로 호출자가 직접 판정해야 한다. F-51.
+/// 실패한 조회·실행을 예외로 바꾸는 규칙 — QueryResult 는 throw 하지 않으므로 호출자가 직접 판정해야 한다.
 /// </summary>
 public static class QueryFailureGuard
 {

@@ -11,7 +11,7 @@ namespace MelraFen.Core.Connection;
 public static class RegistrySessionFactory
 {
     /// <summary>
-    /// 기본 드라이버 레지스트리에서 세션을 만드는 팩토리(F-76) — 연결마다 새
+    /// 기본 드라이버 레지스트리에서 세션을 만드는 팩토리 — 연결마다 새
     /// DbProviderRegistry 를 기본 등록으로 만들어 쓴다.
     /// </summary>
     public static Func<ConnectionInfo, IOracleSession> FromDefaultRegistrations()

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace MelraFen.Core.Connection;
 
 /// <summary>
-/// 세션 ID 로 연결 탭과 그 연결의 저장소를 찾는다(UAT P0 #6).
+/// 세션 ID 로 연결 탭과 그 연결의 저장소를 찾는다.
 /// </summary>
 public static class SessionRepositoryLookup
 {

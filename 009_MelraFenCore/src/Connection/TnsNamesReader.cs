@@ -7,7 +7,7 @@ namespace MelraFen.Core.Connection;
 
 /// <summary>
 /// tnsnames.ora — 선언된 서비스 별칭을 읽는 모듈.
-/// Oracle Net 의 서비스 이름 해석 파일이며, TNS_ADMIN 아래의 표준 이름이다(F-23·F-26).
+/// Oracle Net 의 서비스 이름 해석 파일이며, TNS_ADMIN 아래의 표준 이름이다.
 /// 읽는 일을 한 곳에 모아 창마다 주석·괄호 처리를 따로 하지 않게 한다.
 /// </summary>
 public static class TnsNamesReader

@@ -8,7 +8,7 @@ using MelraFen.Abstractions;
 namespace MelraFen.Core.Grid;
 
 /// <summary>
-/// Phase G-UEX-1 T-52 — Capacity 예측 그리드 → CSV / Excel 내보내기 빌더.
+/// Capacity 예측 그리드 → CSV / Excel 내보내기 빌더.
 ///
 /// 사용자가 명시적으로 내보내기를 실행할 때 쓰이는 순수 빌더로, 서버·파일에는 접근하지 않는다.
 ///
@@ -133,7 +133,7 @@ public static class CapacityExportBuilder
         return dt;
     }
 
-    /// <summary>Phase G-UEX-1 T-52 — 안전한 파일 이름 본체(Path.GetInvalidFileNameChars 치환, 최대 100자).</summary>
+    /// <summary>안전한 파일 이름 본체(Path.GetInvalidFileNameChars 치환, 최대 100자).</summary>
     public static string SafeFileStem(string owner, string table, DateTime at)
     {
         // The timestamp is formatted yyyyMMdd_HHmmss. Characters invalid in file names are

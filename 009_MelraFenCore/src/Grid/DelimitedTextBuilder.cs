@@ -7,7 +7,7 @@ namespace MelraFen.Core.Grid;
 
 /// <summary>
 /// 구분자 텍스트 생성기 — DataTable → CSV / 탭(Excel). BCL만 사용.
-/// T-43 결과 그리드 context menu의 Export CSV / Export Excel 본체.
+/// 결과 그리드 context menu의 Export CSV / Export Excel 본체.
 ///
 /// RFC 4180 CSV — 구분자/인용부호/줄바꿈 포함 값은 "..."로 감싸고 내부 " 는 "" 로 이스케이프.
 /// </summary>

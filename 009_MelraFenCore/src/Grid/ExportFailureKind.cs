@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Grid
 {
-    /// <summary>내보내기 실패 종류(설계 §13.4.1).</summary>
+    /// <summary>내보내기 실패 종류.</summary>
     public enum ExportFailureKind
     {
         /// <summary>권한 없음.</summary>

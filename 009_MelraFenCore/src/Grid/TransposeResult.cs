@@ -4,7 +4,7 @@ using System.Data;
 namespace MelraFen.Core.Grid;
 
 /// <summary>
-/// 캠페인 번들 뷰 Part D(#30k4) — 결과 그리드 전치의 <b>결과</b>.
+/// 결과 그리드 전치의 <b>결과</b>.
 /// 전치된 표(<see cref="Table"/>)와 원본 컬럼 이름·원본 행·값 열 이름,
 /// 그리고 페이지 정보(전체 행 수, 시작 위치, 포함 행 수, 잘림 여부)를 담는다.
 /// </summary>

@@ -1,8 +1,8 @@
 namespace MelraFen.Core.Models
 {
     /// <summary>
-    /// 사전 점검 판정(설계 문서 §12.5).
-    /// Unknown은 Blocked가 아니고 확인된 것도 아니다(설계 문서 §12.5.6). 점검 자체가 실패한 경우
+    /// 사전 점검 판정.
+    /// Unknown은 Blocked가 아니고 확인된 것도 아니다. 점검 자체가 실패한 경우
     /// 실행할지는 이용자가 결정한다.
     /// </summary>
     public enum PrecheckOutcome

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Models
 {
     /// <summary>
-    /// 워크스페이스 트리 노드 종류(설계 문서 §6.5.6).
+    /// 워크스페이스 트리 노드 종류.
     /// </summary>
     public enum WorkspaceNodeKind
     {

@@ -3,7 +3,7 @@ using System.Text;
 namespace MelraFen.Core.RelationalAlgebra;
 
 /// <summary>
-/// Renderuje węzeł RA do zapisu klasycznego jednoznacznego (US-012 AC3).
+/// Renderuje węzeł RA do zapisu klasycznego jednoznacznego.
 /// Symbole operatorów + domknięcie nawiasami, by uniknąć dwuznaczności gramatycznej.
 /// </summary>
 public static class RaNotationRenderer

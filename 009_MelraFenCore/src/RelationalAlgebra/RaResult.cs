@@ -51,8 +51,8 @@ public sealed class RaResult
     /// Any status other than Minimized or AlreadyMinimal means there is no minimal form, and StatusMessage then
     /// serves as the hint to show.
     /// </summary>
-    public bool HasMinimal => Status is RaStatus.Minimized or RaStatus.AlreadyMinimal; // minimal tożsamy z oryginałem (AC5)
+    public bool HasMinimal => Status is RaStatus.Minimized or RaStatus.AlreadyMinimal; // minimal tożsamy z oryginałem
 
-    /// <summary>AC9: gdy status ≠ Ok, UI ma wyróżnić niepowodzenie — EmptyHint to <see cref="StatusMessage"/>.</summary>
+    /// <summary>Gdy status ≠ Ok, UI ma wyróżnić niepowodzenie — EmptyHint to <see cref="StatusMessage"/>.</summary>
     public string? EmptyHint => StatusMessage;
 }

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace MelraFen.Core.RelationalAlgebra;
 
-/// <summary>간이 SQL 파서 — 기준 §2.6 엔진 ①(해석·트리화). 손으로 쓰지 않은 SQL 은 Ra_Unsup_* 으로 안전하게 돌린다.
+/// <summary>간이 SQL 파서 — 엔진 ①(해석·트리화). 손으로 쓰지 않은 SQL 은 Ra_Unsup_* 으로 안전하게 돌린다.
 /// 멈추는 게 맞는 것(계층질의·분석함수·PIVOT·MODEL)은 멈추고, 지금 다루지 않는 비-코어(예전식 (+) 조인·WITH 등)도
 /// 비-코어로 돌린다. 예외를 삼키는 마지막 안전망은 '돌아도 멈추지 않아서 사고가 숨던' 보고서 9 근본규칙 8 대로 둔다.</summary>
 public static class RaSqlParser

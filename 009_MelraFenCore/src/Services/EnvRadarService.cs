@@ -9,7 +9,7 @@ namespace MelraFen.Core.Services;
 public class EnvRadarService : IEnvRadarService
 {
     /// <summary>
-    /// 세션 1개로 4개 쿼리를 수행하여 EnvSnapshot 한 건 생성 (호출부는 병렬 호출로 NFR-3 5초 내 충족)
+    /// 세션 1개로 4개 쿼리를 수행하여 EnvSnapshot 한 건 생성 (호출부는 병렬 호출로 5초 내 충족)
     /// </summary>
     public async Task<EnvSnapshot> GetSnapshotAsync(
         string label, IOracleSession session, CancellationToken ct = default)

@@ -17,7 +17,7 @@ namespace MelraFen.Core.Services
         {
             // Validation happens before any query runs. The same name is also used in the failure
             // message text.
-            SqlIdentifierGuard.ValidateQualified(tableName, 128); // v0.5.4 SQL 인젝션 방어
+            SqlIdentifierGuard.ValidateQualified(tableName, 128); // SQL 인젝션 방어
 
             // The name is bound and upper-cased to match how the dictionary stores unquoted names.
             // Ordering by POSITION keeps key columns in constraint order.

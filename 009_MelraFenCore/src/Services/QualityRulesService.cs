@@ -6,7 +6,7 @@ using MelraFen.Core.Security;
 namespace MelraFen.Core.Services;
 
 /// <summary>
-/// Phase C5: 데이터 품질 규칙 서비스 구현.
+/// 데이터 품질 규칙 서비스 구현.
 /// 규칙은 %APPDATA%\DBASydanoForOracle\quality_rules\rules.json에 저장됩니다.
 /// ValidateAsync 호출 시 Oracle에 검증 쿼리를 비동기 실행합니다.
 /// </summary>

@@ -3,7 +3,7 @@ namespace MelraFen.Core.Services;
 using System.Text.RegularExpressions;
 using MelraFen.Abstractions;
 
-/// <summary>"오브젝트 찾기"(DBA-201) 검색 단어 매칭 — 검색 단어는 정규식이 아니라 원문 그대로의 문자열로 찾는다.</summary>
+/// <summary>"오브젝트 찾기" 검색 단어 매칭 — 검색 단어는 정규식이 아니라 원문 그대로의 문자열로 찾는다.</summary>
 /// <remarks>
 /// <para><b>단어 경계:</b> 양끝이 <c>[A-Za-z0-9_$#]</c>(ASCII 영문자·숫자와 <c>_ $ #</c>)가 아닌 자리에서만 매치. 예: 검색 단어 <c>EMP</c> 는 <c>EMPLOYEE</c>·<c>#EMP</c> 처럼 단어 경계 안쪽에 나타나면 매치하지 않는다.</para>
 /// <para><b>대소문자:</b> 기본 무시(`IgnoreCase`) — <c>emp</c> 는 <c>EMP</c>·<c>Emp</c>를 모두 찾는다.</para>

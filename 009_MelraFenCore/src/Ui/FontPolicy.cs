@@ -3,7 +3,7 @@ using System.Linq;
 namespace MelraFen.Core.Ui;
 
 /// <summary>
-/// 글꼴 정규화 정책 (§2~§5) — 순수 함수, UI 비의존.
+/// 글꼴 정규화 정책 — 순수 함수, UI 비의존.
 /// 범위 밖이면 강한 통보 없이 기본값 보정.
 /// </summary>
 public static class FontPolicy
@@ -48,7 +48,7 @@ public static class FontPolicy
 
     public static FontPreferences RestoreDefaults() => new();
 
-    // ═══ 정규화(§2) ═══
+    // ═══ 정규화 ═══
 
     /* 빠진 필드 → 기본값(강한 통보 없음). 범위 밖 → 기본값으로 보정 + 보정 노트. */
     public static FontNormalization Normalize(FontPreferences? raw)
@@ -95,7 +95,7 @@ public static class FontPolicy
         return new FontNormalization(value, notes);
     }
 
-    // ═══ 토큰 계산(§3) ═══
+    // ═══ 토큰 계산 ═══
 
     /* ★ 기본 기준(scale 100)에서 글자 토큰 == 현재 스킨. */
     public static IReadOnlyDictionary<string, double> ComputeTokens(FontPreferences prefs)

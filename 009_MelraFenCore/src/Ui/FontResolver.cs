@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Ui;
 
 /// <summary>
-/// 적용 확정(§3.3) — 저장된 글꼴 값에 설치 목록과 대조해 실제 적용 글꼴·상태를 확정한다.
+/// 적용 확정 — 저장된 글꼴 값에 설치 목록과 대조해 실제 적용 글꼴·상태를 확정한다.
 /// 대조: chain 순서대로 case-insensitive(FamilyName 또는 DisplayName 일치). 미설치면 기본 fallback.
 /// </summary>
 public sealed class FontResolver
@@ -69,7 +69,7 @@ public sealed class FontResolver
     }
 
     /// <summary>
-    /// default chain 의 설치 확인된 사용자 표시명(§3.3) — 미설치면 원본 chain, null 이면 빈 문자열 반환.
+    /// default chain 의 설치 확인된 사용자 표시명 — 미설치면 원본 chain, null 이면 빈 문자열 반환.
     /// </summary>
     public string ResolveDefaultDisplayName(string? defaultFamilyChain)
     {
@@ -105,7 +105,7 @@ public sealed class FontResolver
         => FontScript.Judge(match, uiLanguage);
 
     /// <summary>
-    /// chain 순서대로 case-insensitive(FamilyName 또는 DisplayName) 일치하는 첫 후보(§3.3 4번).
+    /// chain 순서대로 case-insensitive(FamilyName 또는 DisplayName) 일치하는 첫 후보.
     /// </summary>
     private static InstalledFont? FindMatch(IReadOnlyList<InstalledFont> installed, string requestedFamily)
     {

@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Ui;
 
-/// <summary>확정 요소(§3) Yes/No/Unknown 3값.</summary>
+/// <summary>확정 요소 Yes/No/Unknown 3값.</summary>
 public enum Tri
 {
     /// <summary>
@@ -11,7 +11,7 @@ public enum Tri
     Yes = 2,
 }
 
-/// <summary>★ 설치 글꼴 항목 — 글꼴 관리 요소의 단일 입력(§3).</summary>
+/// <summary>★ 설치 글꼴 항목 — 글꼴 관리 요소의 단일 입력.</summary>
 public sealed record InstalledFont(
     string FamilyName,
     string DisplayName,

@@ -1,12 +1,12 @@
 namespace MelraFen.Core.Analysis.Complexity;
 
 /// <summary>
-/// The band table for a per-member signal (plan §4, §6.3), carried by
+/// The band table for a per-member signal, carried by
 /// <see cref="ComplexitySignal"/>. The band table is carried as VALUES with a provenance KEY
-/// (resolved to human text at the CLI presentation edge, NFR-CX-011) rather than baked
+/// (resolved to human text at the CLI presentation edge) rather than baked
 /// constants, so the band derivation travels with the score.
 /// </summary>
-/// <param name="Indicator">Configured indicator label (NFR-CX-023, NFR-CX-010).</param>
+/// <param name="Indicator">Configured indicator label.</param>
 /// <param name="Bands">
 /// Ordered bands: each entry is <c>(Min, Max)</c>, both inclusive; a null upper bound
 /// means "no upper bound" (the top band).

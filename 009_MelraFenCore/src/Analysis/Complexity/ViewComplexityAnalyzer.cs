@@ -8,7 +8,7 @@ using MelraFen.Core.RelationalAlgebra;
 
 namespace MelraFen.Core.Analysis.Complexity;
 
-/// <summary>뷰 복잡도 분석기(_project_spec/ObjectComplexity_01_Spec.md §4). 순수 클래스, 실패형.</summary>
+/// <summary>뷰 복잡도 분석기. 순수 클래스, 실패형.</summary>
 public sealed class ViewComplexityAnalyzer
 {
     public const string ReasonViewTextMissingKey = "Cx_NA_ViewTextMissing";

@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Capabilities.Oracle
 {
-    /// <summary>카탈로그 뷰·권한·역할을 내부에서 구분하는 종류(설계 문서 §6.4.6·§12.2.7).</summary>
+    /// <summary>카탈로그 뷰·권한·역할을 내부에서 구분하는 종류.</summary>
     public enum CatalogObjectKind
     {
         /// <summary>

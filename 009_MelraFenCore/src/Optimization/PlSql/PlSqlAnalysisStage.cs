@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Optimization.PlSql
 {
     /// <summary>
-    /// 분석 단계(사양 §3.5).
+    /// 분석 단계.
     /// </summary>
     public enum PlSqlAnalysisStage
     {

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Optimization.PlSql
 {
     /// <summary>
-    /// 문장 종류(사양 §5.5). ElsIf·Else·EndIf·EndLoop·WhenHandler는 독립 문장이 아니라 제어 구조의 조각이다
+    /// 문장 종류. ElsIf·Else·EndIf·EndLoop·WhenHandler는 독립 문장이 아니라 제어 구조의 조각이다
     /// — 제어 흐름에서는 이들이 합류·하강 판단의 재료가 된다.
     /// </summary>
     public enum PlSqlStatementKind

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.SqlAnalysis.ColumnIo;
 
 /// <summary>
-/// Procedure/Package의 컬럼 접근 기록 1건(정의 011). 같은 대상도 방향·문맥·줄이 다르면 별도 기록.
+/// Procedure/Package의 컬럼 접근 기록 1건. 같은 대상도 방향·문맥·줄이 다르면 별도 기록.
 /// </summary>
 public sealed record ColumnAccess(
     string? Owner,

@@ -13,16 +13,15 @@ namespace MelraFen.Core.SqlAnalysis.ColumnIo;
 /// 구성:
 ///   1. 제어 구조(IF/LOOP/CASE)는 <see cref="PlSqlStatementReader"/>가 평탄화한다 —
 ///      본체에 들어 있는 모든 문장이 나열된다.
-///   2. SELECT·DML·FORALL 문장은 <see cref="StatementColumnIo"/>로 문장 단위 분석한다 (정의 006).
-///   3. EXECUTE IMMEDIATE는 리터럴 SQL만 분석하고, 리터럴이 아니면 동적 SQL Unknown으로 남긴다
-///      (정의 004/005).
-///   4. 커서는 선언 SQL을 이름으로 기록해 FOR 루프에서 연결한다 (정의 002/004).
+///   2. SELECT·DML·FORALL 문장은 <see cref="StatementColumnIo"/>로 문장 단위 분석한다.
+///   3. EXECUTE IMMEDIATE는 리터럴 SQL만 분석하고, 리터럴이 아니면 동적 SQL Unknown으로 남긴다.
+///   4. 커서는 선언 SQL을 이름으로 기록해 FOR 루프에서 연결한다.
 ///
-/// 보수성: 불확실한 대상은 Unknown으로 남긴다. 사전 조회 실패 사유는 결과에 함께 남긴다 (정의 005/028).
+/// 보수성: 불확실한 대상은 Unknown으로 남긴다. 사전 조회 실패 사유는 결과에 함께 남긴다.
 /// </summary>
 public sealed class ColumnIoAnalyzer
 {
-    /// <summary>기본 테이블 단위 접근 상한(정의 028). 넘으면 TooLarge로 마감한다.</summary>
+    /// <summary>기본 테이블 단위 접근 상한. 넘으면 TooLarge로 마감한다.</summary>
     public const int DefaultMaxAccesses = 5000;
 
     private readonly int _maxAccesses;
@@ -112,7 +111,7 @@ public sealed class ColumnIoAnalyzer
                 }
                 switch (s.Kind)
                 {
-                    // 본질 SELECT: 기존 분석기를 문장 단위로 재사용한다 (정의 006).
+                    // 본질 SELECT: 기존 분석기를 문장 단위로 재사용한다.
                     case PlSqlStatementKind.Select:
                     case PlSqlStatementKind.SelectInto:
                     case PlSqlStatementKind.SelectBulkCollect:
@@ -306,7 +305,7 @@ public sealed class ColumnIoAnalyzer
         }
     }
 
-    /// <summary>WITH … SELECT 형태의 CTE/공통 하위식 본문(정의 022)만 SELECT로 본다.</summary>
+    /// <summary>WITH … SELECT 형태의 CTE/공통 하위식 본문만 SELECT로 본다.</summary>
     private static bool LooksLikeCte(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return false;
@@ -328,7 +327,7 @@ public sealed class ColumnIoAnalyzer
     }
 
     /// <summary>
-    /// EXECUTE IMMEDIATE 문장에서 정적으로 알려진 SQL 문자열만 추출한다(정의 004/005).
+    /// EXECUTE IMMEDIATE 문장에서 정적으로 알려진 SQL 문자열만 추출한다.
     /// 첫 실행 인자가 작은따옴표 리터럴이면 그 리터럴을 돌려주고,
     /// 리터럴이 아니거나 문자열 연결(||)이 섞이면 null — 동적 대상 Unknown.
     /// </summary>

@@ -4,7 +4,7 @@ namespace MelraFen.Core.SqlAnalysis.ColumnIo;
 /// PL/SQL 정적 컬럼 분석이 쓰는 사전(스키마) 조회 결과.
 ///
 /// 조회 단위는 Owner.Table이다. 조회 결과가 없는 테이블의 컬럼은 추정하지 않으며,
-/// 조회 실패 사유는 Failure에 남는다 (정의 005/013).
+/// 조회 실패 사유는 Failure에 남는다.
 /// </summary>
 public sealed class ColumnIoDictionary
 {
@@ -30,7 +30,7 @@ public sealed class ColumnIoDictionary
         new(new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase), failure);
 
     /// <summary>
-    /// 컬럼 정보 사전으로 만든다(정의 013). 키는 TABLE_NAME과 OWNER.TABLE_NAME
+    /// 컬럼 정보 사전으로 만든다. 키는 TABLE_NAME과 OWNER.TABLE_NAME
     /// 두 형태로 들어와 Owner 지정 조회를 모두 지원한다.
     /// </summary>
     public static ColumnIoDictionary From(IReadOnlyDictionary<string, List<ColumnInfo>> columnInfos,
@@ -51,7 +51,7 @@ public sealed class ColumnIoDictionary
         return new ColumnIoDictionary(map, failure);
     }
 
-    /// <summary>컬럼 이름만 가진 사전으로 만든다(정의 013).</summary>
+    /// <summary>컬럼 이름만 가진 사전으로 만든다.</summary>
     public static ColumnIoDictionary FromNames(IReadOnlyDictionary<string, IReadOnlyList<string>>? tables,
         string? failure = null)
     {
@@ -100,7 +100,7 @@ public sealed class ColumnIoDictionary
 
     /// <summary>
     /// 해당 테이블의 컬럼에 주어진 이름이 있는지 대조한다.
-    /// 조회 결과가 없는 테이블에서는 null을 돌려준다(= 추정하지 않음, 정의 005).
+    /// 조회 결과가 없는 테이블에서는 null을 돌려준다(= 추정하지 않음).
     /// </summary>
     public bool? Has(string? owner, string? table, string column)
     {

@@ -1,8 +1,8 @@
 namespace MelraFen.Core.SqlAnalysis.ColumnIo;
 
-#region 방향·역할·근거·출처 (정의 009/019/020/021)
+#region 방향·역할·근거·출처
 
-/// <summary>읽기·쓰기 방향이 분리돼 있다(정의 020).</summary>
+/// <summary>읽기·쓰기 방향이 분리돼 있다.</summary>
 public enum ColumnIoDirection
 {
     Read,
@@ -10,7 +10,7 @@ public enum ColumnIoDirection
     Unknown,
 }
 
-/// <summary>컬럼이 맡은 역할(정의 020). 세부 역할은 Expression·Role로 표현한다.</summary>
+/// <summary>컬럼이 맡은 역할. 세부 역할은 Expression·Role로 표현한다.</summary>
 public enum ColumnIoRole
 {
     Projection,
@@ -32,7 +32,7 @@ public enum ColumnIoRole
     Unknown,
 }
 
-/// <summary>근거 등급(정의 019/035). Strong/Context는 확실한 근거가 드러났을 때만 쓴다.</summary>
+/// <summary>근거 등급. Strong/Context는 확실한 근거가 드러났을 때만 쓴다.</summary>
 public enum ColumnIoConfidence
 {
     /// <summary>구문·사전으로 확인된 근거.</summary>
@@ -45,7 +45,7 @@ public enum ColumnIoConfidence
     Unknown,
 }
 
-/// <summary>근거 종류(정의 020/021).</summary>
+/// <summary>근거 종류.</summary>
 public enum ColumnIoSource
 {
     /// <summary>정적으로 드러난 SELECT·DML·FORALL·EXECUTE IMMEDIATE 경로.</summary>
@@ -57,10 +57,10 @@ public enum ColumnIoSource
 }
 #endregion
 
-#region 결과 모델 (정의 011/029)
+#region 결과 모델
 
 /// <summary>
-/// Procedure/Package의 컬럼 접근 기록 1건(정의 011). 같은 대상도 방향·문맥·줄이 다르면 별도 기록.
+/// Procedure/Package의 컬럼 접근 기록 1건. 같은 대상도 방향·문맥·줄이 다르면 별도 기록.
 /// </summary>
 public sealed record ColumnAccess(
     string? Owner,
@@ -80,7 +80,7 @@ public sealed record ColumnAccess(
     public string? QualifiedTable => string.IsNullOrEmpty(Owner) ? Table : Owner + "." + Table;
 }
 
-/// <summary>분석기 only Unknown 범주(정의 029) — 분석기가 실제 구분하는 항목만 둔다.</summary>
+/// <summary>분석기 only Unknown 범주 — 분석기가 실제 구분하는 항목만 둔다.</summary>
 public enum ColumnIoUnknownKind
 {
     ParseFailed,
@@ -100,7 +100,7 @@ public enum ColumnIoUnknownKind
     StarUnexpanded,
 }
 
-/// <summary>정적으로 해석하지 못한 대상 1건(정의 016/029).</summary>
+/// <summary>정적으로 해석하지 못한 대상 1건.</summary>
 public sealed record ColumnIoUnknown(
     ColumnIoUnknownKind Kind,
     string? Owner,
@@ -109,7 +109,7 @@ public sealed record ColumnIoUnknown(
     string? Member,
     string? Detail = null);
 
-/// <summary>PL/SQL 컬럼 I/O 의존도의 테이블 단위 축약(정의 016 #3/#4).</summary>
+/// <summary>PL/SQL 컬럼 I/O 의존도의 테이블 단위 축약.</summary>
 public sealed record ColumnIoTableTouch(
     string? Owner,
     string Name,
@@ -117,7 +117,7 @@ public sealed record ColumnIoTableTouch(
     int WriteColumnCount,
     IReadOnlyList<string> KnownColumns);
 
-/// <summary>정적 컬럼 분석 결과(정의 015/016/029).</summary>
+/// <summary>정적 컬럼 분석 결과.</summary>
 public sealed class ColumnIoResult
 {
     /// <summary>
