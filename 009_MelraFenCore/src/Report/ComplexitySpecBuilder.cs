@@ -26,37 +26,37 @@ namespace MelraFen.Core.Report
     /// </summary>
     public sealed class ComplexitySpecBuilder : ISpecBuilder
     {
-        /// <summary>기획서 §9.4.2의 사유 키 — PL/SQL 객체의 소스 읽기 자체가 오류(WithError).</summary>
+        /// <summary>사유 키 — PL/SQL 객체의 소스 읽기 자체가 오류(WithError).</summary>
         public const string ReasonSourceReadErrorKey = "Cx_NA_SourceReadError";
 
-        /// <summary>기획서 §9.4.2의 사유 키 — 본문이 있으나 볼 수 없음(권한: ALL_OBJECTS에 PACKAGE BODY 행 존재, 소스 0행).</summary>
+        /// <summary>사유 키 — 본문이 있으나 볼 수 없음(권한: ALL_OBJECTS에 PACKAGE BODY 행 존재, 소스 0행).</summary>
         public const string ReasonSourceNotVisibleKey = "Cx_NA_SourceNotVisible";
 
-        /// <summary>기획서 §9.4.2의 사유 키 — 패키지인데 본문 없음(ALL_OBJECTS에도 PACKAGE BODY가 없음).</summary>
+        /// <summary>사유 키 — 패키지인데 본문 없음(ALL_OBJECTS에도 PACKAGE BODY가 없음).</summary>
         public const string ReasonNoPackageBodyKey = "Cx_NA_NoPackageBody";
 
-        /// <summary>기획서 §9.4.2의 사유 키 — 뷰 원문 확정 불완전(딕셔너리 길이 불일치).</summary>
+        /// <summary>사유 키 — 뷰 원문 확정 불완전(딕셔너리 길이 불일치).</summary>
         public const string ReasonViewTextTruncatedKey = "Cx_Undet_ViewTextTruncated";
 
-        /// <summary>기획서 §9.2.9의 구조화 노트 키 — 뷰 원문 완전성 미확인(길이 대조 불가).</summary>
+        /// <summary>구조화 노트 키 — 뷰 원문 완전성 미확인(길이 대조 불가).</summary>
         public const string NoteViewTextUnverifiedKey = "Cx_Note_ViewTextUnverified";
 
-        /// <summary>기획서 §9.2.9의 구조화 노트 키 — 뷰 깊이가 계정 가시 범위 기준이라는 주석.</summary>
+        /// <summary>구조화 노트 키 — 뷰 깊이가 계정 가시 범위 기준이라는 주석.</summary>
         public const string NoteDepScopedKey = "Cx_Note_DepScoped";
 
-        /// <summary>기획서 §9.2.9의 구조화 노트 키 — 뷰 간 종속성 순환(깊이는 순환 절단 기준).</summary>
+        /// <summary>구조화 노트 키 — 뷰 간 종속성 순환(깊이는 순환 절단 기준).</summary>
         public const string NoteDepCycleKey = "Cx_Note_DepCycle";
 
-        /// <summary>기획서 §9.2.9의 구조화 노트 키 — 연산 중단 머리말("취소됨: {0}/{1} 건 처리 후 중단").</summary>
+        /// <summary>구조화 노트 키 — 연산 중단 머리말("취소됨: {0}/{1} 건 처리 후 중단").</summary>
         public const string NoteCancelledKey = "Cx_Note_Cancelled";
 
-        /// <summary>기획서 §9.2.9의 구조화 노트 키 — 전건 분석불가(§8.4) 경고.</summary>
+        /// <summary>구조화 노트 키 — 전건 분석불가 경고.</summary>
         public const string NoteAllNaKey = "Cx_Note_AllNa";
 
-        /// <summary>기획서 §9.4.1·§9.2.9의 구조화 노트 키 — 대상 밖 종류가 선택집합에 섞임.</summary>
+        /// <summary>구조화 노트 키 — 대상 밖 종류가 선택집합에 섞임.</summary>
         public const string NoteNonTargetKey = "Cx_Note_NonTargetKind";
 
-        /// <summary>기획서 §9.2.9의 구조화 노트 키 — 빈 문서(전건 분석불가 머리말 대체).</summary>
+        /// <summary>구조화 노트 키 — 빈 문서(전건 분석불가 머리말 대체).</summary>
         public const string ErrEmptyDocumentKey = "Cx_Err_EmptyDocument";
 
         /// <summary>
@@ -68,14 +68,14 @@ namespace MelraFen.Core.Report
 
         /// <summary>
         /// 패키지 본문 행 존재 확인 — 본문 소스를 0행으로 읽었을 때 <see cref="ReasonSourceNotVisibleKey"/>(본문은 있으나 권한으로 못 봄)와
-        /// <see cref="ReasonNoPackageBodyKey"/>(본문이 없음)를 가른다(기획서 §9.4.2의 두 사유 행).
+        /// <see cref="ReasonNoPackageBodyKey"/>(본문이 없음)를 가른다(두 사유 행).
         /// </summary>
         internal const string BodyExistsSql =
         "SELECT 1 FROM ALL_OBJECTS "
         + "WHERE OWNER = :owner AND OBJECT_NAME = :name AND OBJECT_TYPE = 'PACKAGE BODY'";
 
         /// <summary>
-        /// 기획서 §5.3.1 — 뷰 폐포 깊이를 메모리 DFS로 계산하려는 계정 가시 범위의 VIEW→VIEW 간선을 한 번에 가져온다.
+        /// 뷰 폐포 깊이를 메모리 DFS로 계산하려는 계정 가시 범위의 VIEW→VIEW 간선을 한 번에 가져온다.
         /// </summary>
         internal const string DependencyEdgesSql =
         "SELECT OWNER, NAME, REFERENCED_OWNER, REFERENCED_NAME FROM ALL_DEPENDENCIES "
@@ -103,7 +103,7 @@ namespace MelraFen.Core.Report
         }
 
         /// <summary>
-        /// 복잡도 보고서의 대상 종류인지(기획서 §9.4.1 — PL/SQL 3종 + VIEW).
+        /// 복잡도 보고서의 대상 종류인지(PL/SQL 3종 + VIEW).
         /// </summary>
         public static bool IsValidTarget(DbObjectType type)
         {
@@ -135,7 +135,7 @@ namespace MelraFen.Core.Report
             }
 
             var total = valid.Count;
-            // 기획서 §5.3.2 — 뷰가 하나라도 있으면 뷰 폐포 깊이 계산용 간선을 딱 한 번 가져온다.
+            // 뷰가 하나라도 있으면 뷰 폐포 깊이 계산용 간선을 딱 한 번 가져온다.
             // 조회 실패는 이 보고서 전체를 죽이지 않는다: 깊이 없이 분석한다.
             Dictionary<string, (int Depth, bool Truncated)>? depths = null;
             var depQueryFailed = false;
@@ -246,7 +246,7 @@ namespace MelraFen.Core.Report
             }
             else if (!src.HasSource)
             {
-                // 패키지 본문은 ALL_OBJECTS 행 유무로 "볼 수 없음"과 "부재"를 가른다(§9.4.2의 두 사유 행).
+                // 패키지 본문은 ALL_OBJECTS 행 유무로 "볼 수 없음"과 "부재"를 가른다(두 사유 행).
                 r = key.Type == DbObjectType.Package
                     ? (await TryQueryBodyExistsAsync(key, ct).ConfigureAwait(false)
                         ? NotAnalyzable(key, ReasonSourceNotVisibleKey, "본문을 볼 수 없습니다(권한)")
@@ -314,7 +314,7 @@ namespace MelraFen.Core.Report
                 extraNotes.Add("원문 완전성 미확인(길이 대조 불가)");
             }
 
-            // 기획서 §5.3.3 — 폐포 깊이(계정 가시 범위 기준). 시작 시 올린 VIEW→VIEW 간선에서 계산한 값을 쓴다.
+            // 폐포 깊이(계정 가시 범위 기준). 시작 시 올린 VIEW→VIEW 간선에서 계산한 값을 쓴다.
             int? depDepth = null;
             // Edges are kept only between two views, so a view missing from the map has no view
             // references at all in the visible scope. That is why it gets 0 and not null.
@@ -483,7 +483,7 @@ namespace MelraFen.Core.Report
             return parts.Count == 0 ? string.Empty : string.Join(" · ", parts);
         }
 
-        /// <summary>기획서 §8.4 — 모든 행이 분석불가이면 최빈 사유를 담은 경고를 머리에 단다.</summary>
+        /// <summary>모든 행이 분석불가이면 최빈 사유를 담은 경고를 머리에 단다.</summary>
         private static void AddAllNaNoteIfNeeded(IReadOnlyList<SpecEntry> entries, List<SpecNote> notes)
         {
             if (entries.Count == 0)

@@ -6,7 +6,7 @@ using MelraFen.Core.Models;
 namespace MelraFen.Core.Report;
 
 /// <summary>
-/// 뷰·시퀀스·동의어·DB 링크 — 테이블이 아닌 오브젝트의 명세서를 모은다 — WBS-12-3.
+/// 뷰·시퀀스·동의어·DB 링크 — 테이블이 아닌 오브젝트의 명세서를 모은다.
 ///
 /// 표 명세서(<see cref="TableSpecBuilder"/>)는 제약·인덱스·통계가 줄 맞지 않는 표들로 갈라지므로 굳이 합치지 않았다.
 /// 이 네 가지는 반대로, 한 항목을 설명하는 항목들이라 한 명세서로 묶는다 — 결과의 종류는
@@ -15,16 +15,16 @@ namespace MelraFen.Core.Report;
 /// 값은 주입받은 조회(<see cref="IObjectSpecReader"/>·<see cref="IObjectRepository"/>)로 받아 오고,
 /// 오류 분류(<see cref="IDbErrorClassifier"/>) 도 주입받는다.
 ///
-/// <para><b>다 받을 수 없으면</b> 받은 몫과 못 받은 몫이 함께 나간다(WBS-12-3, docs/05 §5.2 문구).</para>
+/// <para><b>다 받을 수 없으면</b> 받은 몫과 못 받은 몫이 함께 나간다.</para>
 /// </summary>
 public sealed class ObjectSpecBuilder
 {
-    /// <summary>시퀀스의 "다음 번호"는 디스크에 적힌 번호(LAST_NUMBER) — 문서마다 "디스크에 적힌 번호" 문구가 달랐던 것을 한 곳에서(WBS-09-15).</summary>
+    /// <summary>시퀀스의 "다음 번호"는 디스크에 적힌 번호(LAST_NUMBER) — 문서마다 "디스크에 적힌 번호" 문구가 달랐던 것을 한 곳에서.</summary>
     public const string SequenceLastNumberLabel = "디스크에 적힌 번호(LAST_NUMBER)";
 
     /// <summary>
     /// 길이를 못 받았거나 바이트 수가 맞지 않으면 정의를 끝까지 읽었다고(완전하다고) 확정할 수 없다.
-    /// 글자 수로 대조해 "확정했다"고 말하던 표현을 바이트 수 대조에 맞춰 고쳤다(WBS-09-15, docs/01 §5.4).
+    /// 글자 수로 대조해 "확정했다"고 말하던 표현을 바이트 수 대조에 맞춰 고쳤다.
     /// </summary>
     public const string ViewDefinitionUnconfirmedReason = "정의를 끝까지 읽었는지 확인하지 못했습니다. 받은 글의 UTF-8 바이트 수가 딕셔너리에 적힌 길이와 맞지 않거나 길이를 받지 못했습니다.";
 
@@ -34,7 +34,7 @@ public sealed class ObjectSpecBuilder
     /// </summary>
     public const string ViewCommentSource = "ALL_TAB_COMMENTS (TABLE_TYPE='VIEW')";
     public const string ViewColumnsSource = "ALL_TAB_COLUMNS";
-    /// <summary>정의는 CLOB 한 건이 아니라 자료 사전 조각들을 스키마가 이어 붙인 글이다(WBS-30-4·Q30-4·P30-4 결론 2) — 교체 전 이름("ALL_VIEWS.TEXT_VC")은 그 모양을 말해 주지 않았다.</summary>
+    /// <summary>정의는 CLOB 한 건이 아니라 자료 사전 조각들을 스키마가 이어 붙인 글이다 — 교체 전 이름("ALL_VIEWS.TEXT_VC")은 그 모양을 말해 주지 않았다.</summary>
     public const string ViewDefinitionSource = "ALL_VIEWS.TEXT + TEXT_LENGTH (바이트)";
     public const string SequenceSource = "ALL_SEQUENCES";
     public const string SynonymTargetSource = "ALL_SYNONYMS";
@@ -48,7 +48,7 @@ public sealed class ObjectSpecBuilder
 
     /// <remarks>
     /// <paramref name="reader"/> 가 없으면 읽기 조회가 붙은 칸(뷰 코멘트·뷰 정의·시퀀스·동의어·DB 링크)은
-    /// <see cref="ReaderNotConnectedReason"/> 사유로 채운다(WBS-09-10, docs/01 §8.4).
+    /// <see cref="ReaderNotConnectedReason"/> 사유로 채운다.
     /// </remarks>
     public ObjectSpecBuilder(IObjectRepository objects, IObjectSpecReader? reader, IDbErrorClassifier classifier, string providerName = "이 DB")
     {
@@ -59,30 +59,29 @@ public sealed class ObjectSpecBuilder
         _classifier = classifier ?? throw new ArgumentNullException(nameof(classifier));
         // A null, empty or whitespace name would leave a blank subject in the
         // ReaderNotConnectedReason text.
-        _providerName = string.IsNullOrWhiteSpace(providerName) ? "이 DB" : providerName; // 이름을 받지 못하면 보통 낱말로(docs/01 §4.2)
+        _providerName = string.IsNullOrWhiteSpace(providerName) ? "이 DB" : providerName; // 이름을 받지 못하면 보통 낱말로
     }
 
-    /// <summary>이 빌더가 다루는 종류인지(명세서 납품 화면의 버튼을 걸러내는 데 쓴다 — docs/01 §8.4).</summary>
+    /// <summary>이 빌더가 다루는 종류인지(명세서 납품 화면의 버튼을 걸러내는 데 쓴다).</summary>
     public static bool Handles(DbObjectType type) =>
         type is DbObjectType.View or DbObjectType.Sequence or DbObjectType.Synonym or DbObjectType.DatabaseLink;
 
-    /// <summary>시퀀스 명세에서 "디스크에 적힌 번호(LAST_NUMBER)"가 실제 다음 번호와 같은지 밝히는 짧은 뜻풀이(WBS-09-15, docs/01 §5.6). 캐시 크기를 받지 못했거나 음수면 일반 문구를 낸다.</summary>
+    /// <summary>시퀀스 명세에서 "디스크에 적힌 번호(LAST_NUMBER)"가 실제 다음 번호와 같은지 밝히는 짧은 뜻풀이. 캐시 크기를 받지 못했거나 음수면 일반 문구를 낸다.</summary>
     public static string SequenceLastNumberNote(long? cacheSize) =>
         cacheSize > 0 ? $"캐시 {cacheSize}개만큼 앞서 적혀 실제 다음 번호와 다를 수 있습니다."
             : cacheSize == 0 ? "캐시를 쓰지 않는 시퀀스라 다음에 줄 번호가 적혀 있습니다."
             : "캐시를 쓰는 시퀀스는 캐시 개수만큼 앞서 적혀 실제 다음 번호와 다를 수 있습니다.";
 
     /// <summary>
-    /// 읽기 조회가 연결되지 않은 종류(reader == null)의 칸 사유 — DB 제품에 그 종류가 없다는 뜻이 아님을 함께 적는다(WBS-20-10, docs/05 §5.2에 적힌 문구).
+    /// 읽기 조회가 연결되지 않은 종류(reader == null)의 칸 사유 — DB 제품에 그 종류가 없다는 뜻이 아님을 함께 적는다.
     /// </summary>
     public static string ReaderNotConnectedReason(string providerName, string kind) =>
         $"{providerName} 에서는 {kind} 명세를 읽는 조회가 연결되지 않아 읽지 않았습니다. " +
         $"이 DB 제품에 {kind}이(가) 빠져 있다는 뜻이 아닙니다.";
 
     /// <summary>
-    /// WBS-25 — 오브젝트 하나의 명세를 모은다. 이 클래스가 다루지 않는 종류면 <see cref="ArgumentOutOfRangeException"/> 을 던진다.
-    /// 받은 몫과 못 받은 몫이 함께 나가고, 못 받은 몫의 사유가 <paramref name="notes"/> 에 실린다
-    /// (WBS-12-3, docs/05 §5.2 문구).
+    /// 오브젝트 하나의 명세를 모은다. 이 클래스가 다루지 않는 종류면 <see cref="ArgumentOutOfRangeException"/> 을 던진다.
+    /// 받은 몫과 못 받은 몫이 함께 나가고, 못 받은 몫의 사유가 <paramref name="notes"/> 에 실린다.
     /// </summary>
     public async Task<SpecEntry> BuildAsync(SpecTarget target, ICollection<SpecNote> notes, CancellationToken ct = default)
     {
@@ -110,7 +109,7 @@ public sealed class ObjectSpecBuilder
         return entry;
     }
 
-    /// <summary>뷰 명세 — 코멘트·컬럼·정의 SQL 로 이루어진다(WBS-09-07, docs/01 §5.3.2, 이전 명세서.docx §7).</summary>
+    /// <summary>뷰 명세 — 코멘트·컬럼·정의 SQL 로 이루어진다.</summary>
     private async Task<ViewSpec> BuildViewAsync(ObjectName view, ICollection<SpecNote> notes, CancellationToken ct)
     {
         var comment = _reader is null
@@ -126,7 +125,7 @@ public sealed class ObjectSpecBuilder
                 Map(await ReadOutcomeAsync(() => _reader.GetViewDefinitionAsync(view, ct)).ConfigureAwait(false), d => new ViewDefinitionSpec(d.Text, d.DictionaryLength, d.ConfirmedComplete)),
                 ViewDefinitionSource);
 
-        // 정의를 끝까지 읽었는지(길이를 받았고 받은 글의 UTF-8 바이트 수와 맞는지) 대조하지 못했으면 비고에 남긴다(docs/02 §6.3)
+        // 정의를 끝까지 읽었는지(길이를 받았고 받은 글의 UTF-8 바이트 수와 맞는지) 대조하지 못했으면 비고에 남긴다
         if (definition.State == SpecSectionState.Ok && definition.Values![0].ConfirmedComplete is null)
             notes.Add(new SpecNote($"{view} 의 정의 SQL", ViewDefinitionUnconfirmedReason, ViewDefinitionSource));
 
@@ -134,12 +133,12 @@ public sealed class ObjectSpecBuilder
     }
 
     /// <summary>
-    /// 뷰의 컬럼 — 이름·순서·형태는 자료 사전, 코멘트는 코멘트에서 붙인다(이전 명세서.docx §7 "순번/컬럼명/컬럼 형태/설명").
-    /// 컬럼이 하나도 안 받아지면 빈 명세서를 "확인됨"으로 내지 않고 사유를 적는다(WBS-11-22, docs/01 §8.6).
+    /// 뷰의 컬럼 — 이름·순서·형태는 자료 사전, 코멘트는 코멘트에서 붙인다("순번/컬럼명/컬럼 형태/설명").
+    /// 컬럼이 하나도 안 받아지면 빈 명세서를 "확인됨"으로 내지 않고 사유를 적는다.
     /// </summary>
     private async Task<QueryOutcome<IReadOnlyList<ColumnSpec>>> ReadViewColumnsAsync(ObjectName view, CancellationToken ct)
     {
-        // 스키마 없이 조회하면 클라이언트가 접속 계정 아래의 같은 이름을 집어 "종류가 다릅니다"가 나갔다(WBS-09-04, docs/01 §8.3).
+        // 스키마 없이 조회하면 클라이언트가 접속 계정 아래의 같은 이름을 집어 "종류가 다릅니다"가 나갔다.
         if (!view.HasSchema)
             return QueryOutcome<IReadOnlyList<ColumnSpec>>.Failed(new DbFailure(DbFailureKind.NotSupported, null,
                 $"'{view}' 의 스키마를 모릅니다. 접속 계정 것으로 떨어뜨리지 않으려고 뷰 컬럼을 조회하지 않았습니다."));
@@ -176,7 +175,7 @@ public sealed class ObjectSpecBuilder
         return QueryOutcome<IReadOnlyList<ColumnSpec>>.Ok(specs);
     }
 
-    /// <summary>시퀀스 명세 — 디스크에 적힌 번호(LAST_NUMBER)·증가값·순환/정렬/캐시. 소유자 계정의 딕셔너리에서 읽는다(WBS-09-15, docs/01 §5.6.1).</summary>
+    /// <summary>시퀀스 명세 — 디스크에 적힌 번호(LAST_NUMBER)·증가값·순환/정렬/캐시. 소유자 계정의 딕셔너리에서 읽는다.</summary>
     private async Task<SequenceSpec> BuildSequenceAsync(ObjectName sequence, CancellationToken ct)
     {
         if (_reader is null)
@@ -189,7 +188,7 @@ public sealed class ObjectSpecBuilder
         return new SequenceSpec(sequence, settings);
     }
 
-    /// <summary>동의어 명세 — 대상과, 대상이 이 계정에게 보이는지(WBS-09-17, docs/01 §5.6.2).</summary>
+    /// <summary>동의어 명세 — 대상과, 대상이 이 계정에게 보이는지.</summary>
     private async Task<SynonymSpec> BuildSynonymAsync(ObjectName synonym, ICollection<SpecNote> notes, CancellationToken ct)
     {
         if (_reader is null)
@@ -227,7 +226,7 @@ public sealed class ObjectSpecBuilder
         return new SynonymSpec(synonym, target, SpecSection<bool>.From(Map(visible, v => v), SynonymVisibleSource));
     }
 
-    /// <summary>DB 링크 명세 — 링크 이름·접속 계정·호스트·생성일(WBS-09-12, docs/01 §5.6.4).</summary>
+    /// <summary>DB 링크 명세 — 링크 이름·접속 계정·호스트·생성일.</summary>
     private async Task<DbLinkSpec> BuildDbLinkAsync(ObjectName link, CancellationToken ct)
     {
         if (_reader is null)
@@ -236,7 +235,7 @@ public sealed class ObjectSpecBuilder
         return new DbLinkSpec(link, SpecSection<DbLinkDetailSpec>.From(Map(outcome, d => new DbLinkDetailSpec(d.LinkName, d.UserName, d.Host, d.Created)), DbLinkSource));
     }
 
-    /// <summary>받은 값의 모양만 바꾼다 — 받지 못했으면 사유를 그대로 옮긴다(WBS-12-3).</summary>
+    /// <summary>받은 값의 모양만 바꾼다 — 받지 못했으면 사유를 그대로 옮긴다.</summary>
     private static QueryOutcome<IReadOnlyList<TOut>> Map<TIn, TOut>(QueryOutcome<TIn> outcome, Func<TIn, TOut> map)
     {
         // A null value is treated like a failure and carries its failure reason and
@@ -255,7 +254,7 @@ public sealed class ObjectSpecBuilder
         return QueryOutcome<TOut>.Failed(failure ?? new DbFailure(DbFailureKind.Unknown, null, "사유를 알 수 없어요."), outcome.MissingFeature);
     }
 
-    /// <summary>빠진 몫의 사유를 비고에 옮긴다(docs/01 §5.6.4).</summary>
+    /// <summary>빠진 몫의 사유를 비고에 옮긴다.</summary>
     private static void CollectNotes(SpecEntry entry, ICollection<SpecNote> notes)
     {
         // Only the four types BuildAsync produces are listed. Any other entry adds no notes.
@@ -281,7 +280,7 @@ public sealed class ObjectSpecBuilder
 
     /// <summary>
     /// 받지 못한 몫의 사유와 자료 출처를 비고에 옮긴다.
-    /// 사유나 자료 출처가 비면 그 칸의 상태 낱말로 채운다(docs/02 §6.3).
+    /// 사유나 자료 출처가 비면 그 칸의 상태 낱말로 채운다.
     /// </summary>
     private static void NoteIfAbsent<T>(string what, SpecSection<T> section, SpecEntry entry, ICollection<SpecNote> notes)
     {
@@ -294,8 +293,8 @@ public sealed class ObjectSpecBuilder
     }
 
     /// <summary>
-    /// 읽기 조회를 실행하며 <see cref="OracleQueryException"/> 은 오류 종류대로 사유가 있는 항목으로 바꾸고(docs/04 §2.6.5),
-    /// 그 밖의 예외도 프로그램 오류로 멈추지 않고 사유가 있는 항목으로 바꾼다. 취소는 그대로 올린다(WBS-09-15, docs/01 §5.6).
+    /// 읽기 조회를 실행하며 <see cref="OracleQueryException"/> 은 오류 종류대로 사유가 있는 항목으로 바꾸고,
+    /// 그 밖의 예외도 프로그램 오류로 멈추지 않고 사유가 있는 항목으로 바꾼다. 취소는 그대로 올린다.
     /// </summary>
     private async Task<QueryOutcome<T>> ReadAsync<T>(Func<Task<T>> read) where T : class
     {
@@ -319,7 +318,7 @@ public sealed class ObjectSpecBuilder
         }
     }
 
-    /// <summary>받지 못한 몫을 스스로 담아 돌려주는 조회(<see cref="IObjectSpecReader"/>)를 실행하고, 조회에서 일어나는 예외도 받지 못했다는 자리로 옮긴다(WBS-25 §4.4).</summary>
+    /// <summary>받지 못한 몫을 스스로 담아 돌려주는 조회(<see cref="IObjectSpecReader"/>)를 실행하고, 조회에서 일어나는 예외도 받지 못했다는 자리로 옮긴다.</summary>
     private async Task<QueryOutcome<T>> ReadOutcomeAsync<T>(Func<Task<QueryOutcome<T>>> read)
     {
         try

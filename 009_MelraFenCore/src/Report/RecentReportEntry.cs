@@ -1,12 +1,12 @@
 namespace MelraFen.Core.Report;
 
 /// <summary>
-/// 최근 리포트 한 건 — 언제·어떤 연결에서 만들었는지·무엇(항목 이름)·어떤 파일·어느 폴더인지. docs/04 §2.7 R8: 클라이언트에게 최근 리포트 목록을 보여 준다
+/// 최근 리포트 한 건 — 언제·어떤 연결에서 만들었는지·무엇(항목 이름)·어떤 파일·어느 폴더인지. 클라이언트에게 최근 리포트 목록을 보여 준다
 /// (Windows 서비스에서 작업한 것도 포함). 화면은 전용 파일에서 최신 N건
-/// (<see cref="RecentReportLog.RecentLimit"/>)만 읽고, 나머지는 파일에 남는다(WBS-09-22, docs/01 §8.7).
+/// (<see cref="RecentReportLog.RecentLimit"/>)만 읽고, 나머지는 파일에 남는다.
 /// </summary>
 /// <remarks>
-/// CreatedUtc는 공통 형식(UTC, DateTime.Kind=Utc)으로 보관한다(docs/07 §4.2) — 시간대를 붙이는 자리는 표시 레이어의 TimestampFormatter 하나뿐이다(WBS-12-5, docs/05 §5.6).
+/// CreatedUtc는 공통 형식(UTC, DateTime.Kind=Utc)으로 보관한다 — 시간대를 붙이는 자리는 표시 레이어의 TimestampFormatter 하나뿐이다.
 /// </remarks>
 public sealed record RecentReportEntry
 {

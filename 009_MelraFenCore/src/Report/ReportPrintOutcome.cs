@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Report
 {
-    /// <summary>인쇄 호출 판정(설계 22.14.13·계획 §7.2.4). UI 없이 판정 함수를 시험할 수 있도록 코어에 둔다.</summary>
+    /// <summary>인쇄 호출 판정. UI 없이 판정 함수를 시험할 수 있도록 코어에 둔다.</summary>
     public enum ReportPrintOutcome
     {
         /// <summary>

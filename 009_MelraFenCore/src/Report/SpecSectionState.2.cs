@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Report
 {
     /// <summary>
-    /// 명세서 절의 상태(설계 문서 표 22-67). 잃은 자료·조회 권한 없음·기능 없음을 서로 구분한다.
+    /// 명세서 절의 상태. 잃은 자료·조회 권한 없음·기능 없음을 서로 구분한다.
     /// </summary>
     public enum SpecSectionState
     {

@@ -3,7 +3,7 @@ using MelraFen.Abstractions;
 namespace MelraFen.Core.Report.Picker;
 
 /// <summary>
-/// 벌크 고르기 취소의 공식 (ENG-3 R8): UI 가 갖던 <c>_lastBulkUndo</c>(20건 이상 벌크)를
+/// 벌크 고르기 취소의 공식: UI 가 갖던 <c>_lastBulkUndo</c>(20건 이상 벌크)를
 /// `PickedSet` 이 실제로 발행한 <see cref="PickedSetChange"/> 로 복원한다. 고정 레이블로
 /// 다른 작업이 취소되던 경로를 닫는다.
 ///

@@ -5,22 +5,22 @@ using MelraFen.Core.Diagnostics;
 namespace MelraFen.Core.Report.Picker;
 
 /// <summary>
-/// 임대 기반 `IObjectCatalogReader`(ENG-2 P1 어댑터). 고르기 창은 `ObjectTreeControl` +
+/// 임대 기반 `IObjectCatalogReader`(어댑터). 고르기 창은 `ObjectTreeControl` +
 /// `IncrementalTree` + `AsyncTreeState` + `SchemaLoadDispatcher` 묶음을 그대로 재사용하는데
-/// 이 묶음은 `IObjectCatalogReader` 위에서만 동작하므로(설계서 §5), 임대형 세션에도 같은
+/// 이 묶음은 `IObjectCatalogReader` 위에서만 동작하므로, 임대형 세션에도 같은
 /// 리더가 필요하다.
 ///
 /// 매 호출마다 세션을 임대→`Catalog` 를 그 동안만 쓰는 기존 패턴
 /// (`EditorToolBar.WithCatalogAsync`)을 그대로 따른다 — 보고서 창 본체(`ReportForm`)가
-/// 캐시하던 <c>_catalog</c> 스냅샷 함정(Stage 22)을 재도입하지 않는다.
+/// 캐시하던 <c>_catalog</c> 스냅샷 함정을 재도입하지 않는다.
 /// </summary>
 public sealed class LeasedCatalogReader : IObjectCatalogReader
 {
-    /// <summary>출처가 아직 연결되지 않았을 때의 이유(설계서 §7.2 文言 템플릿).</summary>
+    /// <summary>출처가 아직 연결되지 않았을 때의 이유(文言 템플릿).</summary>
     public const string NoSourceReason = "보고서 창 세션이 없습니다 (접속이 없거나 끊겼습니다).";
     public const string NoCatalogReason = "이 DB 제품은 보고서 트리 조회를 지원하지 않습니다.";
 
-    // 설계서 §5: 세션 임대자 — 생성자 주입 또는 SetSource 로 연결한다.
+    // 세션 임대자 — 생성자 주입 또는 SetSource 로 연결한다.
     private Func<CancellationToken, Task<QueryOutcome<ReportSessionLease>>>? _borrow;
 
     public LeasedCatalogReader(

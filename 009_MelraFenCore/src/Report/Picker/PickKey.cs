@@ -4,9 +4,9 @@ namespace MelraFen.Core.Report.Picker;
 
 /// <summary>
 /// 고르기 목록의 항목 키 = (스키마, 이름, 종류). 창 테스트 기워의
-/// <c>PickedObject(Schema, Name, Type)</c> 를 ENG-3 에서 Core 로 옮겼다.
+/// <c>PickedObject(Schema, Name, Type)</c> 를 Core 로 옮겼다.
 /// 종류까지 키에 넣어 같은 스키마·이름이어도 테이블과 뷰가 각각 따로 고른다.
-/// 스키마는 원본 DB 의 대소문자 그대로 보관한다(쿼리 대상에 이름 추정 금지, I-R7).
+/// 스키마는 원본 DB 의 대소문자 그대로 보관한다(쿼리 대상에 이름 추정 금지).
 ///
 /// <c>OrdinalIgnoreCase</c> **없음** — 대소문자가 다른 두 이름은 서로 다른 오브젝트다
 /// (Oracle 은 큰따옴표 이름으로 만들면 대소문자까지 구분한다).

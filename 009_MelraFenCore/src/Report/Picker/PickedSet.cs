@@ -13,11 +13,10 @@ public sealed record PickedSetChange(
     long OperationId);
 
 /// <summary>
-/// 고르기 목록(Core · ENG-3 : 창 테스트의 `PickedObjects`/`DbObjectPickItem` 을 옮기고 승격).
-/// 창·저장소가 없어도 돌아가는 순수 Core 로 두어 불변식을 테스트한다
-/// (설계서 §3.2·§4.4·§5).
+/// 고르기 목록(Core : 창 테스트의 `PickedObjects`/`DbObjectPickItem` 을 옮기고 승격).
+/// 창·저장소가 없어도 돌아가는 순수 Core 로 두어 불변식을 테스트한다.
 ///
-/// 불변식(ENG-3 · I-R5): 중복 키 0건·스키마 빈 문자열 0건.
+/// 불변식: 중복 키 0건·스키마 빈 문자열 0건.
 /// UI·통지 갱신은 <see cref="Changed"/> **이벤트로만** 한다 — 창 테스트의 폴링 타이머
 /// 퇴출 경로(저장 도중 `PickedObjects` 변경이 갱신 없이 묻히던 결함)를 닫는다.
 /// 목록은 키 순서(바이트순 사전순 — `PickKeyOrder`)로 정렬한다: 전달 순서가 그대로

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Report.Picker
 {
     /// <summary>
-    /// 접속 변경 통지(문서 10.15.2).
+    /// 접속 변경 통지.
     /// </summary>
     public enum PickerConnectionChange
     {

@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Report.Picker
 {
-    /// <summary>필터 적용 판정(계획 §10.9.2).</summary>
+    /// <summary>필터 적용 판정.</summary>
     public enum PickerFilterStatus
     {
         /// <summary>

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Report.Picker
 {
     /// <summary>
-    /// 스키마 노드의 적재 상태(문서 10.15.4).
+    /// 스키마 노드의 적재 상태.
     /// NotLoaded·Loading은 상태 입력으로 가짐 — 단계 판정만으로 Empty를 유추하지 않는다.
     /// </summary>
     public enum PickerLoadState

@@ -5,9 +5,9 @@ using MelraFen.Core.Diagnostics;
 namespace MelraFen.Core.Report.Picker;
 
 /// <summary>
-/// 고르기 트리의 행 하나(문서 §28.2.2) — 전체 행·시스템 그룹·스키마·공개 스키마·안 보이는 스키마·분류 칸·오브젝트.
-/// 구조와 조회 상태만 갖고, 체크 상태는 갖지 않는다: 체크는 <see cref="PickerTree.Picked"/> 한 곳에만 있고
-/// (원칙 15), 표시용 파생값(<see cref="VisibleChildren"/>·<see cref="LoadState"/>·<see cref="Failure"/>)은
+/// 고르기 트리의 행 하나 — 전체 행·시스템 그룹·스키마·공개 스키마·안 보이는 스키마·분류 칸·오브젝트.
+/// 구조와 조회 상태만 갖고, 체크 상태는 갖지 않는다: 체크는 <see cref="PickerTree.Picked"/> 한 곳에만 있고,
+/// 표시용 파생값(<see cref="VisibleChildren"/>·<see cref="LoadState"/>·<see cref="Failure"/>)은
 /// 트리(<see cref="PickerTree"/>)가 그때그때 계산한다.
 /// </summary>
 public sealed class PickerNode
@@ -90,7 +90,7 @@ public sealed class PickerNode
     /// <summary>분류 칸 아래에서 체크된 오브젝트 수.</summary>
     public int PickedInCategory { get; internal set; }
 
-    /// <summary>응답이 오면 그 오브젝트를 체크할 대량 체크의 작업 식별값. 없으면 0 (D-17.4.3).</summary>
+    /// <summary>응답이 오면 그 오브젝트를 체크할 대량 체크의 작업 식별값. 없으면 0.</summary>
     internal long PendingOnOperation { get; set; }
 
     /// <summary>이 칸을 덮고 있는 진행 중 조회. 없으면 <c>null</c>.</summary>
@@ -116,7 +116,7 @@ public sealed class PickerNode
     /// <summary>화면이 이 행 아래에 보여줄 자식(검색·표시 필터 반영). 조회 전이면 빈 목록.</summary>
     public IReadOnlyList<PickerNode> VisibleChildren => _owner.VisibleChildrenOf(this);
 
-    /// <summary>행의 조회 상태 — 분류 칸은 자기 상태, 묶음 행은 보이는 칸들에서 파생한다 (원칙 19).</summary>
+    /// <summary>행의 조회 상태 — 분류 칸은 자기 상태, 묶음 행은 보이는 칸들에서 파생한다.</summary>
     public PickerLoadState LoadState => _owner.LoadStateOf(this);
 
     /// <summary>행을 파생한 칸들의 실패 사유. 없으면 <c>null</c>.</summary>

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Report.Picker
 {
     /// <summary>
-    /// 노드 종류(문서 §28.2.2).
+    /// 노드 종류.
     /// </summary>
     public enum PickerNodeKind
     {

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Report.Picker;
 
 /// <summary>
-/// 행 하나를 누른 결과(D-17.4.2).
+/// 행 하나를 누른 결과.
 /// </summary>
 /// <param name="Status">판정.</param>
 /// <param name="TurnedOn">켜는 누르기였는지(끄는 누르기면 false).</param>

@@ -1,7 +1,7 @@
 namespace MelraFen.Core.Report.Picker
 {
     /// <summary>
-    /// 아래로/위로의 판정(문서 §28.2.3 표). Unknown·NotCheckable는 상태 변경 유추 금지.
+    /// 아래로/위로의 판정. Unknown·NotCheckable는 상태 변경 유추 금지.
     /// </summary>
     public enum PickerPressStatus
     {

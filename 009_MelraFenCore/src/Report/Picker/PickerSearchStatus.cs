@@ -1,6 +1,6 @@
 namespace MelraFen.Core.Report.Picker
 {
-    /// <summary>검색 시작 판정(문서 10.15.2 §28.2 표·10.15.4 ⑤).</summary>
+    /// <summary>검색 시작 판정.</summary>
     public enum PickerSearchStatus
     {
         /// <summary>
@@ -8,7 +8,7 @@ namespace MelraFen.Core.Report.Picker
         /// </summary>
         Unknown = 0,
         Applied,
-        /// <summary>한 글자 이하 — 조회로 보내지 않음(문서 20.2.2).</summary>
+        /// <summary>한 글자 이하 — 조회로 보내지 않음.</summary>
         TooShort,
         /// <summary>
         /// Failed means the query errored. That is different from being stopped or superseded.

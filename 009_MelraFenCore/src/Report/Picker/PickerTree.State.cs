@@ -12,7 +12,7 @@ public sealed partial class PickerTree
 {
     #region 판정 도우미
 
-    /// <summary>화면이 보관하는 상태를 바꾸지 않고 행의 체크 수를 계산한다 (D-17.4.1).</summary>
+    /// <summary>화면이 보관하는 상태를 바꾸지 않고 행의 체크 수를 계산한다.</summary>
     internal PickerCounts CountsOf(PickerNode node)
     {
         if (node.Kind == PickerNodeKind.Object)
@@ -64,7 +64,7 @@ public sealed partial class PickerTree
         return TriStateRule.Display(c.Checked, c.Total, c.AllKnown);
     }
 
-    /// <summary>행의 조회 상태 (원칙 19). 자식 칸의 상태를 모아 파생한다.</summary>
+    /// <summary>행의 조회 상태. 자식 칸의 상태를 모아 파생한다.</summary>
     internal PickerLoadState LoadStateOf(PickerNode node) => node.Kind switch
     {
         PickerNodeKind.Category => node.State,

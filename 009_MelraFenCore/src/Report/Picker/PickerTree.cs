@@ -56,10 +56,10 @@ public sealed partial class PickerTree
 
     #region 공개 상태
 
-    /// <summary>체크 상태의 유일한 저장처 (원칙 15).</summary>
+    /// <summary>체크 상태의 유일한 저장처.</summary>
     public PickedSet Picked { get; }
 
-    /// <summary>대량 동작 되돌리기 (ADR-001 D-16).</summary>
+    /// <summary>대량 동작 되돌리기.</summary>
     public BulkUndo Undo { get; }
 
     /// <summary>전체(ALL) 행.</summary>
@@ -68,7 +68,7 @@ public sealed partial class PickerTree
     /// <summary>시스템 관리 스키마 그룹.</summary>
     public PickerNode SystemGroup { get; }
 
-    /// <summary>안 보이는 스키마 그룹 (D-15).</summary>
+    /// <summary>안 보이는 스키마 그룹.</summary>
     public PickerNode InvisibleGroup { get; }
 
     /// <summary>공개(PUBLIC) 스키마. 공개 객체가 없으면 <c>null</c>.</summary>
@@ -83,10 +83,10 @@ public sealed partial class PickerTree
     /// <summary>마지막 스키마 목록 결과.</summary>
     public SchemaListResult? LastSchemaList { get; private set; }
 
-    /// <summary>공개(PUBLIC) 확인이 실패했으면 그 실패. 성공·목록 실패면 <c>null</c> (ADR-001 D-10).</summary>
+    /// <summary>공개(PUBLIC) 확인이 실패했으면 그 실패. 성공·목록 실패면 <c>null</c>.</summary>
     public DbFailure? PublicCheckFailure { get; private set; }
 
-    /// <summary>연결이 끊겨 화면은 남고 다시 불러오기만 막힌 상태 (원칙 18).</summary>
+    /// <summary>연결이 끊겨 화면은 남고 다시 불러오기만 막힌 상태.</summary>
     public bool IsDetached { get; private set; }
 
     /// <summary>화면에 있는 사용자 스키마 수.</summary>
@@ -111,7 +111,7 @@ public sealed partial class PickerTree
     public ObjectSearchResult? ActiveSearch => _search?.Result;
 
     /// <summary>
-    /// 지금 화면의 첫 줄 행들. 검색 중에는 맞는 칸이 하나라도 있는 것만 남긴다 (D-20).
+    /// 지금 화면의 첫 줄 행들. 검색 중에는 맞는 칸이 하나라도 있는 것만 남긴다.
     /// 판정은 UI가 아니라 저장소가 한다.
     /// </summary>
     public IReadOnlyList<PickerNode> TopRows
@@ -170,8 +170,8 @@ public sealed partial class PickerTree
     }
 
     /// <summary>
-    /// 검색 결과와 행마다의 집계. 검색어가 바뀌면 버린다 (D-20). 표시 필터는 전체 결과 위에서
-    /// 다시 센다 — 보이지 않는 종류는 <see cref="VisibleHits"/>에서 제외된다 (D-17.3).
+    /// 검색 결과와 행마다의 집계. 검색어가 바뀌면 버린다. 표시 필터는 전체 결과 위에서
+    /// 다시 센다 — 보이지 않는 종류는 <see cref="VisibleHits"/>에서 제외된다.
     /// </summary>
     private sealed class SearchState
     {
@@ -185,7 +185,7 @@ public sealed partial class PickerTree
         /// <summary>트리에 놓을 수 없었던 결과 수.</summary>
         public int Unplaced { get; set; }
 
-        /// <summary>보이는 종류만 추린 칸. 집계·가지·키 인덱스가 모두 이것만 쓴다 (D-17.3).</summary>
+        /// <summary>보이는 종류만 추린 칸. 집계·가지·키 인덱스가 모두 이것만 쓴다.</summary>
         public List<PickerNode> VisibleHits { get; private set; } = new();
         public HashSet<PickKey> VisibleKeys { get; private set; } = new();
         /// <summary>행마다 그 아래에 있는 보이는 일치 칸 수.</summary>
@@ -198,8 +198,8 @@ public sealed partial class PickerTree
         public int TotalOf(PickerNode n) => Total.TryGetValue(n, out var v) ? v : 0;
         public int CheckedOf(PickerNode n) => Checked.TryGetValue(n, out var v) ? v : 0;
 
-        /// <summary>종류를 끄고 켜면 보이는 칸이 달라지므로 이 결과의 집계를 처음부터 다시 센다
-        /// (D-17.2). 다시 조회하지 않는다.</summary>
+        /// <summary>종류를 끄고 켜면 보이는 칸이 달라지므로 이 결과의 집계를 처음부터 다시 센다.
+        /// 다시 조회하지 않는다.</summary>
         public void Recompute(PickerTree tree)
         {
             // Hits are kept whole and filtered on every recompute, so turning a kind back on
@@ -229,10 +229,10 @@ public sealed partial class PickerTree
 
     #endregion
 
-    #region 전체 행 체크 (D-17)
+    #region 전체 행 체크
 
     /// <summary>
-    /// 전체 행·시스템 그룹·스키마·분류 칸을 누른 결과 (D-17.4.2).
+    /// 전체 행·시스템 그룹·스키마·분류 칸을 누른 결과.
     /// </summary>
     public async Task<PickerPressResult> PressAsync(PickerNode node, bool confirmed = false)
     {
@@ -258,7 +258,7 @@ public sealed partial class PickerTree
             // The next state comes from the tri-state display, so a partly checked row turns fully
             // on when pressed.
             var next = TriStateRule.NextOnPress(CheckStateOf(node));
-            // 시스템 관리 스키마 그룹 체크는 확인을 한 번 더 받는다 (D-14).
+            // 시스템 관리 스키마 그룹 체크는 확인을 한 번 더 받는다.
             if (next && node.Kind == PickerNodeKind.SystemGroup && !confirmed)
                 return new PickerPressResult(PickerPressStatus.NeedsConfirmation, true, 0, 0, 0, 0);
 
@@ -356,7 +356,7 @@ public sealed partial class PickerTree
     }
 
     /// <summary>
-    /// 조회 중인 칸에 중지를 건다. 중지된 칸은 항상 <c>Stopped</c>이고 조용히 재시도하지 않는다 (#48).
+    /// 조회 중인 칸에 중지를 건다. 중지된 칸은 항상 <c>Stopped</c>이고 조용히 재시도하지 않는다.
     /// </summary>
     public int StopLoading(PickerNode node)
     {
@@ -378,7 +378,7 @@ public sealed partial class PickerTree
 
     #region 되돌리기
 
-    /// <summary>이번 편집 화면의 체크·해제를 직전 대량 동작 한 번만큼 되돌린다 (D-16).</summary>
+    /// <summary>이번 편집 화면의 체크·해제를 직전 대량 동작 한 번만큼 되돌린다.</summary>
     public bool UndoLastBulk()
     {
         if (!Undo.CanUndo) return false;
@@ -391,7 +391,7 @@ public sealed partial class PickerTree
         return Undo.Undo(NextOp());
     }
 
-    /// <summary>이번 편집 화면의 체크를 모두 뺀다 (D-21).</summary>
+    /// <summary>이번 편집 화면의 체크를 모두 뺀다.</summary>
     public int ClearPicked()
     {
         var op = NextOp();
@@ -402,7 +402,7 @@ public sealed partial class PickerTree
 
     #endregion
 
-    #region 선택 목록 (D-17.5)
+    #region 선택 목록
 
     /// <summary>선택 목록 한 줄을 뺀다.</summary>
     public bool RemovePicked(PickKey key) => Picked.RemoveRange(new[] { key }, NextOp()) > 0;
@@ -412,10 +412,10 @@ public sealed partial class PickerTree
 
     #endregion
 
-    #region 표시 필터 (D-17.2)
+    #region 표시 필터
 
     /// <summary>
-    /// 분류 하나의 필터를 바꾼다. 빈 집합은 받지 않아 모든 분류가 꺼지는 일을 막는다 (원칙 14).
+    /// 분류 하나의 필터를 바꾼다. 빈 집합은 받지 않아 모든 분류가 꺼지는 일을 막는다.
     /// </summary>
     public PickerFilterResult SetKindEnabled(DbObjectType type, bool enabled)
     {
@@ -445,8 +445,8 @@ public sealed partial class PickerTree
     }
 
     /// <summary>
-    /// 필터를 집합으로 한 번에 바꾼다. 창을 열 때 저장된 값을 되살리는 데 쓴다 (D-17.2.4).
-    /// 알 수 없는 분류는 건너뛰고, 비면 받지 않는다 (원칙 14).
+    /// 필터를 집합으로 한 번에 바꾼다. 창을 열 때 저장된 값을 되살리는 데 쓴다.
+    /// 알 수 없는 분류는 건너뛰고, 비면 받지 않는다.
     /// </summary>
     public PickerFilterResult SetEnabledKinds(IEnumerable<DbObjectType> kinds)
     {
@@ -467,11 +467,11 @@ public sealed partial class PickerTree
 
     #endregion
 
-    #region 객체 검색 (S-08)
+    #region 객체 검색
 
     /// <summary>
     /// 이름검색의 요청을 만든다. 저장소가 검색의 조건(최소 2자·표시 필터)을 아는 유일한 곳이다.
-    /// 최소 2자가 되지 않으면 <c>null</c> (원칙 14).
+    /// 최소 2자가 되지 않으면 <c>null</c>.
     /// </summary>
     public ObjectSearchRequest? BuildSearchRequest(string? term, bool includeSystemSchemas)
     {
@@ -536,7 +536,7 @@ public sealed partial class PickerTree
     }
 
     /// <summary>
-    /// 검색 결과를 화면에 올린다 (D-20). 트리에 없는 스키마는 검색으로 더한 스키마로 만든다.
+    /// 검색 결과를 화면에 올린다. 트리에 없는 스키마는 검색으로 더한 스키마로 만든다.
     /// </summary>
     public int ApplySearch(ObjectSearchResult result)
     {
@@ -587,7 +587,7 @@ public sealed partial class PickerTree
         RaiseChanged();
     }
 
-    /// <summary>결과 칸에서 위치 보기를 했을 때 화면이 펼쳐 둘 부모를 돌려준다 (D-20).</summary>
+    /// <summary>결과 칸에서 위치 보기를 했을 때 화면이 펼쳐 둘 부모를 돌려준다.</summary>
     public PickerNode? SearchParentOf(PickKey key) =>
         _search?.Hits.FirstOrDefault(h => h.Key == key)?.Parent;
 
@@ -621,7 +621,7 @@ public sealed partial class PickerTree
         // Total are skipped, so no Checked entry exists without a Total.
         if (_search is { } s && s.VisibleKeys.Contains(key))
         {
-            // 검색 집계는 보이는 칸의 조상만 센다 (D-17.3).
+            // 검색 집계는 보이는 칸의 조상만 센다.
             foreach (var a in CountingAncestors(category))
                 if (s.Total.ContainsKey(a)) s.Checked[a] = s.CheckedOf(a) + delta;
         }
@@ -878,7 +878,7 @@ public sealed partial class PickerTree
 
     /// <summary>
     /// 세션 변경에 걸치는 트리 상태를 비운다. 체크는 세션 변경 종류에 따라 두거나 비운다 —
-    /// 저장소가 정한다 (원칙 18).
+    /// 저장소가 정한다.
     /// </summary>
     public int ResetForConnection(PickerConnectionChange change)
     {
@@ -901,7 +901,7 @@ public sealed partial class PickerTree
 
     private void ClearStructure()
     {
-        _generation++; // 이전 화면의 진행 중 조회가 되돌아와도 조각이 부활하지 않도록 세대를 올린다 (#95)
+        _generation++; // 이전 화면의 진행 중 조회가 되돌아와도 조각이 부활하지 않도록 세대를 올린다
         // In-flight object loads are cancelled. Their late replies are also dropped by the
         // generation check in RunLoadAsync.
         foreach (var schema in _schemas.Values)
@@ -935,8 +935,8 @@ public sealed partial class PickerTree
     #region 지연 로딩
 
     /// <summary>
-    /// 분류 칸을 펼친다. 객체 0건도 로드 완료이고 한 번 받으면 다시 조회하지 않는다 (ADR-001 D-09.3).
-    /// 이미 받았거나 받는 과정이면 아무 일도 하지 않는다 (원칙 6).
+    /// 분류 칸을 펼친다. 객체 0건도 로드 완료이고 한 번 받으면 다시 조회하지 않는다.
+    /// 이미 받았거나 받는 과정이면 아무 일도 하지 않는다.
     /// </summary>
     public Task ExpandAsync(PickerNode node)
     {
@@ -1023,7 +1023,7 @@ public sealed partial class PickerTree
     }
 
     /// <summary>
-    /// 대량 체크 직후 응답이 온 칸은 그 응답의 객체를 체크한다 (D-17.4.3).
+    /// 대량 체크 직후 응답이 온 칸은 그 응답의 객체를 체크한다.
     /// </summary>
     private void ApplyPendingOn(IEnumerable<PickerNode> categories)
     {
@@ -1093,7 +1093,7 @@ public sealed partial class PickerTree
         return req.Task;
     }
 
-    /// <summary>칸이 이미 다른 조각에 걸린 상태면 그 조각에서 뺀다 (#98).</summary>
+    /// <summary>칸이 이미 다른 조각에 걸린 상태면 그 조각에서 뺀다.</summary>
     private static void DetachRequest(PickerNode category)
     {
         if (category.Request is not LoadRequest old) return;
