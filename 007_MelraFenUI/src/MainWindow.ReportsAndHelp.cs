@@ -558,7 +558,7 @@ public partial class MainWindow : Window
         VM.IsRowLimitNormalized = false;
         // int.MaxValue stands for "no limit" and gets a separate warning message instead of a row
         // count.
-        VM.StatusBar = limit == int.MaxValue
+        VM.StatusBar = limit == RowLimitPolicy.Unlimited
             ? L.T("Status_RowLimitAll", "행수 제한: 전체 — 큰 표는 오래 걸릴 수 있어요")
             : L.F("Status_RowLimitN", "행수 제한: {0:N0}행", limit);
     }

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         }
     }
 
-    #region features (v0.7.0) - ResultDiff / FoldingView / MultiPen
+    #region features - ResultDiff / FoldingView / MultiPen
 
     private void ResultDiff_Click(object sender, RoutedEventArgs e)
     {
@@ -178,10 +178,9 @@ public partial class MainWindow : Window
         if (VM.SelectedTab?.IsToolTab == true) return;
         double currentPx = EditorResultRow.Height.Value;
         if (double.IsNaN(currentPx) || currentPx <= 0) return;
-        bool was;
         // The height is rounded to whole pixels before normalizing. For example, 312.6 becomes
         // 313. A result of 0 or less means there is nothing usable to store.
-        int stored = Core.Ui.ResultPaneLayoutPolicy.NormalizeSaved((int)Math.Round(currentPx), out was);
+        int stored = Core.Ui.ResultPaneLayoutPolicy.NormalizeSaved((int)Math.Round(currentPx), out _);
         if (stored <= 0) return;
         // Skipping an unchanged value avoids a settings write and a repeated status message when
         // the size did not really change.

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
 		{
 			return L.F("Status_RowCount_Capped", "{0}행 (상한)", totalText);
 		}
-		if (tab?.RowLimit == int.MaxValue)
+		if (tab?.RowLimit == MelraFen.Core.SqlAnalysis.RowLimitPolicy.Unlimited)
 		{
 			return L.F("Status_RowCount_All", "{0}행 (전체)", totalText);
 		}
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
 		bool hasRows = grid.Items.Count > 0;
 		foreach (MenuItem item in ResultGridSharedMenu.Items.OfType<MenuItem>())
 		{
-			if (item.Command == null && !ReferenceEquals(item, RgmGenCode))
+			if (item.Command == null && !ReferenceEquals(item, CmiResultGridGenCode))
 			{
 				item.IsEnabled = hasRows;
 			}

@@ -5,7 +5,7 @@ using System.Windows.Data;
 namespace MelraFen.UI.Helpers;
 
 /// <summary>
-/// v5.13 사이클 444: 값이 null/DBNull/UnsetValue일 때 지역화된 "알 수 없음" 라벨을 표시한다.
+/// 값이 null/DBNull/UnsetValue일 때 지역화된 "알 수 없음" 라벨을 표시한다.
 /// parameter가 형식 문자열이면 IFormattable 값을 그 형식으로 표시한다.
 /// 다중 바인딩에서는 하나라도 비어 있으면 "알 수 없음", 아니면 첫 값을 표시한다.
 /// </summary>
@@ -45,5 +45,5 @@ public class UnknownIfNullConverter : IValueConverter, IMultiValueConverter
 
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
-        => targetTypes.Select(_ => (object)Binding.DoNothing!).ToArray();
+        => targetTypes.Select(_ => Binding.DoNothing).ToArray();
 }

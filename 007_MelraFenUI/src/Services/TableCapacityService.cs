@@ -11,7 +11,7 @@ namespace MelraFen.UI.Services;
 
 /// <summary>
 /// 테이블 용량 예측 기능용 자동화 서비스
-/// Phase 1: Oracle ALL_TABLES 통계 + DBA_SEGMENTS/USER_SEGMENTS 연동
+/// Oracle ALL_TABLES 통계 + DBA_SEGMENTS/USER_SEGMENTS 연동
 /// </summary>
 public class TableCapacityService
 {
@@ -74,7 +74,7 @@ public class TableCapacityService
             {
                 // Periods are measured in days over a 365-day year. Example: 91 days at 20% gives
                 // 1.2^(91/365) ≈ 1.046.
-                double yearsFraction = days / 365.0;
+                double yearsFraction = days / (double)DaysYear;
                 double growthMultiplier = Math.Pow(1 + rate, yearsFraction);
 
                 // NUM_ROWS × 증가율. 컬럼이 없거나 0이면 0(산출불가)로 투영
@@ -368,7 +368,7 @@ AND    :owner         = USER", ps, ct);
         string RiskColor);
 
     /// <summary>
-    /// 테이블 용량 분석 리포트 (Phase 1 결과)
+    /// 테이블 용량 분석 리포트
     /// </summary>
     public record CapacityReport(
         TableStats Stats,

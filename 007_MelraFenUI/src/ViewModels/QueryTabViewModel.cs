@@ -107,7 +107,7 @@ public partial class QueryTabViewModel : EditorTabItem, ISessionBound, ISelectio
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ResultTruncationNotice))] private bool _isResultTruncated;
 
     /// <summary>SELECT 행수 상한.</summary>
-    [ObservableProperty] private int _rowLimit = int.MaxValue;
+    [ObservableProperty] private int _rowLimit = RowLimitPolicy.Unlimited;
     private string _lastRowLimitSkipNotice = string.Empty;
 
     [ObservableProperty] private RaStrength _raStrength;

@@ -183,20 +183,20 @@ public partial class TableCapacityDialog : Window
         string lowN  = L.T("Win_TableCapacity_Col_Low",  "낮음 (5%/년)");
         string midN  = L.T("Win_TableCapacity_Col_Mid",  "보통 (20%/년)");
         string highN = L.T("Win_TableCapacity_Col_High", "높음 (50%/년)");
-        string vhiN  = L.T("Win_TableCapacity_Col_VHigh","폭발 (100%/년)");
+        string veryHighN = L.T("Win_TableCapacity_Col_VHigh","폭발 (100%/년)");
 
         string size = L.T("Win_TableCapacity_Export_SubSize", "크기");
-        string rws  = L.T("Win_TableCapacity_Export_SubRows", "예상 행 수");
+        string rowsHeader = L.T("Win_TableCapacity_Export_SubRows", "예상 행 수");
 
         // There are nine headers: Period plus four scenarios times (size, rows). This must stay in
         // step with the nine cells built per row below.
         var columns = new[]
         {
             L.T("Win_TableCapacity_Col_Period", "기간"),
-            $"{lowN}{join}{size}", $"{lowN}{join}{rws}",
-            $"{midN}{join}{size}", $"{midN}{join}{rws}",
-            $"{highN}{join}{size}", $"{highN}{join}{rws}",
-            $"{vhiN}{join}{size}", $"{vhiN}{join}{rws}",
+            $"{lowN}{join}{size}", $"{lowN}{join}{rowsHeader}",
+            $"{midN}{join}{size}", $"{midN}{join}{rowsHeader}",
+            $"{highN}{join}{size}", $"{highN}{join}{rowsHeader}",
+            $"{veryHighN}{join}{size}", $"{veryHighN}{join}{rowsHeader}",
         };
 
         // CapacityRow 는 표시용 문자열로 채워지므로 그대로 셀이 된다.
@@ -241,7 +241,7 @@ public partial class TableCapacityDialog : Window
                 L.T("Win_TableCapacity_Export_Col_Days", "일수"),
                 L.T("Win_TableCapacity_Export_Col_Growth", "연 성장률"),
                 L.T("Win_TableCapacity_Export_Col_RawBytes", "예상 바이트"),
-                rws,
+                rowsHeader,
             });
     }
 
