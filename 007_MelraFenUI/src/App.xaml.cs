@@ -34,7 +34,7 @@ public partial class App : System.Windows.Application
 
         Log.Information("MelraFen 시작");
 
-        // 전역 예외 핸들링 — 예기치 못한 예외가 앱 프로세스 종료로 이어지지 않도록 (FR-006)
+        // 전역 예외 핸들링 — 예기치 못한 예외가 앱 프로세스 종료로 이어지지 않도록
         DispatcherUnhandledException += App_DispatcherUnhandledException;
         AppDomain.CurrentDomain.UnhandledException += App_DomainUnhandledException;
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += App_UnobservedTaskException;
@@ -50,7 +50,7 @@ public partial class App : System.Windows.Application
         // handlers can already see them.
         base.OnStartup(e);
 
-        // 저장된 테마·언어를 적용 (FR-016~019 — 앱 시작 시 마지막 선택 복원)
+        // 저장된 테마·언어를 적용 (앱 시작 시 마지막 선택 복원)
         ThemeManager.Apply(ThemeManager.LoadSaved(), persist: false);
         LocalizationManager.Apply(LocalizationManager.LoadSaved(), persist: false);
 
@@ -61,7 +61,7 @@ public partial class App : System.Windows.Application
 
     private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
-        // 어떤 종류의 예외든 사용자에게 안내하고 프로세스는 계속 실행 (FR-006)
+        // 어떤 종류의 예외든 사용자에게 안내하고 프로세스는 계속 실행
         e.Handled = true;
         HandleGlobalException(e.Exception, "DispatcherUnhandledException", showDialog: true);
     }

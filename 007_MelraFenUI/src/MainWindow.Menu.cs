@@ -110,7 +110,7 @@ public partial class MainWindow
             win.SetTargetTable(node.OracleObj?.Name ?? string.Empty, node.OracleObj?.Owner);
     });
 
-    /// <summary>쿼리 결과/SQL 컨텍스트 메뉴의 "DAO/DTO 생성" — 선택된 SQL을 micro-ORM 코드로. (#90)</summary>
+    /// <summary>쿼리 결과/SQL 컨텍스트 메뉴의 "DAO/DTO 생성" — 선택된 SQL을 micro-ORM 코드로.</summary>
     private void GenCodeFromResult_Click(object sender, RoutedEventArgs e)
         => OpenCodeGenFromEditor(MenuSql(sender));
 
@@ -301,7 +301,7 @@ public partial class MainWindow
 
     private void GenerateInsertSql_Click(object sender, RoutedEventArgs e)
     {
-        // INSERT SQL은 결과 그리드가 보여주는(잘렸을 수 있는) 결과로만 생성 → 잘림 시 확인 (#177).
+        // INSERT SQL은 결과 그리드가 보여주는(잘렸을 수 있는) 결과로만 생성 → 잘림 시 확인.
         if (!ConfirmExportIfTruncated(VM.SelectedSqlTab)) return;
         // 이 메뉴가 속한 워크스페이스의 결과 (Tag의 participant) — 활성 탭에 종속.
         var dataTable = MenuTable(sender);

@@ -226,7 +226,7 @@ pre.code code { font-family: inherit; background: none; border: 0; padding: 0; }
         return sb.ToString();
     }
 
-    /// <summary>표지(Cover) — §5.2.</summary>
+    /// <summary>표지(Cover).</summary>
     private static void AppendCover(StringBuilder sb, LangStrings s, string code)
     {
         var title = Esc(s.Get("Help_Viewer_Title", "MelraFen 도움말"));
@@ -244,7 +244,7 @@ pre.code code { font-family: inherit; background: none; border: 0; padding: 0; }
         sb.Append("</section>\n");
     }
 
-    /// <summary>텍스트형 목차(Toc) — §5.3.</summary>
+    /// <summary>텍스트형 목차(Toc).</summary>
     private static void AppendToc(StringBuilder sb, LangStrings s)
     {
         sb.Append("<section class=\"toc\">\n");
@@ -266,7 +266,7 @@ pre.code code { font-family: inherit; background: none; border: 0; padding: 0; }
         sb.Append("</section>\n");
     }
 
-    /// <summary>본문 — §5.4~§5.7. 섹션을 영역(general/tuning/plsql)별 래퍼로 나누고, 처음엔 general 만 보인다.</summary>
+    /// <summary>본문 — 섹션을 영역(general/tuning/plsql)별 래퍼로 나누고, 처음엔 general 만 보인다.</summary>
     /// <remarks>
     /// <paramref name="resolvedImages"/> 는 원본 파일명 → 출력명이다. 매핑이 있으면 출력명을, 없거나 null 이면 원본 이름을 <c>img/</c> 아래에서 참조한다.
     /// </remarks>
@@ -336,7 +336,7 @@ pre.code code { font-family: inherit; background: none; border: 0; padding: 0; }
         sb.Append("</section>\n");
     }
 
-    /// <summary>§5.3 섹션 그룹 — 카탈로그 정의 순서를 보존하는 단순 묶음.</summary>
+    /// <summary>섹션 그룹 — 카탈로그 정의 순서를 보존하는 단순 묶음.</summary>
     internal sealed class SectionGroup
     {
         /// <summary>

@@ -1,7 +1,7 @@
 namespace MelraFen.UI.Helpers;
 
 /// <summary>
-/// v5.14 사이클 448 — 잡히지 않은 예외 UI 표면화.
+/// 잡히지 않은 예외 UI 표면화.
 /// Helper 책임: 예외 unwrap / 타입+메시지 표시 문자열 합성 / 사용자 취소 시그널 판별.
 /// (스크럽은 미포함 — 호출부가 맡는다.)
 /// </summary>

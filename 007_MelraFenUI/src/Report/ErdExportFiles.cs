@@ -15,7 +15,7 @@ public sealed record ErdFileResult(bool Ok, long Bytes, string? Reason, IReadOnl
 }
 
 /// <summary>
-/// ERD 내보내기의 파일 쓰기 한 겹 (V0.7.0.0 Core 2차).
+/// ERD 내보내기의 파일 쓰기 한 겹.
 ///
 /// 글·바이트 내용을 파일로 쓰고, 디스크에 실제로 쓰인 크기를 맞춰 본다.
 /// </summary>

@@ -15,7 +15,7 @@ using PdfSharp.Pdf.IO;
 namespace MelraFen.UI.Report;
 
 /// <summary>
-/// ERD 를 PDF 한 건으로 굽는 단계 (V0.7.0.0 Core 2차).
+/// ERD 를 PDF 한 건으로 굽는 단계.
 ///
 /// PDF 는 WebView2 의 인쇄로 굽는다.
 ///

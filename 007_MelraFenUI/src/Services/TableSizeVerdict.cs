@@ -3,7 +3,7 @@ using MelraFen.UI.Themes;
 namespace MelraFen.UI.Services;
 
 /// <summary>
-/// 표 하나의 크기 — 지금 읽은 그 값이 어떤 값인가 (V0.7.0.0 Core 4차).
+/// 표 하나의 크기 — 지금 읽은 그 값이 어떤 값인가.
 ///
 /// 같은 판정을 한 곳으로 모아, 화면과 그림 파일이 이 규칙의 판정을 받는다 (두 곳에 다시 적지 않는다).
 /// </summary>
@@ -14,7 +14,7 @@ public readonly record struct TableSizeVerdict(
 public static class TableSizeSourceRules
 {
     /// <summary>
-    /// 이 크기 숫자가 어떤 숫자인가를 잰다 (V0.7.0.0 Core 4차) — 출처가 둘이다:
+    /// 이 크기 숫자가 어떤 숫자인가를 잰다 — 출처가 둘이다:
     /// <list type="bullet">
     ///   <item>실측 — DBA_SEGMENTS(전 스키마)/USER_SEGMENTS(접속 계정 소유분)가 돌려준 실제 할당량.</item>
     ///   <item>추산 — 세그먼트가 없어 읽은 통계의 값 × 규약 상수: 블록 수(×8KB)가 우선,

@@ -56,41 +56,41 @@ public partial class MainViewModel : BaseViewModel
 
     public MainViewModel(ConnectionManager? connectionManager)
     {
-        // ADO.NET 방식으로 다중 접속을 유지(uniqueids 멤버 2.2)한다.
+        // ADO.NET 방식으로 다중 접속을 유지한다.
         _connectionManager = connectionManager
             ?? new ConnectionManager(RegistrySessionFactory.FromDefaultRegistrations());
         _coordinator = new ActiveConnectionCoordinator<ConnectionTabViewModel>(
             _connectionManager, id => new ConnectionTabViewModel(id));
-        // ActiveChanged → MainViewModel 자기 자신의 ActiveConnection 알림 (uiux 4장 4.2의 결선).
+        // ActiveChanged → MainViewModel 자기 자신의 ActiveConnection 알림 (결선).
         _coordinator.ActiveChanged += _ => ApplyActiveConnection(_coordinator.Active);
-        // Retiring 통지 → 연결 LifeState 전환 (uniqueids 멤버 3.3.1).
+        // Retiring 통지 → 연결 LifeState 전환.
         _coordinator.ConnectionRetiring += conn => conn.LifeState = ConnectionLifeState.Retiring;
-        // 접속 개수 변화 → 모든 탭의 접속 표시를 갱신한다 (uiux 2025-08-21: 접속 2개 이상일 때만 라벨 표시).
+        // 접속 개수 변화 → 모든 탭의 접속 표시를 갱신한다 (접속 2개 이상일 때만 라벨 표시).
         _coordinator.OpenConnections.CollectionChanged += (_, __) => RefreshAllTabConnectionBadges();
     }
 
     /// <summary>Shell이 탭 생성 시점(#engineering-mode)에 처리할 MainWindow 결선 콜백.</summary>
     public System.Action<QueryTabViewModel>? TabCreated { get; set; }
 
-    /// <summary>연결 관리자 — 뷰가 탭 생성 시 자식 세션을 만들 때 필요(uniqueids 멤버 2.2).</summary>
+    /// <summary>연결 관리자 — 뷰가 탭 생성 시 자식 세션을 만들 때 필요.</summary>
     public ConnectionManager ConnectionManager => _connectionManager;
 
     /// <summary>
-    /// 세션 방언 조회 콜백 — 인증자격증명선언_v0.1.md §1: 쿼리 탭은 세션 생성 시 고정된 방언을 사용한다.
+    /// 세션 방언 조회 콜백 — 쿼리 탭은 세션 생성 시 고정된 방언을 사용한다.
     /// </summary>
     public Func<ISqlDialect>? DialectProvider { get; set; }
 
-    /// <summary>세션 ID 기준 방언 조회 콜백 — 쿼리 탭 바인딩 순간에 사용(인증자격증명선언_v0.1.md §1).</summary>
+    /// <summary>세션 ID 기준 방언 조회 콜백 — 쿼리 탭 바인딩 순간에 사용.</summary>
     public Func<Guid, ISqlDialect>? SessionDialectProvider { get; set; }
 
     /// <summary>지금 선택된 쿼리 에디터 탭 (간트 등 직접 입력 화면이 결속합니다).</summary>
     public QueryTabViewModel? SelectedSqlTab => SelectedTab as QueryTabViewModel;
 
-    // CurrentSession은 활성 연결(ActiveConnection)에서 파생한다 (uniqueids 멤버 3.9).
+    // CurrentSession은 활성 연결(ActiveConnection)에서 파생한다.
     private IOracleSession? _currentSession;
     public IOracleSession? CurrentSession => _currentSession;
 
-    // ADO.NET 방식 연결(uiux 4장 — 4.2 탭, 4.3 생명주기, 4.4 개별 닫기): 열린 연결·활성 연결은
+    // ADO.NET 방식 연결(탭, 생명주기, 개별 닫기): 열린 연결·활성 연결은
     // 조정자(ActiveConnectionCoordinator)가 관리한다.
     // Label·DisplayName은 ConnectionTabViewModel 자신의 파생 속성이다.
     public ObservableCollection<ConnectionTabViewModel> OpenConnections => _coordinator.OpenConnections;
@@ -101,7 +101,7 @@ public partial class MainViewModel : BaseViewModel
         set => _coordinator.SetActive(value);
     }
 
-    // 활성 연결 교체 시 탭 정규화(엄격 리스너, uiux 4.2)의 재결선 계약 — MainWindow가 Rewire 본체를 꽂는다.
+    // 활성 연결 교체 시 탭 정규화(엄격 리스너)의 재결선 계약 — MainWindow가 Rewire 본체를 꽂는다.
     public System.Action? ActiveConnectionRewire { get; set; }
 
     // 활성 연결 교체: 이전 연결에 피사드 내용을 되돌려 두고, 새 연결의 내용을 피사드에 채운 뒤 위임 속성 변경을 알린다.
@@ -200,13 +200,13 @@ public partial class MainViewModel : BaseViewModel
         }
     }
 
-    // uiux.md 1.3: 미개방 또는 활성 연결이 없으면 빈 문자열 — "실제 운영계" 경고 라벨의 표시·비표시 결정 소스.
+    // 미개방 또는 활성 연결이 없으면 빈 문자열 — "실제 운영계" 경고 라벨의 표시·비표시 결정 소스.
     public string ActiveConnectionDisplayName => ActiveConnection?.DisplayName ?? string.Empty;
 
-    // IsProduction 보호 강화 정책(obj_temp.md §6.7.6): 운영계 DROP/TRUNCATE 의도 확인의 기반 신호(#dba-safety-guard).
+    // IsProduction 보호 강화 정책: 운영계 DROP/TRUNCATE 의도 확인의 기반 신호.
     public bool IsActiveConnectionProduction => ActiveConnection?.IsProduction ?? false;
 
-    // ── 활성 연결 위임 속성(uniqueids 멤버 3.9) ──
+    // ── 활성 연결 위임 속성 ──
     // 트리·필터 트리·스키마 목록은 피사드 컬렉션으로 유지하고, 활성 연결이 바뀔 때 내용을 옮겨 담는다.
     // 나머지 속성은 활성 연결 모델의 값을 읽고 쓴다.
     public ObservableCollection<ObjectTreeNode> ObjectTree => _facadeObjectTree;
@@ -244,11 +244,11 @@ public partial class MainViewModel : BaseViewModel
         }
     }
 
-    /// <summary>연결별 카탈로그 경계(_objectBrowserRepo 교차바인딩 방지)의 바인딩 홀더 조회 합성 (uniqueids 멤버 2.5.3.1).</summary>
+    /// <summary>연결별 카탈로그 경계(_objectBrowserRepo 교차바인딩 방지)의 바인딩 홀더 조회 합성.</summary>
     public IObjectRepository? RepoFor(Guid sessionId)
         => SessionRepositoryLookup.RepoFor(OpenConnections, sessionId);
 
-    /// <summary>열린 연결 모델 조회 — 탭→연결 소속 해소(uiux 4.2) 및 탭 열기 콜백(간트) 보조.</summary>
+    /// <summary>열린 연결 모델 조회 — 탭→연결 소속 해소 및 탭 열기 콜백(간트) 보조.</summary>
     public bool TryGetConnection(Guid sessionId, out ConnectionTabViewModel connection)
     {
         foreach (var conn in OpenConnections)
@@ -260,7 +260,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// 연결 1개 명시 해제 (uiux.md 1.5 불변식 4.5): 조정자가 백그라운드 종료 시퀀스를 돌리고,
+    /// 연결 1개 명시 해제: 조정자가 백그라운드 종료 시퀀스를 돌리고,
     /// 활성이면 다음 연결로 교체한다. 모두 닫히면 ActiveConnection=null → 연결 의존 UI(피사드)가
     /// 비활성·트리 비우기를 파생한다 — 탭 정리(수명 정책)는 연결 정리와 별개이므로 여기서 건드리지 않는다.
     /// </summary>
@@ -279,7 +279,7 @@ public partial class MainViewModel : BaseViewModel
         try
         {
             StatusBar = $"{info.Host}에 연결 중...";
-            // ADO.NET 방식 — 새 세션은 ConnectionManager.CreateSessionAsync가 연다 (uniqueids 멤버 2.4).
+            // ADO.NET 방식 — 새 세션은 ConnectionManager.CreateSessionAsync가 연다.
             var session = await _connectionManager.CreateSessionAsync(info);
             ConnectedAs = string.IsNullOrWhiteSpace(info.ServiceName)
                 ? $"{info.UserId}@{info.Host}"
@@ -288,11 +288,11 @@ public partial class MainViewModel : BaseViewModel
             // ActiveChanged handler then sets it again from the connection manager's session
             // table.
             _currentSession = session;
-            // 2.2의 명시 개별 연결 모델에서 새 세션은 항목 추가로 연결 탭이 된다 (uiux 4.2).
+            // 명시 개별 연결 모델에서 새 세션은 항목 추가로 연결 탭이 된다.
             _coordinator.SetActiveBySessionId(session.Id);
-            // 방금 확정된 ConnectedAs를 연결 라벨에 반영한다 (uniqueids 멤버 3.8).
+            // 방금 확정된 ConnectedAs를 연결 라벨에 반영한다.
             if (TryGetConnection(session.Id, out var connTab)) connTab.DisplayName = ConnectedAs;
-            // ObjectRepo는 피사드 속성이 활성 연결 모델에 써 넣는다 (멤버 3.9).
+            // ObjectRepo는 피사드 속성이 활성 연결 모델에 써 넣는다.
             ObjectRepo = new ObjectBrowserRepository(session);
             // 재연결 시 이전 세션을 폐기한다.
             if (previousId is { } oldSessionId)
@@ -330,7 +330,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// 추가 연결 (xaml/05_Main.xaml 툴바 + 연결 설정 창(xaml/06_Connection.xaml) "+ 연결 추가"):
+    /// 추가 연결 (툴바 + 연결 설정 창 "+ 연결 추가"):
     /// 기존 연결은 유지하고 새 연결을 열어 활성으로 한다. 실패해도 기존 연결은 건드리지 않는다.
     /// </summary>
     public async Task<string?> AddConnectionAsync(ConnectionInfo info)
@@ -348,7 +348,7 @@ public partial class MainViewModel : BaseViewModel
             if (TryGetConnection(session.Id, out var connTab))
             {
                 connTab.DisplayName = ConnectedAs;
-                // 카탈로그 경계(ui-2 멤버 2.5.3): 새 세션 전용 저장소 — 다른 연결 트리를 건드리지 않는다.
+                // 카탈로그 경계: 새 세션 전용 저장소 — 다른 연결 트리를 건드리지 않는다.
                 // 아직 활성 전환 전이므로 피사드 속성이 아니라 연결 모델에 직접 쓴다.
                 connTab.ObjectRepo = new ObjectBrowserRepository(session);
             }
@@ -392,7 +392,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// 연결에 종속된 상태를 비운다 (xaml/05_Main.xaml, uiux.md 1.5.1 ④).
+    /// 연결에 종속된 상태를 비운다.
     /// </summary>
     private void InvalidateConnectionScopedState()
     {
@@ -414,10 +414,10 @@ public partial class MainViewModel : BaseViewModel
         }
     }
 
-    // ADO.NET 방식 재연결의 쿼리 탭 계약(obj_temp.md §6.5.3 멤버 2.5.4.2.1): 재연결로 새 세션 Nid가 발급되므로 이전 Nid를 가진 쿼리 탭은 새 세션 Nid로 갱신한다.
+    // ADO.NET 방식 재연결의 쿼리 탭 계약: 재연결로 새 세션 Nid가 발급되므로 이전 Nid를 가진 쿼리 탭은 새 세션 Nid로 갱신한다.
     private Guid? _replacedSessionId;
 
-    // FShared_dev.md 멤버 2.4 분류 (b): 스키마 콤보 채우기 중 억제 — 채우기가 SelectedSchema를 통해 스키마 포커스를 일으키지 않게 한다.
+    // 스키마 콤보 채우기 중 억제 — 채우기가 SelectedSchema를 통해 스키마 포커스를 일으키지 않게 한다.
     private bool _suppressSchemaChange;
 
     private void RebindQueryTabsToCurrentSession(IOracleSession session)
@@ -430,13 +430,13 @@ public partial class MainViewModel : BaseViewModel
             if (tab.BoundSessionId == oldId)
             {
                 tab.RebindSession(session);
-                // RebindSession은 세션/방언만 교체하므로 접속 표시는 직접 갱신 (#sql-auto-template, uiux 2025-08-21).
+                // RebindSession은 세션/방언만 교체하므로 접속 표시는 직접 갱신.
                 UpdateTabConnectionBadge(tab);
             }
         }
     }
 
-    // #sql-auto-template / #sql-editor-tabfit: 접속 2개 이상일 때만 탭에 접속 표시 (uiux 2025-08-21).
+    // 접속 2개 이상일 때만 탭에 접속 표시.
     // 라벨은 ConnectionTabViewModel.DisplayName(연결 라벨 본문)을 그대로 쓴다.
     private void UpdateTabConnectionBadge(QueryTabViewModel tab)
     {
@@ -459,7 +459,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// 쿼리 탭을 선택한 연결로 재연결한다 (uiux 2025-08-21 "접속간 편하게 스위칭", #sql-editor-tabfit).
+    /// 쿼리 탭을 선택한 연결로 재연결한다 ("접속간 편하게 스위칭").
     /// SQL 본문과 스크롤 위치는 유지되고, 이후 실행은 대상 연결에서 이루어진다.
     /// </summary>
     public void RebindTabToConnection(QueryTabViewModel tab, ConnectionTabViewModel connection)
@@ -528,20 +528,20 @@ public partial class MainViewModel : BaseViewModel
         IsTreeLoading = true;
         try
         {
-            // 요구사항_논의_E2.1.md loc-14 IV-B2 (e): 런타임 식별을 세션 속성에서 직접 조회한다.
+            // 런타임 식별을 세션 속성에서 직접 조회한다.
             CurrentSchema = _currentSession.Info.UserId.Trim().ToUpperInvariant();
             var all = await LoadSchemaListAsync();
 
             ObjectTree.Clear();
 
-            // 사용자 스키마 (uiux.md 1.4.1 ③) — 현재 사용자 스키마가 맨 위.
+            // 사용자 스키마 — 현재 사용자 스키마가 맨 위.
             if (all.Any(s => string.Equals(s.Name, CurrentSchema, StringComparison.OrdinalIgnoreCase)))
                 ObjectTree.Add(CreateSchemaNode(CurrentSchema, isCurrentUser: true));
             foreach (var s in all.Where(s => !s.IsSystemManaged
                                           && !string.Equals(s.Name, CurrentSchema, StringComparison.OrdinalIgnoreCase)))
                 ObjectTree.Add(CreateSchemaNode(s.Name, isCurrentUser: false));
 
-            // uiux.md 1.4.1 ④: Oracle 관리 스키마(SYS/SYSTEM/XDB/CTXSYS…)는 내장 전용 그룹으로 묶는다.
+            // Oracle 관리 스키마(SYS/SYSTEM/XDB/CTXSYS…)는 내장 전용 그룹으로 묶는다.
             // 객체 탐색은 기존 레이지 경로로 열린다(스키마 노드 펼침).
             var builtin = all.Where(s => s.IsSystemManaged
                                       && !string.Equals(s.Name, CurrentSchema, StringComparison.OrdinalIgnoreCase))
@@ -624,7 +624,7 @@ public partial class MainViewModel : BaseViewModel
             .FirstOrDefault(n => string.Equals(n.SchemaName, schema, StringComparison.OrdinalIgnoreCase));
 
 
-    // 스키마 레이지 로딩(멤버 2.8.2).
+    // 스키마 레이지 로딩.
     public async Task EnsureSchemaLoadedAsync(ObjectTreeNode schemaNode)
     {
         if (ObjectRepo is null) return;
@@ -718,7 +718,7 @@ public partial class MainViewModel : BaseViewModel
             return;
         }
 
-        // FShared_dev.md 멤버 2.3 (Round A): 스키마(→카테고리) 두 계층을 유지하고, 객체명이 일치하는 항목만 남긴다.
+        // 스키마(→카테고리) 두 계층을 유지하고, 객체명이 일치하는 항목만 남긴다.
         foreach (var schema in EnumerateSchemaNodes())
         {
             var matched = new List<ObjectTreeNode>();
@@ -764,7 +764,7 @@ public partial class MainViewModel : BaseViewModel
     /// </summary>
     private int SqlTabCount() => QueryTabs.OfType<QueryTabViewModel>().Count();
 
-    /// <summary>간트 차트처럼 입력 방식이 아닌 도구 화면을 탭으로 연다 (타당성_논의_D17.2.md 5.4.5).</summary>
+    /// <summary>간트 차트처럼 입력 방식이 아닌 도구 화면을 탭으로 연다.</summary>
     public ToolTab OpenToolTab(object panel, string title, string toolKey)
     {
         // 이미 열린 같은 도구 ID 탭이 있으면 그 탭으로 돌아간다.
@@ -835,8 +835,8 @@ END;
             .Select(n => string.IsNullOrEmpty(n.OracleObj!.Owner) ? n.Name : n.OracleObj.Owner + "." + n.Name)
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
-    /// <summary>연결 종료 (xaml/05_Main.xaml 툴바): 모든 열린 연결을 닫는다.
-    /// 활성 연결과 트리는 마지막 연결이 닫히는 처리에서 비워진다 (uiux.md 1.5 불변식 4.5).
+    /// <summary>연결 종료 (툴바): 모든 열린 연결을 닫는다.
+    /// 활성 연결과 트리는 마지막 연결이 닫히는 처리에서 비워진다.
     /// 도구 탭을 뺀 편집기 탭은 연결 종료 시 닫는다.</summary>
     public void Disconnect()
     {
@@ -854,7 +854,7 @@ END;
         for (int i = QueryTabs.Count - 1; i >= 0; i--)
             if (QueryTabs[i] is not ToolTab) QueryTabs.RemoveAt(i);
 
-        // 활성 연결이 없으면 피사드 속성(트리/콤보/저장소)이 비워진다 (멤버 3.9).
+        // 활성 연결이 없으면 피사드 속성(트리/콤보/저장소)이 비워진다.
         InvalidateConnectionScopedState();
     }
 

@@ -47,9 +47,9 @@ public partial class MultiSqlResult : ObservableObject
             : Themes.L.F("Res_RowLimit_Truncated", "상한 {0:N0}행까지만 가져왔어요 — 더 있을 수 있어요", AppliedRowLimit)
         : string.Empty;
 
-    // P1-3 (QA 3-H): 개별 카드 접기/펼치기 — 기본 펼침, 토글
+    // 개별 카드 접기/펼치기 — 기본 펼침, 토글
     [ObservableProperty] private bool _isExpanded = true;
 
-    // P0-1 (QA 2-H): 개별 결과 영역 높이 사용자 조절
+    // 개별 결과 영역 높이 사용자 조절
     [ObservableProperty] private double _gridMaxHeight = 160;
 }

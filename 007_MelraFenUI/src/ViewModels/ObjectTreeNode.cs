@@ -62,7 +62,7 @@ public partial class ObjectTreeNode : ObservableObject
     };
 
     /// <summary>
-    /// 트리 호버 도움말 (BT-008 수정-3 — 비개발자 대학원생이 용어를 모름).
+    /// 트리 호버 도움말 (비개발자 대학원생이 용어를 모름).
     /// 카테고리 노드는 그 카테고리가 무엇인지, 오브젝트 노드는 사용 조작 안내.
     /// </summary>
     public string NodeTooltip => Type switch

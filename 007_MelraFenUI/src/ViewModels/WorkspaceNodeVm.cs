@@ -5,7 +5,7 @@ using MelraFen.Core.Models;
 namespace MelraFen.UI.ViewModels;
 
 /// <summary>
-/// 과업 블레이드 트리의 항목 ViewModel(#044) — 폴더(<see cref="WorkspaceNodeKind.Folder"/>)
+/// 과업 블레이드 트리의 항목 ViewModel — 폴더(<see cref="WorkspaceNodeKind.Folder"/>)
 /// 또는 작업(<see cref="WorkspaceNodeKind.Work"/>) 하나. 편집 중 값이 그대로 드러나 별도 저장
 /// 동기화 부담이 없도록 모델 <see cref="WorkspaceNode"/> 대신 이 VM 을 직접 바인딩한다.
 /// </summary>
@@ -30,7 +30,7 @@ public partial class WorkspaceNodeVm : ObservableObject
     [ObservableProperty]
     private string _note = "";
 
-    /// <summary>작업 항목만 쓴다 — 저장 시 <c>work.json</c> + 디스크 sql 파일로 쪼갠다(#044 R-1-0).</summary>
+    /// <summary>작업 항목만 쓴다 — 저장 시 <c>work.json</c> + 디스크 sql 파일로 쪼갠다.</summary>
     public string? SqlFile { get; set; }
 
     public DateTime Created { get; set; }

@@ -179,7 +179,7 @@ namespace MelraFen.UI.Views
         public bool HasInvalid { get => _hasInvalid; private set { if (_hasInvalid == value) return; _hasInvalid = value; OnPropertyChanged(); } }
 
         private string _blockingReasonText = "";
-        /// <summary>어떤 칸이 왜 막느냐 — 문구 하나로만 실행이 막히면 사용자는 무엇을 고쳐야 할지 모른다(접근성 A-3).</summary>
+        /// <summary>어떤 칸이 왜 막느냐 — 문구 하나로만 실행이 막히면 사용자는 무엇을 고쳐야 할지 모른다(접근성).</summary>
         public string BlockingReasonText { get => _blockingReasonText; private set { if (_blockingReasonText == value) return; _blockingReasonText = value; OnPropertyChanged(); } }
 
         public BindVariableDialog(IReadOnlyList<string> names, ISqlDialect dialect)
@@ -241,7 +241,7 @@ namespace MelraFen.UI.Views
             }
         }
 
-        // Enter로 OK 실행시키지 않는다 — 일괄 편집을 지나다 실수로 잘못된 바인드테이블로 실행되지 않게(design.md §13.2).
+        // Enter로 OK 실행시키지 않는다 — 일괄 편집을 지나다 실수로 잘못된 바인드테이블로 실행되지 않게.
         private void OK_Click(object sender, RoutedEventArgs e)
         {
             // The edit is committed before the guard, so the check sees the row's final state.

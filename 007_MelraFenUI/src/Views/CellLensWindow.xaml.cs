@@ -46,7 +46,7 @@ public partial class CellLensWindow : Window
         // Clears stale match offsets, which would point into the previous cell's text.
         CloseSearch();
 
-        // 20.G-23: 행 번호 표시(있을 때만)
+        // 행 번호 표시(있을 때만)
         if (rowNumber.HasValue)
         {
             RowNumberText.Text = L.F("CellLens_RowNumber", "{0}행", rowNumber.Value);
@@ -137,7 +137,7 @@ public partial class CellLensWindow : Window
             }
         }
 
-        // XML 감지 — 전체가 XML 문서면 포맷([20.G-6 확장])
+        // XML 감지 — 전체가 XML 문서면 포맷
         if (trimmed.StartsWith('<') && TryFormatXml(content, out var xmlFormatted))
         {
             ContentBox.Text = xmlFormatted;
@@ -247,7 +247,7 @@ public partial class CellLensWindow : Window
     }
 
     /// <summary>
-    /// 바이트 배열을 16진수 텍스트로 변환([20.G-6 확장]). 너무 큰 값을 그대로 풀어놓으면 UI가 멎을 수 있어
+    /// 바이트 배열을 16진수 텍스트로 변환. 너무 큰 값을 그대로 풀어놓으면 UI가 멎을 수 있어
     /// 미리보기 바이트 수를 제한하고, 제한에 걸렸는지도 함께 알려준다.
     /// </summary>
     private static (string text, bool truncated) FormatBytesAsHex(byte[] bytes)
@@ -295,14 +295,14 @@ public partial class CellLensWindow : Window
         }
     }
 
-    // 20.G-12: 줄바꿈 토글 — ToggleButton은 Checked/Unchecked로 상태를 알린다.
+    // 줄바꿈 토글 — ToggleButton은 Checked/Unchecked로 상태를 알린다.
     private void WrapToggle_Changed(object sender, RoutedEventArgs e)
     {
         if (ContentBox is null) return;
         ContentBox.TextWrapping = WrapToggle.IsChecked == true ? TextWrapping.Wrap : TextWrapping.NoWrap;
     }
 
-    // 20.G-8+: Esc는 열린 찾기 바를 먼저 닫고, 없으면 창을 닫는다
+    // Esc는 열린 찾기 바를 먼저 닫고, 없으면 창을 닫는다
     private void Window_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (e.Key == System.Windows.Input.Key.Escape)

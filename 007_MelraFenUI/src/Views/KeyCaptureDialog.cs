@@ -10,7 +10,7 @@ using MelraFen.UI.Input;
 namespace MelraFen.UI.Views;
 
 /// <summary>
-/// §26.1 단축키 캡처 모달 — 누르는 키 조합을 KeyGesture 문자열로 받아온다.
+/// 단축키 캡처 모달 — 누르는 키 조합을 KeyGesture 문자열로 받아온다.
 /// Esc=취소, Enter=확정. 한/영 IME: KeyTokenMap이 물리키로 정규화한다.
 /// </summary>
 public sealed class KeyCaptureDialog : Window

@@ -21,9 +21,9 @@ public partial class MonitorWindow : Window
     /// </summary>
     private readonly IOracleSession _session;
 
-    // v0.35.0 条件付き CSV/Excel 出力(タブレイアウトは本ウィンドウに維持)
+    // 条件付き CSV/Excel 出力(タブレイアウトは本ウィンドウに維持)
     private readonly ResultExportService _export = new();
-    // P2 保存後フィードバック — 直前に保存したファイルのパス(未保存なら null)
+    // 保存後フィードバック — 直前に保存したファイルのパス(未保存なら null)
     private string? _exportedTsFilePath;
 
     public MonitorWindow(IOracleSession session)
@@ -159,7 +159,7 @@ public partial class MonitorWindow : Window
         UpdateTsExportEnabled();
     }
 
-    // v0.10.40 표시 중인 결과를 CSV/Excel로 — 結果がある時だけ有効(UpdateTsExportEnabled)、
+    // 표시 중인 결과를 CSV/Excel로 — 結果がある時だけ有効(UpdateTsExportEnabled)、
     // ゼロ件/未取得は案内のみ
     private void UpdateTsExportEnabled()
     {
@@ -174,8 +174,8 @@ public partial class MonitorWindow : Window
         BtnTsExportXls.ToolTip = tip;
     }
 
-    // v0.35.0 保存後フィードバック(P2) — 古い案内は先に消す(再読込・失敗で旧案内を残さない)。
-    // P2 最大1件保持 — 直前の案内で参照していたパスも ClearTsExportStatus で消す
+    // 保存後フィードバック — 古い案内は先に消す(再読込・失敗で旧案内を残さない)。
+    // 最大1件保持 — 直前の案内で参照していたパスも ClearTsExportStatus で消す
     private void ClearTsExportStatus()
     {
         // Clearing the path makes a later link click do nothing until the next successful save.
@@ -190,7 +190,7 @@ public partial class MonitorWindow : Window
         TsExportStatus.Visibility = Visibility.Visible;
     }
 
-    // v0.35.0 保存後フィードバック(MonitorWindow) — 失敗分類に応じた安全文(パス露出あり)
+    // 保存後フィードバック(MonitorWindow) — 失敗分類に応じた安全文(パス露出あり)
     private void ShowTsExportFailure(ExportFailure f)
     {
         // A failed save must not leave an older success link on screen.
@@ -208,7 +208,7 @@ public partial class MonitorWindow : Window
             AlertSeverity.Warning, exception: f.Exception);
     }
 
-    // 保存済み案内のリンク — 保存ファイルをフォルダで選択して表示(P2 保存後フィードバック)
+    // 保存済み案内のリンク — 保存ファイルをフォルダで選択して表示(保存後フィードバック)
     private void TsExportStatus_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrEmpty(_exportedTsFilePath)) return;
@@ -247,7 +247,7 @@ public partial class MonitorWindow : Window
         // The row count is read from the same snapshot that is written, so the success message
         // matches the file.
         int rows = dt.Rows.Count;
-        // v0.35.0 — 保存後フィードバック(P2) 件数+リンク / 失敗は分類した安全文
+        // 保存後フィードバック 件数+リンク / 失敗は分類した安全文
         if (ExportFileWriter.TryWrite(dlg.FileName,
             () => _export.SaveText(MelraFen.Core.Grid.DelimitedTextBuilder.Build(dt, ',', true), dlg.FileName),
             f => ShowTsExportFailure(f)))
@@ -273,7 +273,7 @@ public partial class MonitorWindow : Window
         if (dlg.ShowDialog() != true) return;
         var dt = view.ToTable();
         int rows = dt.Rows.Count;
-        // v0.35.0 — 保存後フィードバック(P2) 件数+リンク / 失敗は分類した安全文
+        // 保存後フィードバック 件数+リンク / 失敗は分類した安全文
         var sheetName = CapacityExportBuilder.SafeSheetName(L.T("Win_Monitor_Ts_Export_Sheet", "테이블스페이스"));
         if (ExportFileWriter.TryWrite(dlg.FileName,
             () => _export.SaveExcel(dt, dlg.FileName, sheetName),

@@ -4,7 +4,7 @@ using MelraFen.Core.Services;
 
 namespace MelraFen.UI.Views;
 
-/// <summary>자연어 ↔ SQL 변환 창 (MVP-4)</summary>
+/// <summary>자연어 ↔ SQL 변환 창</summary>
 public partial class NL2SqlWindow : Window
 {
     private readonly INL2SqlService _svc;

@@ -6,7 +6,7 @@ using MelraFen.Core.Services;
 
 namespace MelraFen.UI.Views;
 
-/// <summary>NLS 스위치 패널 (MVP-4)</summary>
+/// <summary>NLS 스위치 패널</summary>
 public partial class NLSwitchPanel : UserControl
 {
     private readonly INLSwitchService _svc;

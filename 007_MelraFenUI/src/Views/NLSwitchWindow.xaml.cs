@@ -4,7 +4,7 @@ using MelraFen.Core.Services;
 
 namespace MelraFen.UI.Views;
 
-/// <summary>NLS 스위치 창 (MVP-4)</summary>
+/// <summary>NLS 스위치 창</summary>
 public partial class NLSwitchWindow : Window
 {
     public NLSwitchWindow(INLSwitchService svc, IOracleSession session)

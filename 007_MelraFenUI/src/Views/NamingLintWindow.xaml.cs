@@ -6,7 +6,7 @@ using MelraFen.Core.Services;
 namespace MelraFen.UI.Views;
 
 /// <summary>
-/// v0.4.0 — 命名規則 Lint 検証ウィンドウ
+/// 命名規則 Lint 検証ウィンドウ
 /// </summary>
 public partial class NamingLintWindow : Window
 {

@@ -5,7 +5,7 @@ using MelraFen.Core.Models;
 
 namespace MelraFen.UI.Views;
 
-/// <summary>시퀀스/뷰/머티라이즈드 뷰 DDL 생성 창 (MVP-5)</summary>
+/// <summary>시퀀스/뷰/머티라이즈드 뷰 DDL 생성 창</summary>
 public partial class ObjectForgeWindow : Window
 {
     private readonly IOracleSession _session;

@@ -10,11 +10,11 @@ using MelraFen.UI.Controllers;
 using MelraFen.UI.Themes;
 namespace MelraFen.UI.Views;
 /// <summary>
-/// PL/SQL 튜닝 — 분석할 오브젝트를 고른다 (<b>단건·다건·스키마 전체</b>(이슈 #35).
+/// PL/SQL 튜닝 — 분석할 오브젝트를 고른다 (<b>단건·다건·스키마 전체</b>).
 /// <para>
 /// 왜 파일 열기 창이 아니라 이 창인가: PL/SQL 은 <b>파일이 없다</b>·코드는 오라클에 산다.
 /// 그래서 스키마별 오브젝트 목록(Packages/Procedures/Functions/Triggers)을 보여 준다.
-/// 단건은 목록에서 더블클릭, 다건은 체크해서 <c>분석</c>(이슈 #35).
+/// 단건은 목록에서 더블클릭, 다건은 체크해서 <c>분석</c>.
 /// </para>
 /// </summary>
 public partial class PlSqlObjectPickerDialog : Window
@@ -33,7 +33,7 @@ public partial class PlSqlObjectPickerDialog : Window
     public bool PreselectWholeSchema { get; set; }
 
     /// <summary>
-    /// 고른(또는 다건 체크한) 대상 — 호출 쪽이 이 목록으로 분석한다(이슈 #35).
+    /// 고른(또는 다건 체크한) 대상 — 호출 쪽이 이 목록으로 분석한다.
     /// 스키마 전체 모드면 "이 스키마의 전부" 가 여기 들어간다.
     /// </summary>
     public IReadOnlyList<PlSqlTuningTarget> SelectedTargets { get; private set; } = Array.Empty<PlSqlTuningTarget>();
@@ -100,7 +100,7 @@ public partial class PlSqlObjectPickerDialog : Window
         _rows.Clear();
         UpdateFooter();
 
-        // 한 타입이 실패해도 나머지는 보여 주고(이슈 #32 H2·M1) 실패한 타입을 알린다 — "못 읽음"은 "없음"이 아니다.
+        // 한 타입이 실패해도 나머지는 보여 주고 실패한 타입을 알린다 — "못 읽음"은 "없음"이 아니다.
         var failures = new List<string>();
         var okTypes = 0;
         try
@@ -287,7 +287,7 @@ public partial class PlSqlObjectPickerDialog : Window
 }
 
 /// <summary>
-/// 스키마 전체/다건 튜닝에서 한 오브젝트가 어떻게 끝났는지 담는 행(이슈 #35).
+/// 스키마 전체/다건 튜닝에서 한 오브젝트가 어떻게 끝났는지 담는 행.
 /// <para>
 /// <see cref="Analyzed"/> 와 <see cref="Unreadable"/>(읽기 실패) 가 갈라지는 이유가 이 화면의 존재 이유다:
 /// 한 줄로 합치면 "심각도 0건"이 "진짜 깨끗함"과 "못 읽어서 판정을 안 한 것"을 구분하지 못해,
@@ -305,7 +305,7 @@ public sealed class PlSqlTuningBatchRow
     /// <summary>소스 읽기에 실패했는지 (분석하지 않았고 — <see cref="Unsupported"/> 가 아니라 진짜 읽기 실패).</summary>
     public bool Unreadable { get; init; }
 
-    /// <summary>PL/SQL 타입이 아니라 제외됐는지(테이블 등 — 이슈 #36 댓글 f).
+    /// <summary>PL/SQL 타입이 아니라 제외됐는지(테이블 등).
     /// <para>
     /// "못 읽음"(<see cref="Unreadable"/>)과 의미가 다르다: 여기는 "볼 수 없음"이 아니라
     /// "애초에 대상이 아닌 타입" — "미지원"으로 보여 준다.
@@ -332,7 +332,7 @@ public sealed class PlSqlTuningBatchRow
 
     /// <summary>권고 건수가 표시 상한에 닿아 잘렸는지.
     /// <para>
-    /// 이슈 #36 §6: 심각도 칸의 값은 <b>그 상한 안에서만</b> 세었다는 뜻이다 — 전건 합으로 읽히지 않도록
+    /// 심각도 칸의 값은 <b>그 상한 안에서만</b> 세었다는 뜻이다 — 전건 합으로 읽히지 않도록
     /// 그 단서를 화면에 말한다.
     /// </para>
     /// </summary>
@@ -384,7 +384,7 @@ public sealed class PlSqlTuningBatchRow
 }
 
 /// <summary>
-/// 오브젝트 선택 목록의 한 줄 — 다건 선택은 <see cref="IsChecked"/>(체크박스) 로 한다(이슈 #35 요청).
+/// 오브젝트 선택 목록의 한 줄 — 다건 선택은 <see cref="IsChecked"/>(체크박스) 로 한다.
 /// </summary>
 public sealed class PlSqlPickRow : INotifyPropertyChanged
 {
@@ -393,7 +393,7 @@ public sealed class PlSqlPickRow : INotifyPropertyChanged
 
     public PlSqlPickRow(OracleObject obj) => _obj = obj;
 
-    /// <summary>다건 분석 대상의 체크박스(이슈 #35 요청).</summary>
+    /// <summary>다건 분석 대상의 체크박스.</summary>
     public bool IsChecked
     {
         get => _isChecked;

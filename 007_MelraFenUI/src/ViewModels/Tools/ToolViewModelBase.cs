@@ -9,21 +9,21 @@ using MelraFen.UI.Ports;
 namespace MelraFen.UI.ViewModels.Tools;
 
 /// <summary>
-/// F14-A1: 진단 결과 기반 Tool ViewModel 부모.
+/// 진단 결과 기반 Tool ViewModel 부모.
 ///
 /// <para>실행 상태 전이, 진행 중 실행 취소, 자동 리프레시를 공통으로 제공한다.
-/// F7 MVVM 프로젝트 규칙(CommunityToolkit.Mvvm ObservableObject) 준수.</para>
+/// MVVM 프로젝트 규칙(CommunityToolkit.Mvvm ObservableObject) 준수.</para>
 /// </summary>
 public abstract class ToolViewModelBase : ObservableObject, IDisposable
 {
     private readonly ITimerFactory? _timers;
 
-    /// <summary>오토 리프레시용 PeriodicTimer (F14-A4). 비활성 시 null.</summary>
+    /// <summary>오토 리프레시용 PeriodicTimer. 비활성 시 null.</summary>
     private IPeriodicTimer? _autoTimer;
 
     // 실행 토큰: 새 실행마다 교체, CancelCurrent/결과 무시에 사용.
     private CancellationTokenSource? _cts;
-    // M3 리뷰 [MEDIUM]: Dispose를 여러 번 호출해도 한 번만 정리되도록 멱등 가드를 둔다.
+    // Dispose를 여러 번 호출해도 한 번만 정리되도록 멱등 가드를 둔다.
     private bool _disposed;
 
     private ViewState _state;
@@ -36,7 +36,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
     }
 
     // ViewState setter는 State 변경 시 프레젠테이션 파생 bool을 함께 통지해
-    // `{Binding HasError}` 같은 단일 소스 파생 가능하도록 한다 (M-34.1 리뷰 N1).
+    // `{Binding HasError}` 같은 단일 소스 파생 가능하도록 한다.
     public ViewState State
     {
         get => _state;
@@ -52,7 +52,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
         }
     }
 
-    // StatusMessage/FailureKind 셋터는 상태 전이(SetState) 전용이다 (M-34.1 리뷰 N1).
+    // StatusMessage/FailureKind 셋터는 상태 전이(SetState) 전용이다.
     public string? StatusMessage
     {
         get => _statusMessage;
@@ -65,7 +65,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
         private set => SetProperty(ref _failureKind, value);
     }
 
-    // --- 프레젠테이션 파생 bool 단일 소스 (F7 MVVM, M-34.1 리뷰 N1) ---
+    // --- 프레젠테이션 파생 bool 단일 소스 (MVVM) ---
     // XAML 컨트롤은 State의 raw 값이 아닌 이 파생 프로퍼티에 바인딩한다.
 
     public bool IsLoading => _state == ViewState.Loading;
@@ -79,7 +79,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
     public bool HasError => _state == ViewState.Failed;
 
     /// <summary>
-    /// 표준 실행 래퍼 (F14-A1).
+    /// 표준 실행 래퍼.
     /// 취소(Canceled) > 데이터(HasData/Empty) > 실패(Failed/NotPermitted/Unknown)
     /// 분류. 진입 시 즉시 Loading으로 전이한다(이전 State 잔존 금지).
     /// </summary>
@@ -162,15 +162,15 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// 가장 최근 RunAsync 실행을 취소한다(F-006). 토큰만 취소하고 State 전이는
+    /// 가장 최근 RunAsync 실행을 취소한다. 토큰만 취소하고 State 전이는
     /// RunAsync의 취소 경로가 처리한다.
     /// </summary>
     public void CancelCurrent() => _cts?.Cancel();
 
     /// <summary>
-    /// F14-A4: 자동 리프레시 시작 (PeriodicTimer).
+    /// 자동 리프레시 시작 (PeriodicTimer).
     /// 타이머 팩토리가 없거나 policy.Enabled가 false이면 시작하지 않는다 — "기본 OFF·사용자가
-    /// 명시적으로 켜야 한다"는 UX 안전성 불변(F14-A4, 설계 §6.4). 주기마다 refresh를 호출한다.
+    /// 명시적으로 켜야 한다"는 UX 안전성 불변. 주기마다 refresh를 호출한다.
     /// </summary>
     protected void StartAutoRefresh(AutoRefreshPolicy policy, Func<Task> refresh)
     {
@@ -184,7 +184,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
         _autoTimer.Start();
     }
 
-    /// <summary>F14-A4: 자동 리프레시 중지 (idempotent).</summary>
+    /// <summary>자동 리프레시 중지 (idempotent).</summary>
     protected void StopAutoRefresh()
     {
         _autoTimer?.Stop();
@@ -194,7 +194,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
 
     private void SetState(ViewState state, string? message, DbFailureKind kind)
     {
-        // 상태 전이는 단일 진입점에서 보장한다(F7 셸 로딩/에러 표시 계약).
+        // 상태 전이는 단일 진입점에서 보장한다(셸 로딩/에러 표시 계약).
         StatusMessage = message;
         FailureKind = kind;
         // State is assigned last so that handlers reacting to State already see the new message
@@ -202,7 +202,7 @@ public abstract class ToolViewModelBase : ObservableObject, IDisposable
         State = state;
     }
 
-    /// <summary>M3 리뷰 [MEDIUM]: 탭 닫힘 등으로 셸이 호출. 실행 CTS를 취소·해제하고
+    /// <summary>탭 닫힘 등으로 셸이 호출. 실행 CTS를 취소·해제하고
     /// 자동 실행 타이머를 정리한다. 멱등.</summary>
     public void Dispose()
     {
