@@ -13,7 +13,7 @@ using MelraFen.Core.SqlAnalysis;
 
 namespace MelraFen.Diagrams;
 
-/// <summary>対象オブジェクトから各種図のソースを組み立てる（仕様書 §2.3）。
+/// <summary>対象オブジェクトから各種図のソースを組み立てる。
 /// 入力はWP1解析器の出力（PlSqlObject / SQL分析 / ソース）のみで、DB接続もOSのFont Configも不要。</summary>
 public sealed class DiagramSourceBuilder
 {
@@ -88,7 +88,7 @@ public sealed class DiagramSourceBuilder
         {
             var dictionary = MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoDictionary.From(_columnInfos, _columnInfoFailure);
             // The analyzer is built with a limit of 5000 on each call.
-            return new MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoAnalyzer(5000).Analyze(_units, dictionary);
+            return new MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoAnalyzer(MelraFen.Core.SqlAnalysis.ColumnIo.ColumnIoAnalyzer.DefaultMaxAccesses).Analyze(_units, dictionary);
         }
         catch (Exception ex)
         {

@@ -90,7 +90,7 @@ public class ActivityDiagramGenerator
         // The canvas height is the header (110), plus each row's height and its 18px gap, plus the
         // footer (60). For example, three steps with two notes each give rows of max(44,42)=44, so
         // the total is 110+3*(44+18)+60=356. That is then raised to the 480 minimum.
-        int totalH = 110 + steps.Sum(s => Math.Max(sn(s), so(s)) + 18) + 60;
+        int totalH = 110 + steps.Sum(s => Math.Max(NodeHeight(s), NotesBoxHeight(s)) + 18) + 60;
         int h = Math.Max(480, totalH);
 
         var g = new StringBuilder();
@@ -138,24 +138,24 @@ public class ActivityDiagramGenerator
         int si = 0;
         foreach (var step in steps)
         {
-            int nh = sn(step), noh = so(step);
-            int rh = Math.Max(nh, noh);
+            int nodeHeight = NodeHeight(step), notesHeight = NotesBoxHeight(step);
+            int rh = Math.Max(nodeHeight, notesHeight);
             // This bridges the 18px gap left by the previous row, running from 2px below the
             // previous row's bottom to 4px into this node.
             Arrow(g, 155, y-18+2, 155, y+4);
 
             g.AppendLine($"  <g id=\"sn{si}\" class=\"step-node\" style=\"cursor:pointer\">");
-            g.AppendLine($"    <rect x=\"{45}\" y=\"{y}\" width=\"{220}\" height=\"{nh}\" rx=\"6\" fill=\"{step.Fill}\" stroke=\"{step.Stroke}\" stroke-width=\"1.5\" filter=\"url(#sh)\"/>");
-            g.AppendLine($"    <text x=\"{155}\" y=\"{y+nh/2+5}\" text-anchor=\"middle\" font-family=\"'Segoe UI',sans-serif\" font-size=\"12\" font-weight=\"700\" fill=\"{step.Stroke}\">{X(step.Label)}</text>");
+            g.AppendLine($"    <rect x=\"{45}\" y=\"{y}\" width=\"{220}\" height=\"{nodeHeight}\" rx=\"6\" fill=\"{step.Fill}\" stroke=\"{step.Stroke}\" stroke-width=\"1.5\" filter=\"url(#sh)\"/>");
+            g.AppendLine($"    <text x=\"{155}\" y=\"{y+nodeHeight/2+5}\" text-anchor=\"middle\" font-family=\"'Segoe UI',sans-serif\" font-size=\"12\" font-weight=\"700\" fill=\"{step.Stroke}\">{X(step.Label)}</text>");
             g.AppendLine("  </g>");
 
             // The notes box is vertically centred within the row height. With the fixed 44px node
             // and a 42px box, it sits 1px lower than the node top.
-            int oyy = y + (rh - noh) / 2;
-            g.AppendLine($"  <line x1=\"{265}\" y1=\"{y+nh/2}\" x2=\"{285}\" y2=\"{oyy+noh/2}\" stroke=\"#D97706\" stroke-width=\"0.8\" stroke-dasharray=\"3,2\"/>");
-            g.AppendLine($"  <rect x=\"{285}\" y=\"{oyy}\" width=\"{215}\" height=\"{noh}\" rx=\"4\" fill=\"#FFFBEB\" stroke=\"#D97706\" stroke-width=\"0.8\"/>");
+            int notesY = y + (rh - notesHeight) / 2;
+            g.AppendLine($"  <line x1=\"{265}\" y1=\"{y+nodeHeight/2}\" x2=\"{285}\" y2=\"{notesY+notesHeight/2}\" stroke=\"#D97706\" stroke-width=\"0.8\" stroke-dasharray=\"3,2\"/>");
+            g.AppendLine($"  <rect x=\"{285}\" y=\"{notesY}\" width=\"{215}\" height=\"{notesHeight}\" rx=\"4\" fill=\"#FFFBEB\" stroke=\"#D97706\" stroke-width=\"0.8\"/>");
 
-            int ay = oyy + 13;
+            int ay = notesY + 13;
             foreach (var note in step.Notes)
             {
                 g.AppendLine($"  <text x=\"{291}\" y=\"{ay}\" font-family=\"'Cascadia Code',Consolas,monospace\" font-size=\"10\" fill=\"#374151\">{X(note)}</text>");
@@ -428,7 +428,7 @@ public class ActivityDiagramGenerator
         // The node rectangle here is always 44 high, so a row is the taller of 44 and the notes
         // box. This matches the rh computed in the loop, so the canvas height and the drawn layout
         // agree.
-        int totalH = 110 + steps.Sum(s => Math.Max(44, sp(s)) + 18) + 60;
+        int totalH = 110 + steps.Sum(s => Math.Max(NodeHeight(s), NotesBoxHeight(s)) + 18) + 60;
         int h = Math.Max(480, totalH);
 
         var g = new System.Text.StringBuilder();
@@ -469,7 +469,7 @@ public class ActivityDiagramGenerator
         int si = 0;
         foreach (var step in steps)
         {
-            int nh = sp(step), rh = Math.Max(44, nh);
+            int notesHeight = NotesBoxHeight(step), rh = Math.Max(NodeHeight(step), notesHeight);
             // The connecting arrow is emitted inside the step's group, so hovering the incoming
             // arrow also counts as hovering this step.
             g.AppendLine($"  <g id=\"sn{si}\" class=\"step-node\" style=\"cursor:pointer\">");
@@ -477,11 +477,11 @@ public class ActivityDiagramGenerator
             g.AppendLine($"    <rect x=\"{45}\" y=\"{y}\" width=\"{220}\" height=\"{44}\" rx=\"6\" fill=\"{step.Fill}\" stroke=\"{step.Stroke}\" stroke-width=\"1.5\" filter=\"url(#sh)\"/>");
             g.AppendLine($"    <text x=\"{155}\" y=\"{y+22+5}\" text-anchor=\"middle\" font-family=\"'Segoe UI',sans-serif\" font-size=\"12\" font-weight=\"700\" fill=\"{step.Stroke}\">{X(step.Label)}</text>");
             // This centres the notes box in the row. When the box is the taller element, rh equals
-            // nh and the offset is 0.
-            int oyy = y + (rh - nh) / 2;
-            g.AppendLine($"    <line x1=\"{265}\" y1=\"{y+22}\" x2=\"{285}\" y2=\"{oyy+nh/2}\" stroke=\"#D97706\" stroke-width=\"0.8\" stroke-dasharray=\"3,2\"/>");
-            g.AppendLine($"    <rect x=\"{285}\" y=\"{oyy}\" width=\"{215}\" height=\"{nh}\" rx=\"4\" fill=\"#1C1A12\" stroke=\"#D97706\" stroke-width=\"0.8\"/>");
-            int ay = oyy + 13;
+            // notesHeight and the offset is 0.
+            int notesY = y + (rh - notesHeight) / 2;
+            g.AppendLine($"    <line x1=\"{265}\" y1=\"{y+22}\" x2=\"{285}\" y2=\"{notesY+notesHeight/2}\" stroke=\"#D97706\" stroke-width=\"0.8\" stroke-dasharray=\"3,2\"/>");
+            g.AppendLine($"    <rect x=\"{285}\" y=\"{notesY}\" width=\"{215}\" height=\"{notesHeight}\" rx=\"4\" fill=\"#1C1A12\" stroke=\"#D97706\" stroke-width=\"0.8\"/>");
+            int ay = notesY + 13;
             foreach (var note in step.Notes)
             {
                 g.AppendLine($"    <text x=\"{291}\" y=\"{ay}\" font-family=\"'Cascadia Code',Consolas,monospace\" font-size=\"10\" fill=\"#D1D5DB\">{X(note)}</text>");
@@ -519,11 +519,10 @@ public class ActivityDiagramGenerator
     /// <summary>
     /// The node height is fixed at 44 regardless of the step.
     /// </summary>
-    static int sn(Step s) => 44;
+    static int NodeHeight(Step s) => 44;
     /// <summary>
     /// The notes box grows 14px per note plus 10px padding, with a minimum of 42. For example, one
     /// or two notes give 42, and three give 52.
     /// </summary>
-    static int so(Step s) => Math.Max(42, s.Notes.Length * 14 + 10);
-    static int sp(Step s) => Math.Max(42, s.Notes.Length * 14 + 10);
+    static int NotesBoxHeight(Step s) => Math.Max(42, s.Notes.Length * 14 + 10);
 }

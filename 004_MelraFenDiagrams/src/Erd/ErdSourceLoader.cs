@@ -282,7 +282,7 @@ public sealed class ErdSourceLoader
         uniques[name] = keys2!;
       }
 
-      var coms = await ReadAsync<IReadOnlyDictionary<string, string>>(async () =>
+      var comments = await ReadAsync<IReadOnlyDictionary<string, string>>(async () =>
       {
         var found = exact
           ? await _objects.GetColumnCommentsExactAsync(qName, qOwner, ct).ConfigureAwait(false)
@@ -290,7 +290,7 @@ public sealed class ErdSourceLoader
         // Comments are looked up by attribute name later, so the copy is made case-insensitive.
         return new Dictionary<string, string>(found, StringComparer.OrdinalIgnoreCase);
       }, ct).ConfigureAwait(false);
-      if (coms.TryGetValue(out var map))
+      if (comments.TryGetValue(out var map))
       {
         commentMaps[Key(e.Owner, e.Name)] = map!;
       }
