@@ -8,7 +8,7 @@ using Microsoft.Data.SqlClient;
 namespace MelraFen.Providers.MSSql;
 
 /// <summary>
-/// SQL Server 단일 연결 세션. P2(읽기 전용 최소) 경계 — 조회·실행계획·오브젝트 원문 읽기.
+/// SQL Server 단일 연결 세션. 읽기 전용 최소 경계 — 조회·실행계획·오브젝트 원문 읽기.
 /// </summary>
 public sealed class MsSqlSession : IDbSession
 {
@@ -152,7 +152,7 @@ public sealed class MsSqlSession : IDbSession
     }
 
     /// <summary>
-    /// SQL Server 에는 서버측 출력(PRINT + InfoMessage)과 익명 배치가 있지만, P2(읽기 전용 최소)에서는
+    /// SQL Server 에는 서버측 출력(PRINT + InfoMessage)과 익명 배치가 있지만, 읽기 전용 최소 범위에서는
     /// 이 경로를 배선하지 않았어요. '이 기능이 없다'(NotSupported)가 아니라 Unknown 으로 답해요.
     /// </summary>
     public Task<QueryOutcome<ProceduralResult>> ExecuteProceduralAsync(

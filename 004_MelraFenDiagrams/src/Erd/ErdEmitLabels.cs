@@ -3,13 +3,13 @@ namespace MelraFen.Diagrams.Erd
     /// <summary>
     /// ERD 를 내보낼 때 상자·범례·머리말에 쓰는 문구.
     ///
-    /// 컬럼이 0개인 상자와 컬럼을 읽지 않은 상자를 서로 다른 문구로 구별한다(Phase 16.7).
+    /// 컬럼이 0개인 상자와 컬럼을 읽지 않은 상자를 서로 다른 문구로 구별한다.
     /// </summary>
     public sealed record ErdEmitLabels(
         string ColumnsNotRead = "컬럼을 읽지 않았습니다 — 컬럼이 없다는 뜻이 아닙니다",
         string ColumnsZero = "컬럼이 0개입니다",
         string ColumnsShownPartialFmt = "컬럼 {0}개 중 {1}개만 그렸습니다",
-        // 보여줄 말까지 화면의 몫으로 모은다(Phase 22.5).
+        // 보여줄 말까지 화면의 몫으로 모은다.
         string ColumnNameMissing = "(이름 없음)",
         string DataTypeUnknown = "(자료형 모름)",
         string NullabilityUnknownNote = "NULL 허용 여부 모름",

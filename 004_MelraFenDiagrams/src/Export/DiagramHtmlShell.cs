@@ -4,7 +4,7 @@ using MelraFen.Diagrams.MiniSpec;
 
 namespace MelraFen.Diagrams.Export;
 
-/// <summary>미니명세서 렌더 HTML 껍데기(확정안 §13.1 ④). Viewer 와 PNG/SVG 저장이 이것을 공유해요
+/// <summary>미니명세서 렌더 HTML 껍데기. Viewer 와 PNG/SVG 저장이 이것을 공유해요
 /// (두 화면이 서로 다른 껍데기를 그리면 저장본만 달라져요).</summary>
 public static class DiagramHtmlShell
 {
@@ -15,7 +15,7 @@ public static class DiagramHtmlShell
     /// <summary><see cref="DiagramPathResolver"/>에 등록하는 가상 호스트예요. 이름을 바꾸면 매핑도 같이 바꿔요.</summary>
     public const string VirtualHost = "MelraFen.local";
 
-    /// <summary>리소스 루트(repo 루트) 기준 상대 경로 — <b>단일 진실</b>. §13.11 #15 때처럼 CLI·GUI·EXE가
+    /// <summary>리소스 루트(repo 루트) 기준 상대 경로 — <b>단일 진실</b>. CLI·GUI·EXE가
     /// 서로 다르게 계산하면 업그레이드 전에는 되던 다이어그램이 업그레이드와 함께 깨져요.</summary>
     public const string MermaidRelativePath = "Resources\\mermaid.min.js";
 
@@ -33,7 +33,7 @@ public static class DiagramHtmlShell
         "style-src 'unsafe-inline'; img-src data: https://" + VirtualHost + "; " +
         "font-src https://" + VirtualHost + "; connect-src 'none'; frame-src 'none'; object-src 'none'";
 
-    // 뷰어 동작 — ⛔ 조용한 폴백 금지(확정안 §13.1 ⑤): 렌더 실패는 **원인과 함께** 그 화면에 드러나요.
+    // 뷰어 동작 — ⛔ 조용한 폴백 금지: 렌더 실패는 **원인과 함께** 그 화면에 드러나요.
     // 사용자 문자열은 **라벨에서** 와요.
     private const string ViewerScript = """
 
@@ -79,7 +79,7 @@ public static class DiagramHtmlShell
           tx=Math.max((cw-b.w*sc)/2,10);ty=Math.max((ch-b.h*sc)/2,10);applyT();}
         window.zm=zm;window.resetView=resetView;window.fitAll=fitAll;
 
-        /* ── 이름으로 찾기 (레인E 리뷰 M5) ──
+        /* ── 이름으로 찾기 ──
            ⛔ 「전량 표시」는 찾는 수단이 있어야 완성이에요. 없으면 1,004개 중에서 못 찾고,
               못 찾으면 안 보여준 것과 같아요.
            ⛔ 0건을 조용히 넘기지 않아요 — 「없음」이라고 <b>적어요</b>. */
@@ -196,7 +196,7 @@ public static class DiagramHtmlShell
         var srcLiteral = JsonSerializer.Serialize(mermaidSource ?? string.Empty);
         // Light mode emits no attribute at all, not an empty one.
         var theme = dark ? " data-theme=\"dark\"" : string.Empty;
-        // 토큰 파일 하나(§13.12 패리티) — CSS 와 같은 토큰을 Mermaid 도 불러요.
+        // 토큰 파일 하나(패리티) — CSS 와 같은 토큰을 Mermaid 도 불러요.
         var mmdVars = MiniSpecTokens.MermaidThemeVariablesJson(dark);
         var sb = new StringBuilder();
         sb.AppendLine("<!DOCTYPE html>");

@@ -152,7 +152,7 @@ public sealed class MermaidEmitter : IDiagramNotationEmitter
                           $"stroke:{MiniSpecTokens.Value("--dg-cycle")},stroke-width:2px,stroke-dasharray:5 4");
         }
 
-        // §3.5 도형 의미와 일치하는 Mermaid 클래스 정의.
+        // 도형 의미와 일치하는 Mermaid 클래스 정의.
         sb.AppendLine();
         sb.AppendLine(MiniSpecTokens.MermaidClassDefs(options.DarkTheme));
 
@@ -189,7 +189,7 @@ public sealed class MermaidEmitter : IDiagramNotationEmitter
                 label += " " + Esc(tl);
         }
 
-        // 도형으로 노드 종류를 전달한다(docs/MINISPEC §3.5).
+        // 도형으로 노드 종류를 전달한다.
         string inner = $"\"{label}\"";
         string shape = node.Type switch
         {
@@ -227,7 +227,7 @@ public sealed class MermaidEmitter : IDiagramNotationEmitter
         bool isCyc = cycleEdges.Contains((edge.Source, edge.Target));
         if (isCyc) { cycleCount++; cycleLinks.Add(linkIndex); }
 
-        // §3.5: 실선=참조, 점선=호출(call) 또는 사이클.
+        // 실선=참조, 점선=호출(call) 또는 사이클.
         string arrow = isCyc ? "-.->" : edge.Type == "call" ? "-.->" : "-->";
         string labelPart = string.IsNullOrEmpty(edge.Label) ? string.Empty : $"|\"{Esc(edge.Label)}\"|";
         sb.AppendLine($"    {s} {arrow}{labelPart} {t}");

@@ -222,7 +222,7 @@ public class PlantUmlExporter
             }
         }
 
-        // Release 0.2.1 — Legenda colori (issue #26): nota bottom custom in fondo.
+        // Legenda colori: nota bottom custom in fondo.
         // Le linee vengono escapate con EscapeLabel.
         if (options.LegendLines.Count > 0)
         {
@@ -317,7 +317,7 @@ public class PlantUmlExporter
             && dynObj?.ToString() == "true";
         string dynamicBadge = isDynamic ? " ⚡" : "";
 
-        // Badge tuning (Release 0.2.2, issue #31/#32): i nodi con segnalazioni
+        // Badge tuning: i nodi con segnalazioni
         // di tuning ricevono il badge 🔴; la label breve, se presente, viene
         // aggiunta allo stereotipo.
         bool hasTuning = o.TuningNodeIds.Contains(node.Id);
@@ -359,7 +359,7 @@ public class PlantUmlExporter
             : $"{indent}rectangle \"{label}\" as {safeId} #{color}");
     }
 
-    /// <summary>IO-70.7: aggiunge una riga alla nota laterale del nodo (PK/FK).</summary>
+    /// <summary>aggiunge una riga alla nota laterale del nodo (PK/FK).</summary>
     private static void AddNote(Dictionary<string, List<string>> notes, string nodeId, string text)
     {
         // A node's note list is created on first use, and later summaries append to it in call

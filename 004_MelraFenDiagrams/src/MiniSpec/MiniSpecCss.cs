@@ -4,7 +4,7 @@ namespace MelraFen.Diagrams.MiniSpec;
 /// <summary>
 /// 미니명세 문서·뷰어가 공유하는 CSS.
 ///
-/// §8.10 의 「CDN 여섯 종 0건」 불변을 CSS 로 지키기 위해 **이 안에 폰트 URL·
+/// 「CDN 여섯 종 0건」 불변을 CSS 로 지키기 위해 **이 안에 폰트 URL·
 /// <c>url(…)</c>·원격 <c>@import</c> 를 한 줄도 두지 않는다**.
 /// </summary>
 public static class MiniSpecCss
@@ -25,7 +25,7 @@ public static class MiniSpecCss
         html,body{margin:0;padding:0}
         body{
           font-family:var(--font-body); color:var(--ink); background:var(--page);
-          /* ── 글자 크기 축 3개 (레인5) ────────────────────────────────────────────
+          /* ── 글자 크기 축 3개 ────────────────────────────────────────────
              요소 기준 pt × 사용자 선택(--fs-scale) × 매체 보정(--fs-media).
              ⛔ 여기(그리고 아래 모든 규칙)에 pt 리터럴을 되돌려 놓지 마세요 —
                 그 순간 사용자의 「글자 크기」 선택이 그 요소에만 안 먹습니다. */
@@ -33,14 +33,14 @@ public static class MiniSpecCss
           /* 줄간격 1.75 는 A4 한 쪽에서 본문 3~4줄을 통째로 잡아먹었어요 → 인쇄 1.60 / 화면 1.70. */
           line-height:1.60;
           /* 한국어는 어절 단위로 끊어요 — keep-all 이 없으면 낱말 한가운데서 줄이 바뀌어
-             같은 줄길이인데도 훨씬 답답하게 읽혀요(BUG-21). */
+             같은 줄길이인데도 훨씬 답답하게 읽혀요. */
           word-break:keep-all; overflow-wrap:break-word;
           -webkit-print-color-adjust:exact; print-color-adjust:exact;
         }
         a{color:inherit;text-decoration:none}
         p,li{orphans:2;widows:2}
 
-        /* ── 지면 (BUG-21) ────────────────────────────────────────────────────────
+        /* ── 지면 ────────────────────────────────────────────────────────
            ⛔ 예전엔 절이 문서 본체에 바로 붙어서, 본문만 150mm 로 잘리고
               나머지는 창 폭(2000px+) 을 그대로 먹었어요. 글이 왼쪽에 몰리고
               오른쪽이 텅 비어 「간격이 이상하다」는 인상을 만들던 원인이에요.
@@ -65,7 +65,7 @@ public static class MiniSpecCss
         /* ── 절 ── */
         .ms-sec{break-before:page}
         /* ⚠ 화면에서는 여기에 margin 을 주지 않아요 — 아래 @media screen 의 .ms-sec 여백과
-           겹쳐 쌓이면서 표지와 1절 사이가 손가락 두 마디만큼 벌어졌어요(BUG-21 1차 실측). */
+           겹쳐 쌓이면서 표지와 1절 사이가 손가락 두 마디만큼 벌어졌어요. */
         .ms-sec.ms-sec-cont{break-before:auto}
         .ms-h2{font-size:calc(var(--fs-h2) * var(--fs-scale) * var(--fs-media));line-height:1.30;font-weight:700;color:var(--ink);
           margin:0 0 var(--space-3);break-after:avoid-page;
@@ -82,7 +82,7 @@ public static class MiniSpecCss
 
         /* ── 지표 카드 ── */
         /* flex-wrap 은 타일 폭이 글자 수 따라 들쭉날쭉해요. 격자로 폭을 맞춰요. */
-        /* ⚠ 최소폭이 크면 6칸이 5+1 로 접혀 마지막 타일 하나가 외톨이가 돼요(1차 실측).
+        /* ⚠ 최소폭이 크면 6칸이 5+1 로 접혀 마지막 타일 하나가 외톨이가 돼요.
            22mm 면 A4 본문(178mm) 에 6칸이 한 줄로 들어가요. */
         .kpi-row{display:grid;grid-template-columns:repeat(auto-fit,minmax(22mm,1fr));
           gap:var(--space-3);margin:0 0 var(--space-4)}
@@ -108,7 +108,7 @@ public static class MiniSpecCss
         .ms-tbl td.num{text-align:right;font-family:var(--font-code);white-space:nowrap}
         .ms-tbl td.mono,.ms-tbl th.mono{font-family:var(--font-code);word-break:break-all}
 
-        /* ── 멤버 구획 (BUG-21) ──────────────────────────────────────────────────
+        /* ── 멤버 구획 ──────────────────────────────────────────────────
            프로시저/함수가 제목 → 표 → 제목 → 표 로 끊김 없이 흘러서 어디까지가
            한 멤버인지 안 보였어요. 얇은 선 하나로 구획해요(상자를 겹치지 않아요). */
         .ms-member{margin-top:var(--space-4);padding-top:var(--space-3);
@@ -141,19 +141,19 @@ public static class MiniSpecCss
         .sev-mid{color:var(--sev-mid-ink);background:var(--sev-mid-bg)}
         .sev-low{color:var(--sev-low-ink);background:var(--sev-low-bg)}
 
-        /* ── 다이어그램 카드 (§8.4 · BUG-21) ─────────────────────────────────────
+        /* ── 다이어그램 카드 ─────────────────────────────────────
            카드(겉) → 그림칸(속) → 캡션 → 범례. 셋을 **다른 div** 로 나눠 서로 붙지 않게 해요. */
         figure.ms-fig{
           break-inside:avoid;page-break-inside:avoid;
           /* 좌우 음수 여백 = 그림만 본문 줄폭보다 넓게 나가는 폭이에요(화면 전용, 인쇄는 0).
-             ⛔ 이 값은 **지면 안쪽 여백(--space-6)** 을 절대 못 넘어요 → 지면 밖으로 안 나가요(BUG-24). */
+             ⛔ 이 값은 **지면 안쪽 여백(--space-6)** 을 절대 못 넘어요 → 지면 밖으로 안 나가요. */
           margin:var(--space-3) calc(-1 * var(--fig-bleed)) var(--space-4);
           padding:var(--space-3);
           background:var(--surface);
           border-radius:var(--radius-2);
           border:none;                       /* 검은 굵은 테두리 영구 금지 */
         }
-        /* ── 좌우 대칭 보정 (BUG-24) ─────────────────────────────────────────────
+        /* ── 좌우 대칭 보정 ─────────────────────────────────────────────
            그림은 `.ms-secbody` 안에 있고, 그 칸은 왼쪽에만 레일 들여쓰기가 있어요
            (`.ms-secbody{padding-left:calc(var(--rail) + var(--rail-gap))}` = 14px).
            그래서 좌우에 **같은** 음수 여백을 주면 오른쪽만 지면 끝에 닿고 왼쪽은 14px 모자라
@@ -172,7 +172,7 @@ public static class MiniSpecCss
            **인라인으로** 박아서, 인라인이 아닌 규칙은 전부 져요. 그래서 넓은 그림
            (스윔레인 2775px · 시퀀스 1866px) 이 카드 밖으로 넘쳐 PDF 에서 잘렸어요.
 
-           ⚠⚠ **그런데 이 규칙만으로는 작은 그림까지 늘어나요 — 그게 BUG-23 이에요.**
+           ⚠⚠ **그런데 이 규칙만으로는 작은 그림까지 늘어나요.**
            Mermaid 가 내놓는 그림은 width 가 100% 이고 크기는 viewBox 에만 있어요 — **고유 폭이 없어요.**
            고유 폭이 없는데 width:auto 면 CSS 기본 크기 알고리즘이 **칸을 꽉 채우도록(stretch-fit)**
            결정해요. 그리고 위 `max-width:100% !important` 가 Mermaid 의 인라인 max-width(=자연 폭)를
@@ -188,13 +188,13 @@ public static class MiniSpecCss
           max-width:100% !important; max-height:var(--fig-maxh) !important;
           width:auto;height:auto;object-fit:contain;background:transparent;
         }
-        /* ── 자연 폭 상한 (BUG-23 본체) ──────────────────────────────────────────
+        /* ── 자연 폭 상한 ──────────────────────────────────────────
            그림마다 값이 다르니 CSS 파일에 못 적어요. C#(MiniSpecSvgSizing) 과 JS(__msFixNatural) 가
            viewBox 에서 읽은 자연 폭을 **인라인 커스텀 속성 --ms-nat-w** 로 심어 줘요.
              · 작은 그림 → min() 이 자연 폭을 골라 **더 커지지 않아요**.
-             · 큰 그림   → min() 이 100% 를 골라 예전처럼 칸에 맞게 줄어들어요(BUG-21 성과 유지).
+             · 큰 그림   → min() 이 100% 를 골라 예전처럼 칸에 맞게 줄어들어요.
              · 세로로 긴 그림 → width 가 auto 라 max-height 에 걸리면 폭이 함께 줄어 **비율이 지켜져요**.
-           ⛔ --ms-nat-w 가 없으면 100% 로 폴백해요 — 예전(BUG-21) 동작 그대로라 더 나빠지지 않아요. */
+           ⛔ --ms-nat-w 가 없으면 100% 로 폴백해요 — 예전 동작 그대로라 더 나빠지지 않아요. */
         .ms-figbox svg[data-ms-natural],.ms-figbox img[data-ms-natural]{
           max-width:min(100%,var(--ms-nat-w,100%)) !important;
         }
@@ -207,7 +207,7 @@ public static class MiniSpecCss
         .ms-legend .chip{display:inline-flex;align-items:center;gap:6px;color:var(--muted)}
         .ms-legend .chip i{width:14px;height:0;border-top:2px solid currentColor;display:inline-block}
 
-        /* ── 사라짐 경고 띠 (레인E 리뷰 M2) ──
+        /* ── 사라짐 경고 띠 ──
            ⛔ 범례(회색 칩)와 <b>다른 모양</b>이어야 해요. 같은 모양이면 「접힘」과 「사라짐」이
               화면에서 구별되지 않아요 — 하나는 되돌릴 수 있고 하나는 못 되돌리는데도요.
            ⛔ 색만으로 가르지 않아요(흑백 인쇄·색맹). 왼쪽 굵은 선 + ⚠ 글자로도 갈라요. */
@@ -221,7 +221,7 @@ public static class MiniSpecCss
           background:var(--surface-2);border:var(--border-hair);border-radius:var(--radius-2);
           padding:var(--space-3);margin:var(--space-2) 0 var(--space-4);
           overflow-x:auto;break-inside:avoid}
-        /* ── 소스 복사 단추 (BUG-26) ─────────────────────────────────────────────
+        /* ── 소스 복사 단추 ─────────────────────────────────────────────
            단추를 코드 위에 겹쳐 놔요 — 코드 블록 높이를 안 바꾸니 인쇄 레이아웃이 그대로예요.
            ⛔ 단추는 `.ms-only-screen` 이라 @media print 에서 통째로 사라져요(PDF 에 안 찍혀요).
            ⛔ `user-select:none` 이 중요해요 — 사용자가 소스를 드래그로 훑을 때
@@ -249,7 +249,7 @@ public static class MiniSpecCss
         /* ── 「모름」 표시 — 빈칸으로 두지 않아요 ── */
         .ms-unknown{color:var(--muted);font-style:italic}
         .ms-unknown::before{content:'\26A0\FE0E  '}
-        /* ⚠ 판단이 **바뀐 자리**예요 — 왜 바뀌었는지 남깁니다(레인5 · JOINT_ux §6.6).
+        /* ⚠ 판단이 **바뀐 자리**예요 — 왜 바뀌었는지 남깁니다.
            예전 주석: 「빈 상태도 자리를 차지하는 블록이어야 한다. 제목에 한 줄로 붙어 있으면
                      『비어 있음』인지 『제목의 부제』인지 구분을 못 한다.」  ← 정당한 걱정이었어요.
            그런데 그 블록 하나가 소절마다 약 100pt 를 먹어서, 빈 소절이 몰린 문서는
@@ -262,18 +262,18 @@ public static class MiniSpecCss
           border-radius:var(--radius-1);padding:var(--space-2) var(--space-4) var(--space-2) var(--space-3);
           margin:0 0 var(--space-2);break-inside:avoid;
           width:fit-content;max-width:var(--measure)}   /* 한 낱말에 넓은 띠를 두르지 않아요 */
-        /* ── 빈 소절 한 줄 접기 (레인5 · JOINT_ux §6.2 1단계) ────────────────────────
+        /* ── 빈 소절 한 줄 접기 ────────────────────────
            ⛔ **눌러서 여는 접기가 아니에요.** 빌더가 처음부터 짧은 형태로 출력해요.
               그래서 화면·HTML·PDF·인쇄가 글자 하나까지 같아요 — 「인쇄하면 사라지는」 일이 없어요.
-           ⛔ 줄어드는 것은 **높이**뿐이고, 번호·제목·「없음」·⚠ 기호는 **전부 남아요**(INV-B1).
-           ⛔ 경고 글리프는 위 .ms-unknown::before 를 그대로 상속받아요 — 새로 쓰지 않아요(INV-B2). */
+           ⛔ 줄어드는 것은 **높이**뿐이고, 번호·제목·「없음」·⚠ 기호는 **전부 남아요**.
+           ⛔ 경고 글리프는 위 .ms-unknown::before 를 그대로 상속받아요 — 새로 쓰지 않아요. */
         .ms-none-inline{
           font-size:max(var(--fs-floor),calc(var(--fs-caption) * var(--fs-scale) * var(--fs-media)));
           font-weight:400; font-style:italic; color:var(--muted);
           margin-left:var(--space-2); padding:0 var(--space-2);
           border:var(--border-hair); border-radius:var(--radius-1)}
 
-        /* ── 눌러서 크게 보기 (BUG-23 · 도움말 BUG-5 라이트박스와 같은 규약) ──────────
+        /* ── 눌러서 크게 보기 (도움말 라이트박스와 같은 규약) ──────────
            문서 안에서는 **자연 크기**로 얌전히 있고, 누르면 화면을 꽉 채워 보여 줘요.
 
            ⚠ 왜 JS 가 아니라 **CSS(체크박스 토글)** 인가 —
@@ -292,7 +292,7 @@ public static class MiniSpecCss
         .ms-figopen{display:block}
         .ms-figclose{display:none}
 
-        /* ── 부록 접기 (레인5 · 발주자 요구 (2)) ────────────────────────────────────
+        /* ── 부록 접기 ────────────────────────────────────
            ⛔ 이건 **정보를 감추는 것이 아니라 접는 것**이에요. 접힌 상태에서도
               「부록 — 다이어그램 원본 소스 N개」라는 **제목과 개수가 보입니다.**
               「빈 곳은 빈 곳으로 드러낸다」 원칙과 충돌하지 않아요 — 부록은 빈 절이 아니라
@@ -311,7 +311,7 @@ public static class MiniSpecCss
               그래서 크기 0 + 클리핑으로 숨깁니다 — 원문 줄바꿈이 그대로 복사돼요. */
         .ms-shared-classdef{position:absolute;width:1px;height:1px;overflow:hidden;clip-path:inset(50%)}
         @media print{
-          /* 인쇄에는 토글·닫기 단추가 없어요. 그림은 본문 자리에 적정 크기 그대로 나가요(BUG-21 성과 유지). */
+          /* 인쇄에는 토글·닫기 단추가 없어요. 그림은 본문 자리에 적정 크기 그대로 나가요. */
           .ms-figtoggle,.ms-figclose{display:none !important}
           .ms-figopen{display:block !important;position:static !important;
             background:none !important;padding:0 !important}
@@ -324,7 +324,7 @@ public static class MiniSpecCss
           .ms-shared-classdef{display:none !important}
           a{color:inherit;text-decoration:none}
           pre.ms-code{white-space:pre-wrap;word-break:break-word;overflow-x:visible}
-          /* 복사 단추가 사라졌으니 그 자리로 비워 뒀던 위쪽 여백도 되돌려요(BUG-26). */
+          /* 복사 단추가 사라졌으니 그 자리로 비워 뒀던 위쪽 여백도 되돌려요. */
           .ms-codewrap>pre.ms-code{padding-top:var(--space-3)}
           figure.ms-fig{background:var(--surface)}
           .ms-doc{max-width:none;padding:0;--fig-bleed:0mm}
@@ -336,9 +336,9 @@ public static class MiniSpecCss
           .ms-sec.ms-sec-cont{margin-top:var(--space-6)}
           /* ── 종이에서도 원본 100% (그림 크기 = 「용지 맞춤」·「원본 100%」) ───────────
              ⛔ 기본값(「화면만 원본 크기」)은 이 속성을 **안 붙여요.** 그래서 인쇄 경로가
-                한 줄도 안 바뀌고 BUG-21/24 안전선이 그대로 살아 있어요.
+                한 줄도 안 바뀌고 안전선이 그대로 살아 있어요.
              ⛔ max-width 는 반드시 var(--ms-nat-w, none) 이에요. none 단독으로 두면 자연폭 상한이
-                사라져 **작은 그림이 다시 칸을 꽉 채우도록 부풀어요 — BUG-23 재발**이에요.
+                사라져 **작은 그림이 다시 칸을 꽉 채우도록 부풀어요**.
                 발주자 원문은 「축소하지 말고 100% 로」예요 — 100% 를 **넘겨 늘리라는 말이 아니에요.** */
           body[data-ms-figprint="100"]{--fig-maxh:none}
           body[data-ms-figprint="100"] .ms-figbox{overflow:visible}
@@ -353,10 +353,10 @@ public static class MiniSpecCss
         @media screen{
           body{background:var(--surface-2)}
           /* 매체 보정 — 화면은 본문 11pt 를 12pt(=16px) 로 올려요. 화면 권장 크기예요.
-             ⛔ 사용자가 만지는 값이 아니에요. 손잡이는 --fs-scale 하나예요(INV-A4). */
+             ⛔ 사용자가 만지는 값이 아니에요. 손잡이는 --fs-scale 하나예요. */
           :root{--fs-media:1.09}
           body,.ms-body{line-height:1.70}
-          /* 「눌러도 된다」는 신호예요 — 커서가 안 바뀌면 아무도 안 눌러 봐요(BUG-23 발주자 지적). */
+          /* 「눌러도 된다」는 신호예요 — 커서가 안 바뀌면 아무도 안 눌러 봐요. */
           .ms-figopen{cursor:zoom-in}
           .ms-figtoggle:focus-visible+.ms-figopen>.ms-figbox{outline:2px solid var(--accent);outline-offset:2px}
 
@@ -393,7 +393,7 @@ public static class MiniSpecCss
             .ms-figtoggle:checked~.ms-figopen{animation:ms-lb-fade .12s ease-out}
             @keyframes ms-lb-fade{from{opacity:0}to{opacity:1}}
           }
-          /* ── 그림이 본문보다 넓게 나가는 폭 (BUG-24 본체) ───────────────────────
+          /* ── 그림이 본문보다 넓게 나가는 폭 ───────────────────────
              그림칸은 본문 줄폭보다 넓어도 돼요. 하지만 **흰 지면(.ms-doc) 밖으로는 절대 못 나가요.**
 
              ⛔⛔ 예전 상한이 56mm 였어요. 그래서 창이 넓으면 그림 카드가 지면을 뚫고 나가
@@ -402,7 +402,7 @@ public static class MiniSpecCss
                 실측(창 1920 · clientW 1265): 지면=[254.4,1010.3] 폭 755.9 인데
                 그림 카드=[99.4,1179.3] 폭 1079.9 → 그림 8장 **전부** 좌 155px · 우 169px 씩 지면 밖.
                 창 1440 에서도 8장이 48.7px 씩 나갔어요. (창 1280 이하는 계산이 0 으로 접혀 멀쩡했고,
-                그래서 좁은 창만 보면 멀쩡해 보여 BUG-23 때 안 잡혔어요.)
+                그래서 좁은 창만 보면 멀쩡해 보여 안 잡혔어요.)
 
              ⛔ 그런데 그 이탈이 실제로 벌어 준 폭은 거의 없었어요(실측):
                 · fig4 스윔레인(자연 1095) — max-height 180mm 에 **먼저** 걸려 588.6x680.3.  이탈과 무관.
@@ -414,11 +414,11 @@ public static class MiniSpecCss
                 흰 지면 가장자리에 **정확히 맞아떨어져** 「지면 안 전폭 도판」이 돼요.
                 지면을 넘는 일이 원리적으로 없고(카드폭 = 지면폭), 그림이 쓸 수 있는 폭은
                 본문 줄폭 670.6 → 지면 전폭 755.9 로 오히려 넓어져요.
-                정말 넓은 그림은 칸에 맞게 줄고(위 자연폭 규칙), 자세히 볼 때는 눌러서 키워요(BUG-23).
+                정말 넓은 그림은 칸에 맞게 줄고(위 자연폭 규칙), 자세히 볼 때는 눌러서 키워요.
 
              ⛔ 나가는 폭은 **칼럼 옆에 실제로 남은 자리**도 절대 넘지 않아요.
                 vw 비율(11vw 등)로 잡았더니 창이 칼럼보다 좁을 때 그림이 화면 밖으로 나가
-                문서 전체에 가로 스크롤이 생겼어요(1차 실측, 창 700px). 그래서 남은 자리를
+                문서 전체에 가로 스크롤이 생겼어요(창 700px). 그래서 남은 자리를
                 직접 계산하고, 자리가 없으면 max(0px, …) 로 0 이 돼요.
              ⚠ 화면에서만 켜요 — 인쇄에서 켜면 @page 여백을 침범해 오른쪽이 잘려요. */
           .ms-doc{--fig-bleed:max(0px,min(var(--space-6),calc((100vw - var(--doc-w) - var(--space-4)) / 2)));
@@ -430,10 +430,10 @@ public static class MiniSpecCss
           .ms-sec{margin-top:var(--space-5);padding-top:var(--space-3);
             border-top:1px solid var(--divider)}
           /* ⚠ 표지 바로 뒤는 이미 표지의 아래 여백 + 구분선이 있어요. 여기에 절 여백까지
-             그대로 더하면 표지와 1절 사이만 손가락 두 마디로 벌어져요(1차 실측 88pt). */
+             그대로 더하면 표지와 1절 사이만 손가락 두 마디로 벌어져요(88pt). */
           .ms-cover+.ms-sec{border-top:none;margin-top:var(--space-4);padding-top:0}
 
-          /* ── 그림 원본 100% — 화면·HTML (레인5 · 발주자 요구 (4)) ─────────────────
+          /* ── 그림 원본 100% — 화면·HTML ─────────────────
              ⛔⛔ 이 규칙은 **반드시 위 .ms-figbox>svg 기본 규칙보다 아래**에 있어야 해요.
                 위에 놓으면 회귀 테스트 두 개(FigureRule_CapsTheWidthAtTheNaturalWidth ·
                 FigureRule_LeavesBothSidesAuto…)가 정규식 **첫 매치**로 이 새 규칙을 잡아
@@ -445,12 +445,12 @@ public static class MiniSpecCss
                 실측: 스윔레인이 0.5375 배로 줄면 14px 글자가 실효 5.64pt — 인쇄 각주 극한(7pt)의 81%.
                 **그림을 안 키우면 그림 안 글자를 키울 방법이 아예 없어요.** 그래서 배율 1.0 이 곧 처방이에요.
 
-             ⛔ max-width 는 var(--ms-nat-w, none) 이에요 — none 단독은 BUG-23 재발이에요. */
+             ⛔ max-width 는 var(--ms-nat-w, none) 이에요 — none 단독은 재발이에요. */
 
           /* ── 폭 게이트 (min-width:860px) — 근거는 **반응형**이에요 ─────────────────
              ⛔ 이 게이트의 이유는 「좁은 창에서 가로 스크롤이 감당이 안 되기 때문」입니다.
                 ⛔⛔ **「테스트를 피하려고」가 아닙니다.** 그게 이유여서도 안 되고, 그렇게 적어서도 안 돼요.
-                실제로 넓은 폭에서 100% 가 켜진 상태는 MiniSpecLayoutCaptureTests 의 T-WIDE(W1)가
+                실제로 넓은 폭에서 100% 가 켜진 상태는 MiniSpecLayoutCaptureTests 가
                 **하드 단언**으로 지키고 있어요 — 게이트가 커버리지 공백을 만들지 못하게요.
 
              왜 860px 인가 — 자의적이지 않아요:
@@ -509,7 +509,7 @@ public static class MiniSpecCss
         button:hover{border-color:var(--vw-accent);color:var(--vw-accent)}
         #zinfo{font-size:11px;color:var(--vw-muted);min-width:40px;text-align:center}
         #hint{font-size:11px;color:var(--vw-muted);margin-left:8px}
-        /* 이름으로 찾기 — 「전량 표시」의 짝이에요 (레인E 리뷰 M5) */
+        /* 이름으로 찾기 — 「전량 표시」의 짝이에요 */
         #fq{background:var(--vw-bg);color:var(--vw-ink);border:1px solid var(--vw-bdr);
           border-radius:var(--radius-2);padding:3px 8px;font-size:11px;width:150px;
           font-family:var(--font-body);margin-left:8px}

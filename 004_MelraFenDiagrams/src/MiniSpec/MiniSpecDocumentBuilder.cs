@@ -56,7 +56,7 @@ document.addEventListener('click',function(e){
 window.__figSvgs=function(){
   var out=[];
   /* ⛔ 수거 **직전**에 자연 크기를 못 박아요. 안 하면 width='100%' 인 채로 내보내져
-     내보낸 문서에서도 그림이 칸을 꽉 채우도록 늘어나요(BUG-23). */
+     내보낸 문서에서도 그림이 칸을 꽉 채우도록 늘어나요. */
   if(window.__msFixNatural) window.__msFixNatural();
   document.querySelectorAll('figure.ms-fig').forEach(function(f){
     var s=f.querySelector('svg');
@@ -78,7 +78,7 @@ window.__startFigPngs=function(){
     if(!s){left--; if(left<=0)__pngState='done'; return;}
     /* ⛔ 화면에 보이는 크기(getBoundingClientRect)가 아니라 **자연 크기**를 기준으로 굽습니다.
        보이는 크기를 쓰면 창 폭에 따라 PDF 속 그림 크기가 달라져요. 그리고 <img> 에
-       자연 크기를 **속성으로 적어 줘야** 2배로 구운 래스터가 2배로 커 보이지 않아요(BUG-23). */
+       자연 크기를 **속성으로 적어 줘야** 2배로 구운 래스터가 2배로 커 보이지 않아요. */
     var nat=(s.getAttribute('data-ms-natural')||'').split('x');
     var cw=parseFloat(nat[0]), chh=parseFloat(nat[1]);
     if(!(cw>0)||!(chh>0)){ var r=s.getBoundingClientRect(); cw=r.width; chh=r.height; }
@@ -234,7 +234,7 @@ window.__startFigPngs=function(){
 (function(){
   /* ① 자연 크기 되찾기 — viewBox 의 3·4번째 수가 그림의 자연 크기예요.
         Mermaid 는 <svg width='100%' viewBox='0 0 W H'> 를 내놓아 고유 크기가 없어요.
-        그대로 두면 브라우저가 컨테이너 폭을 꽉 채우도록 늘려서 **작은 그림까지 확대**돼요(BUG-23).
+        그대로 두면 브라우저가 컨테이너 폭을 꽉 채우도록 늘려서 **작은 그림까지 확대**돼요.
      ⛔ 못 읽으면 아무것도 안 해요 — 기본값을 지어내면 그림이 찌그러져요. */
   function fixNatural(){
     var xs=document.querySelectorAll('.ms-figbox svg');
@@ -246,7 +246,7 @@ window.__startFigPngs=function(){
       var w=parseFloat(p[2]), h=parseFloat(p[3]);
       if(!(w>0)||!(h>0)) continue;
       s.setAttribute('width',w); s.setAttribute('height',h);
-      /* ⛔ 이 한 줄이 BUG-23 의 본체예요 — CSS 가 max-width:min(100%,var(--ms-nat-w)) 로 읽어
+      /* ⛔ 이 한 줄이 본체예요 — CSS 가 max-width:min(100%,var(--ms-nat-w)) 로 읽어
             **자연 폭보다 커지지 않게** 막아요. width 는 auto 로 둬야 세로로 긴 그림이 안 찌그러져요. */
       s.style.setProperty('--ms-nat-w', w+'px');
       /* 확대할 때 쓰는 가로세로 비 — 없으면 확대 상태에서 그림이 찌그러져요. */

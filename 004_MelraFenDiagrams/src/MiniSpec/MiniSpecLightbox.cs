@@ -14,7 +14,7 @@ namespace MelraFen.Diagrams.MiniSpec;
 /// **왜 `=:target` 을 치우나요?** 치우지 않으면 같은 그림에서 두 번 토글돼서 **안 열려요** — 실측으로 확인했어요.
 ///
 /// **스크립트는 왜 또 심나요?** ESC 로 닫기만 필요해요. 체크박스라 **닫기는 멘트만 있으면 돼요.**
-/// ⛔ 스크립트는 적재 시 타입으로 거부돼요(MS-A06) — `MiniSpecDocument.Spec` 에 스크립트 필드가 없어요.
+/// ⛔ 스크립트는 적재 시 타입으로 거부돼요 — `MiniSpecDocument.Spec` 에 스크립트 필드가 없어요.
 /// 소스 필터가 아니라 **형식이 못 담게** 해서 멘트가 스펙으로 새는 길이 없어요. 이 슬러그는 소스가 아니라
 /// **렌더가 만들어 넣은** 코드예요.
 /// </summary>
@@ -29,7 +29,7 @@ public static class MiniSpecLightbox
         (function(){
           /* ① 자연 크기 되찾기 — viewBox 의 3·4번째 수가 그림의 자연 크기예요.
                 Mermaid 는 <svg width='100%' viewBox='0 0 W H'> 를 내놓아 고유 크기가 없어요.
-                그대로 두면 브라우저가 컨테이너 폭을 꽉 채우도록 늘려서 **작은 그림까지 확대**돼요(BUG-23).
+                그대로 두면 브라우저가 컨테이너 폭을 꽉 채우도록 늘려서 **작은 그림까지 확대**돼요.
              ⛔ 못 읽으면 아무것도 안 해요 — 기본값을 지어내면 그림이 찌그러져요. */
           function fixNatural(){
             var xs=document.querySelectorAll('.ms-figbox svg');
@@ -41,7 +41,7 @@ public static class MiniSpecLightbox
               var w=parseFloat(p[2]), h=parseFloat(p[3]);
               if(!(w>0)||!(h>0)) continue;
               s.setAttribute('width',w); s.setAttribute('height',h);
-              /* ⛔ 이 한 줄이 BUG-23 의 본체예요 — CSS 가 max-width:min(100%,var(--ms-nat-w)) 로 읽어
+              /* ⛔ 이 한 줄이 본체예요 — CSS 가 max-width:min(100%,var(--ms-nat-w)) 로 읽어
                     **자연 폭보다 커지지 않게** 막아요. width 는 auto 로 둬야 세로로 긴 그림이 안 찌그러져요. */
               s.style.setProperty('--ms-nat-w', w+'px');
               /* 확대할 때 쓰는 가로세로 비 — 없으면 확대 상태에서 그림이 찌그러져요. */

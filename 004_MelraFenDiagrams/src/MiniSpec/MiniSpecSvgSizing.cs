@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace MelraFen.Diagrams.MiniSpec;
 
 /// <summary>
-/// ⛔ SVG 를 〈자연 크기를 아는〉 모양으로 다듬어요(BUG-23, 2026-08-29 사용자 지적).
+/// ⛔ SVG 를 〈자연 크기를 아는〉 모양으로 다듬어요.
 ///
 /// **왜 이게 필요하나요?** Mermaid 는 `width='100%'` + `viewBox` 를 내놓아요 — 고유 크기(width/height)가 **없어요**.
 /// 이 없는 도형은 **대체 크기 300×150**을 가져요. `maxWidth:100%` 로 114×37 그림을 앉히면 브라우저가 컨테이너
@@ -16,7 +16,7 @@ namespace MelraFen.Diagrams.MiniSpec;
 /// **지우지 못해요** — 컨테이너 폭(624란 그림은 세 줄로 잘려요). 고유 크기는 갖되 **자연보다 커지지는 못하는 것**,
 /// 그게 정확히 원하는 대비예요. 확대는 라이트박스가 하면 돼요(폭만 건드려요 — 가로세로 비가 유지돼요).
 ///
-/// ⛔ viewBox 가 없거나 읽히지 않으면 **아무것도 하지 않아요** — 이 고리표의 전제(ADR-0027 §결정 1)이기도 해요.
+/// ⛔ viewBox 가 없거나 읽히지 않으면 **아무것도 하지 않아요** — 이 고리표의 전제이기도 해요.
 /// 지어낸 크기는 그림을 찌그러뜨려요. ⛔ 이미 크기형이면 손대지 않아요(확대 빗나간 그림).
 /// </summary>
 public static class MiniSpecSvgSizing

@@ -1,7 +1,7 @@
 namespace MelraFen.Diagrams.MiniSpec;
 
 /// <summary>
-/// TokenMap.md 의 틀 전용 토큰(9~20행만)을 값으로 들고 있어요. 값의 원격지는 ../TokenMap.md 이지
+/// 틀 전용 토큰을 값으로 들고 있어요. 값의 원격지는
 /// 이 파일이 아니라서, 어긋나면 하네스가 두 군데를 대조해서 잡아요.
 /// 재정의 규칙: 접두어 없음=위임 · <c>--:명사:용도</c>=위임 재정의 · <c>--ext:명사:용도</c>=확장.
 /// 이 문서는 이 개념을 모릅니다 — 본문 어디에도 접두어가 박히지 않아요.
@@ -43,14 +43,14 @@ public static class MiniSpecTokens
     }
 
     // ===================================================================================
-    // Mermaid 주제 — 그림 전용 토큰(ADR-0027 §결정 3).
+    // Mermaid 주제 — 그림 전용 토큰.
     //
     //   ⛔ 이전에는 다크를 〈화면 위에 씌운 필터 한 겹〉으로 흉내 냈어요. 뿌연 회색 면 위에 밝은
     //   남색 선은 **두 이유로** 안 보였어요 — 바탕이 짙은 색이 아니어서 대비가 모자랐고(AA 2.70),
     //   필터가 **표 한 칸도 다시 칠해서** 제도표의 표 자체가 검어졌어요.
     //
     //   바른 방법은 Mermaid 를 **다크 주제로 다시 그리는** 거예요 — 한 장을 그림이 그릴 때 정하고,
-    //   캐시가 주제 이름으로 토막나니 밖 주제를 써도 정확한 그림이 와요(ADR-0027 §결정 9).
+    //   캐시가 주제 이름으로 토막나니 밖 주제를 써도 정확한 그림이 와요.
     //   그림이 다크 바탕으로 **완성돼서** 나오니 같은 화면에서도 대비가 지켜지고, 표에는 손이 안 닿아요.
     // ===================================================================================
 
@@ -86,8 +86,8 @@ public static class MiniSpecTokens
     }
 
     /// <summary>
-    /// classDef 줄들 — 토큰을 읽는 앵커(DiagramStyler 규약, MS-A15)라서 각각 <c>--token</c> 이름이 붙어요.
-    /// 값은 주제에서 와요(같은 밸류가 그림·문서·배지 셋 모두 — 각인 원칙 #64).
+    /// classDef 줄들 — 토큰을 읽는 앵커(DiagramStyler 규약)라서 각각 <c>--token</c> 이름이 붙어요.
+    /// 값은 주제에서 와요(같은 밸류가 그림·문서·배지 셋 모두).
     /// </summary>
     public static string MermaidClassDefs(bool dark)
     {
@@ -110,9 +110,9 @@ public static class MiniSpecTokens
         sb.AppendLine($"    classDef dgRollback fill:{node},stroke:{Value("--dg-cycle")},color:{Value("--dg-cycle")},stroke-width:3px");
         sb.AppendLine($"    classDef dgExc fill:{node},stroke:{Value("--dg-exception")},color:{Value("--dg-exception")},stroke-width:2px");
         sb.AppendLine($"    classDef dgDyn fill:{node},stroke:{Value("--dg-dynamic")},color:{Value("--dg-dynamic")},stroke-width:2px");
-        // 모름 — 지어내지 않아요(ADR-0027 §결정 7). 점선으로 〈미확인〉을 말하고, 본문의 라벨과 짝을 이뤄요.
+        // 모름 — 지어내지 않아요. 점선으로 〈미확인〉을 말하고, 본문의 라벨과 짝을 이뤄요.
         sb.AppendLine($"    classDef dgUnknown fill:{node},stroke:{Value("--muted")},color:{Value("--muted")},stroke-dasharray:4 3");
-        // 진출(외부 객체 잎) — 한 줄짜리 잎이 어느 프로시저의 **호출이 아니라 도달**을 내놓았다는 표식(MS-A45).
+        // 진출(외부 객체 잎) — 한 줄짜리 잎이 어느 프로시저의 **호출이 아니라 도달**을 내놓았다는 표식.
         sb.Append($"    classDef dgTerm fill:{node},stroke:{Value("--muted")},color:{Value("--muted")}");
         // Each line is indented with four spaces so it can be pasted straight into a Mermaid
         // diagram body.
