@@ -595,12 +595,13 @@ FROM (" + bounded + @"
         }
 
         // A row without a SEEN_IN value counts as seen in both views. Any letter other than the
-        // three known ones maps to Unknown.
+        // three known ones maps to Unknown. A detail-only row has no status or DDL time, so it is
+        // partial.
         string seenIn = Text(row, "SEEN_IN") ?? SeenBoth;
         CatalogInfoLevel level = seenIn switch
         {
             SeenBoth => CatalogInfoLevel.Complete,
-            SeenDetailOnly => type == DbObjectType.Synonym ? CatalogInfoLevel.Partial : CatalogInfoLevel.Complete,
+            SeenDetailOnly => CatalogInfoLevel.Partial,
             SeenObjectsOnly => type == DbObjectType.DatabaseLink ? CatalogInfoLevel.NameOnly : CatalogInfoLevel.Partial,
             _ => CatalogInfoLevel.Unknown
         };

@@ -45,7 +45,7 @@ public static class ErdExportFiles
     /// </summary>
     public static ErdFileResult FromErwin(ErwinDdlSaveResult saved, ErwinDdlPlan plan)
         => new(saved.Ok, saved.Bytes, saved.Reason,
-            plan.Notices.Where(n => n.Level != ErdNoticeLevel.Warn).Select(n => n.Text).ToList());
+            plan.Notices.Select(n => n.Text).ToList());
 
     /// <summary>
     /// 쓴 파일을 다시 확인한다 — 적어도 '없는 파일인데 성공', '빈 파일인데 성공'만은 막는다.

@@ -41,7 +41,11 @@ public static class ReportPrinter
             var copies = choice.PrintTicket?.CopyCount;
             // A missing or non-positive copy count falls back to 1.
             var count = copies.HasValue && copies.Value > 0 ? copies.Value : 1;
-            return new ReportPrintChoice(printer, count);
+            // A page range picked in the dialog is handed on to the print job.
+            var pages = choice.PageRangeSelection == PageRangeSelection.UserPages
+                ? $"{choice.PageRange.PageFrom}-{choice.PageRange.PageTo}"
+                : null;
+            return new ReportPrintChoice(printer, count, pages);
         }
     }
 
@@ -61,6 +65,8 @@ public static class ReportPrinter
                 settings.PrinterName = choice.PrinterName;
 
             settings.Copies = choice.Copies;
+            if (choice.PageRanges is not null)
+                settings.PageRanges = choice.PageRanges;
 
             // This is the last point where cancellation is checked; once PrintAsync starts, the
             // token is not passed on.

@@ -156,8 +156,14 @@ public static class RaSqlParser
                 else {
                     break;
                 }
+                bool parenthesized = Peek(0).IsSymbol("(");
                 var right = ParseSelectBlock();
-                left = new RaSetOp(op.Value, left, right);
+                // A final ORDER BY after the last branch sorts the whole set, not that branch.
+                var order = parenthesized ? null : right as RaOrder;
+                left = new RaSetOp(op.Value, left, order?.Child ?? right);
+                if (order != null) {
+                    left = new RaOrder(order.Items, left);
+                }
             }
             return left;
         }
@@ -231,8 +237,10 @@ public static class RaSqlParser
             if (where != null) {
                 tree = new RaSelect(where, tree);
             }
-            if (grouped) {
-                tree = new RaGroup(groupBy, FindAggregates(columns), tree);
+            // An aggregate without GROUP BY groups the whole table into one row.
+            var aggregates = FindAggregates(columns);
+            if (grouped || aggregates.Count > 0) {
+                tree = new RaGroup(groupBy, aggregates, tree);
             }
             if (having != null) {
                 tree = new RaSelect(having, tree);

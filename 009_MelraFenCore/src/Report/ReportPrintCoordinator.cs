@@ -15,7 +15,8 @@ public sealed record ReportPrintResult(ReportPrintOutcome Outcome, string? Reaso
         new(ReportPrintOutcome.Failed, reason);
 }
 
-public sealed record ReportPrintChoice(string PrinterName, int Copies);
+/// <summary>PageRanges is null for all pages, else a range such as "2-5".</summary>
+public sealed record ReportPrintChoice(string PrinterName, int Copies, string? PageRanges = null);
 
 public static class ReportPrintCoordinator
 {

@@ -134,6 +134,12 @@ public class DataMaskService : IDataMaskService
         }
     }
 
+    /// <summary>
+    /// Secret salt for the Hash rule, one per run, so a masked value can't be looked up from a
+    /// table of hashes of every possible value. Equal values still hash alike within a run.
+    /// </summary>
+    private static readonly string HashSalt = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+
     /// <summary>MaskKind → Oracle SQL 표현식</summary>
     private static string MaskSqlExpr(MaskRule rule)
     {
@@ -142,7 +148,7 @@ public class DataMaskService : IDataMaskService
         return rule.Kind switch
         {
             MaskKind.Redact  => $"'***'",
-            MaskKind.Hash    => $"STANDARD_HASH(\"{rule.ColumnName}\", 'MD5')",
+            MaskKind.Hash    => $"STANDARD_HASH('{HashSalt}' || \"{rule.ColumnName}\", 'SHA256')",
             MaskKind.Partial => $"CASE WHEN LENGTH(\"{rule.ColumnName}\") > 4 THEN " +
                                 $"SUBSTR(\"{rule.ColumnName}\",1,2)" +
                                 $"||RPAD('*',GREATEST(LENGTH(\"{rule.ColumnName}\")-4,0),'*')" +

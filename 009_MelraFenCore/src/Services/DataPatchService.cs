@@ -94,9 +94,9 @@ public class DataPatchService : IDataPatchService
     {
         // The text "(NULL)" is treated as SQL NULL.
         if (v == null || v == "(NULL)") return "NULL";
-        // Only text that long.TryParse accepts goes unquoted: "42" stays 42, while "3.5" becomes
-        // '3.5' and "O'Neil" becomes 'O''Neil'.
-        if (long.TryParse(v, out _)) return v;
+        // Only a whole number written as long writes it goes unquoted: "42" stays 42, while "007",
+        // "3.5" and "O'Neil" become '007', '3.5' and 'O''Neil'.
+        if (long.TryParse(v, out var n) && n.ToString(System.Globalization.CultureInfo.InvariantCulture) == v) return v;
         return "'" + v.Replace("'", "''") + "'";
     }
 }

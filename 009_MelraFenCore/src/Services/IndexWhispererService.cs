@@ -43,11 +43,12 @@ public class IndexWhispererService : IIndexWhispererService
         foreach (DataRow row in idxTable.Rows)
         {
             var indexName = row["INDEX_NAME"]?.ToString() ?? "";
-            // One column query per index, run in index-name order. The filter is only index and
-            // table name, not owner.
+            var indexOwner = row["OWNER"]?.ToString() ?? "";
+            // One column query per index, run in index-name order, filtered by the index's owner
+            // so a same-named index in another schema adds no columns.
             var colResult = await session.ExecuteAsync(
-                "SELECT COLUMN_NAME FROM ALL_IND_COLUMNS WHERE INDEX_NAME = :idxName AND TABLE_NAME = :tableName ORDER BY COLUMN_POSITION",
-                new Dictionary<string, object> { ["idxName"] = indexName, ["tableName"] = tableName.ToUpper() },
+                "SELECT COLUMN_NAME FROM ALL_IND_COLUMNS WHERE INDEX_OWNER = :idxOwner AND INDEX_NAME = :idxName AND TABLE_NAME = :tableName ORDER BY COLUMN_POSITION",
+                new Dictionary<string, object> { ["idxOwner"] = indexOwner, ["idxName"] = indexName, ["tableName"] = tableName.ToUpper() },
                 ct);
             var colRows = QueryFailureGuard.RequireTable(colResult, $"인덱스 {indexName} 컬럼 구성(ALL_IND_COLUMNS)").Rows;
             // Column order follows COLUMN_POSITION, so (A,B) and (B,A) produce different keys
@@ -57,10 +58,10 @@ public class IndexWhispererService : IIndexWhispererService
             // Counts as unused only when V$OBJECT_USAGE has a row for the index with MONITORING =
             // 'YES' and USED = 'NO'. An index never put under monitoring, or an empty usage map,
             // always yields false here.
-            var isUnused = usage.TryGetValue(indexName, out var u) && u.Monitoring == "YES" && u.Used == "NO";
+            var isUnused = usage.TryGetValue(indexOwner + "." + indexName, out var u) && u.Monitoring == "YES" && u.Used == "NO";
 
             indexes.Add(new IndexInfo(
-                Owner: row["OWNER"]?.ToString() ?? "",
+                Owner: indexOwner,
                 IndexName: indexName,
                 TableName: row["TABLE_NAME"]?.ToString() ?? "",
                 IndexType: row["INDEX_TYPE"]?.ToString() ?? "",
@@ -81,13 +82,15 @@ public class IndexWhispererService : IIndexWhispererService
         var map = new Dictionary<string, (string Monitoring, string Used)>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var usage = await session.ExecuteAsync("SELECT INDEX_NAME, MONITORING, USED FROM V$OBJECT_USAGE", ct);
+            // V$OBJECT_USAGE lists only the session user's own indexes, so each is keyed as
+            // USER.INDEX_NAME.
+            var usage = await session.ExecuteAsync("SELECT USER AS OWNER, INDEX_NAME, MONITORING, USED FROM V$OBJECT_USAGE", ct);
             if (!usage.IsSuccess || usage.Data == null) return map;
             foreach (DataRow row in usage.Data.Rows)
             {
                 var name = row["INDEX_NAME"]?.ToString();
                 if (!string.IsNullOrEmpty(name))
-                    map[name] = (row["MONITORING"]?.ToString() ?? "", row["USED"]?.ToString() ?? "");
+                    map[row["OWNER"] + "." + name] = (row["MONITORING"]?.ToString() ?? "", row["USED"]?.ToString() ?? "");
             }
         }
         catch (OperationCanceledException) { throw; }

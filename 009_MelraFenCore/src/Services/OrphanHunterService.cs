@@ -16,14 +16,16 @@ public class OrphanHunterService : IOrphanHunterService
         // Schema name is a bind; guard the value before embedding in SQL.
         SqlIdentifierGuard.ValidateQualified(owner);
 
-        // Pairs child and parent columns by POSITION, so a composite key yields one row per column
-        // pair and each pair is checked on its own below.
-        string fkScanSql = "SELECT cc.TABLE_NAME, cc.COLUMN_NAME, rc.OWNER AS R_OWNER, rc.TABLE_NAME AS R_TABLE, rcc.COLUMN_NAME AS R_COLUMN " +
+        // Pairs child and parent columns by POSITION and lists them in that order, so a composite
+        // key yields one row and is checked as one key below.
+        string fkScanSql = "SELECT cc.TABLE_NAME, LISTAGG(cc.COLUMN_NAME, ',') WITHIN GROUP (ORDER BY cc.POSITION) AS COLUMN_NAME, rc.OWNER AS R_OWNER, rc.TABLE_NAME AS R_TABLE, " +
+                           "LISTAGG(rcc.COLUMN_NAME, ',') WITHIN GROUP (ORDER BY cc.POSITION) AS R_COLUMN " +
                            "FROM ALL_CONSTRAINTS c " +
                            "JOIN ALL_CONS_COLUMNS cc ON cc.CONSTRAINT_NAME=c.CONSTRAINT_NAME AND cc.OWNER=c.OWNER " +
                            "JOIN ALL_CONSTRAINTS rc ON rc.CONSTRAINT_NAME=c.R_CONSTRAINT_NAME AND rc.OWNER=c.R_OWNER " +
                            "JOIN ALL_CONS_COLUMNS rcc ON rcc.CONSTRAINT_NAME=rc.CONSTRAINT_NAME AND rcc.OWNER=rc.OWNER AND rcc.POSITION=cc.POSITION " +
-                           "WHERE c.CONSTRAINT_TYPE='R' AND c.OWNER = :owner";
+                           "WHERE c.CONSTRAINT_TYPE='R' AND c.OWNER = :owner " +
+                           "GROUP BY c.CONSTRAINT_NAME, cc.TABLE_NAME, rc.OWNER, rc.TABLE_NAME";
 
         var fKeysTable = QueryFailureGuard.RequireTable(
             await session.ExecuteAsync(fkScanSql, new Dictionary<string, object?> { ["owner"] = owner.ToUpperInvariant() }, ct),
@@ -56,9 +58,8 @@ public class OrphanHunterService : IOrphanHunterService
             try
             {
                 SqlIdentifierGuard.ValidateQualified(table);
-                SqlIdentifierGuard.ValidateQualified(fkCol);
+                foreach (var col in fkCol.Split(',').Concat(refCol.Split(','))) SqlIdentifierGuard.ValidateQualified(col);
                 SqlIdentifierGuard.ValidateQualified(refTable);
-                SqlIdentifierGuard.ValidateQualified(refCol);
                 SqlIdentifierGuard.ValidateQualified(refOwner);
             }
             catch
@@ -66,11 +67,12 @@ public class OrphanHunterService : IOrphanHunterService
                 continue; // skip a suspect identifier rather than composing it
             }
 
-            // Child rows with a NULL key are excluded, since Oracle does not enforce a foreign key
-            // on NULL.
+            // Child rows with a NULL in any key column are excluded, since Oracle does not enforce a
+            // foreign key on them.
+            var fkCols = fkCol.Split(',');
             string checkSql = $@"SELECT COUNT(*) FROM ""{owner.ToUpperInvariant()}"".""{table}"" t " +
-                              $@"WHERE t.""{fkCol}"" IS NOT NULL " +
-                              $@"AND NOT EXISTS (SELECT 1 FROM ""{refOwner}"".""{refTable}"" r WHERE r.""{refCol}""=t.""{fkCol}"")";
+                              $@"WHERE {string.Join(" AND ", fkCols.Select(c => $@"t.""{c}"" IS NOT NULL"))} " +
+                              $@"AND NOT EXISTS (SELECT 1 FROM ""{refOwner}"".""{refTable}"" r WHERE {string.Join(" AND ", fkCols.Zip(refCol.Split(','), (c, r) => $@"r.""{r}""=t.""{c}"""))})";
 
             var countResultTable = QueryFailureGuard.RequireTable(
                 await session.ExecuteAsync(checkSql, ct),

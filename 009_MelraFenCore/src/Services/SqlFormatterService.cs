@@ -14,9 +14,18 @@ public class SqlFormatterService : ISqlFormatterService
             return sql;
         }
 
+        // String literals, quoted identifiers and comments are set aside first and put back at the
+        // end, so no pattern below changes them; a line comment keeps the line break after it.
+        var kept = new List<string>();
+        var result = Regex.Replace(sql.Trim(), @"'(?:[^']|'')*'|""[^""]*""|--[^\r\n]*|/\*.*?\*/", m =>
+        {
+            kept.Add(m.Value);
+            return $"\u0001{kept.Count - 1}\u0001";
+        }, RegexOptions.Singleline);
+
         // Collapses every whitespace run, newlines included, to one space, so the later patterns
         // only meet single spaces between words.
-        var result = Regex.Replace(sql.Trim(), @"\s+", " ");
+        result = Regex.Replace(result, @"\s+", " ");
 
         // Normalize keyword case
         foreach (var keyword in _newlineBefore.Concat(new[]
@@ -52,6 +61,12 @@ public class SqlFormatterService : ISqlFormatterService
         // The lookahead needs a word character after the comma, so a comma followed by "(" or a
         // quote stays on its line.
         result = Regex.Replace(result, @",\s*(?=\w)", ",\n    ");
+
+        result = Regex.Replace(result, "\u0001(\\d+)\u0001(\n?)", m =>
+        {
+            var text = kept[int.Parse(m.Groups[1].Value)];
+            return text + (text.StartsWith("--", StringComparison.Ordinal) ? "\n" : m.Groups[2].Value);
+        });
 
         // Drops the leading newline left when the text begins with a clause keyword such as FROM.
         return result.Trim();

@@ -123,6 +123,10 @@ public class CoreJobTests
         Assert.Contains(joined.AppliedRules, r => r.Id == "N6");
         Assert.Contains("JOIN", joined.MinimalSql, StringComparison.OrdinalIgnoreCase);
         Assert.Equal(RaStatus.AlreadyMinimal, RaMinimalAnalyzer.Analyze("SELECT name FROM emp WHERE id = 1").Status);
+
+        // A final ORDER BY sorts the whole union, and an aggregate without GROUP BY groups the table.
+        Assert.StartsWith(RaNotationRenderer.TauSym + "_{1}((", RaMinimalAnalyzer.Analyze("SELECT a FROM t UNION SELECT a FROM u ORDER BY 1").OriginalRa);
+        Assert.Contains(RaNotationRenderer.GammaSym + "_{; COUNT(*)}(emp)", RaMinimalAnalyzer.Analyze("SELECT COUNT(*) FROM emp").OriginalRa);
     }
 
     [Fact]

@@ -199,19 +199,74 @@ public class CoreServiceJobTests
             var t = new DataTable();
             t.Columns.Add("EMAIL");
             t.Columns.Add("NAME");
+            t.Columns.Add("PHONE");
             // The masked query answers with what the database would put in each masked column.
             var masked = sql.Contains("DBMS_RANDOM", StringComparison.Ordinal);
-            t.Rows.Add(masked ? "QXZRTPLMNBVCWKJD" : "kim@example.com", masked ? "***" : "Kim");
+            t.Rows.Add(masked ? "QXZRTPLMNBVCWKJD" : "kim@example.com", masked ? "***" : "Kim", masked ? "5E0A4F1C" : "010-1234-5678");
             return t;
         });
 
         var preview = await new DataMaskService().PreviewAsync("hr", "emp",
-            [new MaskRule("EMAIL", MaskKind.Fake), new MaskRule("NAME", MaskKind.Redact)], session);
+            [new MaskRule("EMAIL", MaskKind.Fake), new MaskRule("NAME", MaskKind.Redact), new MaskRule("PHONE", MaskKind.Hash)], session);
 
         var maskSql = session.Sent[1].Sql;
         Assert.Contains("DBMS_RANDOM.STRING('U', LENGTH(\"EMAIL\")) \"EMAIL\"", maskSql);
         Assert.Contains("'***' \"NAME\"", maskSql);
+        // A phone number hashed without a secret salt could be looked up from every possible number.
+        Assert.Matches("STANDARD_HASH\\('[0-9A-F]{32}' \\|\\| \"PHONE\", 'SHA256'\\) \"PHONE\"", maskSql);
         Assert.All(preview.Rows, r => Assert.NotEqual(r.Original, r.Masked));
+    }
+
+    [Fact]
+    public async Task Orphan_hunter_checks_a_composite_foreign_key_as_one_key()
+    {
+        var session = new CannedOracleSession((sql, _) => sql.Contains("ALL_CONSTRAINTS")
+            ? CannedOracleSession.Table(["TABLE_NAME", "COLUMN_NAME", "R_OWNER", "R_TABLE", "R_COLUMN"], ["EMP", "DEPT_ID,LOC_ID", "HR", "DEPT", "ID,LOC_ID"])
+            : CannedOracleSession.Table(["CNT"], [3]));
+
+        var orphans = await new OrphanHunterService().FindOrphansAsync("hr", session);
+
+        // Oracle leaves a row unchecked when any key column is NULL, and a parent must match the whole key.
+        Assert.Equal(("DEPT_ID,LOC_ID", 3L), (Assert.Single(orphans).FkColumn, orphans[0].OrphanCount));
+        Assert.Contains("GROUP BY", session.Sent[0].Sql);
+        Assert.Equal(
+            "SELECT COUNT(*) FROM \"HR\".\"EMP\" t WHERE t.\"DEPT_ID\" IS NOT NULL AND t.\"LOC_ID\" IS NOT NULL " +
+            "AND NOT EXISTS (SELECT 1 FROM \"HR\".\"DEPT\" r WHERE r.\"ID\"=t.\"DEPT_ID\" AND r.\"LOC_ID\"=t.\"LOC_ID\")",
+            Assert.Single(session.Sent, s => s.Sql.StartsWith("SELECT COUNT(*)", StringComparison.Ordinal)).Sql);
+    }
+
+    [Fact]
+    public async Task Index_whisperer_reads_only_the_table_owners_indexes_and_usage()
+    {
+        // SCOTT, the session user, has an index of the same name on his own T, monitored and unused.
+        (string Owner, string Index, string Column)[] indexColumns = [("HR", "IX_T", "ID"), ("SCOTT", "IX_T", "NAME"), ("HR", "IX_T2", "NAME")];
+        var session = new CannedOracleSession((sql, p) =>
+            sql.Contains("ALL_INDEXES") ? CannedOracleSession.Table(["OWNER", "INDEX_NAME", "TABLE_NAME", "INDEX_TYPE", "STATUS", "UNIQUENESS"],
+                ["HR", "IX_T", "T", "NORMAL", "VALID", "NONUNIQUE"], ["HR", "IX_T2", "T", "NORMAL", "VALID", "NONUNIQUE"])
+            : sql.Contains("V$OBJECT_USAGE") ? CannedOracleSession.Table(["OWNER", "INDEX_NAME", "MONITORING", "USED"], ["SCOTT", "IX_T", "YES", "NO"])
+            : CannedOracleSession.Table(["COLUMN_NAME"], indexColumns
+                .Where(c => c.Index == (string)p!["idxName"] && (!sql.Contains("INDEX_OWNER") || c.Owner == (string)p["idxOwner"]))
+                .Select(c => new object?[] { c.Column }).ToArray()));
+        var service = new IndexWhispererService(session);
+
+        var indexes = await service.GetIndexesAsync("t", "hr", session);
+
+        Assert.Equal([["ID"], ["NAME"]], indexes.Select(i => i.Columns));
+        Assert.All(indexes, i => Assert.False(i.IsUnused));
+        Assert.Equal(RecommendationKind.Monitor, Assert.Single(await service.AnalyzeAsync("t", "hr", session)).Kind);
+    }
+
+    [Fact]
+    public void Data_patch_and_formatter_keep_text_values_as_written()
+    {
+        var diff = new DataDiffResult("SRC", "TGT", ["ID"],
+            [new DiffRow(DiffRowKind.Added, [], new() { ["ID"] = "42", ["ZIP"] = "00501" })], 1, 0, 0);
+
+        var patch = new DataPatchService().GeneratePatch(diff, "TGT");
+
+        Assert.Equal("INSERT INTO TGT (ID, ZIP) VALUES (42, '00501');", patch.ApplySqls[0]);
+        Assert.Equal("SELECT\n    'a  from b' AS \"Order by\"\nFROM t -- note\nWHERE n = 1",
+            new SqlFormatterService().Format("select 'a  from b' as \"Order by\" from t -- note\nwhere n = 1"));
     }
 
     [Fact]

@@ -95,6 +95,7 @@ public class OracleProviderTests
             : sql.Contains("OWNER = 'PUBLIC'") ? CannedSession.Table(["CNT"], [1])
             : sql.Contains("USER AS USERNAME") ? CannedSession.Table(["USERNAME"], ["HR"])
             : sql.Contains("ALL_SYNONYMS") ? CannedSession.Table(["OBJECT_NAME", "OBJECT_TYPE", "STATUS", "LAST_DDL_TIME", "SEEN_IN"], ["S1", "SYNONYM", null, null, "D"])
+            : sql.Contains("ALL_TRIGGERS") ? CannedSession.Table(["OBJECT_NAME", "OBJECT_TYPE", "STATUS", "LAST_DDL_TIME", "SEEN_IN"], ["T1", "TRIGGER", null, null, "D"])
             : sql.Contains("ALL_DB_LINKS") ? CannedSession.Table(["OBJECT_NAME", "OBJECT_TYPE", "STATUS", "LAST_DDL_TIME", "SEEN_IN"], ["L1", "DATABASE LINK", "VALID", null, "O"])
             : CannedSession.Table(["OBJECT_NAME", "OBJECT_TYPE", "STATUS", "LAST_DDL_TIME", "SEEN_IN"], ["EMP", "TABLE", "VALID", new DateTime(2024, 1, 2), "B"]));
         var reader = new OracleObjectCatalogReader(session);
@@ -106,10 +107,11 @@ public class OracleProviderTests
         Assert.Equal("HR", schemas.SessionUser);
         Assert.Equal(schemas.Visible.Value, (await Provider.CreateMetadataRepository(session).GetSchemasAsync()).Value);
 
-        var objects = (await reader.GetObjectsOfSchemaAsync("HR", [DbObjectType.DatabaseLink, DbObjectType.Synonym, DbObjectType.Table])).Value;
-        Assert.Equal(new[] { (DbObjectType.Table, CatalogInfoLevel.Complete), (DbObjectType.Synonym, CatalogInfoLevel.Partial), (DbObjectType.DatabaseLink, CatalogInfoLevel.NameOnly) },
+        var objects = (await reader.GetObjectsOfSchemaAsync("HR", [DbObjectType.DatabaseLink, DbObjectType.Synonym, DbObjectType.Table, DbObjectType.Trigger])).Value;
+        // A trigger seen only in ALL_TRIGGERS has no status or DDL time, so it is partial like the synonym.
+        Assert.Equal(new[] { (DbObjectType.Table, CatalogInfoLevel.Complete), (DbObjectType.Synonym, CatalogInfoLevel.Partial), (DbObjectType.Trigger, CatalogInfoLevel.Partial), (DbObjectType.DatabaseLink, CatalogInfoLevel.NameOnly) },
             objects.Items.Select(i => (i.Object.Type, i.Info)));
-        Assert.Equal((1, 1), (objects.NameOnlyDbLinkCount, objects.PartialCount));
+        Assert.Equal((1, 2), (objects.NameOnlyDbLinkCount, objects.PartialCount));
         Assert.Equal("VALID", objects.Items[0].Object.Status);
         Assert.Contains(session.Sent, s => s.Parameters is { } p && p.ContainsKey("owner2"));
     }
